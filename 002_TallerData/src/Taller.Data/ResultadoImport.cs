@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace Taller.Data
+{
+    public record ResultadoImport(int Creados, int Actualizados, int Ignorados, List<string> Errores);
+}

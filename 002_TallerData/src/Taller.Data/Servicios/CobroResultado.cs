@@ -1,0 +1,10 @@
+namespace Taller.Data;
+
+public enum ResultadoCobro
+{
+    Registrado,
+    FacturaNoEncontrada,
+    FacturaAnulada,
+    YaEstabaSaldada,
+    ImporteNoValido,
+}

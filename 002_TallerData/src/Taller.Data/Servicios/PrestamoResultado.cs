@@ -1,0 +1,9 @@
+namespace Taller.Data;
+
+public enum ResultadoPrestamo
+{
+    Registrado,
+    VehiculoNoEncontrado,
+    YaEstaPrestado,
+    KmSalidaIncoherente,
+}

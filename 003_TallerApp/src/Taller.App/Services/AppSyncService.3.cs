@@ -1,0 +1,279 @@
+using Microsoft.EntityFrameworkCore;
+using Taller.Data;
+using Taller.Domain;
+
+namespace Taller.App.Services;
+
+/// <summary>
+/// Lee las tablas necesarias para la API móvil y devuelve objetos anónimos serializables a JSON.
+/// </summary>
+public static partial class AppSyncService
+{
+    // ──────────────────────────────────────────────
+    // VEHICULOS
+    // ──────────────────────────────────────────────
+    public static async Task<object[]> VehiculosTodosAsync(TallerDbContext db)
+    {
+        var lista = await db.Vehiculos.AsNoTracking()
+            .Select(v => new { v.Id, v.ClienteId, v.Matricula, v.Marca, v.Modelo, v.Anio, v.Km })
+            .ToListAsync();
+
+        var historial = await HistorialPorVehiculoAsync(db, lista.Select(v => v.Id).ToList());
+
+        var clientes = await db.Clientes.AsNoTracking()
+            .Select(c => new { c.Id, c.Nombre, c.Telefono, c.Email })
+            .OrderBy(c => c.Nombre)
+            .ToListAsync();
+
+        var cochesPorCliente = lista.GroupBy(v => v.ClienteId)
+            .ToDictionary(g => g.Key, g => g.ToArray());
+
+        return clientes.Select(c => new
+        {
+            c.Id,
+            c.Nombre,
+            c.Telefono,
+            c.Email,
+            Vehiculos = cochesPorCliente.TryGetValue(c.Id, out var v)
+                ? v.Select(x => new {
+                    x.Id, x.Matricula, x.Marca, x.Modelo, x.Anio, x.Km,
+                    TrabajosAnteriores = historial.TryGetValue(x.Id, out var h) ? h : Array.Empty<TrabajoAnterior>()
+                }).ToArray()
+                : (object)Array.Empty<object>()
+        }).ToArray<object>();
+    }
+
+    // ──────────────────────────────────────────────
+    // ORDENES DE TRABAJO
+    // ──────────────────────────────────────────────
+    public static async Task<object> OrdenesTrabajoTodasAsync(TallerDbContext db)
+    {
+        var lista = await db.OrdenesTrabajo
+            .AsNoTracking()
+            .Include(o => o.Vehiculo).ThenInclude(v => v!.Cliente)
+            .Include(o => o.Operarios).ThenInclude(oo => oo.Operario)
+            .Include(o => o.Lineas).ThenInclude(l => l.Tarea)
+            .Include(o => o.Lineas).ThenInclude(l => l.RepuestoCompra)
+            .OrderByDescending(o => o.FechaCreacion)
+            .Take(1000)
+            .ToListAsync();
+
+        var vehiculoIds = lista.Select(o => o.VehiculoId).Distinct().ToList();
+        var historialPorVehiculo = await HistorialPorVehiculoAsync(db, vehiculoIds);
+
+        var otIds = lista.Select(o => o.Id).ToList();
+
+        // Fichajes: mapa OT → IDs de operarios que han fichado + mapa OT → [(operarioId, desde)] de sesiones activas
+        var fichajesRaw = await db.FichajesTrabajador
+            .AsNoTracking()
+            .Where(f => otIds.Contains(f.OrdenTrabajoId))
+            .Select(f => new { f.OrdenTrabajoId, f.OperarioId, f.Desde, f.Hasta })
+            .ToListAsync();
+        var fichajesPorOt = fichajesRaw.Select(f => new { f.OrdenTrabajoId, f.OperarioId }).Distinct()
+            .GroupBy(x => x.OrdenTrabajoId).ToDictionary(g => g.Key, g => g.Select(x => x.OperarioId).ToArray());
+        var fichajesDesdePorOt = fichajesRaw.Where(f => f.Hasta == null)
+            .GroupBy(x => x.OrdenTrabajoId)
+            .ToDictionary(g => g.Key, g => g.Select(x => new { x.OperarioId, x.Desde }).ToArray());
+
+        // Nombres de operarios para mostrar en la app
+        var operariosIds = lista.SelectMany(o => o.Operarios.Select(x => x.OperarioId)).Distinct().ToList();
+        var nombres = await db.Operarios
+            .AsNoTracking()
+            .Where(x => operariosIds.Contains(x.Id))
+            .Select(x => new { x.Id, x.Nombre })
+            .ToDictionaryAsync(x => x.Id, x => x.Nombre);
+
+        return lista.Select(o => new
+        {
+            o.Id,
+            Estado = o.Estado.ToString(),
+            o.Descripcion,
+            o.NotasInternas,
+            TipoTrabajo = o.TipoTrabajo.ToString(),
+            o.EsGarantia,
+            o.EsperandoPieza,
+            o.PendienteAprobacion,
+            TrabajosAnteriores = historialPorVehiculo.TryGetValue(o.VehiculoId, out var h)
+                ? h.Where(x => x.Id != o.Id).Take(5).Select(x => new { x.Id, x.Fecha, x.DescripcionCorta, x.ImporteTotal }).ToArray()
+                : Array.Empty<object>(),
+            o.NotaEsperaPieza,
+            o.DesdeEsperaPieza,
+            Matricula          = o.Vehiculo?.Matricula,
+            MarcaModelo        = o.Vehiculo?.MarcaModelo,
+            KmEntrada          = o.KmEntrada,
+            KmVehiculo         = o.Vehiculo?.Km,
+            ClienteNombre      = o.Vehiculo?.Cliente?.Nombre,
+            ClienteTelefono    = o.Vehiculo?.Cliente?.Telefono,
+            o.FechaCreacion,
+            o.FechaEntregaEstimada,
+            Total       = o.Lineas.Sum(l => (decimal?)l.Importe) ?? 0m,
+            OperarioIds = o.Operarios.Select(x => x.OperarioId).ToArray(),
+            FichadoPorIds = fichajesPorOt.TryGetValue(o.Id, out var fp) ? fp : Array.Empty<int>(),
+            FichadoDesde  = fichajesDesdePorOt.TryGetValue(o.Id, out var fd) ? fd : null,
+            OperariosNombres = string.Join(", ",
+                o.Operarios.Select(x => nombres.TryGetValue(x.OperarioId, out var n) ? n : "").Where(n => !string.IsNullOrEmpty(n))),
+            Lineas = o.Lineas.OrderBy(l => l.Id).Select(l => new
+            {
+                l.Descripcion,
+                Referencia = l.RepuestoCompra?.Referencia,
+                l.Cantidad,
+                l.PrecioUnitario
+            }).ToArray()
+        });
+    }
+
+    // ──────────────────────────────────────────────
+    // FICHAR — el operario marca su entrada o salida
+    // ──────────────────────────────────────────────
+    public static async Task<object> FicharAsync(TallerDbContext db, int operarioId, int ordenTrabajoId)
+    {
+        var operario = await db.Operarios.AsNoTracking().FirstOrDefaultAsync(o => o.Id == operarioId);
+        if (operario == null) throw new InvalidOperationException(Taller.Domain.ApiCodigos.OperarioNoEncontrado);
+
+        var ot = await db.OrdenesTrabajo.AsNoTracking().FirstOrDefaultAsync(o => o.Id == ordenTrabajoId);
+        if (ot == null) throw new InvalidOperationException(Taller.Domain.ApiCodigos.OtNoExiste);
+
+        // ¿Tiene fichaje abierto en esta OT?
+        var abierto = await db.FichajesTrabajador
+            .FirstOrDefaultAsync(f => f.OperarioId == operarioId
+                                   && f.OrdenTrabajoId == ordenTrabajoId
+                                   && f.Hasta == null);
+
+        if (abierto == null)
+        {
+            // Entrada: si está fichado en otra OT, cerrarla automáticamente
+            var otroAbierto = await db.FichajesTrabajador
+                .FirstOrDefaultAsync(f => f.OperarioId == operarioId && f.Hasta == null);
+            if (otroAbierto != null)
+                otroAbierto.Hasta = DateTime.Now;
+
+            db.FichajesTrabajador.Add(new FichajeTrabajador(operarioId, ordenTrabajoId));
+
+            // Pasar la OT a EnProgreso si estaba en Pendiente o Abierta
+            if (ot.Estado is EstadoOrdenTrabajo.Pendiente or EstadoOrdenTrabajo.Abierta)
+            {
+                var otEnMemoria = await db.OrdenesTrabajo.FirstOrDefaultAsync(o => o.Id == ordenTrabajoId);
+                if (otEnMemoria != null)
+                {
+                    otEnMemoria.Estado = EstadoOrdenTrabajo.EnProgreso;
+                    db.OrdenesTrabajo.Update(otEnMemoria);
+                }
+            }
+
+            await db.SaveChangesAsync();
+            return new { operario = operario.Nombre, estado = false };
+        }
+        else
+        {
+            // Salida: cerrar fichaje
+            abierto.Hasta = DateTime.Now;
+            await db.SaveChangesAsync();
+
+            return new { operario = operario.Nombre, estado = true };
+        }
+    }
+
+    // ──────────────────────────────────────────────
+    // CONSOLIDAR — mover horas de móvil a TiempoRegistro
+    // ──────────────────────────────────────────────
+    public static async Task<object> ConsolidarFichajesAsync(TallerDbContext db)
+    {
+        // Cerrar fichajes abiertos antes de consolidar
+        var abiertos = await db.FichajesTrabajador.Where(f => f.Hasta == null).ToListAsync();
+        var ahora = DateTime.Now;
+        foreach (var f in abiertos) f.Hasta = ahora;
+
+        var sinConsolidar = await db.FichajesTrabajador
+            .Where(f => f.Hasta != null && f.ConsolidadoEnOperarioId == null)
+            .ToListAsync();
+
+        var fuente = $"Fichado móvil {ahora:dd/MM/yyyy}";
+        foreach (var f in sinConsolidar)
+        {
+            var desde = f.Desde;
+            var hasta = f.Hasta!.Value;
+            var duracion = hasta - desde;
+            if (duracion.TotalSeconds < 60) continue; // ignorar fichajes tan cortos que no sirven
+
+            db.TiemposRegistro.Add(new TiempoRegistro(
+                operarioId: f.OperarioId,
+                ordenTrabajoId: f.OrdenTrabajoId,
+                fecha: desde.Date,
+                minutos: (int)Math.Ceiling(duracion.TotalMinutes),
+                descripcion: "Fichado desde app móvil",
+                fuente: fuente
+            ));
+
+            f.ConsolidadoEnOperarioId = f.OperarioId;
+        }
+
+        await db.SaveChangesAsync();
+
+        var totalConsolidados = sinConsolidar.Count;
+        var errores = db.AppSyncErrores.ToList();
+        return new { consolidados = totalConsolidados, errores = errores.Select(e => new { e.Id, e.CodigoError, e.Detalle }) };
+    }
+
+    // ──────────────────────────────────────────────
+    // HISTORIAL DE TRABAJOS POR VEHICULO
+    // ──────────────────────────────────────────────
+    /// <summary>Los últimos trabajos cerrados/facturados de cada vehículo, con su fecha y un
+    /// resumen corto de la descripción + líneas + importe. Lo usa la app del móvil para que el
+    /// técnico vea en segundos qué se ha hecho con ese coche en el pasado.</summary>
+    private static async Task<Dictionary<int, TrabajoAnterior[]>> HistorialPorVehiculoAsync(TallerDbContext db, IEnumerable<int> vehiculoIds)
+    {
+        var ids = vehiculoIds.Distinct().ToList();
+        if (ids.Count == 0) return new Dictionary<int, TrabajoAnterior[]>();
+
+        var ots = await db.OrdenesTrabajo
+            .Where(o => ids.Contains(o.VehiculoId)
+                     && (o.Estado == EstadoOrdenTrabajo.Cerrada
+                         || o.Estado == EstadoOrdenTrabajo.ClosedDelivered
+                         || o.Estado == EstadoOrdenTrabajo.ClosedNotDelivered
+                         || o.Estado == EstadoOrdenTrabajo.Facturada))
+            .Select(o => new
+            {
+                o.Id,
+                o.VehiculoId,
+                o.Descripcion,
+                o.FechaCierre,
+                o.FechaCreacion,
+                o.FechaEntregaEstimada,
+                ImporteTotal = o.Lineas.Sum(l => (decimal?)l.Importe) ?? 0m,
+                NLineas = o.Lineas.Count(),
+                OpPrincipal = o.Operarios
+                    .OrderByDescending(x => x.Horas)
+                    .Select(x => x.Operario != null ? x.Operario.Nombre : null)
+                    .FirstOrDefault()
+            })
+            .OrderByDescending(o => o.Id)
+            .ToListAsync();
+
+        var dict = new Dictionary<int, TrabajoAnterior[]>();
+        foreach (var g in ots.GroupBy(o => o.VehiculoId))
+        {
+            dict[g.Key] = g.Take(10).Select(o =>
+            {
+                var fecha = o.FechaCierre ?? o.FechaEntregaEstimada ?? o.FechaCreacion;
+                string resumen;
+                var desc = (o.Descripcion ?? "").Trim();
+                if (desc.Length > 0)
+                    resumen = desc.Length > 60 ? desc[..57] + "..." : desc;
+                else if (o.NLineas > 0)
+                    resumen = $"{o.NLineas} línea(s)";
+                else
+                    resumen = "Trabajo sin descripción";
+
+                if (o.OpPrincipal == "Mecánico" && o.NLineas > 0)
+                    resumen = $"[🔧] {resumen}";
+                else if (!string.IsNullOrWhiteSpace(o.OpPrincipal))
+                    resumen = $"[{o.OpPrincipal?.Split(' ')[0].ToUpperInvariant()}] {resumen}";
+
+                return new TrabajoAnterior(o.Id, fecha.ToString("dd/MM/yyyy"), resumen, o.ImporteTotal);
+            }).ToArray();
+        }
+        return dict;
+    }
+
+    private sealed record TrabajoAnterior(int Id, string Fecha, string DescripcionCorta, decimal ImporteTotal);
+}

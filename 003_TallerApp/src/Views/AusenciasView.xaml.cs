@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Taller.App.Views;
+
+public partial class AusenciasView : UserControl
+{
+    public AusenciasView()
+    {
+        InitializeComponent();
+    }
+}
