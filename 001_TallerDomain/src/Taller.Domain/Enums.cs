@@ -50,7 +50,7 @@ public enum FormaPago
 
 public enum EstadoCita
 {
-    Pendiente, Confirmada, EnEjecucion, Completada, Cancelada
+    Pendiente, Confirmada, EnEjecucion, Completada, Cancelada, NoAcudio
 }
 
 public enum EstadoPedidoProveedor

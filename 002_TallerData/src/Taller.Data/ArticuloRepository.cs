@@ -112,7 +112,7 @@ public class ArticuloRepository
 
         if (articulo.StockActual > 0)
         {
-            _db.MovimientosStock.Add(_movRepo.Crear(articulo.Id, articulo.AlmacenId, TipoMovimiento.Entrada,
+            _db.MovimientosStock.Add(_movRepo.Crear(articulo.Id, articulo.AlmacenId, TipoMovimiento.InventarioInicial,
                 articulo.StockActual, 0m, articulo.StockActual, "Alta de artículo", null, usuarioId));
             await _db.SaveChangesAsync();
         }

@@ -20,7 +20,7 @@ public static class FacturaEGenerator
             .Select(d => (d.Tipo, d.BaseImponible, d.Cuota)).ToList();
 
         string medioPago = factura.FormaPago switch
-        { FormaPago.Transferencia => "04", FormaPago.Domiciliacion => "05", FormaPago.Tarjeta => "09", _ => "01" };
+        { FormaPago.Transferencia => "04", FormaPago.Domiciliado => "05", FormaPago.Tarjeta => "09", _ => "01" };
         string clase = factura.TipoFactura == TipoFactura.Rectificativa ? "FR" : "FC";
         string invoiceClass = factura.TipoFactura == TipoFactura.Rectificativa ? "OR" : "OO";
 

@@ -206,7 +206,7 @@ public class InformesRepository
             // Margen no fiable si algún material queda sin coste, o si hay líneas de mano de
             // obra pero ningún coste de horas registrado.
             var faltaCongelado = lineasMaterial.Any(l => (l.PrecioCosteMomento ?? l.Articulo?.PrecioCoste ?? 0m) <= 0m)
-                                 || (horasCoste == 0m && o.Lineas.Any(l => l.Tipo == TipoLineaOT.ManoObra));
+                                 || (horasCoste == 0m && o.Lineas.Any(l => l.Tipo == TipoLineaOT.ManoDeObra));
             var facturado = facturadoPorOt.GetValueOrDefault(o.Id, decimal.Zero);
 
             filas.Add(new FilaRentabilidad(

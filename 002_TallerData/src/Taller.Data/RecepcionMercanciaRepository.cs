@@ -63,7 +63,7 @@ public class RecepcionMercanciaRepository {
             linea.Articulo.StockActual+=aRecibir;
             _db.MovimientosStock.Add(_movRepo.Crear(
                 linea.ArticuloId, linea.Articulo.AlmacenId,
-                TipoMovimiento.Entrada, aRecibir, stockAnterior, linea.Articulo.StockActual,
+                TipoMovimiento.EntradaCompra, aRecibir, stockAnterior, linea.Articulo.StockActual,
                 "REC "+recepcion.Numero, null, usuarioId));
 
             // Precio de coste = precio unitario del pedido con el descuento aplicado.
@@ -77,7 +77,7 @@ public class RecepcionMercanciaRepository {
             foreach(var sn in entrada.NumerosSerie.Where(n=>!string.IsNullOrWhiteSpace(n))) {
                 _db.NumerosSerie.Add(new NumeroSerie {
                     ArticuloId=linea.ArticuloId, Numero=sn,
-                    Estado=EstadoNumeroSerie.Disponible });
+                    Estado=EstadoNumeroSerie.EnStock });
             }
         }
 
@@ -88,7 +88,7 @@ public class RecepcionMercanciaRepository {
         // Actualizar estado del pedido
         var completo=pedido.Lineas.All(l=>l.CantidadRecibida>=l.CantidadPedida);
         var parcial=pedido.Lineas.Any(l=>l.CantidadRecibida>0);
-        pedido.Estado=completo?EstadoPedidoProveedor.Recibido:parcial?EstadoPedidoProveedor.Parcial:pedido.Estado;
+        pedido.Estado=completo?EstadoPedidoProveedor.Recibido:parcial?EstadoPedidoProveedor.ParcialmenteRecibido:pedido.Estado;
 
         // Auto-desbloquear OT: si se recibió el pedido entero, la OT que estaba esperando esta pieza
         // deja de estarlo.

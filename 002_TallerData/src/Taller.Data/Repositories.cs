@@ -132,14 +132,14 @@ public class MovimientoStockRepository
         int aConsumir = (int)Math.Floor(cantidad);
         if (aConsumir <= 0) return;
         var series = await _db.NumerosSerie
-            .Where(s => s.ArticuloId == articuloId && s.Estado == EstadoNumeroSerie.Disponible)
+            .Where(s => s.ArticuloId == articuloId && s.Estado == EstadoNumeroSerie.EnStock)
             .OrderBy(s => s.FechaIngreso).ThenBy(s => s.Id)
             .Take(aConsumir)
             .ToListAsync();
         if (series.Count == 0) return;
         foreach (var s in series)
         {
-            s.Estado = EstadoNumeroSerie.Consumida;
+            s.Estado = EstadoNumeroSerie.Usado;
             s.OrdenTrabajoId = ordenTrabajoId;
             s.ReferenciaConsumo = referencia;
         }
@@ -152,13 +152,13 @@ public class MovimientoStockRepository
         int aRevertir = (int)Math.Floor(cantidad);
         if (aRevertir <= 0) return;
         var series = await _db.NumerosSerie
-            .Where(s => s.ArticuloId == articuloId && s.Estado == EstadoNumeroSerie.Consumida && s.ReferenciaConsumo == referencia)
+            .Where(s => s.ArticuloId == articuloId && s.Estado == EstadoNumeroSerie.Usado && s.ReferenciaConsumo == referencia)
             .OrderByDescending(s => s.Id)
             .Take(aRevertir)
             .ToListAsync();
         foreach (var s in series)
         {
-            s.Estado = EstadoNumeroSerie.Disponible;
+            s.Estado = EstadoNumeroSerie.EnStock;
             s.ReferenciaConsumo = null;          // OrdenTrabajoId se conserva: referencia histórica
         }
     }
@@ -169,13 +169,13 @@ public class MovimientoStockRepository
         int aRevertir = (int)Math.Floor(cantidad);
         if (aRevertir <= 0) return;
         var series = await _db.NumerosSerie
-            .Where(s => s.ArticuloId == articuloId && s.Estado == EstadoNumeroSerie.Consumida && s.OrdenTrabajoId == ordenTrabajoId)
+            .Where(s => s.ArticuloId == articuloId && s.Estado == EstadoNumeroSerie.Usado && s.OrdenTrabajoId == ordenTrabajoId)
             .OrderByDescending(s => s.Id)
             .Take(aRevertir)
             .ToListAsync();
         foreach (var s in series)
         {
-            s.Estado = EstadoNumeroSerie.Disponible;
+            s.Estado = EstadoNumeroSerie.EnStock;
             s.OrdenTrabajoId = null;
         }
     }

@@ -7,8 +7,10 @@ public class TallerDbContextFactory : IDesignTimeDbContextFactory<TallerDbContex
 {
     public TallerDbContext CreateDbContext(string[] args)
     {
-        var options = new DbContextOptionsBuilder<TallerDbContext>()
-            .UseSqlite($"Data Source={TallerDbContext.DefaultDbPath()}")
+        // "dotnet ef ... -- --sqlserver" genera el juego de migraciones del modo Red.
+        var options = (args.Contains("--sqlserver")
+            ? new DbContextOptionsBuilder<TallerDbContext>().UseSqlServer("Server=.;Database=OrdenMotor;Trusted_Connection=True")
+            : new DbContextOptionsBuilder<TallerDbContext>().UseSqlite($"Data Source={TallerDbContext.DefaultDbPath()}"))
             .Options;
         return new TallerDbContext(options);
     }

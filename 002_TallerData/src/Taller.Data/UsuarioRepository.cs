@@ -259,7 +259,7 @@ public class UsuarioRepository
             _db.Usuarios.Add(new Usuario
             {
                 NombreUsuario = "admin", PasswordHash = HashPassword("admin"),
-                NombreCompleto = "Administrador", Rol = RolUsuario.Administrador,
+                NombreCompleto = "Administrador", Rol = RolUsuario.Jefe,
                 Activo = true, DebeCambiarPassword = true
             });
             await _db.SaveChangesAsync();

@@ -80,7 +80,7 @@ public class CajaRepository
             })
             .ToList();
 
-        var efectivo = cobros.Where(v => v.Medio == FormaPago.Efectivo)
+        var efectivo = cobros.Where(v => v.Medio == FormaPago.Contado)
                               .Sum(v => v.Importe);
         var tarjeta = cobros.Where(v => v.Medio == FormaPago.Tarjeta)
                               .Sum(v => v.Importe);

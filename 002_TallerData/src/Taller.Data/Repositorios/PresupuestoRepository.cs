@@ -143,7 +143,7 @@ public class PresupuestoRepository
         var tokensMorderados = await _db.AprobacionTokens
             .Where(t => t.PresupuestoId == presupuestoId && t.Estado == EstadoAprobacion.Pendiente)
             .ToListAsync();
-        foreach (var t in tokensMorderados) t.Estado = EstadoAprobacion.Reemplazado;
+        foreach (var t in tokensMorderados) t.Estado = EstadoAprobacion.Caducado;
 
         if (versionOriginal != null)
             _db.Entry(actual).Property(p => p.Version).OriginalValue = versionOriginal.Value;

@@ -35,7 +35,7 @@ public class PersonalService
     public async Task<List<PersonaFila>> ListarAsync()
     {
         List<Usuario> usuarios = await _usuarios.ListarAsync(incluirInactivos: true);
-        List<Operario> operarios = await _operarios.ListarAsync(incluirInactivos: false);
+        List<Operario> operarios = await _operarios.ListarAsync(soloActivos: true);
         HashSet<int> operariosConLogin = usuarios
             .Where(u => u.OperarioId.HasValue)
             .Select(u => u.OperarioId!.Value)
@@ -51,12 +51,12 @@ public class PersonalService
                 u.NombreUsuario,
                 u.Rol,
                 TieneAcceso: true,
-                TieneHoras: u.OperarioId.HasValue,
+                EsOperario: u.OperarioId.HasValue,
                 Activo: u.Activo,
                 CostoHora: u.Operario?.CostoHora ?? 0,
                 PrecioHoraVenta: u.Operario?.PrecioHoraVenta ?? 0,
                 HorasJornada: u.Operario?.HorasJornada ?? 8,
-                Permisos: u.Permisos));
+                PermisosCsv: u.Permisos));
         }
 
         foreach (Operario o in operarios.Where(o => !operariosConLogin.Contains(o.Id)))
@@ -68,12 +68,12 @@ public class PersonalService
                 NombreUsuario: null,
                 Rol: null,
                 TieneAcceso: false,
-                TieneHoras: true,
+                EsOperario: true,
                 Activo: o.Activo,
                 CostoHora: o.CostoHora,
                 PrecioHoraVenta: o.PrecioHoraVenta,
                 HorasJornada: o.HorasJornada,
-                Permisos: null));
+                PermisosCsv: null));
         }
 
         return filas.OrderBy(f => f.Nombre).ToList();
@@ -252,7 +252,7 @@ public class PersonalService
                 // Contraseña vacía al EDITAR significa «no cambiar la actual».
                 if (!string.IsNullOrWhiteSpace(e.PasswordPlano))
                 {
-                    await _usuarios.CambiarPasswordAsync(usuario.Id, e.PasswordPlano!, debeCambiarla: true);
+                    await _usuarios.CambiarPasswordAsync(usuario.Id, e.PasswordPlano!, marcarCambioPendiente: true);
                 }
             }
         }

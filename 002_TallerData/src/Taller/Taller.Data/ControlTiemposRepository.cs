@@ -188,7 +188,7 @@ public class ControlTiemposRepository
         // si no la tiene, vale la jornada por defecto.
         var horas = Impuestos.Redondear((decimal)duracion.TotalHours);
         var jornada = (await _db.Operarios.Where(o => o.Id == operarioId)
-                                          .Select(o => o.HorasJornada).FirstOrDefaultAsync()) ?? HorasJornadaPorDefecto;
+                                          .Select(o => (decimal?)o.HorasJornada).FirstOrDefaultAsync()) ?? HorasJornadaPorDefecto;
         if (jornada <= 0) jornada = HorasJornadaPorDefecto;
         if (horas > jornada)
         {
@@ -345,14 +345,3 @@ public class ControlTiemposRepository
         await _db.SaveChangesAsync();
     }
 }
-
-/// <summary>
-/// Celda del planning semanal: horas que un operario ha fichado en un día.
-/// </summary>
-public record CeldaPlanning(int OperarioId, string OperarioNombre, DateTime Dia, decimal Horas);
-public record OperarioPlanning(int Id, string Nombre, bool Activo);
-public record PlanningSemana(
-    List<CeldaPlanning> Celdas,
-    List<OperarioPlanning> Operarios,
-    List<DiaAusencia> Ausencias);
-public record DiaAusencia(int OperarioId, DateTime Dia, string Tipo);

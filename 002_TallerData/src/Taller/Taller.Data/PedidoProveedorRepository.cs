@@ -60,7 +60,7 @@ public class PedidoProveedorRepository {
         // Lo que ya se ha pedido pero aún no ha llegado cuenta como "en camino"
         // para no pedirlo dos veces.
         var estadosVivos = new List<EstadoPedidoProveedor> {
-            EstadoPedidoProveedor.Pendiente, EstadoPedidoProveedor.Enviado
+            EstadoPedidoProveedor.Pendiente, EstadoPedidoProveedor.ParcialmenteRecibido
         };
         var enCamino = (await _db.LineasPedidoProveedor
             .Where(l => l.PedidoProveedor != null && estadosVivos.Contains(l.PedidoProveedor.Estado))

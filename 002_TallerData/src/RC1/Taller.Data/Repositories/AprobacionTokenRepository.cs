@@ -22,7 +22,7 @@ public class AprobacionTokenRepository
         var anteriores = await _context.AprobacionTokens
             .Where(t => t.PresupuestoId == presupuestoId && t.Estado == EstadoAprobacion.Pendiente)
             .ToListAsync();
-        foreach (var a in anteriores) a.Estado = EstadoAprobacion.Expirado;
+        foreach (var a in anteriores) a.Estado = EstadoAprobacion.Caducado;
 
         var token = new AprobacionToken
         {
@@ -70,7 +70,7 @@ public class AprobacionTokenRepository
         // Al responder el cliente, el presupuesto pasa a Aprobado/Rechazado (un único estado).
         if (DateTime.Now > tokenObj.FechaExpiracion)
         {
-            tokenObj.Estado = EstadoAprobacion.Expirado;
+            tokenObj.Estado = EstadoAprobacion.Caducado;
             await _context.SaveChangesAsync();
             return false;
         }
@@ -81,7 +81,7 @@ public class AprobacionTokenRepository
 
         if (tokenObj.Presupuesto != null && tokenObj.Presupuesto.Estado == EstadoPresupuesto.Borrador)
         {
-            var nuevoEstado = respuesta == EstadoAprobacion.Aprobado ? EstadoPresupuesto.Aprobado : EstadoPresupuesto.Rechazado;
+            var nuevoEstado = respuesta == EstadoAprobacion.Aceptado ? EstadoPresupuesto.Aceptado : EstadoPresupuesto.Rechazado;
             tokenObj.Presupuesto.Estado = nuevoEstado;
             _context.CambiosEstadoPresupuesto.Add(new CambioEstadoPresupuesto
             {

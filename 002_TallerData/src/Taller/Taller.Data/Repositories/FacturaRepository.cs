@@ -152,7 +152,7 @@ public class FacturaRepository
         }
 
         foreach (var id in ids)
-            await _otRepo.CambiarEstadoAsync(id, EstadoOT.Facturada, usuario);
+            await _otRepo.CambiarEstadoAsync(id, EstadoOT.Facturado, usuario);
 
         return new ResultadoEmision(factura, true, null);
     }
@@ -311,7 +311,7 @@ public class FacturaRepository
         foreach (var l in factura.Lineas.Where(l => l.ArticuloId.HasValue))
         {
             await _movRepo.AplicarCambioStockAsync(l.ArticuloId!.Value, -l.Cantidad,
-                TipoMovimiento.Salida, $"TKT {factura.Numero}", null, usuarioId);
+                TipoMovimiento.SalidaFactura, $"TKT {factura.Numero}", null, usuarioId);
 
             await _movRepo.MarcarSeriesConsumidasAsync(l.ArticuloId!.Value, l.Cantidad,
                 null, $"TKT {factura.Numero}");
@@ -330,8 +330,8 @@ public class FacturaRepository
             .Where(m => m.ArticuloId == articuloId && (m.Referencia == refSalida || m.Referencia == refDevolucion))
             .Select(m => new { m.Tipo, m.Cantidad })
             .ToListAsync();
-        var salidas = movs.Where(m => m.Tipo == TipoMovimiento.Salida).Sum(m => m.Cantidad);
-        var devueltas = movs.Where(m => m.Tipo == TipoMovimiento.Devolucion).Sum(m => m.Cantidad);
+        var salidas = movs.Where(m => m.Tipo == TipoMovimiento.SalidaFactura).Sum(m => m.Cantidad);
+        var devueltas = movs.Where(m => m.Tipo == TipoMovimiento.DevolucionFactura).Sum(m => m.Cantidad);
         return Math.Max(0m, salidas - devueltas);
     }
 
@@ -626,7 +626,7 @@ public class FacturaRepository
             FormaPago = original.FormaPago,
             PorcentajeIVA = original.PorcentajeIVA,
             PorcentajeIRPF = original.PorcentajeIRPF,
-            Estado = EstadoFactura.Generada,
+            Estado = EstadoFactura.Emitida,
             Lineas = original.Lineas.Select((l, i) => new LineaFactura
             {
                 Descripcion = l.Descripcion,
@@ -636,7 +636,7 @@ public class FacturaRepository
                 TipoIVALinea = l.TipoIVALinea,   // el abono respeta el IVA de cada línea.
                 Orden = i
             }).ToList(),
-            HistorialEstados = new List<CambioEstadoFactura> { new() { Estado = EstadoFactura.Generada, Fecha = DateTime.Now, Usuario = usuario } }
+            HistorialEstados = new List<CambioEstadoFactura> { new() { Estado = EstadoFactura.Emitida, Fecha = DateTime.Now, Usuario = usuario } }
         };
         RecalcularTotales(rectificativa);
 
@@ -648,7 +648,7 @@ public class FacturaRepository
     private async Task GuardarConNumeroYHashAsync(Factura factura, string prefijo, string? nifEmisor)
     {
         // Eslabón de la cadena global de registros, guardado junto con la factura.
-        var eslabon = new Taller.Domain.RegistroCadena { Tipo = Taller.Domain.TipoRegistroCadena.Factura };
+        var eslabon = new Taller.Domain.RegistroCadena { Tipo = Taller.Domain.TipoRegistroCadena.Alta };
         _db.RegistrosCadena.Add(eslabon);
 
         TipoFactura? tipoOriginal = null;
@@ -752,9 +752,9 @@ public class FacturaRepository
 
         return factura.EstadoEnvioAEAT switch
         {
-            EstadoEnvioAEAT.Enviada or EstadoEnvioAEAT.Correcta =>
+            EstadoEnvioAEAT.Enviado or EstadoEnvioAEAT.AceptadoConErrores =>
                 "VERI*FACTU — Factura verificable en la sede electrónica de la AEAT.",
-            EstadoEnvioAEAT.Aceptada or EstadoEnvioAEAT.AceptadaConErrores =>
+            EstadoEnvioAEAT.Pendiente =>
                 "Veri*Factu: registro emitido con huella digital encadenada, pendiente de remisión a la AEAT.",
             _ =>
                 "Veri*Factu: registro preparado con huella digital encadenada. "

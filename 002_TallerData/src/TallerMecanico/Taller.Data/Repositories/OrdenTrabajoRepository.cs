@@ -350,7 +350,7 @@ public class OrdenTrabajoRepository
             // Pasar siempre por el repositorio de stock: así, si alguna vez el stock
             // pasa a estar derivado de los movimientos, aquí no hay que tocar nada.
             await _movRepo.AplicarCambioStockAsync(idArticulo, -linea.Cantidad,
-                TipoMovimiento.Salida, $"OT #{ordenTrabajoId}", usuarioId: usuarioId);
+                TipoMovimiento.SalidaOT, $"OT #{ordenTrabajoId}", usuarioId: usuarioId);
 
             // Si el material lleva gestión por unidad (núm. serie/chasis), se marcan como
             // consumidas tantas series como unidades consume este uso.
@@ -377,7 +377,7 @@ public class OrdenTrabajoRepository
 
         List<LineaOT> aEliminar = await _db.LineasOT
             .Where(l => l.OrdenTrabajoId == ordenTrabajoId
-                        && l.Tipo == TipoLineaOT.Manoobra
+                        && l.Tipo == TipoLineaOT.ManoDeObra
                         && l.Descripcion.StartsWith("Mano de obra — "))
             .ToListAsync();
         if (aEliminar.Count > 0)
@@ -415,7 +415,7 @@ public class OrdenTrabajoRepository
                     decimal anterior = articulo.StockActual;
                     articulo.StockActual += devolver;  // directo + traza en una pasada (mismo patrón que EliminarAsync)
                     _db.MovimientosStock.Add(_movRepo.Crear(articulo.Id, articulo.AlmacenId,
-                        TipoMovimiento.Entrada, devolver, anterior, articulo.StockActual,
+                        TipoMovimiento.DevolucionOT, devolver, anterior, articulo.StockActual,
                         $"OT #{linea.OrdenTrabajoId} (devolución)", usuarioId: usuarioId));
                     await _movRepo.RevertirSeriesConsumidasOtAsync(articulo.Id, devolver, linea.OrdenTrabajoId);
                 }
@@ -445,8 +445,8 @@ public class OrdenTrabajoRepository
                     || m.Referencia == refBorrada))
             .Select(m => new { m.Tipo, m.Cantidad })
             .ToListAsync();
-        decimal consumido = movs.Where(m => m.Tipo == TipoMovimiento.Salida).Sum(m => m.Cantidad);
-        decimal devuelto = movs.Where(m => m.Tipo == TipoMovimiento.Entrada).Sum(m => m.Cantidad);
+        decimal consumido = movs.Where(m => m.Tipo == TipoMovimiento.SalidaOT).Sum(m => m.Cantidad);
+        decimal devuelto = movs.Where(m => m.Tipo == TipoMovimiento.DevolucionOT).Sum(m => m.Cantidad);
         return Math.Max(0m, consumido - devuelto);
     }
 
@@ -491,7 +491,7 @@ public class OrdenTrabajoRepository
             // desacoplado si después fallara el borrado de la orden).
             _db.MovimientosStock.Add(_movRepo.Crear(
                 art.Id, art.AlmacenId,
-                TipoMovimiento.Entrada, devolver,
+                TipoMovimiento.DevolucionOT, devolver,
                 anterior, art.StockActual,
                 $"OT #{id} (borrada)"));
 
