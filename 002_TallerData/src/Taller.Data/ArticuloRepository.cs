@@ -162,15 +162,24 @@ public class ArticuloRepository
         }
         catch (DbUpdateException)
         {
+            // Una clave protegida (línea de OT, factura o pedido) impide el borrado: que decida el usuario.
             _db.ChangeTracker.Clear();
-            var recargado = await _db.Articulos.FindAsync(id);
-            if (recargado is not null)
-            {
-                recargado.Activo = false;
-                await _db.SaveChangesAsync();
-            }
-            return false;
+            throw new CascadaProtegidaException(
+                "El artículo ya se usa en otros documentos y no se puede borrar. Marca el artículo como inactivo.");
         }
+    }
+
+    /// <summary>¿Aparece el artículo en alguna línea de orden de trabajo?</summary>
+    public Task<bool> EstaUsadoEnOrdenesAsync(int articuloId) =>
+        _db.LineasOT.AnyAsync(l => l.ArticuloId == articuloId);
+
+    /// <summary>Lo marca inactivo: deja de listarse y venderse, y los documentos lo conservan.</summary>
+    public async Task DesactivarAsync(int articuloId)
+    {
+        var articulo = await _db.Articulos.FindAsync(articuloId);
+        if (articulo is null) return;
+        articulo.Activo = false;
+        await _db.SaveChangesAsync();
     }
 
     /// <summary>Reemplaza las aplicaciones (marca/modelo) del artículo.</summary>

@@ -48,6 +48,24 @@ public class AvisoPreordenRepository
         return aviso;
     }
 
+    /// <summary>
+    /// Da de alta la orden de trabajo del aviso para ese vehículo y deja el aviso atendido y
+    /// enlazado a ella. Devuelve null si el aviso ya no existe.
+    /// </summary>
+    public async Task<OrdenTrabajo?> ConvertirEnOTAsync(int avisoId, int vehiculoId, string usuario)
+    {
+        var aviso = await _db.AvisosPreorden.FindAsync(avisoId);
+        if (aviso is null) return null;
+
+        var orden = await _ordenTrabajoRepo.CrearAsync(
+            new OrdenTrabajo { VehiculoId = vehiculoId, Descripcion = aviso.Descripcion }, usuario);
+        aviso.VehiculoId = vehiculoId;
+        aviso.Atendido = true;
+        aviso.OrdenTrabajoId = orden.Id;
+        await _db.SaveChangesAsync();
+        return orden;
+    }
+
     public async Task EliminarAsync(int id)
     {
         var a = await _db.AvisosPreorden.FindAsync(id);

@@ -34,3 +34,9 @@ public class LicenciaCaducadaException : InvalidOperationException
 {
     public LicenciaCaducadaException(string mensaje) : base(mensaje) { }
 }
+
+/// <summary>El borrado choca con una clave protegida (el registro se usa en otros documentos).</summary>
+public class CascadaProtegidaException : InvalidOperationException
+{
+    public CascadaProtegidaException(string mensaje) : base(mensaje) { }
+}

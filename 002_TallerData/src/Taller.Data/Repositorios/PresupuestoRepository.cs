@@ -89,26 +89,13 @@ public class PresupuestoRepository
                 await _db.SaveChangesAsync();
                 return presupuesto;
             }
-            catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && intento < 8)
+            catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && intento < 8)
             {
                 await Task.Delay(40 * intento);
             }
         }
     }
 
-    /// <summary>
-    /// "Hay otro documento con ese nº" (UNIQUE de SQLite / 2601-2627 de SQL
-    /// Server): la escritura nos perdió la carrera. No es un error del usuario,
-    /// así que no se enseña; <c>CrearAsync</c> se reintenta con un numerador
-    /// fresco. Cualquier otro error de BD sigue propagándose.
-    /// </summary>
-    private static bool EsNumeroDuplicado(DbUpdateException ex)
-    {
-        var msg = ex.InnerException?.Message ?? ex.Message;
-        return msg.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
-            || msg.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
-            || msg.Contains("2601") || msg.Contains("2627");
-    }
 
     /// <summary>Actualiza un presupuesto editable (no convertido en OT ni aceptado/rechazado).</summary>
     /// <param name="versionOriginal">Versión que cargó quien guarda (control optimista).</param>
@@ -186,9 +173,9 @@ public class PresupuestoRepository
         await using var tx = await _db.Database.BeginTransactionAsync();
         var ot = new OrdenTrabajo
         {
-            ClienteId = p.ClienteId,
-            VehiculoId = p.VehiculoId,
-            FormaPago = p.FormaPago,
+            // El cliente de la OT es el de su vehículo.
+            VehiculoId = p.VehiculoId
+                ?? throw new InvalidOperationException("El presupuesto no tiene vehículo: asígnale uno antes de pasarlo a OT."),
             Lineas = p.Lineas
                 .Select((l, i) => new LineaOT
                 {
@@ -200,14 +187,14 @@ public class PresupuestoRepository
                 .ToList()
         };
 
-        await _otRepo.CrearConTransaccionAsync(ot, usuario);
+        await _otRepo.CrearAsync(ot, usuario);
 
         p.OrdenTrabajoId = ot.Id;
         p.Estado = EstadoPresupuesto.Aceptado;
         p.HistorialEstados.Add(new CambioEstadoPresupuesto
         {
-            Estado = EstadoPresupuesto.Aceptado, Fecha = DateTime.Now, Usuario = usuario,
-            Notas = "Convertido en Orden de Trabajo."
+            Estado = EstadoPresupuesto.Aceptado, Fecha = DateTime.Now,
+            Usuario = usuario + " (convertido en Orden de Trabajo)"
         });
         await _db.SaveChangesAsync();
         await tx.CommitAsync();

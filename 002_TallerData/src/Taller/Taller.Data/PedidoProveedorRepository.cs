@@ -33,16 +33,10 @@ public class PedidoProveedorRepository {
             try {
                 await _db.SaveChangesAsync();
                 return pedido;
-            } catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && intento < 8) {
+            } catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && intento < 8) {
                 await Task.Delay(40 * intento);
             }
         }
-    }
-    private static bool EsNumeroDuplicado(DbUpdateException ex) {
-        string msg = ex.InnerException?.Message ?? ex.Message;
-        return msg.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
-            || msg.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
-            || msg.Contains("2601") || msg.Contains("2627");
     }
 
     /// <summary>Crea, por proveedor, UN pedido agrupado con todos los artículos

@@ -321,6 +321,37 @@ public class FacturaRepository
         return factura;
     }
 
+    /// <summary>
+    /// Cambia el estado de una factura y registra la transición en el historial. Al anularla, sus OTs
+    /// dejan de estar facturadas en ella (se pueden volver a facturar) y un ticket devuelve su stock.
+    /// </summary>
+    public async Task<bool> CambiarEstadoAsync(int facturaId, EstadoFactura nuevoEstado, string usuario)
+    {
+        var factura = await _db.Facturas.Include(f => f.Lineas).Include(f => f.OrdenesTrabajo)
+            .FirstOrDefaultAsync(f => f.Id == facturaId);
+        if (factura == null) return false;
+        if (factura.Estado == nuevoEstado) return true;
+
+        await using var tx = await _db.Database.BeginTransactionAsync();
+        factura.Estado = nuevoEstado;
+        factura.HistorialEstados.Add(new CambioEstadoFactura { Estado = nuevoEstado, Fecha = DateTime.Now, Usuario = usuario });
+        if (nuevoEstado == EstadoFactura.Anulada)
+        {
+            foreach (var fot in factura.OrdenesTrabajo) fot.Viva = false;
+            await _db.SaveChangesAsync();
+            foreach (var l in factura.Lineas.Where(l => l.ArticuloId.HasValue))
+            {
+                var pendiente = await NetoDescontadoTicketAsync(l.ArticuloId!.Value, factura.Numero);
+                if (pendiente > 0m)
+                    await _movRepo.AplicarCambioStockAsync(l.ArticuloId!.Value, pendiente,
+                        TipoMovimiento.DevolucionFactura, factura.Numero + " (anulación)", null, null);
+            }
+        }
+        await _db.SaveChangesAsync();
+        await tx.CommitAsync();
+        return true;
+    }
+
     /// <summary>Unidades de un artículo que un ticket ha descontado y aún no se han devuelto por anulación.</summary>
     private async Task<decimal> NetoDescontadoTicketAsync(int articuloId, string numeroFactura)
     {
@@ -701,7 +732,7 @@ public class FacturaRepository
                 await _db.SaveChangesAsync();
                 break;
             }
-            catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && !EsVinculoOtDuplicado(ex) && intento < 8)
+            catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && !EsVinculoOtDuplicado(ex) && intento < 8)
             {
                 // Espera creciente (40, 80, … ms) para que el otro proceso confirme su factura
                 // y GenerarNumeroAsync recalcule el siguiente número libre.
@@ -713,14 +744,6 @@ public class FacturaRepository
     public Task<bool> HayFacturasConRegistroAsync() =>
         _db.Facturas.AnyAsync(f => !f.EsHistorica && f.HashActual != null);
 
-    /// <summary>¿La base de datos ha rechazado el guardado por un valor duplicado en un índice único?</summary>
-    private static bool EsNumeroDuplicado(DbUpdateException ex)
-    {
-        var sql = ex.InnerException?.Message ?? ex.Message;
-        return sql.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
-            || sql.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
-            || sql.Contains("2601") || sql.Contains("2627");
-    }
 
     private async Task<string> GenerarNumeroAsync(string prefijo, int anio)
     {
