@@ -7,12 +7,12 @@ namespace Taller.App.Services;
 /// <summary>
 /// Lee las tablas necesarias para la API móvil y devuelve objetos anónimos serializables a JSON.
 /// </summary>
-public static partial class AppSyncService
+public partial class AppSyncService
 {
     // ──────────────────────────────────────────────
     // VEHICULOS
     // ──────────────────────────────────────────────
-    public static async Task<object[]> VehiculosTodosAsync(TallerDbContext db)
+    public static async Task<object[]> ConstruirEspejoClientesAsync(TallerDbContext db)
     {
         var lista = await db.Vehiculos.AsNoTracking()
             .Select(v => new { v.Id, v.ClienteId, v.Matricula, v.Marca, v.Modelo, v.Anio, v.Km })
@@ -37,7 +37,7 @@ public static partial class AppSyncService
             Vehiculos = cochesPorCliente.TryGetValue(c.Id, out var v)
                 ? v.Select(x => new {
                     x.Id, x.Matricula, x.Marca, x.Modelo, x.Anio, x.Km,
-                    TrabajosAnteriores = historial.TryGetValue(x.Id, out var h) ? h : Array.Empty<TrabajoAnterior>()
+                    TrabajosAnteriores = historial.TryGetValue(x.Id, out var h) ? h : Array.Empty<TrabajoAnteriorResumen>()
                 }).ToArray()
                 : (object)Array.Empty<object>()
         }).ToArray<object>();
@@ -52,8 +52,7 @@ public static partial class AppSyncService
             .AsNoTracking()
             .Include(o => o.Vehiculo).ThenInclude(v => v!.Cliente)
             .Include(o => o.Operarios).ThenInclude(oo => oo.Operario)
-            .Include(o => o.Lineas).ThenInclude(l => l.Tarea)
-            .Include(o => o.Lineas).ThenInclude(l => l.RepuestoCompra)
+            .Include(o => o.Lineas).ThenInclude(l => l.Articulo)
             .OrderByDescending(o => o.FechaCreacion)
             .Take(1000)
             .ToListAsync();
@@ -64,16 +63,17 @@ public static partial class AppSyncService
         var otIds = lista.Select(o => o.Id).ToList();
 
         // Fichajes: mapa OT → IDs de operarios que han fichado + mapa OT → [(operarioId, desde)] de sesiones activas
-        var fichajesRaw = await db.FichajesTrabajador
+        var fichajesRaw = (await db.RegistrosTiempo
             .AsNoTracking()
-            .Where(f => otIds.Contains(f.OrdenTrabajoId))
-            .Select(f => new { f.OrdenTrabajoId, f.OperarioId, f.Desde, f.Hasta })
-            .ToListAsync();
+            .Where(f => otIds.Contains(f.OrdenTrabajoId) && f.HoraInicio != null)
+            .Select(f => new { f.OrdenTrabajoId, f.OperarioId, f.Fecha, f.HoraInicio, f.HoraFin })
+            .ToListAsync())
+            .Select(f => new { f.OrdenTrabajoId, f.OperarioId, Desde = f.Fecha.Date + f.HoraInicio!.Value, Hasta = f.HoraFin });
         var fichajesPorOt = fichajesRaw.Select(f => new { f.OrdenTrabajoId, f.OperarioId }).Distinct()
             .GroupBy(x => x.OrdenTrabajoId).ToDictionary(g => g.Key, g => g.Select(x => x.OperarioId).ToArray());
         var fichajesDesdePorOt = fichajesRaw.Where(f => f.Hasta == null)
             .GroupBy(x => x.OrdenTrabajoId)
-            .ToDictionary(g => g.Key, g => g.Select(x => new { x.OperarioId, x.Desde }).ToArray());
+            .ToDictionary(g => g.Key, g => g.Select(x => new OtFichajeInicioMinDto(x.OperarioId, x.Desde)).ToArray());
 
         // Nombres de operarios para mostrar en la app
         var operariosIds = lista.SelectMany(o => o.Operarios.Select(x => x.OperarioId)).Distinct().ToList();
@@ -83,7 +83,15 @@ public static partial class AppSyncService
             .Select(x => new { x.Id, x.Nombre })
             .ToDictionaryAsync(x => x.Id, x => x.Nombre);
 
-        return lista.Select(o => new
+        return lista.Select(o => armarDtoCompleto(o, nombres, historialPorVehiculo, fichajesPorOt, fichajesDesdePorOt)).ToList();
+    }
+
+    /// <summary>La OT tal como la lee la app del móvil.</summary>
+    private static object armarDtoCompleto(OrdenTrabajo o, Dictionary<int, string> nombres,
+        Dictionary<int, TrabajoAnteriorResumen[]> historialPorVehiculo, Dictionary<int, int[]> fichajesPorOt,
+        Dictionary<int, OtFichajeInicioMinDto[]> fichajesDesdePorOt)
+    {
+        return new
         {
             o.Id,
             Estado = o.Estado.ToString(),
@@ -106,7 +114,7 @@ public static partial class AppSyncService
             ClienteTelefono    = o.Vehiculo?.Cliente?.Telefono,
             o.FechaCreacion,
             o.FechaEntregaEstimada,
-            Total       = o.Lineas.Sum(l => (decimal?)l.Importe) ?? 0m,
+            Total       = o.Lineas.Sum(l => (decimal?)l.Subtotal) ?? 0m,
             OperarioIds = o.Operarios.Select(x => x.OperarioId).ToArray(),
             FichadoPorIds = fichajesPorOt.TryGetValue(o.Id, out var fp) ? fp : Array.Empty<int>(),
             FichadoDesde  = fichajesDesdePorOt.TryGetValue(o.Id, out var fd) ? fd : null,
@@ -115,11 +123,11 @@ public static partial class AppSyncService
             Lineas = o.Lineas.OrderBy(l => l.Id).Select(l => new
             {
                 l.Descripcion,
-                Referencia = l.RepuestoCompra?.Referencia,
+                Referencia = l.Articulo?.Referencia,
                 l.Cantidad,
                 l.PrecioUnitario
             }).ToArray()
-        });
+        };
     }
 
     // ──────────────────────────────────────────────
@@ -128,34 +136,35 @@ public static partial class AppSyncService
     public static async Task<object> FicharAsync(TallerDbContext db, int operarioId, int ordenTrabajoId)
     {
         var operario = await db.Operarios.AsNoTracking().FirstOrDefaultAsync(o => o.Id == operarioId);
-        if (operario == null) throw new InvalidOperationException(Taller.Domain.ApiCodigos.OperarioNoEncontrado);
+        if (operario == null) throw new InvalidOperationException("El operario no existe.");
 
         var ot = await db.OrdenesTrabajo.AsNoTracking().FirstOrDefaultAsync(o => o.Id == ordenTrabajoId);
-        if (ot == null) throw new InvalidOperationException(Taller.Domain.ApiCodigos.OtNoExiste);
+        if (ot == null) throw new InvalidOperationException("La OT no existe.");
 
         // ¿Tiene fichaje abierto en esta OT?
-        var abierto = await db.FichajesTrabajador
+        var abierto = await db.RegistrosTiempo
             .FirstOrDefaultAsync(f => f.OperarioId == operarioId
                                    && f.OrdenTrabajoId == ordenTrabajoId
-                                   && f.Hasta == null);
+                                   && f.HoraInicio != null && f.HoraFin == null);
 
         if (abierto == null)
         {
             // Entrada: si está fichado en otra OT, cerrarla automáticamente
-            var otroAbierto = await db.FichajesTrabajador
-                .FirstOrDefaultAsync(f => f.OperarioId == operarioId && f.Hasta == null);
+            var otroAbierto = await db.RegistrosTiempo
+                .FirstOrDefaultAsync(f => f.OperarioId == operarioId && f.HoraInicio != null && f.HoraFin == null);
             if (otroAbierto != null)
-                otroAbierto.Hasta = DateTime.Now;
+                CerrarFichaje(otroAbierto, DateTime.Now);
 
-            db.FichajesTrabajador.Add(new FichajeTrabajador(operarioId, ordenTrabajoId));
+            var ahora = DateTime.Now;
+            db.RegistrosTiempo.Add(new RegistroTiempo { OperarioId = operarioId, OrdenTrabajoId = ordenTrabajoId, Fecha = ahora.Date, HoraInicio = ahora.TimeOfDay });
 
-            // Pasar la OT a EnProgreso si estaba en Pendiente o Abierta
-            if (ot.Estado is EstadoOrdenTrabajo.Pendiente or EstadoOrdenTrabajo.Abierta)
+            // Pasar la OT a EnCurso si estaba en Pendiente
+            if (ot.Estado is EstadoOT.Pendiente)
             {
                 var otEnMemoria = await db.OrdenesTrabajo.FirstOrDefaultAsync(o => o.Id == ordenTrabajoId);
                 if (otEnMemoria != null)
                 {
-                    otEnMemoria.Estado = EstadoOrdenTrabajo.EnProgreso;
+                    otEnMemoria.Estado = EstadoOT.EnCurso;
                     db.OrdenesTrabajo.Update(otEnMemoria);
                 }
             }
@@ -166,7 +175,7 @@ public static partial class AppSyncService
         else
         {
             // Salida: cerrar fichaje
-            abierto.Hasta = DateTime.Now;
+            CerrarFichaje(abierto, DateTime.Now);
             await db.SaveChangesAsync();
 
             return new { operario = operario.Nombre, estado = true };
@@ -174,44 +183,42 @@ public static partial class AppSyncService
     }
 
     // ──────────────────────────────────────────────
-    // CONSOLIDAR — mover horas de móvil a TiempoRegistro
+    // CONSOLIDAR — cerrar los fichajes del móvil y dejar sus horas en el RegistroTiempo
     // ──────────────────────────────────────────────
     public static async Task<object> ConsolidarFichajesAsync(TallerDbContext db)
     {
         // Cerrar fichajes abiertos antes de consolidar
-        var abiertos = await db.FichajesTrabajador.Where(f => f.Hasta == null).ToListAsync();
+        var abiertos = await db.RegistrosTiempo.Where(f => f.HoraInicio != null && f.HoraFin == null).ToListAsync();
         var ahora = DateTime.Now;
-        foreach (var f in abiertos) f.Hasta = ahora;
+        foreach (var f in abiertos) CerrarFichaje(f, ahora);
 
-        var sinConsolidar = await db.FichajesTrabajador
-            .Where(f => f.Hasta != null && f.ConsolidadoEnOperarioId == null)
-            .ToListAsync();
+        var sinConsolidar = abiertos;
 
         var fuente = $"Fichado móvil {ahora:dd/MM/yyyy}";
         foreach (var f in sinConsolidar)
         {
-            var desde = f.Desde;
-            var hasta = f.Hasta!.Value;
+            var desde = f.Fecha.Date + f.HoraInicio!.Value;
+            var hasta = ahora;
             var duracion = hasta - desde;
-            if (duracion.TotalSeconds < 60) continue; // ignorar fichajes tan cortos que no sirven
+            if (duracion.TotalSeconds < 60) { db.RegistrosTiempo.Remove(f); continue; } // ignorar fichajes tan cortos que no sirven
 
-            db.TiemposRegistro.Add(new TiempoRegistro(
-                operarioId: f.OperarioId,
-                ordenTrabajoId: f.OrdenTrabajoId,
-                fecha: desde.Date,
-                minutos: (int)Math.Ceiling(duracion.TotalMinutes),
-                descripcion: "Fichado desde app móvil",
-                fuente: fuente
-            ));
-
-            f.ConsolidadoEnOperarioId = f.OperarioId;
+            f.HorasCalculadas = Math.Ceiling((decimal)duracion.TotalMinutes) / 60m;
+            f.Descripcion ??= "Fichado desde app móvil";
+            f.Usuario ??= fuente;
         }
 
         await db.SaveChangesAsync();
 
         var totalConsolidados = sinConsolidar.Count;
-        var errores = db.AppSyncErrores.ToList();
-        return new { consolidados = totalConsolidados, errores = errores.Select(e => new { e.Id, e.CodigoError, e.Detalle }) };
+        return new { consolidados = totalConsolidados };
+    }
+
+    /// <summary>Cierra un fichaje abierto a la hora dada y deja sus horas calculadas.</summary>
+    private static void CerrarFichaje(RegistroTiempo f, DateTime ahora)
+    {
+        f.HoraFin = ahora.TimeOfDay;
+        var horas = (decimal)(ahora - (f.Fecha.Date + f.HoraInicio!.Value)).TotalHours;
+        f.HorasCalculadas = Math.Round(Math.Max(0m, horas), 2);
     }
 
     // ──────────────────────────────────────────────
@@ -220,36 +227,35 @@ public static partial class AppSyncService
     /// <summary>Los últimos trabajos cerrados/facturados de cada vehículo, con su fecha y un
     /// resumen corto de la descripción + líneas + importe. Lo usa la app del móvil para que el
     /// técnico vea en segundos qué se ha hecho con ese coche en el pasado.</summary>
-    private static async Task<Dictionary<int, TrabajoAnterior[]>> HistorialPorVehiculoAsync(TallerDbContext db, IEnumerable<int> vehiculoIds)
+    private static async Task<Dictionary<int, TrabajoAnteriorResumen[]>> HistorialPorVehiculoAsync(TallerDbContext db, IEnumerable<int> vehiculoIds)
     {
         var ids = vehiculoIds.Distinct().ToList();
-        if (ids.Count == 0) return new Dictionary<int, TrabajoAnterior[]>();
+        if (ids.Count == 0) return new Dictionary<int, TrabajoAnteriorResumen[]>();
 
         var ots = await db.OrdenesTrabajo
             .Where(o => ids.Contains(o.VehiculoId)
-                     && (o.Estado == EstadoOrdenTrabajo.Cerrada
-                         || o.Estado == EstadoOrdenTrabajo.ClosedDelivered
-                         || o.Estado == EstadoOrdenTrabajo.ClosedNotDelivered
-                         || o.Estado == EstadoOrdenTrabajo.Facturada))
+                     && (o.Estado == EstadoOT.Finalizado
+                         || o.Estado == EstadoOT.Entregado
+                         || o.Estado == EstadoOT.Facturado))
             .Select(o => new
             {
                 o.Id,
                 o.VehiculoId,
                 o.Descripcion,
-                o.FechaCierre,
+                FechaCierre = o.HistorialEstados.Max(c => (DateTime?)c.Fecha),
                 o.FechaCreacion,
                 o.FechaEntregaEstimada,
                 ImporteTotal = o.Lineas.Sum(l => (decimal?)l.Importe) ?? 0m,
                 NLineas = o.Lineas.Count(),
                 OpPrincipal = o.Operarios
-                    .OrderByDescending(x => x.Horas)
+                    .OrderByDescending(x => x.HorasEstimadas)
                     .Select(x => x.Operario != null ? x.Operario.Nombre : null)
                     .FirstOrDefault()
             })
             .OrderByDescending(o => o.Id)
             .ToListAsync();
 
-        var dict = new Dictionary<int, TrabajoAnterior[]>();
+        var dict = new Dictionary<int, TrabajoAnteriorResumen[]>();
         foreach (var g in ots.GroupBy(o => o.VehiculoId))
         {
             dict[g.Key] = g.Take(10).Select(o =>
@@ -269,11 +275,11 @@ public static partial class AppSyncService
                 else if (!string.IsNullOrWhiteSpace(o.OpPrincipal))
                     resumen = $"[{o.OpPrincipal?.Split(' ')[0].ToUpperInvariant()}] {resumen}";
 
-                return new TrabajoAnterior(o.Id, fecha.ToString("dd/MM/yyyy"), resumen, o.ImporteTotal);
+                return new TrabajoAnteriorResumen(o.Id, fecha.ToString("dd/MM/yyyy"), resumen, o.ImporteTotal);
             }).ToArray();
         }
         return dict;
     }
 
-    private sealed record TrabajoAnterior(int Id, string Fecha, string DescripcionCorta, decimal ImporteTotal);
+    private sealed record TrabajoAnteriorResumen(int Id, string Fecha, string DescripcionCorta, decimal ImporteTotal);
 }

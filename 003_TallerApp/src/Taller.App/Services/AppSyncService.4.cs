@@ -14,16 +14,16 @@ public partial class AppSyncService
     /// historial de cada vehículo, los nombres de operarios y los fichajes
     /// en curso. Todas las queries usan AsNoTracking porque solo se leen.
     /// </summary>
-    public async Task<object> GenerarTodoAsync(TallerDbContext db)
+    public async Task<object> ConstruirOrdenesAsync(TallerDbContext db)
     {
-        var estadosActivos = new[] { EstadoOT.Pendiente, EstadoOT.EnProceso, EstadoOT.Terminada };
+        var estadosActivos = new[] { EstadoOT.Pendiente, EstadoOT.EnCurso, EstadoOT.Finalizado };
 
         var ordenesTrabajo = await db.OrdenesTrabajo
             .AsNoTracking()
             .Where(o => estadosActivos.Contains(o.Estado))
             .Include(o => o.Vehiculo).ThenInclude(v => v.Cliente)
             .Include(o => o.Operarios)
-            .Include(o => o.Lineas)
+            .Include(o => o.Lineas).ThenInclude(l => l.Articulo)
             .ToListAsync();
 
         // Historial por vehículo de las OT activas.
@@ -67,4 +67,7 @@ public partial class AppSyncService
             .Select(o => armarDtoCompleto(o, nombres, historialPorVehiculo, fichajesPorOt, fichajesDesdePorOt))
             .ToList();
     }
+
+    /// <summary>Un fichaje en curso: quién y desde cuándo.</summary>
+    private sealed record OtFichajeInicioMinDto(int OperarioId, DateTime Desde);
 }

@@ -10,7 +10,7 @@ namespace Taller.App.Services;
 public partial class AppSyncService
 {
     // ------------------------------------------------------------- PULSO
-    private static async System.Threading.Tasks.Task<object> PulsoAsync(TahDbContext db)
+    private static async System.Threading.Tasks.Task<object> ConstruirPanelAsync(TallerDbContext db)
     {
         var hoy  = DateTime.Today;
         var ayer = hoy.AddDays(-1);
@@ -70,7 +70,7 @@ public partial class AppSyncService
             .ToListAsync();
 
         int otTerminadasHoy = await db.CambiosEstadoOT.AsNoTracking()
-            .Where(c => c.Estado == EstadoOT.PendienteValidacion && c.Fecha >= hoy && c.Fecha < hoy.AddDays(1))
+            .Where(c => c.Estado == EstadoOT.Finalizado && c.Fecha >= hoy && c.Fecha < hoy.AddDays(1))
             .Select(c => c.OrdenTrabajoId).Distinct().CountAsync();
 
         var nombresOp = await db.Operarios.AsNoTracking().Where(o => o.Activo).ToDictionaryAsync(o => o.Id, o => o.Nombre);
@@ -81,7 +81,7 @@ public partial class AppSyncService
 
         // "LLAMA YA"
         var alerts = new List<object>();
-        int ordenesAbiertas = await db.OrdenesTrabajo.CountAsync(o => (o.Estado == EstadoOT.Abierta || o.Estado == EstadoOT.EnProgreso) && o.FechaCreacion < hoy.AddDays(-5));
+        int ordenesAbiertas = await db.OrdenesTrabajo.CountAsync(o => (o.Estado == EstadoOT.Pendiente || o.Estado == EstadoOT.EnCurso) && o.FechaCreacion < hoy.AddDays(-5));
         if (ordenesAbiertas > 0) alerts.Add(new { tipo = "ot", texto = $"{ordenesAbiertas} OT(s) llevan más de 5 días abiertas." });
         var facturasVencidas = await db.Facturas
             .Where(f => (f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Pagada) && f.FechaVencimiento != null && f.FechaVencimiento < hoy)
@@ -118,9 +118,9 @@ public partial class AppSyncService
         // Horas de HOY por técnico
         var horasTop = registros.GroupBy(h => h.OperarioId).ToDictionary(g => g.Key.ToString(), g => Math.Round(g.Sum(x => x.HorasCalculadas), 1));
 
-        int otAbiertas = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Abierta);
-        int otProgreso = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.EnProgreso);
-        int otPendientes = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.PendienteValidacion || o.Estado == EstadoOT.Completada);
+        int otAbiertas = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Pendiente);
+        int otProgreso = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.EnCurso);
+        int otPendientes = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Finalizado);
 
         return new
         {

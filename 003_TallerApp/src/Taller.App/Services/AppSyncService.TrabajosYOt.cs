@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -85,7 +86,7 @@ public partial class AppSyncService
         {
             VehiculoId = v.GetInt32(),
             Descripcion = (descripcion ?? "").Trim(),
-            Estado = EstadoOT.Abierta
+            Estado = EstadoOT.Pendiente
         }, usuario);
     }
 
@@ -127,12 +128,12 @@ public partial class AppSyncService
         string mensaje;
         switch (resultado)
         {
-            case ResultadoCobro.Ok:
+            case ResultadoCobro.Registrado:
                 return;
             case ResultadoCobro.FacturaAnulada:
                 mensaje = "Esa factura está anulada: no admite cobros.";
                 break;
-            case ResultadoCobro.YaCobrada:
+            case ResultadoCobro.YaEstabaSaldada:
                 mensaje = "Esa factura ya estaba cobrada del todo.";
                 break;
             case ResultadoCobro.ImporteNoValido:

@@ -292,6 +292,67 @@ namespace Taller.App.Services
                 ? ex.Message
                 : "No se pudo guardar en el taller. Revísalo a mano.";
 
+        /// <summary>Recoge la cola de acciones hechas en el móvil, aplica las que aún no se aplicaron
+        /// y devuelve al servidor cuáles quedaron hechas y el error de las que no.</summary>
+        private async Task ProcesarAccionesAsync(IServiceProvider sp, string clave)
+        {
+            using var resp = await SyncHttpAsync(HttpMethod.Get, $"{_urlBase}/app-sync/{clave}/acciones", null);
+            if (!resp.IsSuccessStatusCode) return;
+            var acciones = JsonSerializer.Deserialize<List<AccionPendiente>>(await resp.Content.ReadAsStringAsync(),
+                               new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new List<AccionPendiente>();
+            if (acciones.Count == 0) return;
+
+            var db = sp.GetRequiredService<TallerDbContext>();
+            var aplicadas = AplicadasStore.Cargar(db);
+            var procesadas = new List<object>();
+            foreach (var a in acciones.OrderBy(x => x.CreadoEn))
+            {
+                var claveAccion = a.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string? error = null;
+                if (!aplicadas.Contiene(claveAccion))
+                {
+                    try
+                    {
+                        await AplicarAccionAsync(sp, db, a);
+                        aplicadas.Anadir(claveAccion);
+                    }
+                    catch (Exception ex) { db.ChangeTracker.Clear(); error = MensajeDeErrorAccion(ex); }
+                }
+                procesadas.Add(new { id = a.Id, error });
+            }
+
+            var ack = new StringContent(JsonSerializer.Serialize(procesadas), Encoding.UTF8, "application/json");
+            using var _ = await SyncHttpAsync(HttpMethod.Post, $"{_urlBase}/app-sync/{clave}/acciones/procesadas", ack);
+        }
+
+        private static async Task AplicarAccionAsync(IServiceProvider sp, TallerDbContext db, AccionPendiente a)
+        {
+            var otRepo = sp.GetRequiredService<OrdenTrabajoRepository>();
+            var usuario = a.NombreUsuario + " (app)";
+            switch (a.Tipo)
+            {
+                case "CambiarPassword": await AplicarCambiarPasswordAsync(db, a); break;
+                case "EditarCabecera": await AplicarEditarCabeceraAsync(db, a.OrdenTrabajoId, a.DatosJson); break;
+                case "CrearOt": await AplicarCrearOtAsync(otRepo, a.DatosJson, usuario); break;
+                case "AnadirLinea": await AnadirLineaAsync(otRepo, db, a, sp.GetService<ReporteErroresService>()); break;
+                case "AnadirNota": await AnadirNotaAsync(db, a); break;
+                case "MarcarFacturaCobrada": await MarcarFacturaCobradaAsync(db, sp, a); break;
+                case "RecordatorioPago": await EnviarRecordatorioPagoAsync(db, sp, a); break;
+                case "EntradaRapida":
+                    DatosVehiculoDgt? dgt = null;
+                    if (FaltaMarcaOModelo(a.DatosJson) && LeerCampoJson(a.DatosJson, "matricula") is { } matricula)
+                        try { dgt = await sp.GetRequiredService<DgtMatriculaService>().ConsultarAsync(matricula); } catch { /* sin DGT se crea igual */ }
+                    await AplicarEntradaRapidaAsync(sp.GetRequiredService<EntradaRapidaService>(), a.DatosJson, usuario, dgt?.Marca, dgt?.Modelo, dgt?.Anio);
+                    break;
+                case "RegistrarTiempo":
+                    if (a.OperarioId is int operarioId)
+                        await AplicarRegistrarTiempoAsync(sp.GetRequiredService<ControlTiemposRepository>(), a.OrdenTrabajoId, operarioId, a.DatosJson);
+                    break;
+                default:
+                    throw new AccionAppException($"Este programa no reconoce la acción «{a.Tipo}». Actualiza AlneNix en el ordenador del taller.");
+            }
+        }
+
         /// <summary>Descarga las fotos y firmas subidas desde el móvil y las guarda en su orden.</summary>
         private async Task ProcesarFotosAsync(IServiceProvider sp, string clave)
         {

@@ -15,12 +15,12 @@ namespace Taller.App.Services;
 /// tabla cloud que la app Android (Blazor) lee y actualiza.
 ///
 /// Flujo:
-///  • <see cref="EmpujarCatalogoAsync"/>: sube (PUT) un JSON con los artículos
+///  • <see cref="SincronizarCatalogoAsync"/>: sube (PUT) un JSON con los artículos
 ///    activos del taller (referencia, descripción, precio, stock, código QR),
 ///    primero los que tienen stock, hasta 1500 ítems.
-///  • <see cref="EmpujarFotosOrdenesAsync"/>: baja (GET) los ids de fotos ya
+///  • <see cref="SincronizarFotosOrdenesAsync"/>: baja (GET) los ids de fotos ya
 ///    espejadas y le sube (POST) miniaturas JPEG 480px de las órdenes
-///    vigentes (Ingresado/EnProceso/Finalizado) que todavía no están.
+///    vigentes (Pendiente/EnCurso/Finalizado) que todavía no están.
 /// </summary>
 public partial class AppSyncService
 {
@@ -31,7 +31,7 @@ public partial class AppSyncService
     /// hasta 1500) a <c>/app-sync/{clave}/catalogo</c> mediante PUT.
     /// Lanza excepción si hay error de red o de servidor.
     /// </summary>
-    public async Task EmpujarCatalogoAsync(TallerDbContext db, string clave)
+    public async Task SincronizarCatalogoAsync(TallerDbContext db, string clave)
     {
         var items = await db.Articulos.AsNoTracking()
             .Where(a => a.Activo)
@@ -55,9 +55,9 @@ public partial class AppSyncService
     /// GET de los ids ya espejados → seleccionar de lo local lo que falte
     /// hasta 15 → POST de los ids vigentes y del lote en Base64 JPEG 480px.
     /// </summary>
-    public async Task EmpujarFotosOrdenesAsync(TallerDbContext db, string clave)
+    public async Task SincronizarFotosOrdenesAsync(TallerDbContext db, string clave)
     {
-        EstadoOT[] estadosActivos = { EstadoOT.Ingresado, EstadoOT.EnProceso, EstadoOT.Finalizado };
+        EstadoOT[] estadosActivos = { EstadoOT.Pendiente, EstadoOT.EnCurso, EstadoOT.Finalizado };
 
         // 1) Traer lo local (orden vigente): proyección Id/OrdenTrabajoId/RutaArchivo
         var locales = await db.ImagenesOT.AsNoTracking()

@@ -14,7 +14,7 @@ public partial class AppSyncService
     /// Trabajos anteriores de los vehículos indicados, agrupados por vehículo
     /// (el total de cada OT es la suma de sus líneas).
     /// </summary>
-    public static async Task<Dictionary<int, TrabajoAnterior[]>> SincronizarHistorialTodosAsync(TallerDbContext db, List<int> vehiculoIds)
+    internal static async Task<Dictionary<int, TrabajoAnterior[]>> SincronizarHistorialTodosAsync(TallerDbContext db, List<int> vehiculoIds)
     {
         var ordenes = await db.OrdenesTrabajo.AsNoTracking()
             .Where(h => vehiculoIds.Contains(h.VehiculoId))
