@@ -167,7 +167,7 @@ public class ResumenJefeService
 
         // OTs terminadas pero sin facturar todavía
         int otsSinFacturar = await db.OrdenesTrabajo.CountAsync(o =>
-            o.Estado == EstadoOrdenTrabajo.Finalizada || o.Estado == EstadoOrdenTrabajo.Entregada);
+            o.Estado == EstadoOT.Finalizado || o.Estado == EstadoOT.Entregado);
 
         // Articulos bajo mínimo
         int bajoMinimo = await db.Articulos.CountAsync(a =>

@@ -99,7 +99,7 @@ public partial class FacturacionInformeViewModel : ObservableObject
     }
 
     private (string[] Encabezados, Func<FilaFacturacion, object?[]> Selector) ColumnasVisibles()
-        => SeleccionColumnas.Resolver(ColumnasBase, Columnas, Rotulos, (f, c) => c switch
+        => SeleccionColumnas.Resolver<FilaFacturacion>(ColumnasBase, Columnas, Rotulos, (f, c) => c switch
         {
             "Numero" => f.Numero,
             "Fecha" => (object?)f.Fecha,

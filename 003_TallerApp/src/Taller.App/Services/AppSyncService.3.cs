@@ -245,7 +245,7 @@ public partial class AppSyncService
                 FechaCierre = o.HistorialEstados.Max(c => (DateTime?)c.Fecha),
                 o.FechaCreacion,
                 o.FechaEntregaEstimada,
-                ImporteTotal = o.Lineas.Sum(l => (decimal?)l.Importe) ?? 0m,
+                ImporteTotal = o.Lineas.Sum(l => (decimal?)l.Subtotal) ?? 0m,
                 NLineas = o.Lineas.Count(),
                 OpPrincipal = o.Operarios
                     .OrderByDescending(x => x.HorasEstimadas)

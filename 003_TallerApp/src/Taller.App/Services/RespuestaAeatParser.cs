@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using Taller.Domain.DTOs;
 
 namespace Taller.App.Services;
 

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Taller.App.Services;
 using Taller.Data;
-using Taller.Domain.Enums;
+using Taller.Domain;
 using Microsoft.EntityFrameworkCore;
 
 namespace Taller.App.ViewModels;

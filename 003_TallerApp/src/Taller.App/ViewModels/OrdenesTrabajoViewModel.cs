@@ -319,6 +319,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     // Registrar trabajo en una OT y fichar solo lo hace el mecánico: un recepcionista
     // (mismo perfil para el dueño y su mujer, sin fichajes propios) solo consulta.
     public bool NoEsMecanico => !_session.EsMecanico;
+    public bool MuestraFichar => _session.EsMecanico && MiOperarioId is not null;
 
     public bool PuedeEliminar => _session.Puede(Permiso.Registrar);
     public bool PuedeFacturar => _session.Puede(Permiso.Facturar);

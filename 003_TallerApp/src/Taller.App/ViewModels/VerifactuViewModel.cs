@@ -136,7 +136,7 @@ public partial class VerifactuViewModel : ObservableObject
     private async Task RegistrarSeleccionadaAsync()
     {
         if (FilaSeleccionada == null) return;
-        if (!_licencia.TieneFuncion(nameof(AddOn.Verifactu)))
+        if (!_licencia.TieneFuncion(Funcionalidad.Verifactu))
         {
             Mensaje = "Tu licencia no incluye el add-on Veri*Factu. Contacta con soporte para activarlo.";
             return;
@@ -150,7 +150,7 @@ public partial class VerifactuViewModel : ObservableObject
     [RelayCommand]
     private async Task RegistrarTodasPendientesAsync()
     {
-        if (!_licencia.TieneFuncion(nameof(AddOn.Verifactu)))
+        if (!_licencia.TieneFuncion(Funcionalidad.Verifactu))
         {
             Mensaje = "Tu licencia no incluye el add-on Veri*Factu. Contacta con soporte para activarlo.";
             return;

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Taller.App.Services;
 using Taller.App.ViewModels;
-using Taller.Domain.Entities;
+using Taller.Domain;
 
 namespace Taller.App.Views;
 

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Taller.Domain.Entities;
+using Taller.Domain;
 
 namespace Taller.App.Views;
 

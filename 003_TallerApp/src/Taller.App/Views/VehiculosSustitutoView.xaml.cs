@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Taller.App.ViewModels;
-using Taller.Domain.Entities;
+using Taller.Domain;
 
 namespace Taller.App.Views;
 
