@@ -131,7 +131,7 @@ public partial class AgendaViewModel : ObservableObject
     private async Task InicializarAsync()
     {
         // Catálogo completo, sin límite arbitrario.
-        var clientes = await _clienteRepo.BuscarAsync(limit: int.MaxValue);
+        var clientes = await _clienteRepo.BuscarAsync("", limite: int.MaxValue);
         Clientes.Clear();
         foreach (var c in clientes) Clientes.Add(c);
 
@@ -330,7 +330,7 @@ public partial class AgendaViewModel : ObservableObject
 
     private async Task RecargarClientesVehiculosAsync()
     {
-        var clientes = await _clienteRepo.BuscarAsync(limit: int.MaxValue);
+        var clientes = await _clienteRepo.BuscarAsync("", limite: int.MaxValue);
         Clientes.Clear();
         foreach (var c in clientes) Clientes.Add(c);
         _todosLosVehiculos = await _vehiculoRepo.ListarAsync();

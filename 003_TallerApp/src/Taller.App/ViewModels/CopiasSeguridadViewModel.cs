@@ -104,7 +104,7 @@ namespace Taller.App.ViewModels
             {
                 // false = NO dejar la facturacion a 0.
                 // Se empieza de cero pero las series SIGUEN por donde iban.
-                await _reset.BorrarDatosDeTrabajoAsync(reiniciarFacturacion: false);
+                await _reset.BorrarDatosDeTrabajoAsync();
                 TextoConfirmacion = "";
                 Refrescar();
                 System.Windows.MessageBox.Show(

@@ -70,7 +70,7 @@ public partial class FacturasProveedorViewModel : ObservableObject
         ProveedoresDisponibles.Clear();
         foreach (var p in proveedores) ProveedoresDisponibles.Add(p);
 
-        var pedidos = await _pedidoRepo.BuscarAsync(estado: null);
+        var pedidos = await _pedidoRepo.BuscarAsync(null, estado: null);
         PedidosDisponibles.Clear();
         foreach (var p in pedidos) PedidosDisponibles.Add(p);
 

@@ -324,7 +324,7 @@ public partial class FacturasViewModel : ObservableObject
             PorcentajeIRPFFormulario,
             UsuarioSesion,
             nifEmisor,
-            ivaPorcentaje: PorcentajeIVAFormulario);
+            porcentajeIVA: PorcentajeIVAFormulario);
 
         if (!emision.EsNueva)
         {

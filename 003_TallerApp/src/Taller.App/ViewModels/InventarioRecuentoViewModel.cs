@@ -55,7 +55,7 @@ public partial class InventarioRecuentoViewModel : ObservableObject
     /// <summary>Carga del recuento: Id, referencia, descripción y stock del sistema de cada artículo.</summary>
     private async Task CargarAsync()
     {
-        var articulos = await _articuloRepo.BuscarAsync();
+        var articulos = await _articuloRepo.BuscarAsync(null);
         _todas = articulos
             .Select(a => new FilaRecuento
             {

@@ -553,7 +553,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     private async Task CargarOperariosSeleccionablesAsync(OrdenTrabajo? orden)
     {
-        var operariosActivos = await _operarioRepo.ListarAsync(incluirBajas: true);
+        var operariosActivos = await _operarioRepo.ListarAsync(soloActivos: false);
         var horasPorOperario = orden?.Operarios
             .ToDictionary(o => o.OperarioId, o => o.HorasEstimadas)
             ?? new Dictionary<int, decimal>();

@@ -109,7 +109,7 @@ public partial class PedidosProveedorViewModel : ObservableObject
             ProveedoresDisponibles.Add(prov);
         }
 
-        var articulos = await _articuloRepo.BuscarAsync();
+        var articulos = await _articuloRepo.BuscarAsync(null);
         ArticulosDisponibles.Clear();
         foreach (var articulo in articulos)
         {
@@ -409,7 +409,7 @@ public partial class PedidosProveedorViewModel : ObservableObject
         }
 
         // Recargar el combo de artículos para reflejar el stock movido.
-        var articulos = await _articuloRepo.BuscarAsync();
+        var articulos = await _articuloRepo.BuscarAsync(null);
         ArticulosDisponibles.Clear();
         foreach (var articulo in articulos)
         {

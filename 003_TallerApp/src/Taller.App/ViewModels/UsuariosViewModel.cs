@@ -42,7 +42,7 @@ public partial class UsuariosViewModel : ObservableObject
 
     private async Task CargarAsync()
     {
-        var lista = await _repo.ListarAsync(soloActivos: true);
+        var lista = await _repo.ListarAsync(incluirInactivos: false);
         Usuarios.Clear();
         foreach (var u in lista) Usuarios.Add(u);
 

@@ -297,7 +297,7 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
         if (value == null || _otRepo == null) return;
         CargaDatos.EnColaAsync(async () =>
         {
-            var ordenes = await _otRepo.BuscarAsync(value.Nombre);
+            var ordenes = await _otRepo.BuscarAsync(value.Nombre, null);
             OrdenesDelCliente.Clear();
             foreach (var o in ordenes.Where(o =>
                          o.Vehiculo?.ClienteId == value.Id

@@ -125,8 +125,8 @@ namespace Taller.App.ViewModels
 
             // --- Pagos: pedidos a proveedor pendientes o recibidos en parte (importe = pendiente de
             // recibir * precio con descuento) ---
-            var pedidosPend = await _pedidoRepo.BuscarAsync(estado: EstadoPedidoProveedor.Pendiente);
-            var pedidosRec = await _pedidoRepo.BuscarAsync(estado: EstadoPedidoProveedor.Parcial);
+            var pedidosPend = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Pendiente);
+            var pedidosRec = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Parcial);
 
             Pagos.Clear();
             foreach (var p in pedidosPend.Concat(pedidosRec)
@@ -163,10 +163,10 @@ namespace Taller.App.ViewModels
             SaldoPrevisto = TotalCobros - TotalPagos;
 
             // --- Aviso de pedidos ya recibidos pero aún sin facturar ---
-            var recibidos = await _pedidoRepo.BuscarAsync(estado: EstadoPedidoProveedor.Recibido);
+            var recibidos = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Recibido);
             var conFactura = _facturaProveedorRepo is null
                 ? new HashSet<int>()
-                : (await _facturaProveedorRepo.ListarAsync(incluirAnuladas: false))
+                : (await _facturaProveedorRepo.ListarAsync())
                     .Where(f => f.PedidoProveedorId.HasValue)
                     .Select(f => f.PedidoProveedorId!.Value)
                     .ToHashSet();
