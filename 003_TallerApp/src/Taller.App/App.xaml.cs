@@ -423,7 +423,7 @@ public partial class App : Application
     {
         if (Services.GetRequiredService<ConfiguracionTallerService>().ConfiguracionGuardada)
             return;                                                        // ya está en marcha: no molestar
-        if (!Services.GetRequiredService<SessionService>().Puede(Permiso.EditarConfiguracion))
+        if (!Services.GetRequiredService<SessionService>().Puede(Permiso.Configuracion))
             return;                                                        // sin permiso de configuración no se abre la bienvenida del administrador
         new BienvenidaWindow(CrearParaPantalla<BienvenidaViewModel>()).ShowDialog();
     }

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         IniciarVigilanciaDeSesion();
 
         // Un mecánico entra directo a Órdenes de Trabajo (su puesto de faena); el resto, al Panel.
-        if (App.Services.GetRequiredService<Taller.App.Services.SessionService>().Puede(Taller.Domain.Permiso.VerDashboard))
+        if (App.Services.GetRequiredService<Taller.App.Services.SessionService>().Puede(Taller.Domain.Permiso.Dashboard))
             MostrarDashboard();
         else
             MostrarOrdenesTrabajo();
@@ -353,34 +353,34 @@ public partial class MainWindow : Window
             Taller.Domain.RolUsuario.Recepcionista => "Recepcionista",
             _ => usuario.Rol.ToString()
         };
-        BtnDashboard.Visibility = V(P(Taller.Domain.Permiso.VerDashboard));
-        BtnEntradaRapida.Visibility = V(P(Taller.Domain.Permiso.GestionarEntradaRapida));
-        BtnClientes.Visibility = V(P(Taller.Domain.Permiso.VerClientes));
-        BtnPresupuestosFacturas.Visibility = V(P(Taller.Domain.Permiso.VerFacturacion));
-        BtnTpv.Visibility = V(P(Taller.Domain.Permiso.UsarTpv));
-        BtnStock.Visibility = V(P(Taller.Domain.Permiso.GestionarStock));
-        BtnCompras.Visibility = V(P(Taller.Domain.Permiso.GestionarCompras));
-        BtnAgenda.Visibility = V(P(Taller.Domain.Permiso.GestionarAgenda));
-        BtnSustitucion.Visibility = V(P(Taller.Domain.Permiso.GestionarSustituciones));
-        BtnControlTiempos.Visibility = V(P(Taller.Domain.Permiso.UsarControlTiempos));
-        BtnCaja.Visibility = V(P(Taller.Domain.Permiso.VerCaja));
-        BtnInformes.Visibility = V(P(Taller.Domain.Permiso.VerInformes));
+        BtnDashboard.Visibility = V(P(Taller.Domain.Permiso.Dashboard));
+        BtnEntradaRapida.Visibility = V(P(Taller.Domain.Permiso.EntradaRapida));
+        BtnClientes.Visibility = V(P(Taller.Domain.Permiso.Clientes));
+        BtnPresupuestosFacturas.Visibility = V(P(Taller.Domain.Permiso.Facturacion));
+        BtnTpv.Visibility = V(P(Taller.Domain.Permiso.Tpv));
+        BtnStock.Visibility = V(P(Taller.Domain.Permiso.Stock));
+        BtnCompras.Visibility = V(P(Taller.Domain.Permiso.Compras));
+        BtnAgenda.Visibility = V(P(Taller.Domain.Permiso.Agenda));
+        BtnSustitucion.Visibility = V(P(Taller.Domain.Permiso.VehiculosSustitucion));
+        BtnControlTiempos.Visibility = V(P(Taller.Domain.Permiso.ControlTiempos));
+        BtnCaja.Visibility = V(P(Taller.Domain.Permiso.Caja));
+        BtnInformes.Visibility = V(P(Taller.Domain.Permiso.Informes));
         // Las herramientas de sistema solo aparecen con el permiso de administración.
-        BtnMigracion.Visibility = V(P(Taller.Domain.Permiso.Administracion));
-        BtnCopias.Visibility = V(P(Taller.Domain.Permiso.Administracion));
-        BtnPuestos.Visibility = V(P(Taller.Domain.Permiso.Administracion));
-        BtnDiagnostico.Visibility = V(P(Taller.Domain.Permiso.Administracion));
-        BtnConfiguracion.Visibility = V(P(Taller.Domain.Permiso.VerConfiguracion));
-        BtnPersonal.Visibility = V(P(Taller.Domain.Permiso.VerPersonal));
+        BtnMigracion.Visibility = V(P(Taller.Domain.Permiso.HerramientasSistema));
+        BtnCopias.Visibility = V(P(Taller.Domain.Permiso.HerramientasSistema));
+        BtnPuestos.Visibility = V(P(Taller.Domain.Permiso.HerramientasSistema));
+        BtnDiagnostico.Visibility = V(P(Taller.Domain.Permiso.HerramientasSistema));
+        BtnConfiguracion.Visibility = V(P(Taller.Domain.Permiso.Configuracion));
+        BtnPersonal.Visibility = V(P(Taller.Domain.Permiso.Operarios));
         // El PIN de recuperación solo tiene sentido para jefe/admin o usuarios con permiso de
         // administración (Permisos.EsCuentaConMando); oculto para mecánicos y recepcionistas.
         BtnPinRecuperacion.Visibility = V(Taller.Domain.Permisos.EsCuentaConMando(usuario));
         LblSeccionPrincipal.Visibility = V(true);
         LblSeccionTaller.Visibility = V(true);
-        LblSeccionGestion.Visibility = V(P(Taller.Domain.Permiso.VerCaja) || P(Taller.Domain.Permiso.VerInformes));
-        bool seccionSistema = P(Taller.Domain.Permiso.Administracion) || P(Taller.Domain.Permiso.VerConfiguracion) || P(Taller.Domain.Permiso.VerPersonal);
+        LblSeccionGestion.Visibility = V(P(Taller.Domain.Permiso.Caja) || P(Taller.Domain.Permiso.Informes));
+        bool seccionSistema = P(Taller.Domain.Permiso.HerramientasSistema) || P(Taller.Domain.Permiso.Configuracion) || P(Taller.Domain.Permiso.Operarios);
         LblSeccionSistema.Visibility = V(seccionSistema);
-        ExpanderMasSistema.Visibility = V(P(Taller.Domain.Permiso.Administracion));
+        ExpanderMasSistema.Visibility = V(P(Taller.Domain.Permiso.HerramientasSistema));
     }
 
     private void CerrarSesion_Click(object sender, RoutedEventArgs e)
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
 
     private async Task MostrarClienteConId(int id)
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerClientes)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Clientes)) return;
         var vm = CrearClientesVm();
         if (!MostrarVista(new ClientesView { DataContext = vm })) return;
         await vm.SeleccionarClienteIdAsync(id);
@@ -499,7 +499,7 @@ public partial class MainWindow : Window
 
     private async Task MostrarVehiculoConId(int id)
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerClientes)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Clientes)) return;
         var vm = CrearClientesVm();
         if (!MostrarVista(new ClientesView { DataContext = vm })) return;
         await vm.SeleccionarVehiculoIdAsync(id);
@@ -516,7 +516,7 @@ public partial class MainWindow : Window
 
     private async Task MostrarFacturaConId(int id)
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerFacturacion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Facturacion)) return;
         var vista = CrearPresupuestosFacturas();
         if (!MostrarVista(vista)) return;
         await vista.SeleccionarFacturaAsync(id);
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
 
     private async Task MostrarPresupuestoConId(int id)
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerFacturacion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Facturacion)) return;
         var vista = CrearPresupuestosFacturas();
         if (!MostrarVista(vista)) return;
         await vista.SeleccionarPresupuestoAsync(id);
@@ -546,7 +546,7 @@ public partial class MainWindow : Window
 
     private async Task MostrarNuevoPresupuestoPara(int clienteId, int? vehiculoId)
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerFacturacion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Facturacion)) return;
         var vista = CrearPresupuestosFacturas();
         if (!MostrarVista(vista)) return;
         await vista.IniciarNuevoPresupuestoAsync(clienteId, vehiculoId);
@@ -589,7 +589,7 @@ public partial class MainWindow : Window
 
     private async void MostrarPersonal()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerPersonal)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Operarios)) return;
         var vm = App.CrearParaPantalla<PersonalViewModel>();
         await vm.InicializarAsync();
         MostrarVista(new PersonalView { DataContext = vm });
@@ -597,7 +597,7 @@ public partial class MainWindow : Window
 
     private void AbrirEntradaRapida()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.GestionarEntradaRapida)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.EntradaRapida)) return;
         var win = App.CrearParaPantalla<EntradaRapidaWindow>();
         win.Owner = this;
         if (win.ShowDialog() == true && win.OrdenTrabajoCreadaId is { } otId)
@@ -606,7 +606,7 @@ public partial class MainWindow : Window
 
     private void AbrirDiagnostico()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.Administracion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.HerramientasSistema)) return;
         var win = App.CrearParaPantalla<DiagnosticoSistemaWindow>();
         win.Owner = this;
         win.ShowDialog();
@@ -614,7 +614,7 @@ public partial class MainWindow : Window
 
     private void AbrirPuestos()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.Administracion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.HerramientasSistema)) return;
         var win = App.CrearParaPantalla<ConfiguracionPuestosWindow>();
         win.Owner = this;
         win.ShowDialog();
@@ -622,7 +622,7 @@ public partial class MainWindow : Window
 
     private void AbrirMigracion()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.Administracion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.HerramientasSistema)) return;
         var win = App.CrearParaPantalla<MigracionWindow>();
         win.Owner = this;
         win.ShowDialog();
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
 
     private void AbrirCopias()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.Administracion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.HerramientasSistema)) return;
         var win = App.CrearParaPantalla<CopiasSeguridadWindow>();
         win.Owner = this;
         win.ShowDialog();
@@ -640,7 +640,7 @@ public partial class MainWindow : Window
 
     private void MostrarTpv()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.UsarTpv)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Tpv)) return;
         var vm = App.CrearParaPantalla<TpvViewModel>();
         MostrarVista(new TpvView { DataContext = vm });
     }
@@ -664,7 +664,7 @@ public partial class MainWindow : Window
 
     private void MostrarDashboard()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerDashboard)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Dashboard)) return;
         var vm = App.CrearParaPantalla<DashboardViewModel>();
         vm.NavegarAOT = filtro => MostrarOrdenesTrabajoCon(filtro);
         vm.NavegarAFacturas = () => MostrarPresupuestosFacturas();
@@ -687,7 +687,7 @@ public partial class MainWindow : Window
 
     private void MostrarClientes()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerClientes)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Clientes)) return;
         var vm = CrearClientesVm();
         MostrarVista(new ClientesView { DataContext = vm });
     }
@@ -701,58 +701,58 @@ public partial class MainWindow : Window
 
     private void MostrarPresupuestosFacturas()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerFacturacion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Facturacion)) return;
         MostrarVista(CrearPresupuestosFacturas());
     }
 
     private void MostrarStock()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.GestionarStock)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Stock)) return;
         MostrarVista(App.Services.GetRequiredService<StockView>());
     }
 
     private void MostrarControlTiempos()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.UsarControlTiempos)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.ControlTiempos)) return;
         MostrarVista(App.Services.GetRequiredService<ControlTiemposView>());
     }
 
     private void MostrarInformes()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerInformes)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Informes)) return;
         MostrarVista(App.Services.GetRequiredService<InformesView>());
     }
 
     private void MostrarCompras()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.GestionarCompras)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Compras)) return;
         MostrarVista(App.Services.GetRequiredService<ComprasView>());
     }
 
     private void MostrarAgenda()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.GestionarAgenda)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Agenda)) return;
         var vm = App.CrearParaPantalla<AgendaViewModel>();
         MostrarVista(new AgendaView { DataContext = vm });
     }
 
     private void MostrarSustitucion()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.GestionarSustituciones)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.VehiculosSustitucion)) return;
         var vm = App.CrearParaPantalla<VehiculosSustitutoViewModel>();
         MostrarVista(new VehiculosSustitutoView { DataContext = vm });
     }
 
     private void MostrarCaja()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerCaja)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Caja)) return;
         var vm = App.CrearParaPantalla<ControlCajaViewModel>();
         MostrarVista(new ControlCajaView { DataContext = vm });
     }
 
     private void AbrirConfiguracion()
     {
-        if (!PuedePermiso(Taller.Domain.Permiso.VerConfiguracion)) return;
+        if (!PuedePermiso(Taller.Domain.Permiso.Configuracion)) return;
         // Una ventana modal no puede vivir en un scope ya liberado.
         var win = App.CrearParaPantalla<ConfiguracionTallerWindow>();
         win.Owner = this;

@@ -34,10 +34,10 @@ public partial class AusenciasViewModel : ObservableObject
     public ObservableCollection<Ausencia> Ausencias { get; } = new();
     public Array TiposAusencia { get; } = Enum.GetValues(typeof(TipoAusencia));
 
-    /// <summary>Permiso propio para aprobar ausencias (<see cref="Permiso.AusAprobar"/>): GuardarAusenciaCommand
+    /// <summary>Permiso propio para aprobar ausencias (<see cref="Permiso.Operarios"/>): GuardarAusenciaCommand
     /// lo comprueba antes de guardar una ausencia aprobada. Sin sesión disponible (tests que no pasan por el
     /// login) se trata como con permiso.</summary>
-    public bool PuedeAprobar => _session?.Puede(Permiso.AusAprobar) ?? true;
+    public bool PuedeAprobar => _session?.Puede(Permiso.Operarios) ?? true;
 
     /// <summary>Usuario de la sesión para dejar rastro de quién aprueba una ausencia. Si no hay sesión,
     /// el usuario del equipo.</summary>

@@ -596,7 +596,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
 
     /// <summary>Solo el jefe —o un perfil con la utilidad Herramientas del sistema— puede sacar o restaurar una copia.</summary>
     private bool PuedeTocarLaBase =>
-        _session.Puede(Taller.Domain.Permiso.Herramientas)
+        _session.Puede(Taller.Domain.Permiso.HerramientasSistema)
         || _session.UsuarioActual?.Rol == Taller.Domain.RolUsuario.Jefe;
 
     [RelayCommand]

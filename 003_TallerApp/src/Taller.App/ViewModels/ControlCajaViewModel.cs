@@ -173,7 +173,7 @@ public partial class ControlCajaViewModel : ObservableObject
             // título: antes cualquiera podía sobreescribir un día entero en silencio.
             if (FechaSeleccionada.Date < DateTime.Today)
             {
-                if (!_session.Puede(Permiso.AnularCobros))
+                if (!_session.Puede(Permiso.AnularFacturas))
                 {
                     Mensaje = "Ese dia ya esta cerrado y es anterior a hoy: reescribirlo requiere permiso de jefe. " +
                               "Pideselo a quien lleva el taller.";

@@ -22,7 +22,7 @@ public partial class ControlVigilanciaViewModel : ObservableObject
     private readonly TallerDbContext _db;
     private readonly SessionService? _session;
 
-    public bool PuedeVer => _session?.Puede(Permiso.GestionarUsuarios) ?? true;
+    public bool PuedeVer => _session?.Puede(Permiso.GestionUsuarios) ?? true;
 
     [ObservableProperty] private int diasAtras = 90;
     public int[] PeriodosDisponibles { get; } = { 30, 90, 180, 365 };

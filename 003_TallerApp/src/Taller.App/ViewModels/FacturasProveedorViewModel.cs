@@ -157,7 +157,7 @@ public partial class FacturasProveedorViewModel : ObservableObject
     private Task EliminarAsync(FacturaProveedor? factura) => CargaDatos.EnColaAsync(async () =>
     {
         if (factura is null) return;
-        if (!_session.Puede(Permiso.EliminarFacturasProveedor))
+        if (!_session.Puede(Permiso.EliminarDatos))
         {
             Mensaje = "No tienes permiso para eliminar facturas de proveedor.";
             return;

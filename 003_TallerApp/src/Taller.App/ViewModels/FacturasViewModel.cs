@@ -405,7 +405,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportarLibroExcelAsync()
     {
-        if (!_session.Puede(Permiso.ExportarGestoria)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
+        if (!_session.Puede(Permiso.ExportarContable)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
         AbrirArchivo(await _facturaRepo.ExportarLibroFacturasExcelAsync(AnoExport, TrimestreElegido, _excel), "Libro de facturas (Excel)");
     }
 
@@ -413,7 +413,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportarAsientosAsync()
     {
-        if (!_session.Puede(Permiso.ExportarGestoria)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
+        if (!_session.Puede(Permiso.ExportarContable)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
         var cfg = _configService.Obtener();
         var cuentas = new CuentasContables(cfg.CuentaClientes, cfg.CuentaVentas, cfg.CuentaIvaRepercutido, cfg.CuentaRetencionesIRPF);
         AbrirArchivo(await _facturaRepo.ExportarAsientosContablesAsync(AnoExport, TrimestreElegido, cuentas), "Asientos para la gestoría");
@@ -422,7 +422,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportarLibroCsvAsync()
     {
-        if (!_session.Puede(Permiso.ExportarGestoria)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
+        if (!_session.Puede(Permiso.ExportarContable)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
         AbrirArchivo(await _facturaRepo.ExportarLibroContabilidadAsync(AnoExport, TrimestreElegido), "Libro de IVA (CSV)");
     }
 
@@ -463,7 +463,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task EmitirRectificativaAsync()
     {
-        if (!_session.Puede(Permiso.EmitirFacturas)) { Mensaje = "No tienes permiso para emitir facturas rectificativas."; return; }
+        if (!_session.Puede(Permiso.AnularFacturas)) { Mensaje = "No tienes permiso para emitir facturas rectificativas."; return; }
         if (FacturaIdEdicion == 0) { Mensaje = "Selecciona primero una factura."; return; }
         if (FacturaSeleccionada?.TipoFactura == TipoFactura.Rectificativa)
         { Mensaje = "No se puede rectificar una factura que ya es rectificativa."; return; }

@@ -321,8 +321,8 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     public bool NoEsMecanico => !_session.EsMecanico;
     public bool MuestraFichar => _session.EsMecanico && MiOperarioId is not null;
 
-    public bool PuedeEliminar => _session.Puede(Permiso.Registrar);
-    public bool PuedeFacturar => _session.Puede(Permiso.Facturar);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
+    public bool PuedeFacturar => _session.Puede(Permiso.Facturacion);
 
     /// <summary>
     /// Consulta si el operario tiene un fichaje abierto en la OT y actualiza el estado
@@ -686,7 +686,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         await _otRepo.AsignarOperariosAsync(ordenTrabajoId, asignaciones);
     }
 
-    private bool EsJefeORecepcionista => _session.Puede(Permiso.Registrar);
+    private bool EsJefeORecepcionista => _session.Puede(Permiso.EliminarDatos);
 
     [RelayCommand]
     private async Task EliminarOrdenAsync()
@@ -884,14 +884,14 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     // ----- Aprobación del jefe (la OT «en espera de aceptar») -----
 
-    public bool PuedeAceptar => OrdenSeleccionada?.PendienteAprobacion == true && _session.Puede(Permiso.Aprobar);
+    public bool PuedeAceptar => OrdenSeleccionada?.PendienteAprobacion == true && _session.Puede(Permiso.AceptarFacturas);
 
     [RelayCommand(CanExecute = nameof(PuedeAceptar))]
     private async Task AceptarOrdenAsync()
     {
         var ot = OrdenSeleccionada;
         if (ot is null || !ot.PendienteAprobacion) return;
-        if (!_session.Puede(Permiso.Aprobar)) return;   // red de seguridad: aceptar es exclusivo del jefe
+        if (!_session.Puede(Permiso.AceptarFacturas)) return;   // red de seguridad: aceptar es exclusivo del jefe
 
         var user = UsuarioSesion;
         var r = System.Windows.MessageBox.Show(
@@ -1390,7 +1390,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     private async Task FacturarOTCoreAsync()
     {
         // Red de seguridad: comprobar el permiso aquí también.
-        if (!_session.Puede(Permiso.Facturar))
+        if (!_session.Puede(Permiso.Facturacion))
         {
             Mensaje = "No tienes permiso para facturar.";
             return;

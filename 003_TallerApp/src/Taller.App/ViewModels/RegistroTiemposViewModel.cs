@@ -115,7 +115,7 @@ public partial class RegistroTiemposViewModel : ObservableObject
     /// <summary>
     /// La capacidad «jefe»: fichar o borrar horas de OTROS operarios.
     /// </summary>
-    public bool PuedeTocarLasDeTodos => _session.Puede(Permiso.TiemposTodos);
+    public bool PuedeTocarLasDeTodos => _session.Puede(Permiso.Operarios);
 
     /// <summary>¿El registro pertenece a quien está logueado?</summary>
     private bool EsMio(int operarioId) =>

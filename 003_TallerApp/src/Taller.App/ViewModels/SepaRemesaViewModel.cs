@@ -211,7 +211,7 @@ public partial class SepaRemesaViewModel : ObservableObject
         if (remesa == null || remesa.Anulada)
             return;
 
-        if (_session != null && !_session.Puede(Permiso.AnularRemesa))
+        if (_session != null && !_session.Puede(Permiso.AnularFacturas))
         {
             Mensaje = "No tienes permiso para anular remesas.";
             return;

@@ -353,10 +353,10 @@ public partial class PersonalViewModel : ObservableObject
     /// </summary>
     private static string EtiquetaPermiso(Permiso p) => p switch
     {
-        Permiso.PanelControl => "Panel de control",
+        Permiso.Dashboard => "Panel de control",
         Permiso.Clientes => "Clientes y vehículos",
         Permiso.Facturacion => "Presupuestos y facturas",
-        Permiso.Mostrador => "Mostrador (venta rápida)",
+        Permiso.Tpv => "Mostrador (venta rápida)",
         Permiso.Stock => "Stock",
         Permiso.Compras => "Compras / proveedores",
         Permiso.Agenda => "Agenda de citas",
@@ -368,8 +368,8 @@ public partial class PersonalViewModel : ObservableObject
         Permiso.EntradaRapida => "Entrada rápida",
         Permiso.EliminarDatos => "Eliminar datos (clientes, OTs, artículos…)",
         Permiso.AnularFacturas => "Anular / rectificar facturas",
-        Permiso.AceptarOts => "Aceptar OTs terminadas (facturar)",
-        Permiso.ExportarContabilidad => "Exportar libro contable",
+        Permiso.AceptarFacturas => "Aceptar OTs terminadas (facturar)",
+        Permiso.ExportarContable => "Exportar libro contable",
         Permiso.GestionUsuarios => "Gestión de usuarios",
         Permiso.Configuracion => "Configuración del taller",
         Permiso.HerramientasSistema => "Herramientas del sistema (copias, migrar…)",

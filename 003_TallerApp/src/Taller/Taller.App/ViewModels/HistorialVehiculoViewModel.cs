@@ -115,7 +115,7 @@ public partial class HistorialVehiculoViewModel : ObservableObject
         await CargarMantenimientoAsync();
     }
 
-    public bool PuedeEliminar => _session.Puede(Permiso.EliminarMantenimiento);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
 
     [RelayCommand]
     private async Task EliminarMantenimientoAsync(object? param)
