@@ -348,7 +348,7 @@ public partial class MainWindow : Window
         TxtUsuarioNombre.Text = usuario.NombreCompleto;
         TxtUsuarioRol.Text = usuario.Rol switch
         {
-            Taller.Domain.RolUsuario.Administrador => "Jefe / Administrador",
+            Taller.Domain.RolUsuario.Jefe => "Jefe / Administrador",
             Taller.Domain.RolUsuario.Mecanico => "Mecánico",
             Taller.Domain.RolUsuario.Recepcionista => "Recepcionista",
             _ => usuario.Rol.ToString()

@@ -91,7 +91,7 @@ public class EntradaRapidaService
             VehiculoId = vehiculoId,
             Descripcion = datos.Descripcion.Trim(),
             KmEntrada = datos.Km > 0 ? datos.Km : null,
-            Estado = EstadoOT.Recibido,
+            Estado = EstadoOT.Pendiente,
         }, usuario);
 
         await tx.CommitAsync();

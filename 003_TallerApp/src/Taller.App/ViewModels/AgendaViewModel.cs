@@ -557,7 +557,7 @@ public partial class AgendaViewModel : ObservableObject
             NotasInternas = notas.Count > 0
                 ? $"[Cita del {cita.FechaHoraInicio:dd/MM HH:mm}] {string.Join(" · ", notas)}"
                 : null,
-            Estado = EstadoOT.Presupuestada
+            Estado = EstadoOT.Pendiente
         };
         try
         {

@@ -331,10 +331,10 @@ public partial class DashboardViewModel : ObservableObject
         ActualizarEstadoCopia();
         await ComprobarCadenaVerifactuAsync();
 
-        OtsPendientes = await _db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Presupuesto);
-        OtsEnCurso = await _db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.EnEjecucion);
+        OtsPendientes = await _db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Pendiente);
+        OtsEnCurso = await _db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.EnCurso);
         OtsFinalizadasSinFacturar = await _db.OrdenesTrabajo
-            .CountAsync(o => o.Estado == EstadoOT.Finalizada || o.Estado == EstadoOT.Cerrada);
+            .CountAsync(o => o.Estado == EstadoOT.Finalizado || o.Estado == EstadoOT.Entregado);
 
         // Ventana: de hoy a los próximos 7 días (las entregas de hoy incluidas).
         var hoy = DateTime.Today;
@@ -345,7 +345,7 @@ public partial class DashboardViewModel : ObservableObject
             .Where(o => o.FechaEntregaEstimada != null
                      && o.FechaEntregaEstimada >= hoy
                      && o.FechaEntregaEstimada < finDeVentana.AddDays(1)
-                     && o.Estado != EstadoOT.Cerrada)
+                     && o.Estado != EstadoOT.Entregado)
             .OrderBy(o => o.FechaEntregaEstimada)
             .ToListAsync();
 
@@ -486,7 +486,7 @@ public partial class DashboardViewModel : ObservableObject
         // OTs que han pasado este mes a un estado de cierre, más las creadas este mes que ya estén cerradas.
         var cerradasEsteMes = await _db.CambiosEstadoOT.AsNoTracking()
             .Where(c => c.Fecha >= inicioMes
-                     && (c.Estado == EstadoOT.Finalizada || c.Estado == EstadoOT.Cerrada || c.Estado == EstadoOT.Facturada))
+                     && (c.Estado == EstadoOT.Finalizado || c.Estado == EstadoOT.Entregado || c.Estado == EstadoOT.Facturado))
             .Select(c => c.OrdenTrabajoId)
             .Distinct()
             .ToListAsync();
@@ -495,9 +495,9 @@ public partial class DashboardViewModel : ObservableObject
             .Include(o => o.Lineas).ThenInclude(l => l.Articulo)
             .Include(o => o.Operarios).ThenInclude(oo => oo.Operario)
             .AsSplitQuery() // Lineas + Operarios: evita el cartesiano de los dos ToList hermanos bajo el mismo OT
-            .Where(o => (o.Estado == EstadoOT.Finalizada
-                         || o.Estado == EstadoOT.Cerrada
-                         || o.Estado == EstadoOT.Facturada)
+            .Where(o => (o.Estado == EstadoOT.Finalizado
+                         || o.Estado == EstadoOT.Entregado
+                         || o.Estado == EstadoOT.Facturado)
                         && (cerradasEsteMes.Contains(o.Id) || o.FechaCreacion >= inicioMes))
             .ToListAsync();
 
@@ -583,9 +583,9 @@ public partial class DashboardViewModel : ObservableObject
             var horasImputadas = g.Sum(r => r.HorasCalculadas);
             var otsCompletadas = g
                 .Where(r => r.OrdenTrabajo != null &&
-                    (r.OrdenTrabajo.Estado == EstadoOT.Facturada ||
-                     r.OrdenTrabajo.Estado == EstadoOT.Cerrada ||
-                     r.OrdenTrabajo.Estado == EstadoOT.Finalizada))
+                    (r.OrdenTrabajo.Estado == EstadoOT.Facturado ||
+                     r.OrdenTrabajo.Estado == EstadoOT.Entregado ||
+                     r.OrdenTrabajo.Estado == EstadoOT.Finalizado))
                 .Select(r => r.OrdenTrabajoId)
                 .Distinct()
                 .Count();

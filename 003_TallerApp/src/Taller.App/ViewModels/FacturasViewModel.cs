@@ -143,8 +143,8 @@ public partial class FacturasViewModel : ObservableObject
     private async Task CargarOrdenesDisponiblesAsync()
     {
         // Límite explícito: todas las OTs facturables deben aparecer.
-        var finalizadas = await _otRepo.BuscarAsync(null, EstadoOT.Finalizada, null, int.MaxValue);
-        var entregadas = await _otRepo.BuscarAsync(null, EstadoOT.Entregada, null, int.MaxValue);
+        var finalizadas = await _otRepo.BuscarAsync(null, EstadoOT.Finalizado, null, int.MaxValue);
+        var entregadas = await _otRepo.BuscarAsync(null, EstadoOT.Entregado, null, int.MaxValue);
         OrdenesDisponibles.Clear();
         // Las OT pendientes de aprobación no se facturan hasta que acepte el cliente.
         foreach (var ot in finalizadas.Concat(entregadas).Where(o => !o.PendienteAprobacion)

@@ -254,7 +254,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     private TipoTrabajoOT tipoTrabajoFormulario = TipoTrabajoOT.ReparacionVehiculo;
 
     [ObservableProperty]
-    private EstadoOT estadoActual = EstadoOT.Recibido;
+    private EstadoOT estadoActual = EstadoOT.Pendiente;
 
     partial void OnEstadoActualChanged(EstadoOT value) => OnPropertyChanged(nameof(PuedeRevertirEstado));
 
@@ -635,7 +635,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
                 KmEntrada = KmEntradaFormulario,
                 EsGarantia = EsGarantia,
                 CosteGarantia = CosteGarantia,
-                Estado = EstadoOT.Recibido
+                Estado = EstadoOT.Pendiente
             };
 
             var creada = await _otRepo.CrearAsync(nueva, UsuarioSesion);
@@ -779,7 +779,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     private async Task AvisarDelCambioDeEstadoAsync(EstadoOT nuevoEstado)
     {
-        if (nuevoEstado == EstadoOT.Terminado)
+        if (nuevoEstado == EstadoOT.Finalizado)
         {
             var config = _configService.Obtener();
             var cliente = OrdenSeleccionada?.Vehiculo?.Cliente;
@@ -1311,7 +1311,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         KmEntradaFormulario = null;
         EsGarantia = false;
         CosteGarantia = null;
-        EstadoActual = EstadoOT.Recibido;
+        EstadoActual = EstadoOT.Pendiente;
     }
 
     [RelayCommand]
@@ -1422,7 +1422,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         }
 
         // Facturar una OT aún sin terminar es válido; se avisa y se confirma, pero no se bloquea.
-        if (OrdenSeleccionada.Estado is EstadoOT.Recibido or EstadoOT.EnProceso)
+        if (OrdenSeleccionada.Estado is EstadoOT.Pendiente or EstadoOT.EnCurso)
         {
             var seguir = System.Windows.MessageBox.Show(
                 $"Esta OT está «{OrdenSeleccionada.Estado}» (aún sin terminar).\n\n¿Facturarla de todas formas?",

@@ -27,7 +27,7 @@ public partial class UsuariosViewModel : ObservableObject
     // Campos del formulario
     [ObservableProperty] private string nombreUsuarioFormulario = string.Empty;
     [ObservableProperty] private string nombreCompletoFormulario = string.Empty;
-    [ObservableProperty] private RolUsuario rolFormulario = RolUsuario.Tecnico;
+    [ObservableProperty] private RolUsuario rolFormulario = RolUsuario.Mecanico;
     [ObservableProperty] private string passwordFormulario = string.Empty;
     [ObservableProperty] private string mensaje = string.Empty;
 
@@ -57,7 +57,7 @@ public partial class UsuariosViewModel : ObservableObject
         UsuarioSeleccionado = null;
         NombreUsuarioFormulario = string.Empty;
         NombreCompletoFormulario = string.Empty;
-        RolFormulario = RolUsuario.Tecnico;
+        RolFormulario = RolUsuario.Mecanico;
         PasswordFormulario = string.Empty;
         Mensaje = string.Empty;
     }

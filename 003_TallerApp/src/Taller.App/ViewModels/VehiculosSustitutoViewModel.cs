@@ -301,7 +301,7 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
             OrdenesDelCliente.Clear();
             foreach (var o in ordenes.Where(o =>
                          o.Vehiculo?.ClienteId == value.Id
-                         && o.Estado != EstadoOT.Pagado && o.Estado != EstadoOT.Cancelado))
+                         && o.Estado != EstadoOT.Facturado && o.Estado != EstadoOT.Entregado))
                 OrdenesDelCliente.Add(o);
         }, fallo => Mensaje = fallo);
     }

@@ -40,7 +40,7 @@ public partial class PersonalViewModel : ObservableObject
     /// <summary>
     /// Roles que se pueden asignar. Admin = jefe (ve la aplicación entera).
     /// </summary>
-    public List<RolUsuario> Roles { get; } = new() { RolUsuario.Admin, RolUsuario.Recepcion, RolUsuario.Operario };
+    public List<RolUsuario> Roles { get; } = new() { RolUsuario.Jefe, RolUsuario.Recepcionista, RolUsuario.Mecanico };
 
     [ObservableProperty]
     private PersonaFila? seleccionada;
@@ -58,7 +58,7 @@ public partial class PersonalViewModel : ObservableObject
     private string password = string.Empty;
 
     [ObservableProperty]
-    private RolUsuario rol = RolUsuario.Operario;
+    private RolUsuario rol = RolUsuario.Mecanico;
 
     [ObservableProperty]
     private bool esOperario;
@@ -93,7 +93,7 @@ public partial class PersonalViewModel : ObservableObject
         DarAcceso = value.TieneAcceso;
         NombreUsuario = value.NombreUsuario ?? "";
         Password = ""; // nunca mostramos la guardada
-        Rol = value.Rol ?? RolUsuario.Operario;
+        Rol = value.Rol ?? RolUsuario.Mecanico;
         EsOperario = value.EsOperario;
         CostoHora = value.CostoHora;
         PrecioHoraVenta = value.PrecioHoraVenta;
@@ -155,7 +155,7 @@ public partial class PersonalViewModel : ObservableObject
         DarAcceso = false;
         NombreUsuario = "";
         Password = "";
-        Rol = RolUsuario.Operario;
+        Rol = RolUsuario.Mecanico;
         EsOperario = true;
         CostoHora = 0;
         PrecioHoraVenta = 0;
@@ -195,7 +195,7 @@ public partial class PersonalViewModel : ObservableObject
                     p.Marcado = keepActual.Contains(p.Permiso);
         }
 
-        if (DarAcceso && Rol == RolUsuario.Admin && Seleccionada?.Rol != RolUsuario.Admin)
+        if (DarAcceso && Rol == RolUsuario.Jefe && Seleccionada?.Rol != RolUsuario.Jefe)
         {
             // Solo se avisa cuando se concede el rol (quien ya era Jefe no vuelve a preguntar).
             var v = MessageBox.Show(
