@@ -150,14 +150,14 @@ public class ResumenJefeService
         // Pendiente de cobro: saldo de las facturas emitidas o vencidas, calculado en cliente.
         var hoyResumen = DateTime.Today;
         var pendientesCobro = await db.Facturas
-            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Vencida)
+            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .Select(f => new { f.Total, f.ImportePagado, f.Estado, f.FechaVencimiento })
             .ToListAsync();
         var pendientesCalc = pendientesCobro
             .Select(f => new
             {
                 Pendiente = f.Total - (f.ImportePagado ?? 0m),
-                Vencida   = f.Estado == EstadoFactura.Vencida ||
+                Vencida   = f.Estado == EstadoFactura.VencidaSinPagar ||
                             (f.FechaVencimiento != null && f.FechaVencimiento.Value.Date < hoyResumen)
             })
             .Where(p => p.Pendiente > 0)

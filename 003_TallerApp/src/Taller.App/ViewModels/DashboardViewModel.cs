@@ -355,7 +355,7 @@ public partial class DashboardViewModel : ObservableObject
 
         // Facturas pendientes o vencidas con saldo: Total − lo cobrado.
         var pendientes = await _db.Facturas.AsNoTracking()
-            .Where(f => f.Estado == EstadoFactura.Pendiente || f.Estado == EstadoFactura.Vencida)
+            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .Select(f => new { f.Total, f.ImportePagado })
             .ToListAsync();
         var conSaldo = pendientes.Select(f => f.Total - (f.ImportePagado ?? 0m)).Where(p => p > 0m).ToList();
@@ -364,8 +364,8 @@ public partial class DashboardViewModel : ObservableObject
 
         var facturasVencidas = await _db.Facturas.AsNoTracking()
             .Include(f => f.Cliente)
-            .Where(f => f.Estado == EstadoFactura.Vencida
-                     || (f.Estado == EstadoFactura.Pendiente
+            .Where(f => f.Estado == EstadoFactura.VencidaSinPagar
+                     || (f.Estado == EstadoFactura.Emitida
                          && f.FechaVencimiento != null
                          && f.FechaVencimiento < hoy))
             .OrderBy(f => f.FechaVencimiento)

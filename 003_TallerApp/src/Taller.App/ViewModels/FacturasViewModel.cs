@@ -47,7 +47,7 @@ public partial class FacturasViewModel : ObservableObject
     public List<string> FiltrosEstado { get; } = new[] { "Todos" }
         .Concat(Enum.GetValues<EstadoFactura>().Select(e => EnumDesc(e))).ToList();
     public Array FormasPago { get; } = Enum.GetValues(typeof(FormaPago));
-    public FormaPago[] MediosDeCobro { get; } = { FormaPago.Efectivo, FormaPago.Tarjeta, FormaPago.Bizum };
+    public FormaPago[] MediosDeCobro { get; } = { FormaPago.Contado, FormaPago.Tarjeta, FormaPago.Transferencia };
 
     [ObservableProperty] private string busqueda = string.Empty;
 
@@ -62,7 +62,7 @@ public partial class FacturasViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(EsFacturaNueva))] private int facturaIdEdicion;
     [ObservableProperty] private Cliente? clienteFormulario;
     [ObservableProperty] private string? destinatarioFormulario;
-    [ObservableProperty] private FormaPago formaPagoFormulario = FormaPago.Efectivo;
+    [ObservableProperty] private FormaPago formaPagoFormulario = FormaPago.Contado;
     [ObservableProperty] private DateTime? fechaVencimientoFormulario;
     [ObservableProperty] private decimal porcentajeIVAFormulario = 21;
     [ObservableProperty] private decimal porcentajeIRPFFormulario;
@@ -671,7 +671,7 @@ public partial class FacturasViewModel : ObservableObject
         _ordenesCargadasEnLineas = new List<int>();
         ClienteFormulario = null;
         DestinatarioFormulario = null;
-        FormaPagoFormulario = FormaPago.Efectivo;
+        FormaPagoFormulario = FormaPago.Contado;
         FechaVencimientoFormulario = null;
         PorcentajeIVAFormulario = 21;
         PorcentajeIRPFFormulario = 0;

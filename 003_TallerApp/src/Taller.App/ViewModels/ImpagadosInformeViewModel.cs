@@ -47,7 +47,7 @@ public partial class ImpagadosInformeViewModel : ObservableObject
         var hoy = DateTime.Today;
 
         var filas = data
-            .Where(f => f.Estado == EstadoFactura.Pendiente || f.Estado == EstadoFactura.Vencida)
+            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .Select(f => new
             {
                 Factura = f,
@@ -66,10 +66,10 @@ public partial class ImpagadosInformeViewModel : ObservableObject
                     ? Math.Max(0, (hoy - x.Factura.FechaVencimiento.Value.Date).Days)
                     : 0,
                 Total = x.Pendiente,
-                Estado = x.Factura.Estado == EstadoFactura.Pendiente
+                Estado = x.Factura.Estado == EstadoFactura.Emitida
                          && x.Factura.FechaVencimiento.HasValue
                          && x.Factura.FechaVencimiento.Value.Date < hoy
-                       ? EstadoFactura.Vencida
+                       ? EstadoFactura.VencidaSinPagar
                        : x.Factura.Estado
             })
             .OrderByDescending(f => f.DiasRetraso)

@@ -62,8 +62,8 @@ public partial class SepaRemesaViewModel : ObservableObject
         // Pendientes de cobro: en efectivo, finalizadas/cobradas parcialmente, con IBAN y mandato.
         var facturas = await _db.Facturas
             .Include(f => f.Cliente)
-            .Where(f => (f.Estado == EstadoFactura.Finalizada || f.Estado == EstadoFactura.CobradaParcialmente)
-                && f.FormaPago == FormaPago.Efectivo
+            .Where(f => (f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
+                && f.FormaPago == FormaPago.Contado
                 && f.Cliente != null
                 && f.Cliente.IBAN != null && f.Cliente.IBAN != ""
                 && f.Cliente.MandatoSEPA != null && f.Cliente.MandatoSEPA != ""

@@ -21,7 +21,7 @@ public partial class TpvViewModel : ObservableObject, IAvisaAntesDeSalir
         "Si cambias de pantalla se pierde y hay que volver a pitar las piezas.\n\n¿Salir de todas formas?";
 
     /// <summary>Visibilidad del cambio: solo aporta al cobrar en efectivo (en tarjeta no se devuelve nada).</summary>
-    public bool EsContado => FormaPago == FormaPago.Efectivo;
+    public bool EsContado => FormaPago == FormaPago.Contado;
     private readonly ArticuloRepository _articuloRepo;
     private readonly ConfiguracionTallerService _configService;
     private readonly VerifactuService _verifactu;
@@ -49,7 +49,7 @@ public partial class TpvViewModel : ObservableObject, IAvisaAntesDeSalir
     public decimal Cambio => Math.Max(0, Entregado - Total);
 
     /// <summary>Las formas de pago aplicables al contado (TPV), en orden de uso.</summary>
-    public FormaPago[] FormasPago { get; } = { FormaPago.Efectivo, FormaPago.Tarjeta };
+    public FormaPago[] FormasPago { get; } = { FormaPago.Contado, FormaPago.Tarjeta };
 
     /// <summary>La vista se engancha aquí para volver a enfocar la caja de texto del escáner.</summary>
     public Action? EnfocarEscaner { get; set; }

@@ -85,7 +85,7 @@ namespace Taller.App.ViewModels
             // Factura.ImportePagado es decimal?: sin cobros lo trae null y
             // cuenta como cero.
             var facturas = (await _facturaRepo.BuscarAsync(null, null, int.MaxValue))
-                .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Parcial)
+                .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
                 .Select(f => new { Factura = f, Pendiente = f.Total - (f.ImportePagado ?? 0m) })
                 .Where(x => x.Pendiente > 0)
                 .ToList();

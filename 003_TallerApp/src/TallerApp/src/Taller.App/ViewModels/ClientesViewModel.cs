@@ -674,7 +674,7 @@ public partial class ClientesViewModel : ObservableObject
         ClienteTelefono = null;
         ClienteEmail = null;
         ClienteAceptaComunicaciones = true;
-        ClienteFormaPago = FormaPago.Efectivo;
+        ClienteFormaPago = FormaPago.Contado;
         ClientePlazoPagoDias = 0;
         ClienteDescuentoPorcentaje = 0;
         ClientePorcentajeIRPF = 0;
