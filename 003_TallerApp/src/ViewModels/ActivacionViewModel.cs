@@ -23,7 +23,7 @@ public partial class ActivacionViewModel : ObservableObject
     public string Titular => _licencia.Info.NombreTitular ?? _licencia.Info.Email ?? "–";
     public string Expiracion => _licencia.Info.FechaExpiracion?.ToString("dd/MM/yyyy") ?? "–";
     public string Estado => _licencia.Info.Estado.ToString();
-    public bool YaActivada => _licencia.Info.Estado is EstadoLicencia.Activa or EstadoLicencia.PeriodoGracia;
+    public bool YaActivada => _licencia.Info.Estado is EstadoLicencia.Activa or EstadoLicencia.EnGracia;
 
     public ActivacionViewModel(LicenciaService licencia, BackupService backup)
     {

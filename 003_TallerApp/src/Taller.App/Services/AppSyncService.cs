@@ -406,7 +406,7 @@ namespace Taller.App.Services
 
             int? articuloId = null;
             var referencia = LeerCampo(a.DatosJson, "referencia");
-            if (tipo == TipoLineaOT.Articulo && !string.IsNullOrWhiteSpace(referencia))
+            if (tipo == TipoLineaOT.Material && !string.IsNullOrWhiteSpace(referencia))
             {
                 var refNorm = ArticuloRepository.QuitarPrefijoQr(referencia).Trim().ToUpper();
                 articuloId = await db.Articulos.AsNoTracking()

@@ -61,8 +61,8 @@ public class VerifactuService
         var intento = new VerifacturaIntento { FacturaId = factura.Id, Fecha = DateTime.Now };
 
         // Idempotencia: nunca reenviar una factura que la AEAT ya tiene registrada.
-        if (factura.EstadoEnvioAEAT == EstadoEnvioAEAT.Correcto
-            || factura.EstadoEnvioAEAT == EstadoEnvioAEAT.AceptadaConErrores)
+        if (factura.EstadoEnvioAEAT == EstadoEnvioAEAT.Enviado
+            || factura.EstadoEnvioAEAT == EstadoEnvioAEAT.AceptadoConErrores)
         {
             intento.Resultado = "Enviado";
             intento.Detalle = "La factura ya estaba registrada en la AEAT: no se reenvía.";
@@ -101,7 +101,7 @@ public class VerifactuService
                 {
                     intento.Resultado = "Enviado";
                     intento.Detalle = "La AEAT ya tenía este registro (duplicado): se da por aceptado. " + r.Detalle;
-                    factura.EstadoEnvioAEAT = EstadoEnvioAEAT.Correcto;
+                    factura.EstadoEnvioAEAT = EstadoEnvioAEAT.Enviado;
                 }
                 else if (r.Ok && r.ConErrores)
                 {
@@ -109,12 +109,12 @@ public class VerifactuService
                     // registró pero con avisos formales. No es un error del sistema ni un
                     // rechazo; se marca distinto para no confundir al usuario.
                     intento.Resultado = "AceptadoConErrores";
-                    factura.EstadoEnvioAEAT = EstadoEnvioAEAT.AceptadaConErrores;
+                    factura.EstadoEnvioAEAT = EstadoEnvioAEAT.AceptadoConErrores;
                 }
                 else
                 {
                     intento.Resultado = r.Ok ? "Enviado" : "Error";
-                    factura.EstadoEnvioAEAT = r.Ok ? EstadoEnvioAEAT.Correcto : EstadoEnvioAEAT.Error;
+                    factura.EstadoEnvioAEAT = r.Ok ? EstadoEnvioAEAT.Enviado : EstadoEnvioAEAT.Error;
                 }
             }
             else
@@ -123,7 +123,7 @@ public class VerifactuService
                 var ruta = GuardarXmlLocal(factura.Numero, xml);
                 intento.Resultado = "Registrado localmente";
                 intento.Detalle = ruta;
-                factura.EstadoEnvioAEAT = EstadoEnvioAEAT.SinEnviar; // lista para entregar
+                factura.EstadoEnvioAEAT = EstadoEnvioAEAT.NoConfigurado; // lista para entregar
             }
         }
         catch (Exception ex)
@@ -180,7 +180,7 @@ public class VerifactuService
                         && (f.EstadoEnvioAEAT == EstadoEnvioAEAT.Error
                             || (modoAeat && f.HashActual != null
                                 && (f.EstadoEnvioAEAT == EstadoEnvioAEAT.Pendiente
-                                    || f.EstadoEnvioAEAT == EstadoEnvioAEAT.SinEnviar))))
+                                    || f.EstadoEnvioAEAT == EstadoEnvioAEAT.NoConfigurado))))
             .Select(f => new { f.Id, f.SecuenciaCadena })
             .ToListAsync();
 
@@ -189,7 +189,7 @@ public class VerifactuService
             .Select(p => (p.Id, p.SecuenciaCadena, esAnulacion: false))
             .Concat(await _db.RegistrosAnulacion
                 .Where(r => r.EstadoEnvioAEAT == EstadoEnvioAEAT.Error
-                            || (modoAeat && r.EstadoEnvioAEAT == EstadoEnvioAEAT.SinEnviar))
+                            || (modoAeat && r.EstadoEnvioAEAT == EstadoEnvioAEAT.NoConfigurado))
                 .Select(r => new { r.Id, r.SecuenciaCadena })
                 .ToListAsync()
                 .ContinueWith(t2 => t2.Result.Select(x => (x.Id, x.SecuenciaCadena, esAnulacion: true))))
@@ -233,11 +233,11 @@ public class VerifactuService
                 var endpoint = cfg.VerifactuEntorno == "Produccion" ? EndpointProd : EndpointPre;
                 var r = await EnviarAEATAsync(xml, endpoint, CargarCertificado(cfg));
                 if (r.Duplicado)
-                    return (true, "La AEAT ya tenía este registro (duplicado): se da por aceptado. " + r.Detalle, Taller.Domain.EstadoEnvioAEAT.Correcto, r.Csv);
-                return (r.Ok, r.Detalle, r.Ok ? (r.ConErrores ? Taller.Domain.EstadoEnvioAEAT.AceptadaConErrores : Taller.Domain.EstadoEnvioAEAT.Correcto) : Taller.Domain.EstadoEnvioAEAT.Error, r.Csv);
+                    return (true, "La AEAT ya tenía este registro (duplicado): se da por aceptado. " + r.Detalle, Taller.Domain.EstadoEnvioAEAT.Enviado, r.Csv);
+                return (r.Ok, r.Detalle, r.Ok ? (r.ConErrores ? Taller.Domain.EstadoEnvioAEAT.AceptadoConErrores : Taller.Domain.EstadoEnvioAEAT.Enviado) : Taller.Domain.EstadoEnvioAEAT.Error, r.Csv);
             }
             var ruta = GuardarXmlLocal(nombreLocal, xml);
-            return (true, ruta, Taller.Domain.EstadoEnvioAEAT.SinEnviar, null);
+            return (true, ruta, Taller.Domain.EstadoEnvioAEAT.NoConfigurado, null);
         }
         catch (Exception ex)
         {
@@ -260,7 +260,7 @@ public class VerifactuService
         var factura = await _db.Facturas.FirstOrDefaultAsync(f => f.Id == facturaId);
         if (factura == null) return (false, "Factura no encontrada.");
 
-        if (factura.EstadoEnvioAEAT != EstadoEnvioAEAT.Correcto)
+        if (factura.EstadoEnvioAEAT != EstadoEnvioAEAT.Enviado)
             return (false, "Solo se puede anular el registro de una factura cuyo registro se ENVIÓ a la AEAT. Para una corrección comercial, emite una factura rectificativa.");
         if (factura.Estado == EstadoFactura.Anulada)
             return (false, "El registro de esta factura ya está anulado.");
@@ -277,7 +277,7 @@ public class VerifactuService
             NumSerieFacturaAnulada = factura.Numero,
             FechaExpedicionFacturaAnulada = factura.FechaEmision,
             FechaGeneracionRegistro = ahora,
-            EstadoEnvioAEAT = EstadoEnvioAEAT.SinEnviar
+            EstadoEnvioAEAT = EstadoEnvioAEAT.NoConfigurado
         };
 
         // Esta anulación es un eslabón del MISMO encadenamiento de huellas, así lo

@@ -178,7 +178,7 @@ public partial class AusenciasViewModel : ObservableObject
         AusenciaIdEdicion = 0;
         FechaInicioFormulario = DateTime.Today;
         FechaFinFormulario = DateTime.Today;
-        TipoFormulario = TipoAusencia.Enfermedad;
+        TipoFormulario = TipoAusencia.Baja;
         AprobadaFormulario = false;
         ObservacionesFormulario = null;
     }

@@ -350,7 +350,7 @@ public partial class FacturasViewModel : ObservableObject
 
         // Una factura con registro Veri*Factu no se corrige anulándola: lo correcto de cara fiscal suele ser
         // emitir una rectificativa. Se avisa explícitamente antes de anularla.
-        if (nuevoEstado == EstadoFactura.Anulada && FacturaSeleccionada is { EsHistorica: false, HashActual: not null, TipoFactura: not TipoFactura.SimplificadaTicket } registrada
+        if (nuevoEstado == EstadoFactura.Anulada && FacturaSeleccionada is { EsHistorica: false, HashActual: not null, TipoFactura: not TipoFactura.Simplificada } registrada
             && System.Windows.MessageBox.Show(
                 "Esta factura ya tiene registro Veri*Factu. Anularla NO la corrige de cara a Hacienda: lo correcto suele ser emitir una " +
                 "FACTURA RECTIFICATIVA.\n\n¿Anular de todas formas?", "Anular una factura registrada",
@@ -377,10 +377,10 @@ public partial class FacturasViewModel : ObservableObject
             case ResultadoCobro.FacturaAnulada:
                 Mensaje = "No se puede registrar el cobro: la factura está anulada.";
                 break;
-            case ResultadoCobro.YaCobrada:
+            case ResultadoCobro.YaEstabaSaldada:
                 Mensaje = "Esta factura ya está cobrada por completo.";
                 break;
-            case ResultadoCobro.NoEncontrada:
+            case ResultadoCobro.FacturaNoEncontrada:
                 Mensaje = "No se encuentra la factura.";
                 break;
             default:
@@ -625,7 +625,7 @@ public partial class FacturasViewModel : ObservableObject
         {
             FacturaIdEdicion = value.Id;
             // Abrir una factura del listado la muestra en el modo correcto (ticket frente a completa)
-            ModoSimplificado = value.TipoFactura == TipoFactura.SimplificadaTicket;
+            ModoSimplificado = value.TipoFactura == TipoFactura.Simplificada;
             ClienteFormulario = ClientesDisponibles.FirstOrDefault(c => c.Id == value.ClienteId);
             DestinatarioFormulario = value.Destinatario;
             FormaPagoFormulario = value.FormaPago;

@@ -132,7 +132,7 @@ public partial class ManoObraDesdeTiemposViewModel : ObservableObject
         {
             var nueva = new LineaOT
             {
-                Tipo = TipoLineaOT.ManoObra,
+                Tipo = TipoLineaOT.ManoDeObra,
                 // La descripción indica si las horas son las reales o las estimadas.
                 Descripcion = $"Mano de obra — {fila.NombreOperario} " +
                               $"({fila.HorasAFacturar:0.##} h {(fila.UsarReales ? "reales" : "estimadas")})",

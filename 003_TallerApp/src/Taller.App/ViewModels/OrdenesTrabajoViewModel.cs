@@ -251,7 +251,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     private int? kmEntradaFormulario;
 
     [ObservableProperty]
-    private TipoTrabajoOT tipoTrabajoFormulario = TipoTrabajoOT.ReparacionVehiculo;
+    private TipoTrabajoOT tipoTrabajoFormulario = TipoTrabajoOT.Mecanica;
 
     [ObservableProperty]
     private EstadoOT estadoActual = EstadoOT.Pendiente;
@@ -267,11 +267,11 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     partial void OnLineaTipoChanged(TipoLineaOT value)
     {
         // Al cambiar a Mano de Obra, precargar la tarifa horaria del taller (si el campo aún está a cero).
-        if (value == TipoLineaOT.ManoObra && LineaPrecio == 0)
+        if (value == TipoLineaOT.ManoDeObra && LineaPrecio == 0)
         {
             LineaPrecio = _configService.Obtener().TarifaManoObra;
         }
-        else if (value != TipoLineaOT.ManoObra && LineaPrecio == _configService.Obtener().TarifaManoObra)
+        else if (value != TipoLineaOT.ManoDeObra && LineaPrecio == _configService.Obtener().TarifaManoObra)
         {
             LineaPrecio = 0m;
         }

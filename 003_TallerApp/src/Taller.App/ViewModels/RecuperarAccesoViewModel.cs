@@ -69,12 +69,12 @@ public partial class RecuperarAccesoViewModel : ObservableObject
     internal static string MensajeDe(ResultadoReset resultado, string usuario) => resultado switch
     {
         ResultadoReset.Ok                   => string.Empty,
-        ResultadoReset.NoExiste             => $"No existe un usuario activo llamado '{usuario}'.",
+        ResultadoReset.UsuarioNoEncontrado             => $"No existe un usuario activo llamado '{usuario}'.",
         ResultadoReset.PinIncorrecto        => "El PIN de recuperación no es correcto.",
-        ResultadoReset.DemasiadosIntentos   => "Demasiados intentos seguidos: esta cuenta queda bloqueada unos " +
+        ResultadoReset.Bloqueado   => "Demasiados intentos seguidos: esta cuenta queda bloqueada unos " +
                                                "minutos. Espera y vuelve a intentarlo; el intento ha quedado " +
                                                "registrado.",
-        ResultadoReset.PinRequerido         => $"'{usuario}' es una cuenta con mando sobre el taller, así que la " +
+        ResultadoReset.NecesitaPin         => $"'{usuario}' es una cuenta con mando sobre el taller, así que la " +
                                                "clave de licencia no basta: hace falta su PIN de recuperación. Si " +
                                                "esa cuenta todavía no tiene PIN, solo puede desbloquearla soporte " +
                                                "hablando con el titular de la licencia.",

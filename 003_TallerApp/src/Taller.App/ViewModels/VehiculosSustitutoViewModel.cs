@@ -202,7 +202,7 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
             return;
 
         var resultado = await _repo.PrestarAsync(prestamo);
-        if (resultado == ResultadoPrestamo.Ok)
+        if (resultado == ResultadoPrestamo.Registrado)
         {
             Mensaje = "Préstamo registrado.";
             VehiculoPrestar = null;
@@ -215,8 +215,8 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
         }
         Mensaje = resultado switch
         {
-            ResultadoPrestamo.YaPrestado => "Ese coche ya está prestado a otro cliente. Refresca la lista: se entregaría el mismo vehículo dos veces.",
-            ResultadoPrestamo.KmsIncoherentes => "Los kilómetros de salida no pueden ser menores que los que tiene el coche.",
+            ResultadoPrestamo.YaEstaPrestado => "Ese coche ya está prestado a otro cliente. Refresca la lista: se entregaría el mismo vehículo dos veces.",
+            ResultadoPrestamo.KmSalidaIncoherente => "Los kilómetros de salida no pueden ser menores que los que tiene el coche.",
             _ => "No se encuentra ese vehículo: puede que otro puesto lo haya eliminado."
         };
         await CargarAsync();

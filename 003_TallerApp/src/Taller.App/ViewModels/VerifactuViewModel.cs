@@ -245,8 +245,8 @@ public class FilaVerifactu
 
     public string EstadoTexto => EstadoEnvio switch
     {
-        EstadoEnvioAEAT.Aceptado   => "✓ Enviado",
-        EstadoEnvioAEAT.Registrado => "⏳ Registrado (local)",
+        EstadoEnvioAEAT.Enviado   => "✓ Enviado",
+        EstadoEnvioAEAT.NoConfigurado => "⏳ Registrado (local)",
         EstadoEnvioAEAT.Error      => "✗ Error",
         EstadoEnvioAEAT.Pendiente  => "— Pendiente",
         _                          => EstadoEnvio.ToString()
@@ -254,8 +254,8 @@ public class FilaVerifactu
 
     public System.Windows.Media.Brush ColorEstado => EstadoEnvio switch
     {
-        EstadoEnvioAEAT.Aceptado   => System.Windows.Media.Brushes.DarkGreen,
-        EstadoEnvioAEAT.Registrado => System.Windows.Media.Brushes.DarkOrange,
+        EstadoEnvioAEAT.Enviado   => System.Windows.Media.Brushes.DarkGreen,
+        EstadoEnvioAEAT.NoConfigurado => System.Windows.Media.Brushes.DarkOrange,
         EstadoEnvioAEAT.Error      => System.Windows.Media.Brushes.DarkRed,
         _                          => System.Windows.Media.Brushes.Gray
     };

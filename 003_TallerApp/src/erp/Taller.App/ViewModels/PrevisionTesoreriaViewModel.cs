@@ -126,7 +126,7 @@ namespace Taller.App.ViewModels
             // --- Pagos: pedidos a proveedor pendientes o recibidos en parte (importe = pendiente de
             // recibir * precio con descuento) ---
             var pedidosPend = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Pendiente);
-            var pedidosRec = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Parcial);
+            var pedidosRec = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.ParcialmenteRecibido);
 
             Pagos.Clear();
             foreach (var p in pedidosPend.Concat(pedidosRec)

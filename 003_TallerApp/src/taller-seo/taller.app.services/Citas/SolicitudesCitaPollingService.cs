@@ -173,7 +173,7 @@ public class SolicitudesCitaPollingService
             FechaHoraInicio = FechaLocalDeSolicitud(s),
             DuracionMinutos = duracionMinutos,
             Descripcion = string.IsNullOrWhiteSpace(s.Motivo) ? "Cita solicitada online" : s.Motivo,
-            Estado = EstadoCita.Solicitada,
+            Estado = EstadoCita.Pendiente,
             EsSolicitudOnline = true,
             SolicitudOnlineId = s.Id,
             SolicitanteNombre = s.Nombre,
