@@ -32,7 +32,7 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
         CargaDatos.EnColaAsync(CargarAsync, fallo => Mensaje = fallo);
     }
 
-    public bool PuedeEliminar => _session.Puede(Permiso.VehiculosSustitucion);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
     private string UsuarioSesion => _session.UsuarioActual?.NombreUsuario ?? Environment.UserName;
 
     public ObservableCollection<VehiculoSustituto> Vehiculos { get; } = [];

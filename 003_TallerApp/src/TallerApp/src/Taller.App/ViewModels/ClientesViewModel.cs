@@ -29,7 +29,7 @@ public partial class ClientesViewModel : ObservableObject
     private string UsuarioSesion => _session.UsuarioActual?.NombreUsuario ?? Environment.UserName;
 
     // Eliminar exige el permiso aunque el botón esté visible.
-    public bool PuedeEliminar => _session.Puede(Permiso.Clientes);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
 
     public ObservableCollection<Cliente> Clientes { get; } = new();
     public Array FormasPago { get; } = Enum.GetValues(typeof(FormaPago));
