@@ -200,7 +200,7 @@ public partial class AppSyncService
             var desde = f.Fecha.Date + f.HoraInicio!.Value;
             var hasta = ahora;
             var duracion = hasta - desde;
-            if (duracion.TotalSeconds < 60) { db.RegistrosTiempo.Remove(f); continue; } // ignorar fichajes tan cortos que no sirven
+            if (duracion.TotalSeconds < 60) continue; // ignorar fichajes tan cortos que no sirven
 
             f.HorasCalculadas = Math.Ceiling((decimal)duracion.TotalMinutes) / 60m;
             f.Descripcion ??= "Fichado desde app móvil";
