@@ -84,7 +84,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     public ObservableCollection<LineaOT> LineasOT { get; } = new();
     public ObservableCollection<RegistroTiempo> RegistrosTiempoOT { get; } = new();
     public Array TiposLineaOT { get; } = Enum.GetValues(typeof(TipoLineaOT));
-    public List<string> FiltrosEstado { get; } = new() { "Todos", "Recibido", "EnProceso", "Terminado", "Entregado" };
+    public List<string> FiltrosEstado { get; } = new() { "Todos", "Pendiente", "EnCurso", "Finalizado", "Entregado" };
 
     private CancellationTokenSource? _ctsBusqueda;
 
