@@ -70,7 +70,7 @@ public partial class FacturasProveedorViewModel : ObservableObject
         ProveedoresDisponibles.Clear();
         foreach (var p in proveedores) ProveedoresDisponibles.Add(p);
 
-        var pedidos = await _pedidoRepo.BuscarAsync(estado: null);
+        var pedidos = await _pedidoRepo.BuscarAsync(null, estado: null);
         PedidosDisponibles.Clear();
         foreach (var p in pedidos) PedidosDisponibles.Add(p);
 
@@ -157,7 +157,7 @@ public partial class FacturasProveedorViewModel : ObservableObject
     private Task EliminarAsync(FacturaProveedor? factura) => CargaDatos.EnColaAsync(async () =>
     {
         if (factura is null) return;
-        if (!_session.Puede(Permiso.EliminarFacturasProveedor))
+        if (!_session.Puede(Permiso.EliminarDatos))
         {
             Mensaje = "No tienes permiso para eliminar facturas de proveedor.";
             return;
