@@ -48,9 +48,12 @@ public sealed class Document
                 }
 
                 NuevaPagina();
-                foreach (var b in bandas)
+                for (var i = 0; i < bandas.Count; i++)
                 {
-                    if (y + b.Alto > fin + 0.01 && y > inicio + 0.01)
+                    var b = bandas[i];
+                    // La cabecera de una tabla no se queda sola al pie: pasa de página con la primera fila.
+                    var siguiente = i + 1 < bandas.Count && ReferenceEquals(bandas[i + 1].Cabecera, b) ? bandas[i + 1].Alto : 0;
+                    if (y + b.Alto + siguiente > fin + 0.01 && y > inicio + 0.01)
                     {
                         NuevaPagina();
                         if (b.Cabecera is { } cab) { cab.Dibujar(y); y += cab.Alto; }
