@@ -47,7 +47,7 @@ public partial class FacturasViewModel : ObservableObject
     public List<string> FiltrosEstado { get; } = new[] { "Todos" }
         .Concat(Enum.GetValues<EstadoFactura>().Select(e => EnumDesc(e))).ToList();
     public Array FormasPago { get; } = Enum.GetValues(typeof(FormaPago));
-    public FormaPago[] MediosDeCobro { get; } = { FormaPago.Efectivo, FormaPago.Tarjeta, FormaPago.Bizum };
+    public FormaPago[] MediosDeCobro { get; } = { FormaPago.Contado, FormaPago.Tarjeta, FormaPago.Transferencia };
 
     [ObservableProperty] private string busqueda = string.Empty;
 
@@ -62,7 +62,7 @@ public partial class FacturasViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(EsFacturaNueva))] private int facturaIdEdicion;
     [ObservableProperty] private Cliente? clienteFormulario;
     [ObservableProperty] private string? destinatarioFormulario;
-    [ObservableProperty] private FormaPago formaPagoFormulario = FormaPago.Efectivo;
+    [ObservableProperty] private FormaPago formaPagoFormulario = FormaPago.Contado;
     [ObservableProperty] private DateTime? fechaVencimientoFormulario;
     [ObservableProperty] private decimal porcentajeIVAFormulario = 21;
     [ObservableProperty] private decimal porcentajeIRPFFormulario;
@@ -143,8 +143,8 @@ public partial class FacturasViewModel : ObservableObject
     private async Task CargarOrdenesDisponiblesAsync()
     {
         // Límite explícito: todas las OTs facturables deben aparecer.
-        var finalizadas = await _otRepo.BuscarAsync(null, EstadoOT.Finalizada, null, int.MaxValue);
-        var entregadas = await _otRepo.BuscarAsync(null, EstadoOT.Entregada, null, int.MaxValue);
+        var finalizadas = await _otRepo.BuscarAsync(null, EstadoOT.Finalizado, null, int.MaxValue);
+        var entregadas = await _otRepo.BuscarAsync(null, EstadoOT.Entregado, null, int.MaxValue);
         OrdenesDisponibles.Clear();
         // Las OT pendientes de aprobación no se facturan hasta que acepte el cliente.
         foreach (var ot in finalizadas.Concat(entregadas).Where(o => !o.PendienteAprobacion)
@@ -324,7 +324,7 @@ public partial class FacturasViewModel : ObservableObject
             PorcentajeIRPFFormulario,
             UsuarioSesion,
             nifEmisor,
-            ivaPorcentaje: PorcentajeIVAFormulario);
+            porcentajeIVA: PorcentajeIVAFormulario);
 
         if (!emision.EsNueva)
         {
@@ -350,7 +350,7 @@ public partial class FacturasViewModel : ObservableObject
 
         // Una factura con registro Veri*Factu no se corrige anulándola: lo correcto de cara fiscal suele ser
         // emitir una rectificativa. Se avisa explícitamente antes de anularla.
-        if (nuevoEstado == EstadoFactura.Anulada && FacturaSeleccionada is { EsHistorica: false, HashActual: not null, TipoFactura: not TipoFactura.SimplificadaTicket } registrada
+        if (nuevoEstado == EstadoFactura.Anulada && FacturaSeleccionada is { EsHistorica: false, HashActual: not null, TipoFactura: not TipoFactura.Simplificada } registrada
             && System.Windows.MessageBox.Show(
                 "Esta factura ya tiene registro Veri*Factu. Anularla NO la corrige de cara a Hacienda: lo correcto suele ser emitir una " +
                 "FACTURA RECTIFICATIVA.\n\n¿Anular de todas formas?", "Anular una factura registrada",
@@ -377,10 +377,10 @@ public partial class FacturasViewModel : ObservableObject
             case ResultadoCobro.FacturaAnulada:
                 Mensaje = "No se puede registrar el cobro: la factura está anulada.";
                 break;
-            case ResultadoCobro.YaCobrada:
+            case ResultadoCobro.YaEstabaSaldada:
                 Mensaje = "Esta factura ya está cobrada por completo.";
                 break;
-            case ResultadoCobro.NoEncontrada:
+            case ResultadoCobro.FacturaNoEncontrada:
                 Mensaje = "No se encuentra la factura.";
                 break;
             default:
@@ -405,7 +405,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportarLibroExcelAsync()
     {
-        if (!_session.Puede(Permiso.ExportarGestoria)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
+        if (!_session.Puede(Permiso.ExportarContable)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
         AbrirArchivo(await _facturaRepo.ExportarLibroFacturasExcelAsync(AnoExport, TrimestreElegido, _excel), "Libro de facturas (Excel)");
     }
 
@@ -413,7 +413,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportarAsientosAsync()
     {
-        if (!_session.Puede(Permiso.ExportarGestoria)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
+        if (!_session.Puede(Permiso.ExportarContable)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
         var cfg = _configService.Obtener();
         var cuentas = new CuentasContables(cfg.CuentaClientes, cfg.CuentaVentas, cfg.CuentaIvaRepercutido, cfg.CuentaRetencionesIRPF);
         AbrirArchivo(await _facturaRepo.ExportarAsientosContablesAsync(AnoExport, TrimestreElegido, cuentas), "Asientos para la gestoría");
@@ -422,7 +422,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task ExportarLibroCsvAsync()
     {
-        if (!_session.Puede(Permiso.ExportarGestoria)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
+        if (!_session.Puede(Permiso.ExportarContable)) { Mensaje = "No tienes permiso para exportar para la gestoría."; return; }
         AbrirArchivo(await _facturaRepo.ExportarLibroContabilidadAsync(AnoExport, TrimestreElegido), "Libro de IVA (CSV)");
     }
 
@@ -463,7 +463,7 @@ public partial class FacturasViewModel : ObservableObject
     [RelayCommand]
     private async Task EmitirRectificativaAsync()
     {
-        if (!_session.Puede(Permiso.EmitirFacturas)) { Mensaje = "No tienes permiso para emitir facturas rectificativas."; return; }
+        if (!_session.Puede(Permiso.AnularFacturas)) { Mensaje = "No tienes permiso para emitir facturas rectificativas."; return; }
         if (FacturaIdEdicion == 0) { Mensaje = "Selecciona primero una factura."; return; }
         if (FacturaSeleccionada?.TipoFactura == TipoFactura.Rectificativa)
         { Mensaje = "No se puede rectificar una factura que ya es rectificativa."; return; }
@@ -625,7 +625,7 @@ public partial class FacturasViewModel : ObservableObject
         {
             FacturaIdEdicion = value.Id;
             // Abrir una factura del listado la muestra en el modo correcto (ticket frente a completa)
-            ModoSimplificado = value.TipoFactura == TipoFactura.SimplificadaTicket;
+            ModoSimplificado = value.TipoFactura == TipoFactura.Simplificada;
             ClienteFormulario = ClientesDisponibles.FirstOrDefault(c => c.Id == value.ClienteId);
             DestinatarioFormulario = value.Destinatario;
             FormaPagoFormulario = value.FormaPago;
@@ -671,7 +671,7 @@ public partial class FacturasViewModel : ObservableObject
         _ordenesCargadasEnLineas = new List<int>();
         ClienteFormulario = null;
         DestinatarioFormulario = null;
-        FormaPagoFormulario = FormaPago.Efectivo;
+        FormaPagoFormulario = FormaPago.Contado;
         FechaVencimientoFormulario = null;
         PorcentajeIVAFormulario = 21;
         PorcentajeIRPFFormulario = 0;

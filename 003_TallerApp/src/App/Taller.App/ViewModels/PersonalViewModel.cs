@@ -40,7 +40,7 @@ public partial class PersonalViewModel : ObservableObject
     /// <summary>
     /// Roles que se pueden asignar. Admin = jefe (ve la aplicación entera).
     /// </summary>
-    public List<RolUsuario> Roles { get; } = new() { RolUsuario.Admin, RolUsuario.Recepcion, RolUsuario.Operario };
+    public List<RolUsuario> Roles { get; } = new() { RolUsuario.Jefe, RolUsuario.Recepcionista, RolUsuario.Mecanico };
 
     [ObservableProperty]
     private PersonaFila? seleccionada;
@@ -58,7 +58,7 @@ public partial class PersonalViewModel : ObservableObject
     private string password = string.Empty;
 
     [ObservableProperty]
-    private RolUsuario rol = RolUsuario.Operario;
+    private RolUsuario rol = RolUsuario.Mecanico;
 
     [ObservableProperty]
     private bool esOperario;
@@ -93,7 +93,7 @@ public partial class PersonalViewModel : ObservableObject
         DarAcceso = value.TieneAcceso;
         NombreUsuario = value.NombreUsuario ?? "";
         Password = ""; // nunca mostramos la guardada
-        Rol = value.Rol ?? RolUsuario.Operario;
+        Rol = value.Rol ?? RolUsuario.Mecanico;
         EsOperario = value.EsOperario;
         CostoHora = value.CostoHora;
         PrecioHoraVenta = value.PrecioHoraVenta;
@@ -155,7 +155,7 @@ public partial class PersonalViewModel : ObservableObject
         DarAcceso = false;
         NombreUsuario = "";
         Password = "";
-        Rol = RolUsuario.Operario;
+        Rol = RolUsuario.Mecanico;
         EsOperario = true;
         CostoHora = 0;
         PrecioHoraVenta = 0;
@@ -195,7 +195,7 @@ public partial class PersonalViewModel : ObservableObject
                     p.Marcado = keepActual.Contains(p.Permiso);
         }
 
-        if (DarAcceso && Rol == RolUsuario.Admin && Seleccionada?.Rol != RolUsuario.Admin)
+        if (DarAcceso && Rol == RolUsuario.Jefe && Seleccionada?.Rol != RolUsuario.Jefe)
         {
             // Solo se avisa cuando se concede el rol (quien ya era Jefe no vuelve a preguntar).
             var v = MessageBox.Show(
@@ -353,10 +353,10 @@ public partial class PersonalViewModel : ObservableObject
     /// </summary>
     private static string EtiquetaPermiso(Permiso p) => p switch
     {
-        Permiso.PanelControl => "Panel de control",
+        Permiso.Dashboard => "Panel de control",
         Permiso.Clientes => "Clientes y vehículos",
         Permiso.Facturacion => "Presupuestos y facturas",
-        Permiso.Mostrador => "Mostrador (venta rápida)",
+        Permiso.Tpv => "Mostrador (venta rápida)",
         Permiso.Stock => "Stock",
         Permiso.Compras => "Compras / proveedores",
         Permiso.Agenda => "Agenda de citas",
@@ -368,8 +368,8 @@ public partial class PersonalViewModel : ObservableObject
         Permiso.EntradaRapida => "Entrada rápida",
         Permiso.EliminarDatos => "Eliminar datos (clientes, OTs, artículos…)",
         Permiso.AnularFacturas => "Anular / rectificar facturas",
-        Permiso.AceptarOts => "Aceptar OTs terminadas (facturar)",
-        Permiso.ExportarContabilidad => "Exportar libro contable",
+        Permiso.AceptarFacturas => "Aceptar OTs terminadas (facturar)",
+        Permiso.ExportarContable => "Exportar libro contable",
         Permiso.GestionUsuarios => "Gestión de usuarios",
         Permiso.Configuracion => "Configuración del taller",
         Permiso.HerramientasSistema => "Herramientas del sistema (copias, migrar…)",

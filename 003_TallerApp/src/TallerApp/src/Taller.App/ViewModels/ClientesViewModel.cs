@@ -29,7 +29,7 @@ public partial class ClientesViewModel : ObservableObject
     private string UsuarioSesion => _session.UsuarioActual?.NombreUsuario ?? Environment.UserName;
 
     // Eliminar exige el permiso aunque el botón esté visible.
-    public bool PuedeEliminar => _session.Puede(Permiso.GestionarClientes);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
 
     public ObservableCollection<Cliente> Clientes { get; } = new();
     public Array FormasPago { get; } = Enum.GetValues(typeof(FormaPago));
@@ -674,7 +674,7 @@ public partial class ClientesViewModel : ObservableObject
         ClienteTelefono = null;
         ClienteEmail = null;
         ClienteAceptaComunicaciones = true;
-        ClienteFormaPago = FormaPago.Efectivo;
+        ClienteFormaPago = FormaPago.Contado;
         ClientePlazoPagoDias = 0;
         ClienteDescuentoPorcentaje = 0;
         ClientePorcentajeIRPF = 0;
