@@ -152,7 +152,7 @@ public class FacturaRepository
         }
 
         foreach (var id in ids)
-            await _otRepo.CambiarEstadoAsync(id, EstadoOT.Facturada, usuario);
+            await _otRepo.CambiarEstadoAsync(id, EstadoOT.Facturado, usuario);
 
         return new ResultadoEmision(factura, true, null);
     }
@@ -311,7 +311,7 @@ public class FacturaRepository
         foreach (var l in factura.Lineas.Where(l => l.ArticuloId.HasValue))
         {
             await _movRepo.AplicarCambioStockAsync(l.ArticuloId!.Value, -l.Cantidad,
-                TipoMovimiento.Salida, $"TKT {factura.Numero}", null, usuarioId);
+                TipoMovimiento.SalidaFactura, $"TKT {factura.Numero}", null, usuarioId);
 
             await _movRepo.MarcarSeriesConsumidasAsync(l.ArticuloId!.Value, l.Cantidad,
                 null, $"TKT {factura.Numero}");
@@ -319,6 +319,37 @@ public class FacturaRepository
 
         await tx.CommitAsync();
         return factura;
+    }
+
+    /// <summary>
+    /// Cambia el estado de una factura y registra la transición en el historial. Al anularla, sus OTs
+    /// dejan de estar facturadas en ella (se pueden volver a facturar) y un ticket devuelve su stock.
+    /// </summary>
+    public async Task<bool> CambiarEstadoAsync(int facturaId, EstadoFactura nuevoEstado, string usuario)
+    {
+        var factura = await _db.Facturas.Include(f => f.Lineas).Include(f => f.OrdenesTrabajo)
+            .FirstOrDefaultAsync(f => f.Id == facturaId);
+        if (factura == null) return false;
+        if (factura.Estado == nuevoEstado) return true;
+
+        await using var tx = await _db.Database.BeginTransactionAsync();
+        factura.Estado = nuevoEstado;
+        factura.HistorialEstados.Add(new CambioEstadoFactura { Estado = nuevoEstado, Fecha = DateTime.Now, Usuario = usuario });
+        if (nuevoEstado == EstadoFactura.Anulada)
+        {
+            foreach (var fot in factura.OrdenesTrabajo) fot.Viva = false;
+            await _db.SaveChangesAsync();
+            foreach (var l in factura.Lineas.Where(l => l.ArticuloId.HasValue))
+            {
+                var pendiente = await NetoDescontadoTicketAsync(l.ArticuloId!.Value, factura.Numero);
+                if (pendiente > 0m)
+                    await _movRepo.AplicarCambioStockAsync(l.ArticuloId!.Value, pendiente,
+                        TipoMovimiento.DevolucionFactura, factura.Numero + " (anulación)", null, null);
+            }
+        }
+        await _db.SaveChangesAsync();
+        await tx.CommitAsync();
+        return true;
     }
 
     /// <summary>Unidades de un artículo que un ticket ha descontado y aún no se han devuelto por anulación.</summary>
@@ -330,8 +361,8 @@ public class FacturaRepository
             .Where(m => m.ArticuloId == articuloId && (m.Referencia == refSalida || m.Referencia == refDevolucion))
             .Select(m => new { m.Tipo, m.Cantidad })
             .ToListAsync();
-        var salidas = movs.Where(m => m.Tipo == TipoMovimiento.Salida).Sum(m => m.Cantidad);
-        var devueltas = movs.Where(m => m.Tipo == TipoMovimiento.Devolucion).Sum(m => m.Cantidad);
+        var salidas = movs.Where(m => m.Tipo == TipoMovimiento.SalidaFactura).Sum(m => m.Cantidad);
+        var devueltas = movs.Where(m => m.Tipo == TipoMovimiento.DevolucionFactura).Sum(m => m.Cantidad);
         return Math.Max(0m, salidas - devueltas);
     }
 
@@ -626,7 +657,7 @@ public class FacturaRepository
             FormaPago = original.FormaPago,
             PorcentajeIVA = original.PorcentajeIVA,
             PorcentajeIRPF = original.PorcentajeIRPF,
-            Estado = EstadoFactura.Generada,
+            Estado = EstadoFactura.Emitida,
             Lineas = original.Lineas.Select((l, i) => new LineaFactura
             {
                 Descripcion = l.Descripcion,
@@ -636,7 +667,7 @@ public class FacturaRepository
                 TipoIVALinea = l.TipoIVALinea,   // el abono respeta el IVA de cada línea.
                 Orden = i
             }).ToList(),
-            HistorialEstados = new List<CambioEstadoFactura> { new() { Estado = EstadoFactura.Generada, Fecha = DateTime.Now, Usuario = usuario } }
+            HistorialEstados = new List<CambioEstadoFactura> { new() { Estado = EstadoFactura.Emitida, Fecha = DateTime.Now, Usuario = usuario } }
         };
         RecalcularTotales(rectificativa);
 
@@ -648,7 +679,7 @@ public class FacturaRepository
     private async Task GuardarConNumeroYHashAsync(Factura factura, string prefijo, string? nifEmisor)
     {
         // Eslabón de la cadena global de registros, guardado junto con la factura.
-        var eslabon = new Taller.Domain.RegistroCadena { Tipo = Taller.Domain.TipoRegistroCadena.Factura };
+        var eslabon = new Taller.Domain.RegistroCadena { Tipo = Taller.Domain.TipoRegistroCadena.Alta };
         _db.RegistrosCadena.Add(eslabon);
 
         TipoFactura? tipoOriginal = null;
@@ -701,7 +732,7 @@ public class FacturaRepository
                 await _db.SaveChangesAsync();
                 break;
             }
-            catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && !EsVinculoOtDuplicado(ex) && intento < 8)
+            catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && !EsVinculoOtDuplicado(ex) && intento < 8)
             {
                 // Espera creciente (40, 80, … ms) para que el otro proceso confirme su factura
                 // y GenerarNumeroAsync recalcule el siguiente número libre.
@@ -713,14 +744,6 @@ public class FacturaRepository
     public Task<bool> HayFacturasConRegistroAsync() =>
         _db.Facturas.AnyAsync(f => !f.EsHistorica && f.HashActual != null);
 
-    /// <summary>¿La base de datos ha rechazado el guardado por un valor duplicado en un índice único?</summary>
-    private static bool EsNumeroDuplicado(DbUpdateException ex)
-    {
-        var sql = ex.InnerException?.Message ?? ex.Message;
-        return sql.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
-            || sql.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
-            || sql.Contains("2601") || sql.Contains("2627");
-    }
 
     private async Task<string> GenerarNumeroAsync(string prefijo, int anio)
     {
@@ -752,9 +775,9 @@ public class FacturaRepository
 
         return factura.EstadoEnvioAEAT switch
         {
-            EstadoEnvioAEAT.Enviada or EstadoEnvioAEAT.Correcta =>
+            EstadoEnvioAEAT.Enviado or EstadoEnvioAEAT.AceptadoConErrores =>
                 "VERI*FACTU — Factura verificable en la sede electrónica de la AEAT.",
-            EstadoEnvioAEAT.Aceptada or EstadoEnvioAEAT.AceptadaConErrores =>
+            EstadoEnvioAEAT.Pendiente =>
                 "Veri*Factu: registro emitido con huella digital encadenada, pendiente de remisión a la AEAT.",
             _ =>
                 "Veri*Factu: registro preparado con huella digital encadenada. "
