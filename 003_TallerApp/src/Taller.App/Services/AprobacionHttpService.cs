@@ -10,7 +10,8 @@ namespace Taller.App.Services;
 /// <summary>
 /// Atiende los enlaces «Aceptar / Rechazar presupuesto» que recibe el cliente por email o WhatsApp.
 /// Escucha en el puerto de la configuración (PuertoAprobacion, 8547 por defecto); los enlaces se forman
-/// con la IP pública del taller (IpPublicaAprobacion), que el router debe redirigir a este equipo.
+/// con la IP pública del taller (IpPublicaAprobacion), que el router debe redirigir a este equipo:
+/// http://{IpPublicaAprobacion}:{PuertoAprobacion}/aprobacion/{token}/aceptar (o /rechazar).
 /// Al abrir el enlace se muestra el presupuesto y un botón de confirmar (un GET no cambia nada, así
 /// que un antivirus de correo que abra el enlace no responde por el cliente); al confirmar, la
 /// respuesta se aplica con <see cref="AprobacionTokenRepository.ResponderAsync"/>.
@@ -27,14 +28,6 @@ public class AprobacionHttpService
     {
         _services = services;
         _config = config;
-    }
-
-    /// <summary>Enlace público para aceptar o rechazar el presupuesto del token; null si falta la IP pública.</summary>
-    public string? Enlace(string token, bool aceptar)
-    {
-        var cfg = _config.Obtener();
-        if (string.IsNullOrWhiteSpace(cfg.IpPublicaAprobacion)) return null;
-        return $"http://{cfg.IpPublicaAprobacion.Trim()}:{cfg.PuertoAprobacion}{Ruta}{token}/{(aceptar ? "aceptar" : "rechazar")}";
     }
 
     public void Iniciar()
