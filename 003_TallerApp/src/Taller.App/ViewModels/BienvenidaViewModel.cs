@@ -24,7 +24,7 @@ public partial class BienvenidaViewModel : ObservableObject
     {
         _service = service;
         var cfg = _service.Obtener();
-        NombreTaller = cfg.NombreTaller ?? string.Empty;
+        NombreTaller = cfg.NombreTaller;
         NifCif = cfg.NifCif;
         Direccion = cfg.Direccion;
         Telefono = cfg.Telefono;
