@@ -91,7 +91,7 @@ public partial class ListadoOTInformeViewModel : ObservableObject
     }
 
     private (string[] Encabezados, Func<FilaListadoOT, object?[]> Selector) ColumnasVisibles()
-        => SeleccionColumnas.Resolver(ColumnasBase, Columnas, Rotulos, (f, c) => c switch
+        => SeleccionColumnas.Resolver<FilaListadoOT>(ColumnasBase, Columnas, Rotulos, (f, c) => c switch
         {
             "Id" => (object?)f.Id,
             "FechaCreacion" => f.FechaCreacion,
