@@ -11,7 +11,8 @@ namespace Taller.App.Services;
 /// <summary>
 /// Copias de seguridad de la base SQLite: una diaria automática y las que se piden a mano, en
 /// %APPDATA%\OrdenMotor\backups, replicadas en la carpeta secundaria de la configuración y, si está
-/// configurada (appsettings «Backup:UrlBase»), subidas a la nube. Cada copia es un ZIP con
+/// configurada (appsettings «Backup:UrlBase»; sin ella no hay nube), subidas a la nube de la licencia:
+/// PUT {base}/copias/{clave} con el ZIP y GET {base}/copias/{clave}/ultima, cabecera X-Sync-Secret. Cada copia es un ZIP con
 /// «taller.db» (instantánea en caliente), «imagenes_ot/» y «config/», lo que RestauracionAlArranque sabe aplicar.
 /// En modo SQL Server las copias las hace el servidor: aquí no se copia nada.
 /// </summary>
