@@ -14,9 +14,11 @@ public sealed class BaseDePrueba : IDisposable
         db.Database.Migrate();
     }
 
+    public string Cadena => $"Data Source={_ruta};Pooling=False";
+
     /// <summary>Un contexto nuevo sobre la misma base (cada pantalla tiene el suyo).</summary>
     public TallerDbContext Crear()
-        => new(new DbContextOptionsBuilder<TallerDbContext>().UseSqlite($"Data Source={_ruta};Pooling=False").Options);
+        => new(new DbContextOptionsBuilder<TallerDbContext>().UseSqlite(Cadena).Options);
 
     public void Dispose()
     {
