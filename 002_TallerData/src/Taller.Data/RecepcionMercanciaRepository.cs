@@ -63,7 +63,7 @@ public class RecepcionMercanciaRepository {
             linea.Articulo.StockActual+=aRecibir;
             _db.MovimientosStock.Add(_movRepo.Crear(
                 linea.ArticuloId, linea.Articulo.AlmacenId,
-                TipoMovimiento.Entrada, aRecibir, stockAnterior, linea.Articulo.StockActual,
+                TipoMovimiento.EntradaCompra, aRecibir, stockAnterior, linea.Articulo.StockActual,
                 "REC "+recepcion.Numero, null, usuarioId));
 
             // Precio de coste = precio unitario del pedido con el descuento aplicado.
@@ -77,7 +77,7 @@ public class RecepcionMercanciaRepository {
             foreach(var sn in entrada.NumerosSerie.Where(n=>!string.IsNullOrWhiteSpace(n))) {
                 _db.NumerosSerie.Add(new NumeroSerie {
                     ArticuloId=linea.ArticuloId, Numero=sn,
-                    Estado=EstadoNumeroSerie.Disponible });
+                    Estado=EstadoNumeroSerie.EnStock });
             }
         }
 
@@ -88,7 +88,7 @@ public class RecepcionMercanciaRepository {
         // Actualizar estado del pedido
         var completo=pedido.Lineas.All(l=>l.CantidadRecibida>=l.CantidadPedida);
         var parcial=pedido.Lineas.Any(l=>l.CantidadRecibida>0);
-        pedido.Estado=completo?EstadoPedidoProveedor.Recibido:parcial?EstadoPedidoProveedor.Parcial:pedido.Estado;
+        pedido.Estado=completo?EstadoPedidoProveedor.Recibido:parcial?EstadoPedidoProveedor.ParcialmenteRecibido:pedido.Estado;
 
         // Auto-desbloquear OT: si se recibió el pedido entero, la OT que estaba esperando esta pieza
         // deja de estarlo.
@@ -110,7 +110,7 @@ public class RecepcionMercanciaRepository {
         var intento=1;
         while(true) {
             try { await _movRepo.GuardarReaplicandoStockAsync(); break; }
-            catch(DbUpdateException ex) when(EsNumeroDuplicado(ex) && intento<8) {
+            catch(DbUpdateException ex) when(ColisionBd.EsColisionUnicidad(ex) && intento<8) {
                 await Task.Delay(40*intento);
                 recepcion.Numero=await GenerarNumeroAsync();
             }
@@ -119,12 +119,6 @@ public class RecepcionMercanciaRepository {
         return new RecepcionResultado(recepcion, otDesbloqueada, recortes);
     }
 
-    private static bool EsNumeroDuplicado(DbUpdateException ex) {
-        var m=(ex.InnerException?.Message??ex.Message);
-        return m.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
-            || m.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
-            || m.Contains("2601")||m.Contains("2627");
-    }
 
     private async Task<string> GenerarNumeroAsync() {
         var anio=DateTime.Now.Year;

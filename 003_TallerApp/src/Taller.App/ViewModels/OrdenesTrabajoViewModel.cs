@@ -84,7 +84,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     public ObservableCollection<LineaOT> LineasOT { get; } = new();
     public ObservableCollection<RegistroTiempo> RegistrosTiempoOT { get; } = new();
     public Array TiposLineaOT { get; } = Enum.GetValues(typeof(TipoLineaOT));
-    public List<string> FiltrosEstado { get; } = new() { "Todos", "Recibido", "EnProceso", "Terminado", "Entregado" };
+    public List<string> FiltrosEstado { get; } = new() { "Todos", "Pendiente", "EnCurso", "Finalizado", "Entregado" };
 
     private CancellationTokenSource? _ctsBusqueda;
 
@@ -251,10 +251,10 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     private int? kmEntradaFormulario;
 
     [ObservableProperty]
-    private TipoTrabajoOT tipoTrabajoFormulario = TipoTrabajoOT.ReparacionVehiculo;
+    private TipoTrabajoOT tipoTrabajoFormulario = TipoTrabajoOT.Mecanica;
 
     [ObservableProperty]
-    private EstadoOT estadoActual = EstadoOT.Recibido;
+    private EstadoOT estadoActual = EstadoOT.Pendiente;
 
     partial void OnEstadoActualChanged(EstadoOT value) => OnPropertyChanged(nameof(PuedeRevertirEstado));
 
@@ -267,11 +267,11 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     partial void OnLineaTipoChanged(TipoLineaOT value)
     {
         // Al cambiar a Mano de Obra, precargar la tarifa horaria del taller (si el campo aún está a cero).
-        if (value == TipoLineaOT.ManoObra && LineaPrecio == 0)
+        if (value == TipoLineaOT.ManoDeObra && LineaPrecio == 0)
         {
             LineaPrecio = _configService.Obtener().TarifaManoObra;
         }
-        else if (value != TipoLineaOT.ManoObra && LineaPrecio == _configService.Obtener().TarifaManoObra)
+        else if (value != TipoLineaOT.ManoDeObra && LineaPrecio == _configService.Obtener().TarifaManoObra)
         {
             LineaPrecio = 0m;
         }
@@ -319,9 +319,10 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     // Registrar trabajo en una OT y fichar solo lo hace el mecánico: un recepcionista
     // (mismo perfil para el dueño y su mujer, sin fichajes propios) solo consulta.
     public bool NoEsMecanico => !_session.EsMecanico;
+    public bool MuestraFichar => _session.EsMecanico && MiOperarioId is not null;
 
-    public bool PuedeEliminar => _session.Puede(Permiso.Registrar);
-    public bool PuedeFacturar => _session.Puede(Permiso.Facturar);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
+    public bool PuedeFacturar => _session.Puede(Permiso.Facturacion);
 
     /// <summary>
     /// Consulta si el operario tiene un fichaje abierto en la OT y actualiza el estado
@@ -552,7 +553,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     private async Task CargarOperariosSeleccionablesAsync(OrdenTrabajo? orden)
     {
-        var operariosActivos = await _operarioRepo.ListarAsync(incluirBajas: true);
+        var operariosActivos = await _operarioRepo.ListarAsync(soloActivos: false);
         var horasPorOperario = orden?.Operarios
             .ToDictionary(o => o.OperarioId, o => o.HorasEstimadas)
             ?? new Dictionary<int, decimal>();
@@ -634,7 +635,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
                 KmEntrada = KmEntradaFormulario,
                 EsGarantia = EsGarantia,
                 CosteGarantia = CosteGarantia,
-                Estado = EstadoOT.Recibido
+                Estado = EstadoOT.Pendiente
             };
 
             var creada = await _otRepo.CrearAsync(nueva, UsuarioSesion);
@@ -685,7 +686,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         await _otRepo.AsignarOperariosAsync(ordenTrabajoId, asignaciones);
     }
 
-    private bool EsJefeORecepcionista => _session.Puede(Permiso.Registrar);
+    private bool EsJefeORecepcionista => _session.Puede(Permiso.EliminarDatos);
 
     [RelayCommand]
     private async Task EliminarOrdenAsync()
@@ -778,7 +779,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     private async Task AvisarDelCambioDeEstadoAsync(EstadoOT nuevoEstado)
     {
-        if (nuevoEstado == EstadoOT.Terminado)
+        if (nuevoEstado == EstadoOT.Finalizado)
         {
             var config = _configService.Obtener();
             var cliente = OrdenSeleccionada?.Vehiculo?.Cliente;
@@ -883,14 +884,14 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     // ----- Aprobación del jefe (la OT «en espera de aceptar») -----
 
-    public bool PuedeAceptar => OrdenSeleccionada?.PendienteAprobacion == true && _session.Puede(Permiso.Aprobar);
+    public bool PuedeAceptar => OrdenSeleccionada?.PendienteAprobacion == true && _session.Puede(Permiso.AceptarFacturas);
 
     [RelayCommand(CanExecute = nameof(PuedeAceptar))]
     private async Task AceptarOrdenAsync()
     {
         var ot = OrdenSeleccionada;
         if (ot is null || !ot.PendienteAprobacion) return;
-        if (!_session.Puede(Permiso.Aprobar)) return;   // red de seguridad: aceptar es exclusivo del jefe
+        if (!_session.Puede(Permiso.AceptarFacturas)) return;   // red de seguridad: aceptar es exclusivo del jefe
 
         var user = UsuarioSesion;
         var r = System.Windows.MessageBox.Show(
@@ -1310,7 +1311,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         KmEntradaFormulario = null;
         EsGarantia = false;
         CosteGarantia = null;
-        EstadoActual = EstadoOT.Recibido;
+        EstadoActual = EstadoOT.Pendiente;
     }
 
     [RelayCommand]
@@ -1389,7 +1390,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     private async Task FacturarOTCoreAsync()
     {
         // Red de seguridad: comprobar el permiso aquí también.
-        if (!_session.Puede(Permiso.Facturar))
+        if (!_session.Puede(Permiso.Facturacion))
         {
             Mensaje = "No tienes permiso para facturar.";
             return;
@@ -1421,7 +1422,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         }
 
         // Facturar una OT aún sin terminar es válido; se avisa y se confirma, pero no se bloquea.
-        if (OrdenSeleccionada.Estado is EstadoOT.Recibido or EstadoOT.EnProceso)
+        if (OrdenSeleccionada.Estado is EstadoOT.Pendiente or EstadoOT.EnCurso)
         {
             var seguir = System.Windows.MessageBox.Show(
                 $"Esta OT está «{OrdenSeleccionada.Estado}» (aún sin terminar).\n\n¿Facturarla de todas formas?",

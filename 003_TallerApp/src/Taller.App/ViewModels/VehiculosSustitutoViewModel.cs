@@ -32,7 +32,7 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
         CargaDatos.EnColaAsync(CargarAsync, fallo => Mensaje = fallo);
     }
 
-    public bool PuedeEliminar => _session.Puede(Permiso.GestionarSustitutos);
+    public bool PuedeEliminar => _session.Puede(Permiso.EliminarDatos);
     private string UsuarioSesion => _session.UsuarioActual?.NombreUsuario ?? Environment.UserName;
 
     public ObservableCollection<VehiculoSustituto> Vehiculos { get; } = [];
@@ -202,7 +202,7 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
             return;
 
         var resultado = await _repo.PrestarAsync(prestamo);
-        if (resultado == ResultadoPrestamo.Ok)
+        if (resultado == ResultadoPrestamo.Registrado)
         {
             Mensaje = "Préstamo registrado.";
             VehiculoPrestar = null;
@@ -215,8 +215,8 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
         }
         Mensaje = resultado switch
         {
-            ResultadoPrestamo.YaPrestado => "Ese coche ya está prestado a otro cliente. Refresca la lista: se entregaría el mismo vehículo dos veces.",
-            ResultadoPrestamo.KmsIncoherentes => "Los kilómetros de salida no pueden ser menores que los que tiene el coche.",
+            ResultadoPrestamo.YaEstaPrestado => "Ese coche ya está prestado a otro cliente. Refresca la lista: se entregaría el mismo vehículo dos veces.",
+            ResultadoPrestamo.KmSalidaIncoherente => "Los kilómetros de salida no pueden ser menores que los que tiene el coche.",
             _ => "No se encuentra ese vehículo: puede que otro puesto lo haya eliminado."
         };
         await CargarAsync();
@@ -297,11 +297,11 @@ public partial class VehiculosSustitutoViewModel : ObservableObject
         if (value == null || _otRepo == null) return;
         CargaDatos.EnColaAsync(async () =>
         {
-            var ordenes = await _otRepo.BuscarAsync(value.Nombre);
+            var ordenes = await _otRepo.BuscarAsync(value.Nombre, null);
             OrdenesDelCliente.Clear();
             foreach (var o in ordenes.Where(o =>
                          o.Vehiculo?.ClienteId == value.Id
-                         && o.Estado != EstadoOT.Pagado && o.Estado != EstadoOT.Cancelado))
+                         && o.Estado != EstadoOT.Facturado && o.Estado != EstadoOT.Entregado))
                 OrdenesDelCliente.Add(o);
         }, fallo => Mensaje = fallo);
     }

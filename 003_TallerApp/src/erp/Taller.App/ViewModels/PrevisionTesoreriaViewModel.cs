@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -84,7 +85,7 @@ namespace Taller.App.ViewModels
             // Factura.ImportePagado es decimal?: sin cobros lo trae null y
             // cuenta como cero.
             var facturas = (await _facturaRepo.BuscarAsync(null, null, int.MaxValue))
-                .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Parcial)
+                .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
                 .Select(f => new { Factura = f, Pendiente = f.Total - (f.ImportePagado ?? 0m) })
                 .Where(x => x.Pendiente > 0)
                 .ToList();
@@ -124,8 +125,8 @@ namespace Taller.App.ViewModels
 
             // --- Pagos: pedidos a proveedor pendientes o recibidos en parte (importe = pendiente de
             // recibir * precio con descuento) ---
-            var pedidosPend = await _pedidoRepo.BuscarAsync(estado: EstadoPedidoProveedor.Pendiente);
-            var pedidosRec = await _pedidoRepo.BuscarAsync(estado: EstadoPedidoProveedor.Parcial);
+            var pedidosPend = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Pendiente);
+            var pedidosRec = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.ParcialmenteRecibido);
 
             Pagos.Clear();
             foreach (var p in pedidosPend.Concat(pedidosRec)
@@ -162,10 +163,10 @@ namespace Taller.App.ViewModels
             SaldoPrevisto = TotalCobros - TotalPagos;
 
             // --- Aviso de pedidos ya recibidos pero aún sin facturar ---
-            var recibidos = await _pedidoRepo.BuscarAsync(estado: EstadoPedidoProveedor.Recibido);
+            var recibidos = await _pedidoRepo.BuscarAsync(null, estado: EstadoPedidoProveedor.Recibido);
             var conFactura = _facturaProveedorRepo is null
                 ? new HashSet<int>()
-                : (await _facturaProveedorRepo.ListarAsync(incluirAnuladas: false))
+                : (await _facturaProveedorRepo.ListarAsync())
                     .Where(f => f.PedidoProveedorId.HasValue)
                     .Select(f => f.PedidoProveedorId!.Value)
                     .ToHashSet();
