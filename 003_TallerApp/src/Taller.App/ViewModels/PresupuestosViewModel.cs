@@ -36,7 +36,7 @@ public partial class PresupuestosViewModel : ObservableObject
 
     public ObservableCollection<Presupuesto> Presupuestos { get; } = new();
     public ObservableCollection<Cliente> ClientesDisponibles { get; } = new();
-    public ObservableCollection<Vehiculo> VehiculosDisponibles { get; } = new();
+    public ObservableCollection<Vehiculo> VehiculosCliente { get; } = new();
     public ObservableCollection<Articulo> ArticulosDisponibles { get; } = new();
     public ObservableCollection<PlantillaPresupuesto> Plantillas { get; } = new();
     public ObservableCollection<LineaPresupuesto> Lineas { get; } = new();
@@ -173,7 +173,7 @@ public partial class PresupuestosViewModel : ObservableObject
         if (_licencia.SoloLectura) return;
         ClienteFormulario = ClientesDisponibles.FirstOrDefault(c => c.Id == clienteId);
         if (vehiculoId is not null)
-            VehiculoFormulario = VehiculosDisponibles.FirstOrDefault(v => v.Id == vehiculoId);
+            VehiculoFormulario = VehiculosCliente.FirstOrDefault(v => v.Id == vehiculoId);
     }
 
     private async Task RecargarSeleccionAsync(int id)
@@ -202,7 +202,7 @@ public partial class PresupuestosViewModel : ObservableObject
         {
             PresupuestoIdEdicion = value.Id;
             ClienteFormulario = ClientesDisponibles.FirstOrDefault(c => c.Id == value.ClienteId);
-            VehiculoFormulario = VehiculosDisponibles.FirstOrDefault(v => v.Id == value.VehiculoId);
+            VehiculoFormulario = VehiculosCliente.FirstOrDefault(v => v.Id == value.VehiculoId);
             FechaValidezFormulario = value.FechaValidez;
             FormaPagoFormulario = value.FormaPago;
             PorcentajeIVAFormulario = value.PorcentajeIVA;
@@ -219,9 +219,9 @@ public partial class PresupuestosViewModel : ObservableObject
 
     partial void OnClienteFormularioChanged(Cliente? value)
     {
-        VehiculosDisponibles.Clear();
+        VehiculosCliente.Clear();
         if (value is null) return;
-        foreach (var v in _vehiculos.Where(v => v.ClienteId == value.Id)) VehiculosDisponibles.Add(v);
+        foreach (var v in _vehiculos.Where(v => v.ClienteId == value.Id)) VehiculosCliente.Add(v);
         // En uno nuevo se toma la forma de pago del cliente.
         if (EsNuevo) FormaPagoFormulario = value.FormaPago;
     }
@@ -405,7 +405,7 @@ public partial class PresupuestosViewModel : ObservableObject
     /// atiende AprobacionHttpService en la IP pública y el puerto de la configuración.
     /// </summary>
     [RelayCommand]
-    private async Task EnviarAprobacionAsync()
+    private async Task EnviarParaAprobacionAsync()
     {
         var p = PresupuestoSeleccionado;
         if (EsNuevo || p is null) { Mensaje = "Guarda y selecciona primero un presupuesto."; return; }
@@ -457,7 +457,7 @@ public partial class PresupuestosViewModel : ObservableObject
     private async Task ConvertirEnOTAsync()
     {
         if (EsNuevo) { Mensaje = "Selecciona primero un presupuesto."; return; }
-        if (TieneOT) { IrAOT(); return; }
+        if (TieneOT) { AbrirOT(); return; }
         if (MessageBox.Show("¿Crear una orden de trabajo con este presupuesto? Quedará aceptado y vinculado a ella.",
                 "Convertir en OT", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         try
@@ -472,13 +472,13 @@ public partial class PresupuestosViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void IrAOT()
+    private void AbrirOT()
     {
         if (PresupuestoSeleccionado?.OrdenTrabajoId is int otId) NavegarAOTId?.Invoke(otId);
     }
 
     [RelayCommand]
-    private void AplicarPlantilla(object? param)
+    private void CargarDesdePlantilla(object? param)
     {
         if ((param as PlantillaPresupuesto ?? PlantillaSeleccionada) is not { } plantilla) return;
         if (!PuedeEditar) { Mensaje = "Este presupuesto ya no se puede modificar."; return; }
