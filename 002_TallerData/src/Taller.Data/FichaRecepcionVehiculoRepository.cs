@@ -24,7 +24,7 @@ namespace Taller.Data
         /// <summary>Ficha asociada a una OT, si existe.</summary>
         public async Task<FichaRecepcionVehiculo> ObtenerPorOTAsync(int ordenTrabajoId)
         {
-            return await _db.FichasRecepcionVehiculo
+            return await _db.FichasRecepcionVehiculo.AsNoTracking()
                 .FirstOrDefaultAsync(f => f.OrdenTrabajoId == ordenTrabajoId);
         }
 

@@ -72,10 +72,12 @@ public partial class ManoObraDesdeTiemposViewModel : ObservableObject
         _otRepo = otRepo;
         _tiemposRepo = tiemposRepo;
         _ordenTrabajoId = ordenTrabajoId;
-        CargaDatos.EnColaAsync(
+        Cargando = CargaDatos.EnColaAsync(
             CargarAsync,
             fallo => Mensaje = fallo);
     }
+
+    public Task Cargando { get; }
 
     private async Task CargarAsync()
     {

@@ -44,7 +44,10 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         _seguimiento = seguimiento;
         _plantillaOTRepo = plantillaOTRepo;
         _actividad = actividad;
+        Cargando = CargaDatos.EnColaAsync(InicializarAsync, fallo => Mensaje = fallo);
     }
+
+    public Task Cargando { get; }
 
     private int _ordenVersionCargada;
 
@@ -382,6 +385,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         await CargarAvisosAsync();
         await CargarArticulosAsync();
         await CargarPlantillasOTAsync();
+        await CargarOperariosSeleccionablesAsync(null);
     }
 
     private async Task CargarPlantillasOTAsync()
@@ -1498,6 +1502,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     /// </summary>
     public async Task SeleccionarOTIdAsync(int id)
     {
+        await Cargando;
         await CargarOrdenesAsync();
         OrdenSeleccionada = OrdenesTrabajo.FirstOrDefault(o => o.Id == id);
     }
