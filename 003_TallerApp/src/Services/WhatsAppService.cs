@@ -11,9 +11,13 @@ public class WhatsAppService
     private readonly ConfiguracionTallerService _config;
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
-    public WhatsAppService(ConfiguracionTallerService config)
+    // appsettings «Twilio:UrlBase»: otra API de mensajes en lugar de la de Twilio (pruebas en este equipo).
+    private readonly string _urlTwilio;
+
+    public WhatsAppService(ConfiguracionTallerService config, Microsoft.Extensions.Configuration.IConfiguration? configuracion = null)
     {
         _config = config;
+        _urlTwilio = (configuracion?["Twilio:UrlBase"] ?? "https://api.twilio.com").TrimEnd('/');
     }
 
     public bool EstaConfigurado()
@@ -77,7 +81,7 @@ public class WhatsAppService
             return false;
         }
 
-        var url = $"https://api.twilio.com/2010-04-01/Accounts/{config.TwilioAccountSid}/Messages.json";
+        var url = $"{_urlTwilio}/2010-04-01/Accounts/{config.TwilioAccountSid}/Messages.json";
         var credenciales = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{config.TwilioAccountSid}:{config.TwilioAuthToken}"));
 
         var form = new List<KeyValuePair<string, string>>
@@ -178,7 +182,7 @@ public class WhatsAppService
             return false;
         }
 
-        var url = $"https://api.twilio.com/2010-04-01/Accounts/{config.TwilioAccountSid}/Messages.json";
+        var url = $"{_urlTwilio}/2010-04-01/Accounts/{config.TwilioAccountSid}/Messages.json";
         var credenciales = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{config.TwilioAccountSid}:{config.TwilioAuthToken}"));
 
         var request = new HttpRequestMessage(HttpMethod.Post, url);

@@ -34,16 +34,19 @@ public class VerifactuService
     private static readonly XNamespace NsLR = "https://www2.agenciatributaria.gob.es/static_files/common/internet/dep/aplicaciones/es/aeat/tike/cont/ws/SuministroLR.xsd";
     private static readonly XNamespace NsSF = "https://www2.agenciatributaria.gob.es/static_files/common/internet/dep/aplicaciones/es/aeat/tike/cont/ws/SuministroInformacion.xsd";
 
-    private const string EndpointProd = "https://www1.agenciatributaria.gob.es/wlpl/TIKE-CONT/ws/SistemaFacturacion";
-    private const string EndpointPre  = "https://prewww1.aeat.es/wlpl/TIKE-CONT/ws/SistemaFacturacion";
+    private readonly string EndpointProd = "https://www1.agenciatributaria.gob.es/wlpl/TIKE-CONT/ws/SistemaFacturacion";
+    private readonly string EndpointPre  = "https://prewww1.aeat.es/wlpl/TIKE-CONT/ws/SistemaFacturacion";
 
     private readonly TallerDbContext _db;
     private readonly ConfiguracionTallerService _cfg;
     private readonly string _carpetaVerifactu;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    public VerifactuService(TallerDbContext db, ConfiguracionTallerService cfg, string? carpetaLocalBase = null)
+    public VerifactuService(TallerDbContext db, ConfiguracionTallerService cfg, string? carpetaLocalBase = null,
+        Microsoft.Extensions.Configuration.IConfiguration? configuracion = null)
     {
+        // appsettings «Verifactu:Url»: otro servicio SOAP en lugar del de la AEAT (pruebas en este equipo).
+        if (configuracion?["Verifactu:Url"] is { Length: > 0 } url) EndpointProd = EndpointPre = url;
         _db = db;
         _cfg = cfg;
         var baseFolder = carpetaLocalBase
