@@ -37,7 +37,7 @@ public class ResumenJefeService
 
     public void Detener() => _timer?.Dispose();
 
-    private async Task EjecutarSiTocaAsync()
+    internal async Task EjecutarSiTocaAsync()
     {
         try
         {

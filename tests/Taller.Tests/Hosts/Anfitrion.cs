@@ -61,11 +61,12 @@ public sealed class Anfitrion : IAsyncDisposable
         s.AddSingleton(cfgTaller);
         s.AddSingleton(sp => new LicenciaService(sp.GetRequiredService<IConfiguration>(), carpeta));
         s.AddScoped(_ => bd.Crear());
+        s.AddSingleton<SessionService>();
         foreach (var t in new[] { typeof(OrdenTrabajoRepository), typeof(MovimientoStockRepository), typeof(FacturaRepository),
                      typeof(CitaRepository), typeof(ClienteRepository), typeof(VehiculoRepository), typeof(ArticuloRepository),
                      typeof(ControlTiemposRepository), typeof(EntradaRapidaService), typeof(NotificacionService),
                      typeof(WhatsAppService), typeof(VerifactuService), typeof(ActividadService), typeof(DgtMatriculaService),
-                     typeof(CitasPublicasHttpService), typeof(MediaRelayService), typeof(SeguimientoHttpService), typeof(ReporteErroresService) })
+                     typeof(CitasPublicasHttpService), typeof(MediaRelayService), typeof(SeguimientoHttpService), typeof(ReporteErroresService), typeof(ExcelExportService) })
             s.AddTransient(t);
         return s.BuildServiceProvider();
     }

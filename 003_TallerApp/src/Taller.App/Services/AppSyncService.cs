@@ -187,7 +187,7 @@ namespace Taller.App.Services
         public System.Threading.Tasks.Task RefrescarEspejoClientesAsync() =>
             EjecutarAsync(async (sp, db, clave) => await SincronizarClientesAsync(db, clave));
 
-        private async Task EnviarAsync(IServiceProvider sp, TallerDbContext db, string clave)
+        internal async Task EnviarAsync(IServiceProvider sp, TallerDbContext db, string clave)
         {
             await SincronizarUsuariosAsync(db, clave);
             await SincronizarPanelAsync(db, clave);
@@ -196,7 +196,7 @@ namespace Taller.App.Services
             await SincronizarFotosOrdenesAsync(db, clave);
         }
 
-        private async Task RecogerAsync(IServiceProvider sp, TallerDbContext db, string clave)
+        internal async Task RecogerAsync(IServiceProvider sp, TallerDbContext db, string clave)
         {
             await ProcesarAccionesAsync(sp, clave);
             await ProcesarFotosAsync(sp, clave);

@@ -22,7 +22,7 @@ public partial class RecordatorioRevisionService
 
     public void Detener() => _timer?.Dispose();
 
-    private async Task EjecutarAsync()
+    internal async Task EjecutarAsync()
     {
         try
         {

@@ -516,9 +516,13 @@ public partial class FacturasViewModel : ObservableObject
             aviso = "Esta factura está ANULADA.";
         else if (await _facturaRepo.NumeroRectificativaDeAsync(FacturaIdEdicion) is { } rect)
             aviso = "Esta factura tiene una rectificativa emitida (" + rect + ").";
-        return aviso is null || MessageBox.Show(aviso + " ¿Seguro que quieres enviársela al cliente?",
-            "Factura sin efecto", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
+        return aviso is null || PreguntarSiEnviar(aviso);
     }
+
+    // El diálogo va aparte: WPF solo se carga cuando de verdad hay algo que preguntar.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool PreguntarSiEnviar(string aviso) => MessageBox.Show(aviso + " ¿Seguro que quieres enviársela al cliente?",
+        "Factura sin efecto", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
 
     [RelayCommand]
     private async Task EnviarEmailAsync()

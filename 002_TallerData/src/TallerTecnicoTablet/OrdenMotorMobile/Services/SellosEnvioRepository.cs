@@ -55,6 +55,8 @@ public class SellosEnvioRepository
     public async Task LiberarAsync(string clave, DateTime fechaAnterior)
     {
         var fila = new SelloEnvio { Clave = clave, Fecha = fechaAnterior };
+        // El sello recién creado por ReclamarAsync sigue en este contexto: se suelta para poder adjuntar la fila.
+        if (_db.SellosEnvio.Local.FirstOrDefault(s => s.Clave == clave) is { } seguido) _db.Entry(seguido).State = EntityState.Detached;
         try
         {
             _db.SellosEnvio.Attach(fila);
