@@ -248,7 +248,7 @@ public partial class AppSyncService
                 ImporteTotal = o.Lineas.Sum(l => (decimal?)l.Subtotal) ?? 0m,
                 NLineas = o.Lineas.Count(),
                 OpPrincipal = o.Operarios
-                    .OrderByDescending(x => x.HorasEstimadas)
+                    .OrderByDescending(x => (double)x.HorasEstimadas) // SQLite no ordena por decimal
                     .Select(x => x.Operario != null ? x.Operario.Nombre : null)
                     .FirstOrDefault()
             })

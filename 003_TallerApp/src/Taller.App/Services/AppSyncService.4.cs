@@ -16,7 +16,7 @@ public partial class AppSyncService
     /// </summary>
     public async Task<object> ConstruirOrdenesAsync(TallerDbContext db)
     {
-        var estadosActivos = new[] { EstadoOT.Pendiente, EstadoOT.EnCurso, EstadoOT.Finalizado };
+        var estadosActivos = new List<EstadoOT> { EstadoOT.Pendiente, EstadoOT.EnCurso, EstadoOT.Finalizado }; // lista: EF no traduce el ReadOnlySpan de un array
 
         var ordenesTrabajo = await db.OrdenesTrabajo
             .AsNoTracking()

@@ -57,7 +57,7 @@ public partial class AppSyncService
     /// </summary>
     public async Task SincronizarFotosOrdenesAsync(TallerDbContext db, string clave)
     {
-        EstadoOT[] estadosActivos = { EstadoOT.Pendiente, EstadoOT.EnCurso, EstadoOT.Finalizado };
+        List<EstadoOT> estadosActivos = new() { EstadoOT.Pendiente, EstadoOT.EnCurso, EstadoOT.Finalizado }; // lista: un array se traduce a ReadOnlySpan y EF no lo entiende
 
         // 1) Traer lo local (orden vigente): proyección Id/OrdenTrabajoId/RutaArchivo
         var locales = await db.ImagenesOT.AsNoTracking()

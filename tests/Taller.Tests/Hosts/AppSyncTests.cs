@@ -1,0 +1,80 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Taller.App.Services;
+using Taller.Data;
+using Taller.Domain;
+
+namespace Taller.Tests.Hosts;
+
+public class AppSyncTests
+{
+    [Fact]
+    public async Task B1_el_movil_recibe_el_espejo_y_sus_acciones_fotos_y_firmas_se_aplican_en_el_taller()
+    {
+        await using var host = await Anfitrion.ArrancarAsync();
+        using var bd = new BaseDePrueba();
+        using var sp = host.Servicios(bd, c => { c.NombreTaller = "Talleres Prueba"; c.AppMovilActiva = true; });
+        const string clave = "CLAVE-DE-PRUEBA";
+        int otId;
+        using (var db = bd.Crear())
+        {
+            db.Usuarios.Add(new Usuario { NombreUsuario = "pepe", NombreCompleto = "Pepe Mecánico", PasswordHash = UsuarioRepository.HashPassword("pepe-1234") });
+            db.Articulos.Add(new Articulo { Referencia = "FIL-01", Descripcion = "Filtro de aceite", PrecioVenta = 12m });
+            var vehiculo = new Vehiculo { Matricula = "1234BCD", Marca = "Seat", Modelo = "Ibiza", Cliente = new Cliente { Nombre = "Ana Pérez" } };
+            db.Vehiculos.Add(vehiculo);
+            await db.SaveChangesAsync();
+            otId = (await new OrdenTrabajoRepository(db, new MovimientoStockRepository(db)).CrearAsync(
+                new OrdenTrabajo { VehiculoId = vehiculo.Id, Descripcion = "Revisión" }, "jefe")).Id;
+        }
+        var sync = new AppSyncService(sp, sp.GetRequiredService<IConfiguration>());
+
+        // Envío (ya pasada la puerta de la licencia): el servidor guarda el espejo y se lo sirve al móvil.
+        using (var scope = sp.CreateScope())
+            await sync.EnviarAsync(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<TallerDbContext>(), clave);
+        Assert.Contains("pepe", await host.Http.GetStringAsync($"/app-sync/{clave}/usuarios"));
+        Assert.Contains("FIL-01", await host.Http.GetStringAsync($"/app-sync/{clave}/catalogo"));
+        Assert.Contains("1234BCD", await host.Http.GetStringAsync($"/app-sync/{clave}/clientes"));
+        Assert.True((await host.Http.GetAsync($"/app-sync/{clave}/panel")).IsSuccessStatusCode);
+
+        // Lo que el mecánico hace en el móvil. Fallo sin importancia: una cantidad que no es un número.
+        async Task<int> AccionAsync(string tipo, object datos) => (await (await host.Http.PostAsJsonAsync($"/app-sync/{clave}/acciones",
+            new { tipo, ordenTrabajoId = otId, datosJson = JsonSerializer.Serialize(datos), nombreUsuario = "pepe" }))
+            .Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<int>();
+        var cabecera = await AccionAsync("EditarCabecera", new { descripcion = "Revisión y frenos", kmEntrada = 120500 });
+        var nota = await AccionAsync("AnadirNota", new { texto = "Pastillas al límite" });
+        var linea = await AccionAsync("AnadirLinea", new { descripcion = "Filtro de aceite", tipo = "Material", cantidad = "1", referencia = "ART:FIL-01" });
+        var malaCantidad = await AccionAsync("AnadirLinea", new { descripcion = "Aceite 5W30", tipo = "Material", cantidad = "dos" });
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        var contenido = new ByteArrayContent(png) { Headers = { ContentType = new("image/png") } };
+        Assert.True((await host.Http.PostAsync($"/app-sync/{clave}/fotos?ordenTrabajoId={otId}&tipo=firma&nombreUsuario=pepe&nombreFirmante=Ana%20P%C3%A9rez", contenido)).IsSuccessStatusCode);
+
+        using (var scope = sp.CreateScope())
+            await sync.RecogerAsync(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<TallerDbContext>(), clave);
+        using (var scope = sp.CreateScope()) // una segunda vuelta no repite nada
+            await sync.RecogerAsync(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<TallerDbContext>(), clave);
+
+        Assert.Equal("[]", await host.Http.GetStringAsync($"/app-sync/{clave}/acciones"));
+        Assert.Equal("[]", await host.Http.GetStringAsync($"/app-sync/{clave}/fotos"));
+        foreach (var id in new[] { cabecera, nota, linea })
+            Assert.Equal("aplicada", (string?)JsonNode.Parse(await host.Http.GetStringAsync($"/app-sync/{clave}/acciones/{id}"))!["estado"]);
+        var fallida = JsonNode.Parse(await host.Http.GetStringAsync($"/app-sync/{clave}/acciones/{malaCantidad}"))!;
+        Assert.Contains("cantidad de la línea no es un número válido", (string?)fallida["error"]);
+        Assert.Contains("Revisión y frenos", System.Text.RegularExpressions.Regex.Unescape(await host.Http.GetStringAsync($"/app-sync/{clave}/ordenes")));
+
+        using var db2 = bd.Crear();
+        var ot = await db2.OrdenesTrabajo.Include(o => o.Lineas).SingleAsync(o => o.Id == otId);
+        Assert.Equal("Revisión y frenos", ot.Descripcion);
+        Assert.Equal(120500, ot.KmEntrada);
+        Assert.Contains("Pastillas al límite", ot.NotasInternas);
+        var l = Assert.Single(ot.Lineas);
+        Assert.Equal("Filtro de aceite", l.Descripcion);
+        Assert.NotNull(l.ArticuloId);
+        Assert.Equal("Ana Pérez", ot.NombreFirmante);
+        Assert.Equal(png, File.ReadAllBytes(ot.FirmaEntregaRuta!));
+        File.Delete(ot.FirmaEntregaRuta!);
+    }
+}
