@@ -17,7 +17,8 @@ public class AppSyncTests
     {
         await using var host = await Anfitrion.ArrancarAsync();
         using var bd = new BaseDePrueba();
-        using var sp = host.Servicios(bd, c => { c.NombreTaller = "Talleres Prueba"; c.AppMovilActiva = true; });
+        using var sp = host.Servicios(bd, c => { c.NombreTaller = "Talleres Prueba"; c.AppMovilActiva = true; c.DgtApiUrl = $"{host.Url}/dgt"; });
+        File.WriteAllText(Path.Combine(host.Datos, "vehiculos.json"), """[{"matricula":"5678 FGH","marca":"Renault","modelo":"Clio","anio":2018,"bastidor":"VF1RJA00000000001"}]""");
         const string clave = "CLAVE-DE-PRUEBA";
         int otId;
         using (var db = bd.Crear())
@@ -48,6 +49,7 @@ public class AppSyncTests
         var nota = await AccionAsync("AnadirNota", new { texto = "Pastillas al límite" });
         var linea = await AccionAsync("AnadirLinea", new { descripcion = "Filtro de aceite", tipo = "Material", cantidad = "1", referencia = "ART:FIL-01" });
         var malaCantidad = await AccionAsync("AnadirLinea", new { descripcion = "Aceite 5W30", tipo = "Material", cantidad = "dos" });
+        var entrada = await AccionAsync("EntradaRapida", new { matricula = "5678-fgh", km = 90000, clienteNombre = "Luis Gómez", clienteTelefono = "600111222", descripcion = "No arranca" });
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
         var contenido = new ByteArrayContent(png) { Headers = { ContentType = new("image/png") } };
         Assert.True((await host.Http.PostAsync($"/app-sync/{clave}/fotos?ordenTrabajoId={otId}&tipo=firma&nombreUsuario=pepe&nombreFirmante=Ana%20P%C3%A9rez", contenido)).IsSuccessStatusCode);
@@ -59,13 +61,15 @@ public class AppSyncTests
 
         Assert.Equal("[]", await host.Http.GetStringAsync($"/app-sync/{clave}/acciones"));
         Assert.Equal("[]", await host.Http.GetStringAsync($"/app-sync/{clave}/fotos"));
-        foreach (var id in new[] { cabecera, nota, linea })
+        foreach (var id in new[] { cabecera, nota, linea, entrada })
             Assert.Equal("aplicada", (string?)JsonNode.Parse(await host.Http.GetStringAsync($"/app-sync/{clave}/acciones/{id}"))!["estado"]);
         var fallida = JsonNode.Parse(await host.Http.GetStringAsync($"/app-sync/{clave}/acciones/{malaCantidad}"))!;
         Assert.Contains("cantidad de la línea no es un número válido", (string?)fallida["error"]);
         Assert.Contains("Revisión y frenos", System.Text.RegularExpressions.Regex.Unescape(await host.Http.GetStringAsync($"/app-sync/{clave}/ordenes")));
 
         using var db2 = bd.Crear();
+        var desdeDgt = await db2.Vehiculos.SingleAsync(v => v.Matricula == "5678FGH"); // marca y modelo de la consulta DGT
+        Assert.Equal(("Renault", "Clio", 2018), (desdeDgt.Marca, desdeDgt.Modelo, desdeDgt.Anio));
         var ot = await db2.OrdenesTrabajo.Include(o => o.Lineas).SingleAsync(o => o.Id == otId);
         Assert.Equal("Revisión y frenos", ot.Descripcion);
         Assert.Equal(120500, ot.KmEntrada);
