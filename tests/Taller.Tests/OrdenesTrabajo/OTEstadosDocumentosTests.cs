@@ -243,6 +243,7 @@ public class OTEstadosDocumentosTests
         var (repoOt, facturas) = Repos(db);
         var emision = await facturas.EmitirDesdeOrdenesAsync([ot.Id], t.Seat.ClienteId, null, lineas, FormaPago.Tarjeta, null, 0m, "usuario", nif, false, null);
         Assert.True(emision.EsNueva);
+        File.Delete(emision.Factura.CodigoQR!);
         Assert.Equal((96m, 2), (emision.Factura.Subtotal, emision.Factura.Lineas.Count));
         var otraVez = await facturas.EmitirDesdeOrdenesAsync([ot.Id], t.Seat.ClienteId, null, lineas, FormaPago.Tarjeta, null, 0m, "usuario", nif, false, null);
         Assert.Equal((false, emision.Factura.Id), (otraVez.EsNueva, otraVez.Factura.Id));
@@ -270,7 +271,7 @@ public class OTEstadosDocumentosTests
         using var db = p.Db();
         var (repo, facturas) = Repos(db);
         await repo.AgregarLineaAsync(ot.Id, new LineaOT { Tipo = TipoLineaOT.Material, ArticuloId = t.Filtro.Id, Descripcion = "Filtro de aceite", Cantidad = 2m, PrecioUnitario = 12m });
-        await facturas.EmitirOrdenAsync(facturada.Id, "usuario", "B12345674");
+        File.Delete((await facturas.EmitirOrdenAsync(facturada.Id, "usuario", "B12345674")).Factura.CodigoQR!);
         Assert.Equal(8m, (await db.Articulos.AsNoTracking().SingleAsync()).StockActual);
 
         // EliminarOrdenCommand confirma con MessageBox y llama a EliminarAsync con la OT abierta.

@@ -28,7 +28,8 @@ internal sealed record Semilla(Vehiculo Seat, Vehiculo Ford, Operario Luis, Oper
     public static async Task<OrdenTrabajo> OTAsync(ProgramaDePrueba p, Vehiculo v, string descripcion, params LineaOT[] lineas)
     {
         using var db = p.Db();
-        var ot = new OrdenTrabajo { VehiculoId = v.Id, Descripcion = descripcion, Lineas = lineas.ToList() };
+        // Número de OT al azar: los PDF y fotos van a carpetas comunes con el número en el nombre.
+        var ot = new OrdenTrabajo { Id = Random.Shared.Next(1000, 1_000_000), VehiculoId = v.Id, Descripcion = descripcion, Lineas = lineas.ToList() };
         return await new OrdenTrabajoRepository(db, new MovimientoStockRepository(db)).CrearAsync(ot, "usuario");
     }
 
