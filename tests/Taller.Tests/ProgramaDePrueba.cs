@@ -69,6 +69,7 @@ public sealed class ProgramaDePrueba : IDisposable
         try
         {
             return t.Namespace == espacio && t.IsClass && !t.IsAbstract && !t.IsNested && !t.IsGenericTypeDefinition
+                && !typeof(DbContext).IsAssignableFrom(t) // el contexto es uno por ámbito (AddDbContext)
                 && !typeof(Exception).IsAssignableFrom(t) && t.GetConstructors().Length > 0;
         }
         catch (FileNotFoundException) { return false; } // deriva de un tipo de WPF
