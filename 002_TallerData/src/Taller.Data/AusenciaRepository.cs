@@ -48,6 +48,7 @@ public class AusenciaRepository
     /// <summary>Actualiza una ausencia existente.</summary>
     public async Task ActualizarAsync(Ausencia ausencia)
     {
+        _db.ChangeTracker.Clear(); // la pantalla edita una copia sin seguimiento: la recién creada o guardada chocaría con ella
         _db.Ausencias.Update(ausencia);
         await _db.SaveChangesAsync();
     }
