@@ -67,18 +67,26 @@ public class AgendaYSustitucionTests
     }
 
     [Fact]
-    public async Task Dos_citas_solapadas_del_mismo_operario_se_guardan_con_aviso()
+    public async Task Cita_solapada_o_con_el_operario_ausente_se_guarda_con_aviso()
     {
         using var p = new ProgramaDePrueba();
-        var (_, _, ana, _) = Sembrar(p);
+        var (_, _, ana, luis) = Sembrar(p);
         var vm = p.Crear<AgendaViewModel>();
         await Turno();
+        var martes = vm.SemanaActual.AddDays(1);
+        using (var db = p.Db())
+        {
+            db.Ausencias.Add(new Ausencia { OperarioId = luis.Id, FechaInicio = martes, FechaFin = martes.AddDays(1), Tipo = TipoAusencia.Baja, Aprobada = true });
+            db.SaveChanges();
+        }
 
         await NuevaCita(vm, vm.SemanaActual, "10:00", ana.Id, "Aceite");
         await NuevaCita(vm, vm.SemanaActual, "10:30", ana.Id, "Ruedas");
-
         Assert.Equal("Cita creada correctamente. ⚠ Ojo: se solapa con la cita de las 10:00 (Marta Gil).", vm.Mensaje);
-        Assert.Equal(2, vm.CitasSemana.Count);
+
+        await NuevaCita(vm, martes, "10:00", luis.Id, "Luces");
+        Assert.Equal($"Cita creada correctamente. ⚠ Luis está ausente ese día (Baja, hasta el {martes.AddDays(1):dd/MM}).", vm.Mensaje);
+        Assert.Equal(3, vm.CitasSemana.Count);
     }
 
     [Fact]
@@ -186,7 +194,8 @@ public class AgendaYSustitucionTests
     {
         using (var db = p.Db())
         {
-            db.AddRange(new Cliente { Nombre = "Marta Gil" }, new Cliente { Nombre = "Pedro Ruiz" },
+            db.AddRange(new Cliente { Nombre = "Marta Gil", Vehiculos = { new Vehiculo { Matricula = "1234BCD", OrdenesTrabajo = { new OrdenTrabajo { Descripcion = "Embrague" } } } } },
+                new Cliente { Nombre = "Pedro Ruiz" },
                 new VehiculoSustituto { Matricula = "1111BBB", Marca = "Fiat", Km = 1000 },
                 new VehiculoSustituto { Matricula = "2222CCC", Marca = "Opel", Km = 5000 });
             db.SaveChanges();
@@ -213,12 +222,14 @@ public class AgendaYSustitucionTests
 
         vm.VehiculoPrestar = vm.VehiculosDisponibles.Single(v => v.Matricula == "1111BBB");
         vm.ClientePrestar = vm.Clientes.Single(c => c.Nombre == "Marta Gil");
+        await Turno();
+        vm.OrdenPrestamoForm = Assert.Single(vm.OrdenesDelCliente);
         (vm.KmSalidaForm, vm.EstadoSalidaForm) = (1000, "Sin golpes");
         Assert.Equal(ResultadoPrestamo.Registrado, await Prestar(p, vm));
         await vm.ActualizarCommand.ExecuteAsync(null);
         Assert.Equal("2222CCC", Assert.Single(vm.VehiculosDisponibles).Matricula);
         var prestamo = Assert.Single(vm.PrestamosActivos);
-        Assert.Equal(("Marta Gil", "1111BBB"), (prestamo.Cliente!.Nombre, prestamo.VehiculoSustituto!.Matricula));
+        Assert.Equal(("Marta Gil", "1111BBB", "Embrague"), (prestamo.Cliente!.Nombre, prestamo.VehiculoSustituto!.Matricula, prestamo.OrdenTrabajo!.Descripcion));
 
         vm.PrestamoDevolver = prestamo;
         Assert.Equal(1000, vm.KmRetornoForm);
