@@ -103,6 +103,7 @@ public class TallerDbContext : DbContext
         b.Entity<OrdenTrabajo>().HasOne(o => o.Vehiculo).WithMany(v => v.OrdenesTrabajo).HasForeignKey(o => o.VehiculoId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<Presupuesto>().HasOne(p => p.Cliente).WithMany().HasForeignKey(p => p.ClienteId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<PrestamoVehiculo>().HasOne(p => p.Cliente).WithMany().HasForeignKey(p => p.ClienteId).OnDelete(DeleteBehavior.Restrict);
+        b.Entity<PrestamoVehiculo>().HasOne(p => p.VehiculoSustituto).WithMany().HasForeignKey(p => p.VehiculoSustitutoId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaOT>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaFactura>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaPedidoProveedor>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);

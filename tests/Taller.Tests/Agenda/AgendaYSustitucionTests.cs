@@ -240,6 +240,14 @@ public class AgendaYSustitucionTests
         Assert.Equal((1180, "usuario"), (Assert.Single(vm.PrestamosCerrados).KmRetorno, vm.PrestamosCerrados[0].DevueltoPor));
         Assert.Equal(2, vm.VehiculosDisponibles.Count);
         Assert.Equal(1180, vm.Vehiculos.Single(v => v.Matricula == "1111BBB").Km);
+
+        // EliminarVehiculoCommand confirma con MessageBox: desde el repositorio. Con préstamos la base lo impide.
+        var repo = p.Crear<VehiculoSustitutoRepository>();
+        await Assert.ThrowsAsync<Microsoft.EntityFrameworkCore.DbUpdateException>(() => repo.EliminarAsync(vm.Vehiculos[0].Id));
+        await repo.EliminarAsync(vm.Vehiculos[1].Id);
+        await vm.ActualizarCommand.ExecuteAsync(null);
+        Assert.Equal("1111BBB", Assert.Single(vm.Vehiculos).Matricula);
+        Assert.Single(vm.PrestamosCerrados);
     }
 
     [Fact]

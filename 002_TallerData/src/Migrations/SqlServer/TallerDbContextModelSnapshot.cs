@@ -2624,7 +2624,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.VehiculoSustituto", "VehiculoSustituto")
                         .WithMany()
                         .HasForeignKey("VehiculoSustitutoId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("Cliente");

@@ -2529,7 +2529,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.VehiculoSustituto", "VehiculoSustituto")
                         .WithMany()
                         .HasForeignKey("VehiculoSustitutoId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("Cliente");

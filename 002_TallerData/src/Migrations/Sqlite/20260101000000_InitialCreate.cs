@@ -1054,7 +1054,7 @@ namespace Taller.Data.Migrations.Sqlite
                         column: x => x.VehiculoSustitutoId,
                         principalTable: "VehiculosSustituto",
                         principalColumn: "Id",
-                        onDelete: ReferentialAction.Cascade);
+                        onDelete: ReferentialAction.Restrict);
                 });
 
             migrationBuilder.CreateTable(

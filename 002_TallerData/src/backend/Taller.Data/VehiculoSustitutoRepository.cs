@@ -86,7 +86,11 @@ public class VehiculoSustitutoRepository
     public async Task EliminarAsync(int id)
     {
         var v = await _db.VehiculosSustituto.FindAsync(id);
-        if (v != null) { _db.VehiculosSustituto.Remove(v); await _db.SaveChangesAsync(); }
+        if (v == null) return;
+        _db.VehiculosSustituto.Remove(v);
+        // Con préstamos la base lo impide: el borrado no queda pendiente en el contexto de la pantalla.
+        try { await _db.SaveChangesAsync(); }
+        catch (DbUpdateException) { _db.ChangeTracker.Clear(); throw; }
     }
 
     /// <summary>
