@@ -53,6 +53,19 @@ public class TiemposYCajaTests
         await vm.EliminarRegistroCommand.ExecuteAsync(vm.Registros.Single(r => r.OperarioId == luis.Id));
         Assert.Equal(ana.Id, Assert.Single(vm.Registros).OperarioId);
         Assert.Equal(0m, vm.Comparativa.Single(c => c.NombreOperario == "Luis").HorasReales);
+
+        var orden = vm.OrdenSeleccionada!;
+        using (var db = p.Db())
+        {
+            db.Facturas.Add(new Factura { Numero = "F-1", Total = 200m, OrdenesTrabajo = { new FacturaOrdenTrabajo { OrdenTrabajoId = orden.Id } } });
+            db.SaveChanges();
+        }
+        vm.OrdenSeleccionada = null;
+        vm.OrdenSeleccionada = orden;
+        await Turno();
+        Assert.Equal((200m, 150m), (vm.TotalFacturado, vm.Margen));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => vm.EliminarRegistroCommand.ExecuteAsync(vm.Registros.Single()));
+        Assert.StartsWith("Esta OT ya está facturada", ex.Message);
     }
 
     [Fact]
