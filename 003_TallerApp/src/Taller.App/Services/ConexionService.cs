@@ -151,7 +151,8 @@ public class ConexionService
     }
 
     /// <summary>¿Es SQL Server (conexión "normal", no local SQLite)?</summary>
-    public static bool EsSqlServer(string connStr) => !connStr.StartsWith("Data Source=", System.StringComparison.OrdinalIgnoreCase);
+    public static bool EsSqlServer(string connStr) => !connStr.StartsWith("Data Source=", System.StringComparison.OrdinalIgnoreCase)
+        || connStr.Contains("Initial Catalog=", System.StringComparison.OrdinalIgnoreCase);   // la de ConstruirConnectionString también empieza por «Data Source=»
 
     /// <summary>
     /// Comprueba si la base de datos local tiene datos propios (clientes, vehículos,

@@ -40,8 +40,7 @@ namespace Taller.App.Services
             _configTaller = configTaller;
         }
 
-        private static string CarpetaDatos => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AlneNix");
+        private static string CarpetaDatos => Taller.Data.CarpetaDatos.Raiz();
 
         /// <summary>Ejecuta los chequeos síncronos. El reloj va aparte porque necesita la red.</summary>
         public List<ChequeoSistema> Comprobar()
