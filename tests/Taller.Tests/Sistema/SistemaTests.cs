@@ -1,5 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Taller.App.Services;
 using Taller.App.ViewModels;
 using Taller.Data;
@@ -154,6 +157,13 @@ public class SistemaTests
         Assert.True(ConexionService.EsSqlServer(cadena));
         Assert.Contains($"Initial Catalog={vm.BaseDatos};", cadena);
         Assert.Contains("Password=clave", cadena);
+        // Preparar el servidor aplica las migraciones de SQL Server (MigracionesPorProveedor), no las de SQLite.
+        using (var servidor = new TallerDbContext(new DbContextOptionsBuilder<TallerDbContext>().UseSqlServer(cadena).Options))
+        {
+            var migraciones = servidor.GetService<IMigrationsAssembly>().Migrations.Values;
+            Assert.Contains(migraciones, t => t.Namespace == "Taller.Data.Migrations.SqlServer");
+            Assert.DoesNotContain(migraciones, t => t.Namespace == "Taller.Data.Migrations.Sqlite");
+        }
         // En red, las copias son cosa del servidor.
         var copias = p.Crear<BackupService>();
         Assert.True(copias.EsModoSqlServer);
