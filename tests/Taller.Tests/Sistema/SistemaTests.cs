@@ -67,6 +67,8 @@ public class SistemaTests
         Assert.False(await p.Crear<LicenciaService>().RevalidarOnlineAsync());
     }
 
+    // Lo que GuardarPersonaAsync manda al servicio. Un PersonalService nuevo en cada llamada: en ProgramaDePrueba
+    // el TallerDbContext sale transitorio (cada repositorio el suyo) y uno reutilizado choca con lo que ya sigue.
     private static PersonaEdicion Edicion(PersonalViewModel vm) => new(
         vm.Seleccionada?.UsuarioId, vm.Seleccionada?.OperarioId, vm.Nombre, vm.DarAcceso, vm.NombreUsuario,
         string.IsNullOrWhiteSpace(vm.Password) ? null : vm.Password, vm.Rol,
