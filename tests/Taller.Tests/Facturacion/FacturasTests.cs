@@ -73,9 +73,9 @@ public class FacturasTests
         Assert.StartsWith("Factura FAC-", vm.Mensaje);
         Assert.Equal(181.50m, factura.Total);
         Assert.NotNull(factura.HashActual);
-        Assert.Equal(EstadoEnvioAEAT.NoConfigurado, factura.EstadoEnvioAEAT); // XML guardado en local
         Assert.Empty(vm.OrdenesDisponibles);
         using var comprobar = p.Db();
+        Assert.Single(comprobar.VerifacturaIntentos, i => i.FacturaId == factura.Id);
         Assert.All(comprobar.OrdenesTrabajo, o => Assert.Equal(EstadoOT.Facturado, o.Estado));
     }
 
@@ -241,7 +241,8 @@ public class FacturasTests
     {
         using var p = new ProgramaDePrueba();
         using var db = p.Db();
-        var (_, factura) = await UnaFacturaAsync(p, db);
+        var (vm, _) = await UnaFacturaAsync(p, db);
+        var factura = await FacturaAManoAsync(vm, vm.ClientesDisponibles.Single(), 30m); // otro número que el de Pdf/PdfTests
         // Los comandos abren el fichero con el visor del sistema (Process.Start): se sigue desde el repositorio.
         var repo = Pantalla.Crear<FacturaRepository>(p, db);
         var datos = new DatosTaller { Nombre = "Talleres Pérez", NifCif = Nif };
