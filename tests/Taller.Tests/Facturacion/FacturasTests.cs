@@ -188,7 +188,11 @@ public class FacturasTests
         tpv.CodigoEscaneado = "NO-EXISTE";
         await tpv.ProcesarCodigoCommand.ExecuteAsync(null);
         Assert.Equal("No se encontró ningún artículo con el código «NO-EXISTE».", tpv.Mensaje);
-        Assert.Equal(2m, tpv.Lineas.Single().Cantidad);
+        var linea = tpv.Lineas.Single();
+        Assert.Equal(2m, linea.Cantidad);
+        tpv.IncrementarCommand.Execute(linea);
+        Assert.Equal(181.50m, tpv.Total);
+        tpv.DecrementarCommand.Execute(linea);
         Assert.Equal(121m, tpv.Total);
 
         tpv.Entregado = 150m;
