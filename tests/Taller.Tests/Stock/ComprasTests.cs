@@ -98,6 +98,11 @@ public class ComprasTests
         Assert.Equal(("FIL-01", 2m, 4m), (Assert.Single(reposicion.Lineas).Articulo!.Referencia, reposicion.Lineas[0].CantidadPedida, reposicion.Lineas[0].PrecioUnitario));
         await vm.GenerarReposicionCommand.ExecuteAsync(null);
         Assert.StartsWith("Generados 0 pedido(s)", vm.Mensaje);
+
+        // CancelarPedidoCommand confirma con MessageBox: lo que hace después. Lo cancelado ya no está en camino.
+        await p.Crear<PedidoProveedorRepository>().CambiarEstadoAsync(pedido.Id, EstadoPedidoProveedor.Cancelado);
+        await vm.GenerarReposicionCommand.ExecuteAsync(null);
+        Assert.Equal(3m, vm.Pedidos.Where(x => x.Estado == EstadoPedidoProveedor.Pendiente).Max(x => x.Lineas.Sum(l => l.CantidadPedida)));
     }
 
     // RegistrarRecepcionCommand avisa con MessageBox (recortes, OT desbloqueada): se pasa al repositorio
