@@ -84,13 +84,13 @@ public class ArticulosTests
     }
 
     [Fact]
-    public async Task Busca_piezas_para_una_matricula_y_por_numero_de_serie()
+    public async Task Busca_piezas_para_una_matricula_por_categoria_y_por_numero_de_serie()
     {
         using var p = new ProgramaDePrueba();
         var arts = Sembrar(p,
             new Articulo { Referencia = "A-IBIZA", Descripcion = "Amortiguador", Aplicaciones = { new() { Marca = "Seat", Modelo = "Ibiza" } } },
             new Articulo { Referencia = "B-SEAT", Descripcion = "Escobilla", Aplicaciones = { new() { Marca = "Seat" } } },
-            new Articulo { Referencia = "C-LEON", Descripcion = "Disco", Aplicaciones = { new() { Marca = "Seat", Modelo = "Leon" } } },
+            new Articulo { Referencia = "C-LEON", Descripcion = "Disco", Categoria = "Frenos", Aplicaciones = { new() { Marca = "Seat", Modelo = "Leon" } } },
             new Articulo { Referencia = "D-CLIO", Descripcion = "Filtro", Aplicaciones = { new() { Marca = "Renault" } } });
         using (var db = p.Db())
         {
@@ -104,6 +104,13 @@ public class ArticulosTests
         await vm.BuscarPorMatriculaCommand.ExecuteAsync(null);
         Assert.Equal(["A-IBIZA", "B-SEAT"], vm.Articulos.Select(a => a.Referencia).Order());
         Assert.Equal("Piezas compatibles con Seat Ibiza (1234BCD): 2", vm.TituloResultados);
+
+        vm.CategoriaFiltro = "Frenos";
+        await Cargas();
+        Assert.Equal(("C-LEON", null), (Assert.Single(vm.Articulos).Referencia, vm.TituloResultados));
+        vm.LimpiarFiltrosCommand.Execute(null);
+        await Cargas();
+        Assert.Equal(4, vm.Articulos.Count);
 
         vm.BusquedaSerie = "sn-777";
         await vm.BuscarSerieCommand.ExecuteAsync(null);
