@@ -96,7 +96,7 @@ public class ArticuloRepository
     /// <summary>Artículos activos bajo mínimos, ordenados por referencia (RF-026).</summary>
     public async Task<List<Articulo>> ObtenerAlertasReposicionAsync()
     {
-        return await _db.Articulos.AsNoTracking()
+        return await _db.Articulos.AsNoTracking().Include(a => a.Proveedor)
             .Where(a => a.Activo && a.StockMinimo > 0 && a.StockActual <= a.StockMinimo)
             .OrderBy(a => a.Referencia)
             .ToListAsync();

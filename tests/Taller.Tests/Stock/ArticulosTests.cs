@@ -125,7 +125,7 @@ public class ArticulosTests
     public async Task Ajuste_manual_suma_y_no_deja_el_stock_en_negativo()
     {
         using var p = new ProgramaDePrueba();
-        Sembrar(p, new Articulo { Referencia = "ACE-5W30", Descripcion = "Aceite", StockActual = 5m, StockMinimo = 2m });
+        Sembrar(p, new Articulo { Referencia = "ACE-5W30", Descripcion = "Aceite", StockActual = 5m, StockMinimo = 2m, Proveedor = new Proveedor { Nombre = "Lubricantes Sur" } });
         var vm = await Pantalla<ArticulosViewModel>(p);
         vm.ArticuloSeleccionado = vm.Articulos[0];
 
@@ -138,7 +138,7 @@ public class ArticulosTests
         await vm.AjustarStockCommand.ExecuteAsync(null);
         Assert.StartsWith("Stock ajustado, pero solo 8 de 10", vm.Mensaje);
         Assert.Equal(0m, vm.ArticuloSeleccionado!.StockActual);
-        Assert.Equal("ACE-5W30", Assert.Single(vm.AlertasReposicion).Referencia);
+        Assert.Equal(("ACE-5W30", "Lubricantes Sur"), (Assert.Single(vm.AlertasReposicion).Referencia, vm.AlertasReposicion[0].Proveedor?.Nombre));
 
         using var db = p.Db();
         Assert.Equal([(TipoMovimiento.AjustePositivo, 3m, "Caja encontrada"), (TipoMovimiento.AjusteNegativo, 8m, "Faltaban existencias: se pidieron 10 y solo había 8.")],
