@@ -104,6 +104,8 @@ public class TallerDbContext : DbContext
         b.Entity<Presupuesto>().HasOne(p => p.Cliente).WithMany().HasForeignKey(p => p.ClienteId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<PrestamoVehiculo>().HasOne(p => p.Cliente).WithMany().HasForeignKey(p => p.ClienteId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<PrestamoVehiculo>().HasOne(p => p.VehiculoSustituto).WithMany().HasForeignKey(p => p.VehiculoSustitutoId).OnDelete(DeleteBehavior.Restrict);
+        b.Entity<PedidoProveedor>().HasOne(p => p.Proveedor).WithMany().HasForeignKey(p => p.ProveedorId).OnDelete(DeleteBehavior.Restrict);
+        b.Entity<FacturaProveedor>().HasOne(f => f.Proveedor).WithMany().HasForeignKey(f => f.ProveedorId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaOT>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaFactura>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaPedidoProveedor>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);

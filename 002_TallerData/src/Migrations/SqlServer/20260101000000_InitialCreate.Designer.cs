@@ -2359,7 +2359,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");
@@ -2604,7 +2604,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("OrdenTrabajo");

@@ -2356,7 +2356,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");
@@ -2601,7 +2601,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("OrdenTrabajo");

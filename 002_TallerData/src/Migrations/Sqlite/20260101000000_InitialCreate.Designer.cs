@@ -2261,7 +2261,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");
@@ -2506,7 +2506,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("OrdenTrabajo");

@@ -2258,7 +2258,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");
@@ -2503,7 +2503,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.Proveedor", "Proveedor")
                         .WithMany()
                         .HasForeignKey("ProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("OrdenTrabajo");
