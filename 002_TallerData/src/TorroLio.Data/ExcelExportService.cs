@@ -28,7 +28,7 @@ public class ExcelExportService
         ws.Columns().AdjustToContents();
         var ruta = Path.Combine(TallerDbContext.InformesFolder(),
                                 $"{nombreArchivo}_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
-        EscrituraAtomica.Generar(ruta, t => libro.SaveAs(t));
+        EscrituraAtomica.Generar(ruta, t => { using var s = File.Create(t); libro.SaveAs(s); });
         return ruta;
     }
 }
