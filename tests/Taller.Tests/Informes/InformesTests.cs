@@ -225,6 +225,10 @@ public class InformesTests
         await vm.GenerarAlbaranCommand.ExecuteAsync(null);
         Assert.StartsWith("Albarán generado", vm.Mensaje);
         Assert.Contains("Ana Pérez", TextoPdf(Path.Combine(TallerDbContext.DocumentosFolder(), $"Albaran_{factura.Numero}.pdf")));
+
+        vm.VehiculoSeleccionado = vm.Vehiculos.Single();
+        await vm.GenerarEtiquetaCommand.ExecuteAsync(null);
+        Assert.StartsWith("Etiqueta generada", vm.Mensaje);
     }
 
     [Fact]
@@ -319,8 +323,15 @@ public class InformesTests
         await Facturar(p, ana.Id, 300m, DateTime.Today, DateTime.Today.AddDays(60));
         using (var db = p.Db())
         {
-            db.FacturasProveedor.Add(new FacturaProveedor { Proveedor = new Proveedor { Nombre = "Recambios SL" }, NumeroProveedor = "R-7",
+            var recambios = new Proveedor { Nombre = "Recambios SL" };
+            var filtro = new Articulo { Referencia = "FIL-01", Descripcion = "Filtro" };
+            db.FacturasProveedor.Add(new FacturaProveedor { Proveedor = recambios, NumeroProveedor = "R-7",
                 FechaVencimiento = DateTime.Today.AddDays(5), BaseImponible = 100m, CuotaIVA = 21m, Total = 121m });
+            db.PedidosProveedor.AddRange(
+                new PedidoProveedor { Proveedor = recambios, Numero = "PED-1", Estado = EstadoPedidoProveedor.ParcialmenteRecibido,
+                    Lineas = { new LineaPedidoProveedor { Articulo = filtro, CantidadPedida = 10, CantidadRecibida = 4, PrecioUnitario = 5m } } },
+                new PedidoProveedor { Proveedor = recambios, Numero = "PED-2", Estado = EstadoPedidoProveedor.Recibido,
+                    Lineas = { new LineaPedidoProveedor { Articulo = filtro, CantidadPedida = 2, CantidadRecibida = 2, PrecioUnitario = 7.5m } } });
             await db.SaveChangesAsync();
         }
 
@@ -328,8 +339,9 @@ public class InformesTests
         await vm.CargarCommand.ExecuteAsync(null);
 
         Assert.Equal((121m, 242m, 0m, 363m, 726m), (vm.CobrosVencido, vm.Cobros7Dias, vm.Cobros30Dias, vm.CobrosMasAdelante, vm.TotalCobros));
-        Assert.Equal("Fra. R-7", Assert.Single(vm.Pagos).Numero);
-        Assert.Equal((121m, 605m), (vm.TotalPagos, vm.SaldoPrevisto));
+        Assert.Equal([("PED-1", 30m), ("Fra. R-7", 121m)], vm.Pagos.Select(x => (x.Numero, x.Importe)));
+        Assert.Equal((151m, 575m), (vm.TotalPagos, vm.SaldoPrevisto));
+        Assert.Equal((1, 15m), (vm.PedidosRecibidosSinFacturar, vm.ImporteRecibidoSinFacturar));
     }
 
     [Fact]
@@ -392,6 +404,14 @@ public class InformesTests
         Assert.Equal("MND-ANA-01", xml.Descendants(ns + "MndtId").Single().Value);
         Assert.Equal("2024-05-10", xml.Descendants(ns + "DtOfSgntr").Single().Value);
         Assert.Equal("ES9121000418450200051332", xml.Descendants(ns + "DbtrAcct").Single().Value);
+
+        // Una factura en una remesa viva no se vuelve a ofrecer; al anular la remesa, sí.
+        var remesa = new RemesaSepa { Numero = "REM-2026-0001", Total = 121m, Lineas = { new LineaRemesaSepa { FacturaId = fa.Id, Importe = 121m } } };
+        using (var db = p.Db()) { db.RemesasSepa.Add(remesa); await db.SaveChangesAsync(); }
+        await vm.CargarCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(vm.Lineas, l => l.Factura.Id == fa.Id);
+        await vm.AnularAsync(vm.Remesas.Single());
+        Assert.Contains(vm.Lineas, l => l.Factura.Id == fa.Id);
     }
 
     [Fact]
