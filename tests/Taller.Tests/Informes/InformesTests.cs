@@ -440,6 +440,15 @@ public class InformesTests
         await vm.CargarCommand.ExecuteAsync(null);
         var fila = Assert.Single(vm.Filas);
         Assert.Equal((EstadoEnvioAEAT.NoConfigurado, detalle), (fila.EstadoEnvio, fila.DetalleIntento));
+
+        // El autodiagnóstico es local: con el NIF del taller puesto, la cadena y el XML salen bien.
+        var cfg = p.Crear<ConfiguracionTallerService>();
+        var datos = cfg.Obtener();
+        datos.NifCif = "B12345678";
+        cfg.Guardar(datos);
+        await vm.AutodiagnosticoCommand.ExecuteAsync(null);
+        Assert.Equal(["ok", "ok", "ok"], vm.Chequeos.Where(c => c.Nombre is "NIF del taller" or "Cadena de huellas" or "XML de registro").Select(c => c.Estado));
+        Assert.StartsWith("⚠ Sin errores graves", vm.ResumenDiagnostico);
     }
 
     [Fact]
