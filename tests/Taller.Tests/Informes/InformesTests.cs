@@ -284,8 +284,10 @@ public class InformesTests
         Assert.Equal((300m, 41m, 341m), (vm.TotalBaseImponible, vm.TotalCuotaIVA, vm.TotalFacturado));
         Assert.Equal((15m, 26m), (vm.TotalCuotaSoportada, vm.ResultadoLiquidacion));
 
-        // El botón del 303 abre el PDF con el visor de Windows: se prueba el PDF que genera antes de abrirlo.
-        var ruta = await p.Crear<FacturaRepository>().GenerarPdfModelo303Async(2025, 2);
+        // Los botones del 303 y del libro abren el visor o el diálogo de Windows: se prueba lo que generan antes.
+        var repo = p.Crear<FacturaRepository>();
+        Assert.Equal(3, (await File.ReadAllLinesAsync(await repo.ExportarLibroContabilidadAsync(2025, 2))).Length); // cabecera y dos facturas
+        var ruta = await repo.GenerarPdfModelo303Async(2025, 2);
         Assert.EndsWith("ResumenIVA_T2-2025.pdf", ruta);
         var texto = TextoPdf(ruta);
         Assert.Contains($"{41m:0.00} €", texto);
