@@ -27,17 +27,35 @@ public class PanelYEntradaRapidaTests
         using (var db = p.Db())
         {
             var ana = new Cliente { Nombre = "Ana" };
-            var itvPasada = new Vehiculo { Matricula = "1111BBB", Cliente = ana, FechaITV = hoy.AddDays(-3) };
+            var itvPasada = new Vehiculo { Matricula = "1111BBB", Cliente = ana, FechaITV = hoy.AddDays(-3), Km = 99500 };
             var itvProxima = new Vehiculo { Matricula = "2222CCC", Cliente = ana, FechaITV = hoy.AddDays(10), FechaProximaRevision = hoy.AddDays(5) };
             db.OrdenesTrabajo.AddRange(
                 new OrdenTrabajo { Vehiculo = itvPasada, Descripcion = "A", Estado = EstadoOT.Pendiente, FechaEntregaEstimada = hoy.AddHours(18) },
                 new OrdenTrabajo { Vehiculo = itvPasada, Descripcion = "B", Estado = EstadoOT.Pendiente },
                 new OrdenTrabajo { Vehiculo = itvProxima, Descripcion = "C", Estado = EstadoOT.EnCurso, FechaEntregaEstimada = hoy.AddDays(3) },
-                new OrdenTrabajo { Vehiculo = itvProxima, Descripcion = "D", Estado = EstadoOT.Finalizado });
+                new OrdenTrabajo
+                {
+                    Vehiculo = itvProxima, Descripcion = "D", Estado = EstadoOT.Finalizado,
+                    Lineas =
+                    {
+                        new LineaOT { Tipo = TipoLineaOT.ManoDeObra, Descripcion = "Mano de obra", Subtotal = 100m },
+                        new LineaOT { Tipo = TipoLineaOT.Material, Descripcion = "Pastillas", Cantidad = 2, PrecioCosteMomento = 10m, Subtotal = 40m },
+                    },
+                });
+            db.RegistrosTiempo.Add(new RegistroTiempo
+            {
+                OrdenTrabajo = db.OrdenesTrabajo.Local.Single(o => o.Descripcion == "D"), HorasCalculadas = 2m,
+                Operario = new Operario { Nombre = "Luis", CostoHora = 20m, PrecioHoraVenta = 50m },
+            });
             db.Facturas.AddRange(
                 new Factura { Numero = "F-1", Cliente = ana, Total = 121m, Subtotal = 100m, Estado = EstadoFactura.Emitida, FechaVencimiento = hoy.AddDays(-1) },
                 new Factura { Numero = "F-2", Cliente = ana, Total = 242m, Subtotal = 200m, Estado = EstadoFactura.Emitida, ImportePagado = 42m, FechaVencimiento = hoy.AddDays(20) },
                 new Factura { Numero = "F-3", Cliente = ana, Total = 60.5m, Subtotal = 50m, Estado = EstadoFactura.Pagada });
+            db.RegistrosMantenimiento.Add(new RegistroMantenimiento { Vehiculo = itvPasada, ProximaRevisionKm = 100000 });
+            db.Presupuestos.AddRange(
+                new Presupuesto { Numero = "P-1", Cliente = ana, Estado = EstadoPresupuesto.Aceptado },
+                new Presupuesto { Numero = "P-2", Cliente = ana, Estado = EstadoPresupuesto.Borrador });
+            db.Citas.Add(new Cita { Descripcion = "Revisión", FechaHoraInicio = hoy.AddDays(2), EsSolicitudOnline = true });
             db.Articulos.AddRange(
                 new Articulo { Referencia = "FIL-1", Descripcion = "Filtro", StockActual = 1, StockMinimo = 5 },
                 new Articulo { Referencia = "ACE-1", Descripcion = "Aceite", StockActual = 20, StockMinimo = 5 });
@@ -56,7 +74,14 @@ public class PanelYEntradaRapidaTests
         Assert.Equal(["1111BBB"], vm.VehiculosITVCaducada.Select(v => v.Matricula));
         Assert.Equal(["2222CCC"], vm.VehiculosITVProxima.Select(v => v.Matricula));
         Assert.Equal(["2222CCC"], vm.VehiculosRevisionProxima.Select(v => v.Matricula));
+        Assert.Equal(["1111BBB"], vm.VehiculosRevisionPorKm.Select(v => v.Matricula));
+        Assert.Equal(["P-1"], vm.PresupuestosAceptados.Select(f => f.Numero));
+        Assert.Equal(1, vm.SolicitudesCitaPendientes);
         Assert.Equal(["FIL-1"], vm.ArticulosBajoStock.Select(a => a.Referencia));
+        var margen = Assert.Single(vm.MargenPorTipo);
+        Assert.Equal((1, 140m, 60m), (margen.NumOTs, margen.Ingresos, margen.Costes));
+        var luis = Assert.Single(vm.RankingOperarios);
+        Assert.Equal(("Luis", 1, 100m, 40m, 250m), (luis.Nombre, luis.OTsCompletadas, luis.IngresoManoObra, luis.CostoLaboral, luis.EficienciaPct));
         Assert.True(vm.ConfiguracionIncompleta);
 
         // Primeros pasos: hay clientes, artículos y facturas, falta configurar el taller.
@@ -68,13 +93,16 @@ public class PanelYEntradaRapidaTests
         vm.NavegarAClave = claves.Add;
         string? filtro = null;
         vm.NavegarAOT = f => filtro = f;
+        var facturas = false;
+        vm.NavegarAFacturas = () => facturas = true;
+        vm.VerFacturasCommand.Execute(null);
         vm.IrAPasoCommand.Execute(pendiente);
         vm.AbrirCopiasCommand.Execute(null);
         vm.VerPresupuestosAceptadosCommand.Execute(null);
         vm.VerSolicitudesDeCitaCommand.Execute(null);
         vm.VerOTsCommand.Execute("EnCurso");
         Assert.Equal(["Configuracion", "Copias", "PresupuestosFacturas", "Agenda"], claves);
-        Assert.Equal("EnCurso", filtro);
+        Assert.Equal(("EnCurso", true), (filtro, facturas));
 
         // Refrescar recoge lo nuevo.
         using (var db = p.Db())
