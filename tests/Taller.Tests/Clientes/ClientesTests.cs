@@ -34,11 +34,11 @@ public class ClientesTests
         await vm.GuardarVehiculoCommand.ExecuteAsync(null);
     }
 
-    private static int Semilla(ProgramaDePrueba p, Action<TallerDbContext> preparar)
+    private static void Semilla(ProgramaDePrueba p, Action<TallerDbContext> preparar)
     {
         using var db = p.Db();
         preparar(db);
-        return db.SaveChanges();
+        db.SaveChanges();
     }
 
     [Fact]
@@ -209,13 +209,19 @@ public class ClientesTests
         var v = new Vehiculo { Matricula = "1234BCD", Km = 90000, GarantiaHasta = DateTime.Today.AddDays(-1), Cliente = new Cliente { Nombre = "Ana" } };
         var frenos = new OrdenTrabajo { Vehiculo = v, Descripcion = "Frenos", FechaCreacion = DateTime.Today.AddDays(-30) };
         var aceite = new OrdenTrabajo { Vehiculo = v, Descripcion = "Aceite", FechaCreacion = DateTime.Today };
-        Semilla(p, db => db.OrdenesTrabajo.AddRange(frenos, aceite));
+        Semilla(p, db =>
+        {
+            db.OrdenesTrabajo.AddRange(frenos, aceite);
+            db.FacturasOrdenesTrabajo.AddRange(
+                new FacturaOrdenTrabajo { OrdenTrabajo = frenos, Factura = new Factura { Numero = "F-1", Total = 121m } },
+                new FacturaOrdenTrabajo { OrdenTrabajo = aceite, Factura = new Factura { Numero = "F-2", Total = 80m, Estado = EstadoFactura.Anulada } });
+        });
 
         // Lo que hace HistorialVehiculoWindow al abrirse desde Clientes.
         var vm = p.Crear<HistorialVehiculoViewModel>();
         await vm.CargarAsync(v.Id);
         Assert.Equal(["Aceite", "Frenos"], vm.Historial.Select(o => o.Descripcion));
-        Assert.True(vm.GarantiaVencida);
+        Assert.Equal((121m, true, "Ana"), (vm.TotalFacturado, vm.GarantiaVencida, vm.Vehiculo!.Cliente!.Nombre));
 
         vm.TipoMantenimientoForm = TipoMantenimiento.Aceite;
         vm.KmMantenimientoForm = 90000;
