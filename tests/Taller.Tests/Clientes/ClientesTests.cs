@@ -100,17 +100,36 @@ public class ClientesTests
     }
 
     [Fact]
-    public async Task J19_matricula_que_la_dgt_no_conoce_o_sin_consulta_configurada_deja_el_aviso()
+    public async Task J19_la_consulta_dgt_rellena_el_vehiculo_y_avisa_si_no_conoce_la_matricula()
     {
         using var p = new ProgramaDePrueba();
+        await using var dgt = await DgtDePruebaAsync(p);
         var vm = await AbrirAsync(p);
+
+        vm.VehiculoMatricula = "5678 fgh";
+        await vm.ConsultarDgtCommand.ExecuteAsync(null);
+        Assert.Equal("Datos obtenidos: Renault Clio (2018)", vm.Mensaje);
+        Assert.Equal(("Renault", "Clio", 2018, "VF1RJA00000000001"), (vm.VehiculoMarca, vm.VehiculoModelo, vm.VehiculoAnio!.Value, vm.VehiculoBastidor));
+
+        vm.NuevoVehiculoCommand.Execute(null);
         vm.VehiculoMatricula = "9999ZZZ";
         vm.VehiculoMarca = "Seat";
-
         await vm.ConsultarDgtCommand.ExecuteAsync(null);
-
         Assert.Equal("No se encontraron datos. Comprueba que la matrícula es correcta y que la URL de la API está configurada en Ajustes.", vm.Mensaje);
-        Assert.Equal("Seat", vm.VehiculoMarca);
+        Assert.Equal(("Seat", ""), (vm.VehiculoMarca, vm.VehiculoModelo));
+    }
+
+    /// <summary>El sustituto del servicio DGT (stubs/Hosts), configurado en Ajustes, que conoce un Renault Clio.</summary>
+    internal static async Task<Hosts.Anfitrion> DgtDePruebaAsync(ProgramaDePrueba p)
+    {
+        var host = await Hosts.Anfitrion.ArrancarAsync();
+        File.WriteAllText(Path.Combine(host.Datos, "vehiculos.json"),
+            """[{"matricula":"5678 FGH","marca":"Renault","modelo":"Clio","anio":2018,"bastidor":"VF1RJA00000000001"}]""");
+        var ajustes = p.Crear<ConfiguracionTallerService>();
+        var cfg = ajustes.Obtener();
+        cfg.DgtApiUrl = $"{host.Url}/dgt";
+        ajustes.Guardar(cfg);
+        return host;
     }
 
     [Fact]

@@ -118,17 +118,17 @@ public class PanelYEntradaRapidaTests
     public async Task J16_entrada_rapida_da_de_alta_cliente_vehiculo_y_orden_y_reconoce_la_matricula_despues()
     {
         using var p = new ProgramaDePrueba();
+        await using var dgt = await ClientesTests.DgtDePruebaAsync(p);
         using var ambito = p.Db();
         var vm = EntradaRapida(p, ambito);
         var creadas = new List<int>();
         vm.EntradaCreada = creadas.Add;
 
-        vm.Matricula = "1234 bcd";
+        vm.Matricula = "5678 fgh";
         await vm.BuscarMatriculaCommand.ExecuteAsync(null);
-        // Sin consulta DGT configurada, la matrícula es simplemente nueva.
-        Assert.Equal("Matrícula nueva. Rellena marca/modelo, cliente y avería.", vm.Mensaje);
-        Assert.Equal("1234BCD", vm.Matricula);
-        vm.Marca = "Seat"; vm.Modelo = "Ibiza"; vm.Km = 90000;
+        Assert.Equal("Datos DGT: Renault Clio. Completa cliente y avería.", vm.Mensaje);
+        Assert.Equal(("5678FGH", 2018), (vm.Matricula, vm.Anio!.Value));
+        vm.Km = 90000;
         vm.ClienteNombre = "Ana Pérez"; vm.ClienteTelefono = "600 111 222";
         vm.Descripcion = "Ruido al frenar";
         await vm.CrearEntradaCommand.ExecuteAsync(null);
@@ -138,10 +138,10 @@ public class PanelYEntradaRapidaTests
         using var ambito2 = p.Db();
         var otra = EntradaRapida(p, ambito2);
         otra.EntradaCreada = creadas.Add;
-        otra.Matricula = "1234BCD";
+        otra.Matricula = "5678FGH";
         await otra.BuscarMatriculaCommand.ExecuteAsync(null);
         Assert.True(otra.VehiculoExistente);
-        Assert.Equal(("Seat", "Ana Pérez"), (otra.Marca, otra.ClienteNombre));
+        Assert.Equal(("Renault", "Ana Pérez"), (otra.Marca, otra.ClienteNombre));
         otra.Descripcion = "Cambio de aceite";
         await otra.CrearEntradaCommand.ExecuteAsync(null);
         Assert.Equal(2, creadas.Count);
@@ -149,7 +149,7 @@ public class PanelYEntradaRapidaTests
         using var db = p.Db();
         var ots = db.OrdenesTrabajo.Include(o => o.Vehiculo!).ThenInclude(v => v.Cliente).OrderBy(o => o.Id).ToList();
         Assert.Equal(creadas, ots.Select(o => o.Id));
-        Assert.All(ots, o => Assert.Equal(("1234BCD", "Ana Pérez", EstadoOT.Pendiente), (o.Vehiculo!.Matricula, o.Vehiculo.Cliente!.Nombre, o.Estado)));
+        Assert.All(ots, o => Assert.Equal(("5678FGH", "Clio", "Ana Pérez", EstadoOT.Pendiente), (o.Vehiculo!.Matricula, o.Vehiculo.Modelo, o.Vehiculo.Cliente!.Nombre, o.Estado)));
         Assert.Equal(("Ruido al frenar", 90000), (ots[0].Descripcion, ots[0].KmEntrada!.Value));
         Assert.Equal(1, db.Clientes.Count());
     }
@@ -167,6 +167,8 @@ public class PanelYEntradaRapidaTests
         var vm = EntradaRapida(p, ambito);
         vm.EntradaCreada = _ => Assert.Fail("no debía crearse la entrada");
         vm.Matricula = "5678CDF";
+        await vm.BuscarMatriculaCommand.ExecuteAsync(null);
+        Assert.Equal("Matrícula nueva. Rellena marca/modelo, cliente y avería.", vm.Mensaje); // sin consulta DGT configurada
         vm.Descripcion = "Revisión";
         await vm.CrearEntradaCommand.ExecuteAsync(null);
         Assert.Equal("Falta el nombre del cliente.", vm.Mensaje);
