@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Taller.App.Services;
 using Taller.App.ViewModels;
-using Taller.Data;
 using Taller.Domain;
 
 namespace Taller.Tests.Clientes;
@@ -9,16 +7,6 @@ namespace Taller.Tests.Clientes;
 /// <summary>Panel de inicio (J15) y entrada rápida (J16).</summary>
 public class PanelYEntradaRapidaTests
 {
-    // La ventana como la crea App.CrearParaPantalla: un solo TallerDbContext para todo su ámbito, que la
-    // transacción de EntradaRapidaService necesita (ProgramaDePrueba registra el contexto como transitorio).
-    private static EntradaRapidaViewModel EntradaRapida(ProgramaDePrueba p, TallerDbContext db)
-    {
-        var vehiculos = new VehiculoRepository(db);
-        var servicio = new EntradaRapidaService(vehiculos, new ClienteRepository(db),
-            new OrdenTrabajoRepository(db, new MovimientoStockRepository(db)), db, p.Crear<LicenciaService>());
-        return new EntradaRapidaViewModel(vehiculos, p.Crear<DgtMatriculaService>(), p.Crear<SessionService>(), servicio);
-    }
-
     [Fact]
     public async Task J15_panel_cuenta_ordenes_avisa_de_vencimientos_y_guia_los_primeros_pasos()
     {
@@ -119,8 +107,7 @@ public class PanelYEntradaRapidaTests
     {
         using var p = new ProgramaDePrueba();
         await using var dgt = await ClientesTests.DgtDePruebaAsync(p);
-        using var ambito = p.Db();
-        var vm = EntradaRapida(p, ambito);
+        var vm = p.Crear<EntradaRapidaViewModel>();
         var creadas = new List<int>();
         vm.EntradaCreada = creadas.Add;
 
@@ -135,8 +122,7 @@ public class PanelYEntradaRapidaTests
         Assert.True(creadas.Count == 1, vm.Mensaje);
 
         // Otra entrada con la misma matrícula reutiliza vehículo y titular.
-        using var ambito2 = p.Db();
-        var otra = EntradaRapida(p, ambito2);
+        var otra = p.Crear<EntradaRapidaViewModel>();
         otra.EntradaCreada = creadas.Add;
         otra.Matricula = "5678FGH";
         await otra.BuscarMatriculaCommand.ExecuteAsync(null);
@@ -163,8 +149,7 @@ public class PanelYEntradaRapidaTests
             db.Vehiculos.Add(new Vehiculo { Matricula = "1234BCD", Cliente = new Cliente { Nombre = "Ana" } });
             db.SaveChanges();
         }
-        using var ambito = p.Db();
-        var vm = EntradaRapida(p, ambito);
+        var vm = p.Crear<EntradaRapidaViewModel>();
         vm.EntradaCreada = _ => Assert.Fail("no debía crearse la entrada");
         vm.Matricula = "5678CDF";
         await vm.BuscarMatriculaCommand.ExecuteAsync(null);
