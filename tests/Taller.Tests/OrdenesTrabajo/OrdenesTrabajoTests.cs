@@ -169,16 +169,8 @@ public class OrdenesTrabajoTests
             Assert.Equal((TipoMovimiento.SalidaOT, 2m), await db.MovimientosStock.Select(m => ValueTuple.Create(m.Tipo, m.Cantidad)).SingleAsync());
         }
 
-        // Quitar la línea de material devuelve el stock. ProgramaDePrueba da a cada repositorio su propio
-        // TallerDbContext (el programa comparte uno por pantalla), y así el guardado de EliminarLineaAsync
-        // no ve los cambios: se prueba el repositorio con un contexto compartido, como en el programa.
-        using (var db = p.Db())
-        {
-            var repo = new OrdenTrabajoRepository(db, new MovimientoStockRepository(db));
-            Assert.True(await repo.EliminarLineaAsync(vm.LineasOT.Single(l => l.Tipo == TipoLineaOT.Material).Id));
-        }
-        await vm.BuscarCommand.ExecuteAsync(null);
-        vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single();
+        await vm.EliminarLineaOTCommand.ExecuteAsync(vm.LineasOT.Single(l => l.Tipo == TipoLineaOT.Material));
+        await Semilla.Cola();
         Assert.Equal("Cambio de filtro", Assert.Single(vm.LineasOT).Descripcion);
         using (var db = p.Db())
         {
