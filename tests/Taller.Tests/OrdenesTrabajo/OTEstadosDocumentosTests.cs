@@ -159,12 +159,7 @@ public class OTEstadosDocumentosTests
         using var p = new ProgramaDePrueba();
         var t = await Semilla.SembrarAsync(p);
         var ot = await Semilla.OTAsync(p, t.Seat, "Revisión anual", Semilla.Linea("Aceite 5W30", 4m, 9m, TipoLineaOT.Material), Semilla.Linea("Mano de obra revisión", 1m, 60m));
-        using (var db = p.Db())
-        {
-            db.OrdenesTrabajoOperarios.AddRange(new OrdenTrabajoOperario { OrdenTrabajoId = ot.Id, OperarioId = t.Luis.Id, HorasEstimadas = 1m },
-                new OrdenTrabajoOperario { OrdenTrabajoId = ot.Id, OperarioId = t.Marta.Id, HorasEstimadas = 0.5m });
-            await db.SaveChangesAsync();
-        }
+        await Semilla.AsignarAsync(p, ot.Id, (t.Luis, 1m), (t.Marta, 0.5m));
         var cfg = Configurar(p, c => { c.NombreTaller = "Talleres Prueba"; c.NifCif = "B12345674"; });
 
         var vm = await Semilla.PantallaAsync(p);
@@ -197,12 +192,7 @@ public class OTEstadosDocumentosTests
         using var p = new ProgramaDePrueba();
         var t = await Semilla.SembrarAsync(p);
         var ot = await Semilla.OTAsync(p, t.Seat, "Embrague", Semilla.Linea("Diagnosis", 1m, 30m), Semilla.Linea("Mano de obra — antigua", 5m, 40m));
-        using (var db = p.Db())
-        {
-            db.OrdenesTrabajoOperarios.AddRange(new OrdenTrabajoOperario { OrdenTrabajoId = ot.Id, OperarioId = t.Luis.Id, HorasEstimadas = 2m },
-                new OrdenTrabajoOperario { OrdenTrabajoId = ot.Id, OperarioId = t.Marta.Id, HorasEstimadas = 1m });
-            await db.SaveChangesAsync();
-        }
+        await Semilla.AsignarAsync(p, ot.Id, (t.Luis, 2m), (t.Marta, 1m));
         await p.Crear<ControlTiemposRepository>().RegistrarTiempoAsync(ot.Id, t.Luis.Id, DateTime.Today, null, null, 3m, "Desmontaje");
 
         // La ventana «Mano de obra desde tiempos» con su modelo, como lo crea la pantalla de OT.

@@ -33,6 +33,13 @@ internal sealed record Semilla(Vehiculo Seat, Vehiculo Ford, Operario Luis, Oper
         return await new OrdenTrabajoRepository(db, new MovimientoStockRepository(db)).CrearAsync(ot, "usuario");
     }
 
+    public static async Task AsignarAsync(ProgramaDePrueba p, int otId, params (Operario Op, decimal Horas)[] operarios)
+    {
+        using var db = p.Db();
+        db.OrdenesTrabajoOperarios.AddRange(operarios.Select(o => new OrdenTrabajoOperario { OrdenTrabajoId = otId, OperarioId = o.Op.Id, HorasEstimadas = o.Horas }));
+        await db.SaveChangesAsync();
+    }
+
     public static LineaOT Linea(string descripcion, decimal cantidad, decimal precio, TipoLineaOT tipo = TipoLineaOT.ManoDeObra)
         => new() { Tipo = tipo, Descripcion = descripcion, Cantidad = cantidad, PrecioUnitario = precio, Subtotal = cantidad * precio };
 
