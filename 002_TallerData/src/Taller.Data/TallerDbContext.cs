@@ -103,7 +103,8 @@ public class TallerDbContext : DbContext
         b.Entity<OrdenTrabajo>().HasOne(o => o.Vehiculo).WithMany(v => v.OrdenesTrabajo).HasForeignKey(o => o.VehiculoId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<Presupuesto>().HasOne(p => p.Cliente).WithMany().HasForeignKey(p => p.ClienteId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<PrestamoVehiculo>().HasOne(p => p.Cliente).WithMany().HasForeignKey(p => p.ClienteId).OnDelete(DeleteBehavior.Restrict);
-        b.Entity<PrestamoVehiculo>().HasOne(p => p.VehiculoSustituto).WithMany().HasForeignKey(p => p.VehiculoSustitutoId).OnDelete(DeleteBehavior.Restrict);
+        // La base rechaza borrar un coche con préstamos (la pantalla espera DbUpdateException).
+        b.Entity<PrestamoVehiculo>().HasOne(p => p.VehiculoSustituto).WithMany().HasForeignKey(p => p.VehiculoSustitutoId).OnDelete(DeleteBehavior.ClientNoAction);
         b.Entity<PedidoProveedor>().HasOne(p => p.Proveedor).WithMany().HasForeignKey(p => p.ProveedorId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<FacturaProveedor>().HasOne(f => f.Proveedor).WithMany().HasForeignKey(f => f.ProveedorId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaOT>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);

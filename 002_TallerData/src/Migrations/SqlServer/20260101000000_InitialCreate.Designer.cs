@@ -2627,7 +2627,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.VehiculoSustituto", "VehiculoSustituto")
                         .WithMany()
                         .HasForeignKey("VehiculoSustitutoId")
-                        .OnDelete(DeleteBehavior.Restrict)
+                        .OnDelete(DeleteBehavior.ClientNoAction)
                         .IsRequired();
 
                     b.Navigation("Cliente");

@@ -1053,8 +1053,7 @@ namespace Taller.Data.Migrations.SqlServer
                         name: "FK_PrestamosVehiculo_VehiculosSustituto_VehiculoSustitutoId",
                         column: x => x.VehiculoSustitutoId,
                         principalTable: "VehiculosSustituto",
-                        principalColumn: "Id",
-                        onDelete: ReferentialAction.Restrict);
+                        principalColumn: "Id");
                 });
 
             migrationBuilder.CreateTable(

@@ -2529,7 +2529,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.VehiculoSustituto", "VehiculoSustituto")
                         .WithMany()
                         .HasForeignKey("VehiculoSustitutoId")
-                        .OnDelete(DeleteBehavior.Restrict)
+                        .OnDelete(DeleteBehavior.ClientNoAction)
                         .IsRequired();
 
                     b.Navigation("Cliente");
