@@ -81,4 +81,43 @@ public class AppSyncTests
         Assert.Equal(png, File.ReadAllBytes(ot.FirmaEntregaRuta!));
         File.Delete(ot.FirmaEntregaRuta!);
     }
+
+    [Fact]
+    public async Task La_cola_del_movil_crea_la_OT_y_apunta_el_tiempo_una_vez_y_salta_lo_ya_aplicado()
+    {
+        await using var host = await Anfitrion.ArrancarAsync();
+        using var bd = new BaseDePrueba();
+        using var sp = host.Servicios(bd, c => c.AppMovilActiva = true);
+        const string clave = "CLAVE-COLA";
+        int vehiculoId, otId, operarioId;
+        using (var db = bd.Crear())
+        {
+            var operario = new Operario { Nombre = "Pepe" };
+            var vehiculo = new Vehiculo { Matricula = "1234BCD", Cliente = new Cliente { Nombre = "Ana" } };
+            db.AddRange(operario, vehiculo);
+            await db.SaveChangesAsync();
+            (vehiculoId, operarioId) = (vehiculo.Id, operario.Id);
+            otId = (await new OrdenTrabajoRepository(db, new MovimientoStockRepository(db)).CrearAsync(
+                new OrdenTrabajo { VehiculoId = vehiculoId, Descripcion = "Revisión" }, "jefe")).Id;
+        }
+        async Task<int> AccionAsync(string tipo, object datos) => (await (await host.Http.PostAsJsonAsync($"/app-sync/{clave}/acciones",
+            new { tipo, ordenTrabajoId = otId, operarioId, datosJson = JsonSerializer.Serialize(datos), nombreUsuario = "pepe" }))
+            .Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<int>();
+        await AccionAsync("CrearOt", new { vehiculoId, descripcion = "Ruido en la dirección" });
+        await AccionAsync("RegistrarTiempo", new { horasManual = 1.5m, descripcion = "Diagnóstico" });
+        var yaAplicada = await AccionAsync("CrearOt", new { vehiculoId, descripcion = "Repetida" });
+        using (var db = bd.Crear()) // aplicada en una vuelta anterior cuyo acuse no llegó al servidor
+            AppSyncService.AplicadasStore.Cargar(db).Anadir(yaAplicada.ToString());
+
+        var sync = new AppSyncService(sp, sp.GetRequiredService<IConfiguration>());
+        for (var vuelta = 0; vuelta < 2; vuelta++)
+            using (var scope = sp.CreateScope())
+                await sync.RecogerAsync(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<TallerDbContext>(), clave);
+
+        Assert.Equal("[]", await host.Http.GetStringAsync($"/app-sync/{clave}/acciones"));
+        using var db2 = bd.Crear();
+        Assert.Equal(["Revisión", "Ruido en la dirección"], db2.OrdenesTrabajo.OrderBy(o => o.Id).Select(o => o.Descripcion).ToArray());
+        var tiempo = Assert.Single(db2.RegistrosTiempo);
+        Assert.Equal((otId, operarioId, 1.5m), (tiempo.OrdenTrabajoId, tiempo.OperarioId, tiempo.HorasCalculadas));
+    }
 }

@@ -168,7 +168,8 @@ public class MensajesTests
         // Fallo sin importancia: Luis se dio de baja de los WhatsApp; se le avisa por email.
         var luis = new Vehiculo { Matricula = "5678FGH", FechaProximaRevision = hoy.AddDays(5), Cliente = new Cliente { Nombre = "Luis", Telefono = "600000002", Email = "luis@example.com" } };
         var lejos = new Vehiculo { Matricula = "9999KLM", FechaITV = hoy.AddDays(60), Cliente = new Cliente { Nombre = "Eva", Telefono = "611111111" } };
-        db.Vehiculos.AddRange(ana, luis, lejos);
+        var sinPermiso = new Vehiculo { Matricula = "4321JKL", FechaITV = hoy.AddDays(3), Cliente = new Cliente { Nombre = "Rosa", Telefono = "622222222", AceptaComunicaciones = false } };
+        db.Vehiculos.AddRange(ana, luis, lejos, sinPermiso);
         await db.SaveChangesAsync();
         var servicio = new RecordatorioRevisionService(sp);
 
@@ -184,6 +185,7 @@ public class MensajesTests
         Assert.False((await db2.Clientes.SingleAsync(c => c.Nombre == "Luis")).AceptaComunicaciones);
         Assert.Equal(hoy, (await db2.Vehiculos.SingleAsync(v => v.Id == ana.Id)).UltimoRecordatorioITV);
         Assert.Null((await db2.Vehiculos.SingleAsync(v => v.Id == lejos.Id)).UltimoRecordatorioITV);
+        Assert.Null((await db2.Vehiculos.SingleAsync(v => v.Id == sinPermiso.Id)).UltimoRecordatorioITV);
     }
 
     [Fact]
