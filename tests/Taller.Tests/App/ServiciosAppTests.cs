@@ -49,6 +49,7 @@ public class ServiciosAppTests
             for (int i = 0; i < 9; i++) db.Clientes.Add(new Cliente { Nombre = $"Anabel {i}" });
             await db.SaveChangesAsync();
             db.OrdenesTrabajo.Add(new OrdenTrabajo { VehiculoId = ana.Vehiculos[0].Id, Descripcion = "Frenos al 100%" });
+            db.Facturas.Add(new Factura { Numero = "FAC-2026-0042", ClienteId = ana.Id });
             await db.SaveChangesAsync();
         }
         using (var db = bd.Crear())
@@ -63,6 +64,7 @@ public class ServiciosAppTests
             Assert.Equal(8, muchos.Count(r => r.Tipo == "Cliente"));
             Assert.True(muchos.Last().EsAvisoDeCorte);
 
+            Assert.Contains(await busqueda.BuscarAsync("0042"), r => r.Tipo == "Factura");
             Assert.Single(await busqueda.BuscarAsync("0%"));   // el % del usuario no es comodín
         }
     }
