@@ -78,6 +78,16 @@ public sealed class ProgramaDePrueba : IDisposable
     /// <summary>Una pantalla, repositorio o servicio del ámbito de la prueba.</summary>
     public T Crear<T>() where T : notnull => _ambito.ServiceProvider.GetRequiredService<T>();
 
+    /// <summary>Un puerto de loopback libre, para un servidor de la prueba o para uno que no contesta.</summary>
+    public static int PuertoLibre()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var puerto = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return puerto;
+    }
+
     /// <summary>Un contexto aparte para preparar o comprobar datos.</summary>
     public TallerDbContext Db() => _base.Crear();
 

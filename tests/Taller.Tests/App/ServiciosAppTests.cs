@@ -88,7 +88,7 @@ public class ServiciosAppTests
         var rutaCfg = Path.Combine(Path.GetTempPath(), $"cfg-{Guid.NewGuid():N}.json");
         var cfgSvc = new ConfiguracionTallerService(rutaCfg);
         var cfg = cfgSvc.Obtener();
-        cfg.PuertoAprobacion = PuertoLibre();
+        cfg.PuertoAprobacion = ProgramaDePrueba.PuertoLibre();
         cfgSvc.Guardar(cfg);
         var sp = new ServiceCollection()
             .AddScoped(_ => bd.Crear())
@@ -121,14 +121,5 @@ public class ServiciosAppTests
     {
         var ruta = Path.Combine(Path.GetTempPath(), $"cfg-{Guid.NewGuid():N}.json");
         Assert.Null(await new DgtMatriculaService(new ConfiguracionTallerService(ruta)).ConsultarAsync("1234BCD"));
-    }
-
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
     }
 }

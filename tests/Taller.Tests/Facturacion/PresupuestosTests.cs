@@ -117,15 +117,6 @@ public class PresupuestosTests
         Assert.Equal(2, vm.Presupuestos.Count);
     }
 
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
-    }
-
     [Fact]
     public async Task J46_el_enlace_de_aprobacion_lo_atiende_AprobacionHttpService_y_acepta_el_presupuesto()
     {
@@ -133,7 +124,7 @@ public class PresupuestosTests
         var config = p.Crear<ConfiguracionTallerService>();
         var cfg = config.Obtener();
         // El correo sale hacia un puerto cerrado de este equipo (los sustitutos de servidores externos son de la rama hosts).
-        (cfg.IpPublicaAprobacion, cfg.PuertoAprobacion, cfg.SmtpHost, cfg.SmtpPort, cfg.Email) = ("127.0.0.1", PuertoLibre(), "127.0.0.1", PuertoLibre(), "taller@ejemplo.es");
+        (cfg.IpPublicaAprobacion, cfg.PuertoAprobacion, cfg.SmtpHost, cfg.SmtpPort, cfg.Email) = ("127.0.0.1", ProgramaDePrueba.PuertoLibre(), "127.0.0.1", ProgramaDePrueba.PuertoLibre(), "taller@ejemplo.es");
         config.Guardar(cfg);
         var vm = await PresupuestoGuardadoAsync(p);
         using (var db = p.Db())

@@ -15,10 +15,7 @@ public sealed class SumideroSmtp : IDisposable
 
     public SumideroSmtp()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        Puerto = ProgramaDePrueba.PuertoLibre();
         _proceso = Process.Start(new ProcessStartInfo("/usr/bin/python3",
             ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{Puerto}", "-c", "aiosmtpd.handlers.Mailbox", _buzon])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;

@@ -261,7 +261,7 @@ public class OrdenesTrabajoTests
         var sinEmail = await Semilla.OTAsync(p, t.Ford, "Aceite");
         var conEmail = await Semilla.OTAsync(p, t.Seat, "Frenos");
         var vm = await Semilla.PantallaAsync(p, sinEmail.Id);
-        ConfigurarSmtp(p, PuertoCerrado());
+        ConfigurarSmtp(p, ProgramaDePrueba.PuertoLibre());
 
         await vm.NotificarVehiculoListoCommand.ExecuteAsync(null);
         Assert.Equal("El cliente no tiene email registrado.", vm.Mensaje);
@@ -352,14 +352,5 @@ public class OrdenesTrabajoTests
         cfg.SmtpPort = puerto;
         cfg.SmtpUsarSsl = false;
         svc.Guardar(cfg);
-    }
-
-    private static int PuertoCerrado()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
     }
 }

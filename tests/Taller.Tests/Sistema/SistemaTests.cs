@@ -12,15 +12,6 @@ namespace Taller.Tests.Sistema;
 
 public class SistemaTests
 {
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
-    }
-
     // Los comandos Guardar de Configuración y de Personal llevan avisos con MessageBox, que no cargan fuera de Windows:
     // esas pruebas siguen desde el servicio al que llaman, con lo que arma la pantalla.
 
@@ -47,7 +38,7 @@ public class SistemaTests
     [Fact]
     public async Task Citas_online_sin_conexion_no_se_publican_ni_se_despublican()
     {
-        using var p = new ProgramaDePrueba(ajustes: new() { ["CitasPublicas:UrlBase"] = $"http://127.0.0.1:{PuertoLibre()}" });
+        using var p = new ProgramaDePrueba(ajustes: new() { ["CitasPublicas:UrlBase"] = $"http://127.0.0.1:{ProgramaDePrueba.PuertoLibre()}" });
         // Guardar con las citas activas (o su botón) publica con la clave de la licencia; sin licencia no se llama.
         Assert.Null(p.Crear<LicenciaService>().Info.Clave);
         var citas = p.Crear<CitasPublicasHttpService>();
@@ -148,7 +139,7 @@ public class SistemaTests
         var conexion = p.Crear<ConexionService>();
         var vm = p.Crear<ConfiguracionPuestosViewModel>();
         Assert.False(vm.EsModoRed);
-        (vm.EsModoRed, vm.Servidor, vm.AutenticacionWindows, vm.Usuario, vm.Password) = (true, $"127.0.0.1,{PuertoLibre()}", false, "sa", "clave");
+        (vm.EsModoRed, vm.Servidor, vm.AutenticacionWindows, vm.Usuario, vm.Password) = (true, $"127.0.0.1,{ProgramaDePrueba.PuertoLibre()}", false, "sa", "clave");
         await vm.ProbarCommand.ExecuteAsync(null);
         Assert.StartsWith("✗ No se pudo conectar", vm.Mensaje);
 
@@ -175,7 +166,7 @@ public class SistemaTests
     [Fact]
     public async Task Diagnostico_comprueba_la_base_y_el_informe_lleva_los_registros_de_error()
     {
-        using var p = new ProgramaDePrueba(ajustes: new() { ["Aprobaciones:UrlBase"] = $"http://127.0.0.1:{PuertoLibre()}" });
+        using var p = new ProgramaDePrueba(ajustes: new() { ["Aprobaciones:UrlBase"] = $"http://127.0.0.1:{ProgramaDePrueba.PuertoLibre()}" });
         var log = Path.Combine(CarpetaDatos.Raiz(), "task_errors.log");
         var vm = p.Crear<DiagnosticoSistemaViewModel>();
         await CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });   // la comprobación que lanza al abrirse
