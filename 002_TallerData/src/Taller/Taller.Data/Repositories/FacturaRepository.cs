@@ -165,9 +165,7 @@ public class FacturaRepository
     {
         var sql = ex.InnerException?.Message ?? ex.Message;
         return sql.Contains("FacturasOrdenesTrabajo", StringComparison.OrdinalIgnoreCase)
-            && (sql.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
-                || sql.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
-                || sql.Contains("2601") || sql.Contains("2627"));
+            && ColisionBd.EsColisionUnicidad(ex);
     }
 
     public async Task<Factura> FacturarOrdenAsync(int ordenTrabajoId, string usuario, string? nifEmisor, FormaPago? formaPago = null)
