@@ -123,6 +123,7 @@ public class ArticuloRepository
     public async Task ActualizarAsync(Taller.Domain.Articulo articulo, int? versionOriginal = null)
     {
         _db.Articulos.Update(articulo);
+        _db.Entry(articulo).Property(a => a.StockActual).IsModified = false;
         // Para que EF arroje excepción si el campo Version en BD es distinto al de la lectura original
         if (versionOriginal != null)
         {

@@ -110,7 +110,7 @@ public class RecepcionMercanciaRepository {
         var intento=1;
         while(true) {
             try { await _movRepo.GuardarReaplicandoStockAsync(); break; }
-            catch(DbUpdateException ex) when(ColisionBd.EsColisionUnicidad(ex) && intento<8) {
+            catch(DbUpdateException ex) when(EsNumeroDuplicado(ex) && intento<8) {
                 await Task.Delay(40*intento);
                 recepcion.Numero=await GenerarNumeroAsync();
             }
@@ -119,6 +119,12 @@ public class RecepcionMercanciaRepository {
         return new RecepcionResultado(recepcion, otDesbloqueada, recortes);
     }
 
+    private static bool EsNumeroDuplicado(DbUpdateException ex) {
+        var m=(ex.InnerException?.Message??ex.Message);
+        return m.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
+            || m.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
+            || m.Contains("2601")||m.Contains("2627");
+    }
 
     private async Task<string> GenerarNumeroAsync() {
         var anio=DateTime.Now.Year;

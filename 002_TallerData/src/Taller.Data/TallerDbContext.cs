@@ -107,6 +107,11 @@ public class TallerDbContext : DbContext
         b.Entity<PrestamoVehiculo>().HasOne(p => p.VehiculoSustituto).WithMany().HasForeignKey(p => p.VehiculoSustitutoId).OnDelete(DeleteBehavior.ClientNoAction);
         b.Entity<PedidoProveedor>().HasOne(p => p.Proveedor).WithMany().HasForeignKey(p => p.ProveedorId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<FacturaProveedor>().HasOne(f => f.Proveedor).WithMany().HasForeignKey(f => f.ProveedorId).OnDelete(DeleteBehavior.Restrict);
+        b.Entity<RecepcionMercancia>().HasOne(r => r.PedidoProveedor).WithMany().HasForeignKey(r => r.PedidoProveedorId).OnDelete(DeleteBehavior.Restrict);
+        // La cita conserva los datos de quien la pidió: borrar su vehículo o su cliente solo la desvincula.
+        // Del cliente la desvincula EF (ClienteRepository carga sus citas): SQL Server no admite una
+        // segunda ruta de SET NULL junto a la de Cliente → Vehículo → Cita.
+        b.Entity<Cita>().HasOne(c => c.Vehiculo).WithMany().HasForeignKey(c => c.VehiculoId).OnDelete(DeleteBehavior.SetNull);
         b.Entity<LineaOT>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaFactura>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);
         b.Entity<LineaPedidoProveedor>().HasOne(l => l.Articulo).WithMany().HasForeignKey(l => l.ArticuloId).OnDelete(DeleteBehavior.Restrict);

@@ -142,6 +142,8 @@ public class ClientesTests
         {
             db.Clientes.AddRange(ana, bea);
             db.Facturas.Add(new Factura { Numero = "F-1", Cliente = bea, Total = 100m });
+            // Las citas se quedan, desvinculadas.
+            db.Citas.AddRange(new Cita { Vehiculo = ana.Vehiculos[0] }, new Cita { Cliente = bea, Vehiculo = bea.Vehiculos[0] });
         });
 
         // EliminarVehiculoCommand / EliminarClienteCommand piden confirmación (MessageBox); tras ella llaman a:
@@ -155,6 +157,7 @@ public class ClientesTests
         Assert.Empty(db.Clientes);
         Assert.Empty(db.Vehiculos);
         Assert.Equal("Bea (12345678Z)", db.Facturas.Single().Destinatario);
+        Assert.Equal(2, db.Citas.Count(c => c.ClienteId == null && c.VehiculoId == null));
         Assert.Equal("usuario", db.RegistrosActividad.Single(r => r.Accion == "Eliminó vehículo").Usuario);
     }
 

@@ -62,6 +62,9 @@ public class PresupuestosTests
         Assert.True(vm.TieneOT);
         Assert.False(vm.PuedeEditar);
         Assert.Equal(new[] { 120m, 50m }, db.LineasOT.Where(l => l.OrdenTrabajoId == ot.Id).OrderBy(l => l.Orden).Select(l => l.Subtotal));
+        // El filtro presupuestado sale del stock con la OT.
+        using var otro = p.Db();
+        Assert.Equal((4m, TipoMovimiento.SalidaOT), (otro.Articulos.Single().StockActual, otro.MovimientosStock.Single().Tipo));
     }
 
     [Fact]

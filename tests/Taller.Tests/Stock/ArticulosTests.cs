@@ -140,7 +140,16 @@ public class ArticulosTests
         Assert.Equal(0m, vm.ArticuloSeleccionado!.StockActual);
         Assert.Equal(("ACE-5W30", "Lubricantes Sur"), (Assert.Single(vm.AlertasReposicion).Referencia, vm.AlertasReposicion[0].Proveedor?.Nombre));
 
+        // J60: entra stock desde otro puesto y esta pestaña, tras recargar, cambia el precio: el stock no vuelve atrás.
+        using (var otro = p.Db()) { otro.Articulos.Single().StockActual = 4m; otro.SaveChanges(); }
+        await vm.BuscarCommand.ExecuteAsync(null);
+        vm.ArticuloSeleccionado = vm.Articulos[0];
+        vm.PrecioVentaFormulario = 12m;
+        await vm.GuardarArticuloCommand.ExecuteAsync(null);
+        Assert.Equal("Artículo actualizado correctamente.", vm.Mensaje);
+
         using var db = p.Db();
+        Assert.Equal((12m, 4m), (db.Articulos.Single().PrecioVenta, db.Articulos.Single().StockActual));
         Assert.Equal([(TipoMovimiento.AjustePositivo, 3m, "Caja encontrada"), (TipoMovimiento.AjusteNegativo, 8m, "Faltaban existencias: se pidieron 10 y solo había 8.")],
             db.MovimientosStock.OrderBy(m => m.Id).AsEnumerable().Select(m => (m.Tipo, m.Cantidad, m.Notas)));
     }

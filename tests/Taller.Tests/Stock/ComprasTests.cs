@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Taller.App.ViewModels;
 using Taller.Data;
 using Taller.Domain;
@@ -55,6 +56,11 @@ public class ComprasTests
         vm.ProveedorTelefono = "950111222";
         await vm.GuardarProveedorCommand.ExecuteAsync(null);
         Assert.Equal("Proveedor actualizado correctamente.", vm.Mensaje);
+        // Con pedidos no se borra, y la pantalla sigue borrando los demás.
+        using (var db = p.Db()) { db.PedidosProveedor.Add(new PedidoProveedor { Numero = "PED-1", ProveedorId = vm.Proveedores[1].Id }); db.SaveChanges(); }
+        vm.ProveedorSeleccionado = vm.Proveedores[1];
+        await vm.EliminarProveedorCommand.ExecuteAsync(null);
+        Assert.Equal("No se puede eliminar: el proveedor tiene pedidos asociados.", vm.Mensaje);
         vm.ProveedorSeleccionado = vm.Proveedores[0];
         await vm.EliminarProveedorCommand.ExecuteAsync(null);
         Assert.Equal("Proveedor eliminado.", vm.Mensaje);
@@ -140,6 +146,10 @@ public class ComprasTests
         Assert.Equal("ESC-01: indicaste 5 y solo quedaban 2 pendientes.", Assert.Single(r.Recortes!));
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => RecibirAsync(p, vm));
         Assert.StartsWith("Este pedido ya está recibido por completo.", ex.Message);
+        // «Eliminar pedido» (tras su MessageBox) no borra un pedido con recepciones, y la pantalla sigue guardando.
+        var pedidos = p.Crear<PedidoProveedorRepository>();
+        Assert.True(await Record.ExceptionAsync(() => pedidos.EliminarAsync(vm.PedidoIdEdicion)) is DbUpdateException or InvalidOperationException);
+        Assert.True(await pedidos.CambiarEstadoAsync(vm.PedidoIdEdicion, EstadoPedidoProveedor.Recibido));
 
         using var db = p.Db();
         Assert.Equal(EstadoPedidoProveedor.Recibido, db.PedidosProveedor.Single().Estado);

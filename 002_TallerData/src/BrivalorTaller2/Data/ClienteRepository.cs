@@ -76,6 +76,8 @@ public class ClienteRepository
             .ToListAsync();
         foreach (var f in facturas) f.Destinatario = string.IsNullOrWhiteSpace(cliente.NifCif)
             ? cliente.Nombre : $"{cliente.Nombre} ({cliente.NifCif})";
+        // Sus citas se quedan, sin cliente (TallerDbContext).
+        await _db.Citas.Where(c => c.ClienteId == id).LoadAsync();
 
         _db.Clientes.Remove(cliente);
         await _db.SaveChangesAsync();

@@ -2301,7 +2301,8 @@ namespace Taller.Data.Migrations.SqlServer
 
                     b.HasOne("Taller.Domain.Vehiculo", "Vehiculo")
                         .WithMany()
-                        .HasForeignKey("VehiculoId");
+                        .HasForeignKey("VehiculoId")
+                        .OnDelete(DeleteBehavior.SetNull);
 
                     b.Navigation("Cliente");
 
@@ -2665,7 +2666,7 @@ namespace Taller.Data.Migrations.SqlServer
                     b.HasOne("Taller.Domain.PedidoProveedor", "PedidoProveedor")
                         .WithMany()
                         .HasForeignKey("PedidoProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");

@@ -2203,7 +2203,8 @@ namespace Taller.Data.Migrations.Sqlite
 
                     b.HasOne("Taller.Domain.Vehiculo", "Vehiculo")
                         .WithMany()
-                        .HasForeignKey("VehiculoId");
+                        .HasForeignKey("VehiculoId")
+                        .OnDelete(DeleteBehavior.SetNull);
 
                     b.Navigation("Cliente");
 
@@ -2567,7 +2568,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.PedidoProveedor", "PedidoProveedor")
                         .WithMany()
                         .HasForeignKey("PedidoProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");

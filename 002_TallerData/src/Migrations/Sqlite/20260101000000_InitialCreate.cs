@@ -628,7 +628,8 @@ namespace Taller.Data.Migrations.Sqlite
                         name: "FK_Citas_Vehiculos_VehiculoId",
                         column: x => x.VehiculoId,
                         principalTable: "Vehiculos",
-                        principalColumn: "Id");
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.SetNull);
                 });
 
             migrationBuilder.CreateTable(
@@ -1250,7 +1251,7 @@ namespace Taller.Data.Migrations.Sqlite
                         column: x => x.PedidoProveedorId,
                         principalTable: "PedidosProveedor",
                         principalColumn: "Id",
-                        onDelete: ReferentialAction.Cascade);
+                        onDelete: ReferentialAction.Restrict);
                 });
 
             migrationBuilder.CreateTable(

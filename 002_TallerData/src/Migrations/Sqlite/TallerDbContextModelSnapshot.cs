@@ -2200,7 +2200,8 @@ namespace Taller.Data.Migrations.Sqlite
 
                     b.HasOne("Taller.Domain.Vehiculo", "Vehiculo")
                         .WithMany()
-                        .HasForeignKey("VehiculoId");
+                        .HasForeignKey("VehiculoId")
+                        .OnDelete(DeleteBehavior.SetNull);
 
                     b.Navigation("Cliente");
 
@@ -2564,7 +2565,7 @@ namespace Taller.Data.Migrations.Sqlite
                     b.HasOne("Taller.Domain.PedidoProveedor", "PedidoProveedor")
                         .WithMany()
                         .HasForeignKey("PedidoProveedorId")
-                        .OnDelete(DeleteBehavior.Cascade)
+                        .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
 
                     b.Navigation("PedidoProveedor");

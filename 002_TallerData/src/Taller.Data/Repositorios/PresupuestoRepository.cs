@@ -89,13 +89,26 @@ public class PresupuestoRepository
                 await _db.SaveChangesAsync();
                 return presupuesto;
             }
-            catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && intento < 8)
+            catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && intento < 8)
             {
                 await Task.Delay(40 * intento);
             }
         }
     }
 
+    /// <summary>
+    /// "Hay otro documento con ese nº" (UNIQUE de SQLite / 2601-2627 de SQL
+    /// Server): la escritura nos perdió la carrera. No es un error del usuario,
+    /// así que no se enseña; <c>CrearAsync</c> se reintenta con un numerador
+    /// fresco. Cualquier otro error de BD sigue propagándose.
+    /// </summary>
+    private static bool EsNumeroDuplicado(DbUpdateException ex)
+    {
+        var msg = ex.InnerException?.Message ?? ex.Message;
+        return msg.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
+            || msg.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
+            || msg.Contains("2601") || msg.Contains("2627");
+    }
 
     /// <summary>Actualiza un presupuesto editable (no convertido en OT ni aceptado/rechazado).</summary>
     /// <param name="versionOriginal">Versión que cargó quien guarda (control optimista).</param>
@@ -187,7 +200,7 @@ public class PresupuestoRepository
                 .ToList()
         };
 
-        await _otRepo.CrearAsync(ot, usuario);
+        await _otRepo.CrearConTransaccionAsync(ot, usuario);
 
         p.OrdenTrabajoId = ot.Id;
         p.Estado = EstadoPresupuesto.Aceptado;

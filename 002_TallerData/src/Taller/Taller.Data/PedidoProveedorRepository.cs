@@ -33,10 +33,16 @@ public class PedidoProveedorRepository {
             try {
                 await _db.SaveChangesAsync();
                 return pedido;
-            } catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && intento < 8) {
+            } catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && intento < 8) {
                 await Task.Delay(40 * intento);
             }
         }
+    }
+    private static bool EsNumeroDuplicado(DbUpdateException ex) {
+        string msg = ex.InnerException?.Message ?? ex.Message;
+        return msg.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
+            || msg.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
+            || msg.Contains("2601") || msg.Contains("2627");
     }
 
     /// <summary>Crea, por proveedor, UN pedido agrupado con todos los artículos
@@ -100,8 +106,8 @@ public class PedidoProveedorRepository {
     public async Task EliminarAsync(int id) {
         var p = await _db.PedidosProveedor.FindAsync(id);
         if (p == null) return;
-        _db.PedidosProveedor.Remove(p);
-        await _db.SaveChangesAsync();
+        try { _db.PedidosProveedor.Remove(p); await _db.SaveChangesAsync(); }
+        catch { _db.ChangeTracker.Clear(); throw; } // rechazado: el contexto queda limpio
     }
 
     // Formato PED-AAAA-#### (sencillo y legible).

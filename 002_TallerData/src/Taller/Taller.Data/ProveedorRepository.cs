@@ -14,6 +14,7 @@ public class ProveedorRepository {
     public async Task ActualizarAsync(Proveedor proveedor){ _db.Proveedores.Update(proveedor); await _db.SaveChangesAsync(); }
     public async Task EliminarAsync(int id) {
         var p=await _db.Proveedores.FindAsync(id); if(p==null)return;
-        _db.Proveedores.Remove(p); await _db.SaveChangesAsync();
+        try { _db.Proveedores.Remove(p); await _db.SaveChangesAsync(); }
+        catch { _db.ChangeTracker.Clear(); throw; } // rechazado: el contexto queda limpio
     }
 }

@@ -165,7 +165,9 @@ public class FacturaRepository
     {
         var sql = ex.InnerException?.Message ?? ex.Message;
         return sql.Contains("FacturasOrdenesTrabajo", StringComparison.OrdinalIgnoreCase)
-            && ColisionBd.EsColisionUnicidad(ex);
+            && (sql.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
+                || sql.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
+                || sql.Contains("2601") || sql.Contains("2627"));
     }
 
     public async Task<Factura> FacturarOrdenAsync(int ordenTrabajoId, string usuario, string? nifEmisor, FormaPago? formaPago = null)
@@ -730,7 +732,7 @@ public class FacturaRepository
                 await _db.SaveChangesAsync();
                 break;
             }
-            catch (DbUpdateException ex) when (ColisionBd.EsColisionUnicidad(ex) && !EsVinculoOtDuplicado(ex) && intento < 8)
+            catch (DbUpdateException ex) when (EsNumeroDuplicado(ex) && !EsVinculoOtDuplicado(ex) && intento < 8)
             {
                 // Espera creciente (40, 80, … ms) para que el otro proceso confirme su factura
                 // y GenerarNumeroAsync recalcule el siguiente número libre.
@@ -741,6 +743,15 @@ public class FacturaRepository
 
     public Task<bool> HayFacturasConRegistroAsync() =>
         _db.Facturas.AnyAsync(f => !f.EsHistorica && f.HashActual != null);
+
+    /// <summary>¿La base de datos ha rechazado el guardado por un valor duplicado en un índice único?</summary>
+    private static bool EsNumeroDuplicado(DbUpdateException ex)
+    {
+        var sql = ex.InnerException?.Message ?? ex.Message;
+        return sql.Contains("UNIQUE", StringComparison.OrdinalIgnoreCase)
+            || sql.Contains("duplicate", StringComparison.OrdinalIgnoreCase)
+            || sql.Contains("2601") || sql.Contains("2627");
+    }
 
 
     private async Task<string> GenerarNumeroAsync(string prefijo, int anio)

@@ -91,6 +91,23 @@ public class OrdenTrabajoRepository
     }
 
     /// <summary>
+    /// Crea la OT como <see cref="CrearAsync"/>, dentro de la transacción que ya abrió el llamador
+    /// (pasar un presupuesto a OT), y descuenta del stock cada línea de material ligada a un
+    /// artículo como lo hace <see cref="AgregarLineaAsync"/>.
+    /// </summary>
+    public async Task<OrdenTrabajo> CrearConTransaccionAsync(OrdenTrabajo orden, string usuario)
+    {
+        await CrearAsync(orden, usuario);
+        foreach (var linea in orden.Lineas.Where(l => l.Tipo == TipoLineaOT.Material && l.ArticuloId != null))
+        {
+            await _movRepo.AplicarCambioStockAsync(linea.ArticuloId!.Value, -linea.Cantidad,
+                TipoMovimiento.SalidaOT, $"OT #{orden.Id}");
+            await _movRepo.MarcarSeriesConsumidasAsync(linea.ArticuloId.Value, linea.Cantidad, ordenTrabajoId: orden.Id);
+        }
+        return orden;
+    }
+
+    /// <summary>
     /// Guarda los cambios de una orden (datos, km de entrada, etc.). Si se pasa
     /// <paramref name="versionOriginal"/> (la <see cref="OrdenTrabajo.Version"/> que había al
     /// abrir la ficha), el guardado es SEGURO ante ediciones concurrentes: si otro puesto
