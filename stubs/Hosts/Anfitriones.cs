@@ -210,7 +210,7 @@ public static class Anfitriones
             if (!DateTime.TryParse((string?)s["fechaHoraLocal"], out var cuando))
                 return Results.BadRequest(new { error = "Fecha y hora no válidas." });
             var dias = ((string?)d["diasLaborables"] ?? "").Split(',', StringSplitOptions.TrimEntries);
-            var diaSemana = ((int)cuando.DayOfWeek == 0 ? 7 : (int)cuando.DayOfWeek).ToString();
+            var diaSemana = ((int)cuando.DayOfWeek).ToString();   // domingo = 0, como DayOfWeek
             var hora = TimeOnly.FromDateTime(cuando);
             if (!dias.Contains(diaSemana) || hora < TimeOnly.Parse((string)d["horaApertura"]!) || hora >= TimeOnly.Parse((string)d["horaCierre"]!))
                 return Results.BadRequest(new { error = "El taller no atiende a esa hora." });

@@ -98,7 +98,8 @@ public class AgendaYSustitucionTests
             db.Citas.AddRange(
                 new Cita { EsSolicitudOnline = true, FechaHoraInicio = DateTime.Today.AddDays(2).AddHours(9), Descripcion = "ITV",
                            SolicitanteNombre = "Pedro Ruiz", SolicitanteTelefono = "600 111 222", SolicitanteMatricula = "5678 cdf", SolicitanteMarcaModelo = "Renault Clio" },
-                new Cita { EsSolicitudOnline = true, FechaHoraInicio = DateTime.Today.AddDays(3).AddHours(9), Descripcion = "Ruido", SolicitanteNombre = "Eva" });
+                new Cita { EsSolicitudOnline = true, FechaHoraInicio = DateTime.Today.AddDays(3).AddHours(9), Descripcion = "Ruido", SolicitanteNombre = "Eva",
+                           SolicitanteTelefono = "600111222", SolicitanteMatricula = "5678-CDF" });
             db.SaveChanges();
         }
         var vm = p.Crear<AgendaViewModel>();
@@ -111,7 +112,11 @@ public class AgendaYSustitucionTests
 
         Assert.Equal("Cita confirmada para Pedro Ruiz (dado de alta: cliente nuevo y vehículo nuevo).", vm.Mensaje);
         Assert.Equal("Eva", Assert.Single(vm.SolicitudesPendientes).SolicitanteNombre);
+        // Mismo teléfono y la matrícula escrita con guion: el mismo cliente y el mismo coche.
+        vm.CitaSeleccionada = vm.SolicitudesPendientes[0];
+        await vm.ConfirmarSolicitudCommand.ExecuteAsync(null);
         using var comprobar = p.Db();
+        Assert.Single(comprobar.Vehiculos);
         var cita = comprobar.Citas.Single(c => c.Descripcion == "ITV");
         var vehiculo = comprobar.Vehiculos.Single(v => v.Id == cita.VehiculoId);
         Assert.Equal((EstadoCita.Confirmada, "5678CDF", "Renault", "Clio"), (cita.Estado, vehiculo.Matricula, vehiculo.Marca, vehiculo.Modelo));

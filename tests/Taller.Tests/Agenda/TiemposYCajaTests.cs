@@ -66,6 +66,15 @@ public class TiemposYCajaTests
         Assert.Equal((200m, 150m), (vm.TotalFacturado, vm.Margen));
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => vm.EliminarRegistroCommand.ExecuteAsync(vm.Registros.Single()));
         Assert.StartsWith("Esta OT ya está facturada", ex.Message);
+
+        // Un mecánico (su operario, fijo en la pantalla) ficha dos veces seguidas en otra OT.
+        (p.Usuario.Rol, p.Usuario.OperarioId) = (RolUsuario.Mecanico, ana.Id);
+        using (var db = p.Db()) NuevaOT(db);
+        var suya = p.Crear<RegistroTiemposViewModel>();
+        await suya.Cargando;
+        suya.OrdenSeleccionada = suya.OrdenesDisponibles.Single(o => o.Id != orden.Id);
+        for (int i = 0; i < 2; i++) { suya.HorasManualFormulario = 1m; await suya.RegistrarTiempoCommand.ExecuteAsync(null); }
+        Assert.Equal("Registro de tiempo guardado correctamente.", suya.Mensaje);
     }
 
     [Fact]

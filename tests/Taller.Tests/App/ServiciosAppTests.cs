@@ -59,6 +59,7 @@ public class ServiciosAppTests
             Assert.Contains(porMatricula, r => r.Seccion == "Clientes" && r.Tipo == "Vehículo");
             Assert.Contains(porMatricula, r => r.Seccion == "OT" && r.Tipo == "OT");
             Assert.DoesNotContain(porMatricula, r => r.EsAvisoDeCorte);
+            Assert.Equal(["Vehículo", "OT"], (await busqueda.BuscarAsync("1234-bcd")).Select(r => r.Tipo));   // como se imprime
 
             var muchos = await busqueda.BuscarAsync("Ana");
             Assert.Equal(8, muchos.Count(r => r.Tipo == "Cliente"));

@@ -39,6 +39,9 @@ public class PanelYEntradaRapidaTests
                 new Factura { Numero = "F-1", Cliente = ana, Total = 121m, Subtotal = 100m, Estado = EstadoFactura.Emitida, FechaVencimiento = hoy.AddDays(-1) },
                 new Factura { Numero = "F-2", Cliente = ana, Total = 242m, Subtotal = 200m, Estado = EstadoFactura.Emitida, ImportePagado = 42m, FechaVencimiento = hoy.AddDays(20) },
                 new Factura { Numero = "F-3", Cliente = ana, Total = 60.5m, Subtotal = 50m, Estado = EstadoFactura.Pagada });
+            // Facturada y luego entregada: no cuenta como «sin facturar».
+            db.FacturasOrdenesTrabajo.Add(new FacturaOrdenTrabajo { Factura = db.Facturas.Local.Single(f => f.Numero == "F-3"),
+                OrdenTrabajo = new OrdenTrabajo { Vehiculo = itvPasada, Descripcion = "E", Estado = EstadoOT.Entregado, FechaCreacion = hoy.AddMonths(-2) } });
             db.RegistrosMantenimiento.Add(new RegistroMantenimiento { Vehiculo = itvPasada, ProximaRevisionKm = 100000 });
             db.Presupuestos.AddRange(
                 new Presupuesto { Numero = "P-1", Cliente = ana, Estado = EstadoPresupuesto.Aceptado },

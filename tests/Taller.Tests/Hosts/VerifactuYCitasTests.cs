@@ -73,17 +73,17 @@ public class VerifactuYCitasTests
         using var sp = host.Servicios(bd, c => { c.NombreTaller = "Talleres Prueba"; c.CitasOnlineActivas = true; });
         var citas = sp.GetRequiredService<CitasPublicasHttpService>();
         const string clave = "CLAVE-DE-PRUEBA";
-        var portal = await citas.PublicarDisponibilidadAsync(clave, "Talleres Prueba", "09:00", "18:00", 60, "1,2,3,4,5,6,7", 30);
+        var portal = await citas.PublicarDisponibilidadAsync(clave, "Talleres Prueba", "09:00", "18:00", 60, "0,1,2,3,4,5,6", 30);
         Assert.NotNull(portal);
-        var manana = DateTime.Today.AddDays(1);
+        var domingo = DateTime.Today.AddDays(7 - (int)DateTime.Today.DayOfWeek);   // el día 0, como lo publica el programa
 
         // El público pide cita en el portal. Fallo sin importancia: una a las 20:00, con el taller cerrado.
-        var cerrada = await host.Http.PostAsJsonAsync($"{portal}/solicitudes", new { nombre = "Luis", telefono = "600111222", fechaHoraLocal = $"{manana:yyyy-MM-dd}T20:00" });
+        var cerrada = await host.Http.PostAsJsonAsync($"{portal}/solicitudes", new { nombre = "Luis", telefono = "600111222", fechaHoraLocal = $"{domingo:yyyy-MM-dd}T20:00" });
         Assert.Equal(System.Net.HttpStatusCode.BadRequest, cerrada.StatusCode);
         var pedida = await host.Http.PostAsJsonAsync($"{portal}/solicitudes", new
         {
             nombre = "Ana Pérez", telefono = "612345678", email = "ana@example.com", matricula = "1234BCD",
-            marcaModelo = "Seat Ibiza", motivo = "Ruido al frenar", fechaHoraLocal = $"{manana:yyyy-MM-dd}T10:30",
+            marcaModelo = "Seat Ibiza", motivo = "Ruido al frenar", fechaHoraLocal = $"{domingo:yyyy-MM-dd}T10:30",
         });
         Assert.True(pedida.IsSuccessStatusCode);
 
@@ -100,7 +100,7 @@ public class VerifactuYCitasTests
 
         using var db = bd.Crear();
         var cita = Assert.Single(await db.Citas.ToListAsync());
-        Assert.Equal(manana.AddHours(10.5), cita.FechaHoraInicio);
+        Assert.Equal(domingo.AddHours(10.5), cita.FechaHoraInicio);
         Assert.True(cita.EsSolicitudOnline);
         Assert.Equal("Ana Pérez", cita.SolicitanteNombre);
         Assert.Equal("1234BCD", cita.SolicitanteMatricula);

@@ -329,6 +329,7 @@ public class InformesTests
             var filtro = new Articulo { Referencia = "FIL-01", Descripcion = "Filtro" };
             db.FacturasProveedor.Add(new FacturaProveedor { Proveedor = recambios, NumeroProveedor = "R-7",
                 FechaVencimiento = DateTime.Today.AddDays(5), BaseImponible = 100m, CuotaIVA = 21m, Total = 121m });
+            db.FacturasProveedor.Add(new FacturaProveedor { Proveedor = recambios, NumeroProveedor = "R-6", Total = 110m, Pagada = true });   // ya pagada: no cuenta
             db.PedidosProveedor.AddRange(
                 new PedidoProveedor { Proveedor = recambios, Numero = "PED-1", Estado = EstadoPedidoProveedor.ParcialmenteRecibido,
                     Lineas = { new LineaPedidoProveedor { Articulo = filtro, CantidadPedida = 10, CantidadRecibida = 4, PrecioUnitario = 5m } } },

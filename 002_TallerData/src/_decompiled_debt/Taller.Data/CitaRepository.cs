@@ -146,7 +146,7 @@ public class CitaRepository
             }
             Vehiculo vehiculo = null;
             string vehiculoDeOtroCliente = null;
-            string matricula = cita.SolicitanteMatricula?.Trim().ToUpperInvariant().Replace(" ", "");
+            string matricula = Matriculas.Normalizar(cita.SolicitanteMatricula ?? "");
             bool vehiculoCreado = false;
             if (!string.IsNullOrWhiteSpace(matricula))
             {

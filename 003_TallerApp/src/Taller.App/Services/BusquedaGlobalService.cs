@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Taller.Data;
+using Taller.Domain;
 
 namespace Taller.App.Services;
 
@@ -35,6 +36,8 @@ public class BusquedaGlobalService
         if (texto.Length == 0) return resultados;
 
         var patron = BusquedaLike.Contiene(texto);
+        // Las matrículas se guardan normalizadas: «4821 KTV» o «4821-KTV» las encuentran también.
+        var patronMatricula = BusquedaLike.Contiene(Matriculas.Normalizar(texto));
         const string esc = BusquedaLike.Escape;
         int? numero = int.TryParse(texto, out var n) ? n : null;
         bool cortado = false;
@@ -59,7 +62,7 @@ public class BusquedaGlobalService
             });
 
         Anadir(await _db.Vehiculos.AsNoTracking()
-                .Where(v => EF.Functions.Like(v.Matricula, patron, esc)
+                .Where(v => EF.Functions.Like(v.Matricula, patron, esc) || EF.Functions.Like(v.Matricula, patronMatricula, esc)
                          || EF.Functions.Like(v.Marca, patron, esc)
                          || EF.Functions.Like(v.Modelo, patron, esc)
                          || (v.Bastidor != null && EF.Functions.Like(v.Bastidor, patron, esc)))
@@ -75,7 +78,7 @@ public class BusquedaGlobalService
         Anadir(await _db.OrdenesTrabajo.AsNoTracking()
                 .Where(o => o.Id == numero
                          || EF.Functions.Like(o.Descripcion, patron, esc)
-                         || (o.Vehiculo != null && EF.Functions.Like(o.Vehiculo.Matricula, patron, esc))
+                         || (o.Vehiculo != null && (EF.Functions.Like(o.Vehiculo.Matricula, patron, esc) || EF.Functions.Like(o.Vehiculo.Matricula, patronMatricula, esc)))
                          || (o.Vehiculo != null && o.Vehiculo.Cliente != null && EF.Functions.Like(o.Vehiculo.Cliente.Nombre, patron, esc)))
                 .OrderByDescending(o => o.FechaCreacion)
                 .Select(o => new { o.Id, o.Descripcion, Matricula = o.Vehiculo != null ? o.Vehiculo.Matricula : null })
@@ -101,7 +104,7 @@ public class BusquedaGlobalService
         Anadir(await _db.Presupuestos.AsNoTracking()
                 .Where(p => EF.Functions.Like(p.Numero, patron, esc)
                          || (p.Cliente != null && EF.Functions.Like(p.Cliente.Nombre, patron, esc))
-                         || (p.Vehiculo != null && EF.Functions.Like(p.Vehiculo.Matricula, patron, esc)))
+                         || (p.Vehiculo != null && (EF.Functions.Like(p.Vehiculo.Matricula, patron, esc) || EF.Functions.Like(p.Vehiculo.Matricula, patronMatricula, esc))))
                 .OrderByDescending(p => p.FechaEmision)
                 .Select(p => new { p.Id, p.Numero, Cliente = p.Cliente != null ? p.Cliente.Nombre : null, p.Total })
                 .Take(PorSeccion + 1).ToListAsync(),

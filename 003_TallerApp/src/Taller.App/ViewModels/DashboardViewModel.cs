@@ -334,7 +334,8 @@ public partial class DashboardViewModel : ObservableObject
         OtsPendientes = await _db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Pendiente);
         OtsEnCurso = await _db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.EnCurso);
         OtsFinalizadasSinFacturar = await _db.OrdenesTrabajo
-            .CountAsync(o => o.Estado == EstadoOT.Finalizado || o.Estado == EstadoOT.Entregado);
+            .CountAsync(o => o.Estado == EstadoOT.Finalizado || (o.Estado == EstadoOT.Entregado
+                && !_db.FacturasOrdenesTrabajo.Any(f => f.OrdenTrabajoId == o.Id && f.Viva)));
 
         // Ventana: de hoy a los próximos 7 días (las entregas de hoy incluidas).
         var hoy = DateTime.Today;

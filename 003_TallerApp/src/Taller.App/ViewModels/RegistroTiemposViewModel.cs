@@ -203,7 +203,8 @@ public partial class RegistroTiemposViewModel : ObservableObject
 
     private void LimpiarFormulario()
     {
-        OperarioFormulario = null;
+        // Quien no puede elegir otro operario conserva el suyo para el siguiente registro.
+        if (PuedeTocarLasDeTodos) OperarioFormulario = null;
         FechaFormulario = DateTime.Today;
         HoraInicioFormulario = "";
         HoraFinFormulario = "";

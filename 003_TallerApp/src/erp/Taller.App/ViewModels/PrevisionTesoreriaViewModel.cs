@@ -146,7 +146,7 @@ namespace Taller.App.ViewModels
             // Facturas recibidas del proveedor, por su total.
             if (_facturaProveedorRepo is not null)
             {
-                var facturasProveedor = await _facturaProveedorRepo.ListarAsync();
+                var facturasProveedor = await _facturaProveedorRepo.ListarAsync(soloPendientes: true);
                 foreach (var f in facturasProveedor.OrderBy(f => f.FechaVencimiento ?? DateTime.MaxValue))
                 {
                     Pagos.Add(new FilaPago
