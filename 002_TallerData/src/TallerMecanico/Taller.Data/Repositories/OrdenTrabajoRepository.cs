@@ -98,12 +98,7 @@ public class OrdenTrabajoRepository
     public async Task<OrdenTrabajo> CrearConTransaccionAsync(OrdenTrabajo orden, string usuario)
     {
         await CrearAsync(orden, usuario);
-        foreach (var linea in orden.Lineas.Where(l => l.Tipo == TipoLineaOT.Material && l.ArticuloId != null))
-        {
-            await _movRepo.AplicarCambioStockAsync(linea.ArticuloId!.Value, -linea.Cantidad,
-                TipoMovimiento.SalidaOT, $"OT #{orden.Id}");
-            await _movRepo.MarcarSeriesConsumidasAsync(linea.ArticuloId.Value, linea.Cantidad, ordenTrabajoId: orden.Id);
-        }
+        foreach (var linea in orden.Lineas) await DescontarMaterialAsync(orden.Id, linea, null);
         return orden;
     }
 
@@ -362,6 +357,13 @@ public class OrdenTrabajoRepository
         _db.LineasOT.Add(linea);
         await _db.SaveChangesAsync();
 
+        await DescontarMaterialAsync(ordenTrabajoId, linea, usuarioId);
+        return true;
+    }
+
+    /// <summary>Una línea de material ligada a un artículo saca del stock lo que usa la OT.</summary>
+    private async Task DescontarMaterialAsync(int ordenTrabajoId, LineaOT linea, int? usuarioId)
+    {
         if (linea.Tipo == TipoLineaOT.Material && linea.ArticuloId is int idArticulo)
         {
             // Pasar siempre por el repositorio de stock: así, si alguna vez el stock
@@ -373,8 +375,6 @@ public class OrdenTrabajoRepository
             // consumidas tantas series como unidades consume este uso.
             await _movRepo.MarcarSeriesConsumidasAsync(idArticulo, linea.Cantidad, ordenTrabajoId: ordenTrabajoId);
         }
-
-        return true;
     }
 
     /// <summary>¿La OT tiene alguna factura no anulada ligada? Una OT cuya factura está anulada no cuenta.</summary>
