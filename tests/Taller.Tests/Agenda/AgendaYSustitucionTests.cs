@@ -209,14 +209,18 @@ public class AgendaYSustitucionTests
     }
 
     /// <summary>RegistrarPrestamoCommand lleva un MessageBox (seguro caducado) que no carga fuera de Windows:
-    /// se sigue desde el repositorio al que llama, con el préstamo que arma con el formulario.</summary>
-    private static Task<ResultadoPrestamo> Prestar(ProgramaDePrueba p, VehiculosSustitutoViewModel vm) =>
-        p.Crear<VehiculoSustitutoRepository>().PrestarAsync(new PrestamoVehiculo
+    /// se sigue desde el repositorio al que llama, con el préstamo que arma con el formulario. Como el comando,
+    /// va por la cola: tras la carga de las OT del cliente elegido, que usa el mismo contexto.</summary>
+    private static async Task<ResultadoPrestamo> Prestar(ProgramaDePrueba p, VehiculosSustitutoViewModel vm)
+    {
+        await Turno();
+        return await p.Crear<VehiculoSustitutoRepository>().PrestarAsync(new PrestamoVehiculo
         {
             VehiculoSustitutoId = vm.VehiculoPrestar!.Id, ClienteId = vm.ClientePrestar!.Id, FechaSalida = vm.FechaSalidaForm,
             FechaRetornoPrevista = vm.FechaRetornoPrevistaForm, KmSalida = vm.KmSalidaForm, PrestadoPor = p.Usuario.NombreUsuario,
             EstadoSalida = vm.EstadoSalidaForm, OrdenTrabajoId = vm.OrdenPrestamoForm?.Id
         });
+    }
 
     [Fact]
     public async Task Prestar_y_devolver_un_coche_de_sustitucion()

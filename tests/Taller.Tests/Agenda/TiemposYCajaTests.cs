@@ -73,6 +73,7 @@ public class TiemposYCajaTests
         var suya = p.Crear<RegistroTiemposViewModel>();
         await suya.Cargando;
         suya.OrdenSeleccionada = suya.OrdenesDisponibles.Single(o => o.Id != orden.Id);
+        await Turno();
         for (int i = 0; i < 2; i++) { suya.HorasManualFormulario = 1m; await suya.RegistrarTiempoCommand.ExecuteAsync(null); }
         Assert.Equal("Registro de tiempo guardado correctamente.", suya.Mensaje);
     }

@@ -85,6 +85,7 @@ public class OTEstadosDocumentosTests
         Assert.True(await repo.AceptarOrdenAsync(ot.Id, "usuario"));
         await vm.BuscarCommand.ExecuteAsync(null);
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single();
+        await Semilla.Cola();
         Assert.False(vm.PuedeAceptar);
         Assert.Equal("usuario", vm.OrdenSeleccionada.AprobadaPor);
         Assert.Equal("usuario (visto bueno del trabajo)", vm.HistorialEstados.Last().Usuario);
@@ -110,8 +111,10 @@ public class OTEstadosDocumentosTests
         Assert.All(rutas, r => Assert.Equal([1, 2, 3], File.ReadAllBytes(r)));
 
         foreach (var imagen in vm.Imagenes.ToList())
+        {
             await vm.EliminarImagenCommand.ExecuteAsync(imagen);
-        await Semilla.Cola();
+            await Semilla.Cola();   // la carga que encola al volver a elegir la OT
+        }
         Assert.Empty(vm.Imagenes);
         Assert.All(rutas, r => Assert.False(File.Exists(r)));
     }

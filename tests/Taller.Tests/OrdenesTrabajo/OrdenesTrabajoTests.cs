@@ -92,7 +92,9 @@ public class OrdenesTrabajoTests
         Assert.Equal("Frenos", Assert.Single(vm.OrdenesTrabajo).Descripcion);
         vm.SoloMisOrdenes = false;
         await Semilla.Cola();
-        vm.Busqueda = "5678";
+        vm.Busqueda = "5678";   // busca sola tras 300 ms, por la cola: se espera antes de pulsar Buscar
+        Assert.True(await Hosts.Anfitrion.EsperarAsync(() => Task.FromResult(vm.OrdenesTrabajo.Count == 1)));
+        await Semilla.Cola();
         await vm.BuscarCommand.ExecuteAsync(null);
         Assert.Equal("Aceite", Assert.Single(vm.OrdenesTrabajo).Descripcion);
     }
@@ -137,6 +139,7 @@ public class OrdenesTrabajoTests
         vm.DescripcionFormulario = "Embrague y volante motor";
         await Semilla.Cola();
         await vm.GuardarOrdenCommand.ExecuteAsync(null);
+        await Semilla.Cola();
         Assert.Equal("Orden de trabajo actualizada correctamente.", vm.Mensaje);
         using (var db = p.Db())
         {
@@ -228,6 +231,7 @@ public class OrdenesTrabajoTests
         Assert.Equal("Bomba de agua Seat", vm.OrdenSeleccionada.NotaEsperaPieza);
 
         await vm.ToggleEsperandoPiezaCommand.ExecuteAsync(null);
+        await Semilla.Cola();
         Assert.Equal("OT reanudada: ya no está esperando pieza.", vm.Mensaje);
         Assert.False(vm.OrdenSeleccionada!.EsperandoPieza);
         using var db = p.Db();
