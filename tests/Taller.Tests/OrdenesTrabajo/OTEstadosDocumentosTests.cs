@@ -12,6 +12,7 @@ namespace Taller.Tests.OrdenesTrabajo;
 /// o el PDF con el shell de Windows: se prueban desde la llamada de debajo, con los mismos argumentos.
 /// Los repositorios comparten un contexto, como en la pantalla del programa.
 /// </summary>
+[Collection("Carpeta de datos")]
 public class OTEstadosDocumentosTests
 {
     private static (OrdenTrabajoRepository Ots, FacturaRepository Facturas) Repos(TallerDbContext db)

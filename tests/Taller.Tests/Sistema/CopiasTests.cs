@@ -9,7 +9,9 @@ namespace Taller.Tests.Sistema;
 /// <summary>
 /// Las copias trabajan sobre la base de la carpeta de datos del programa (en .ci/run, un XDG_CONFIG_HOME propio
 /// de la ejecución). Van juntas en una clase para no pisarse entre ellas, y dejan la carpeta como la encontraron.
+/// Restaurar devuelve a la carpeta las fotos de OT de la copia: no corren a la vez que las de OT, que las borran (J36).
 /// </summary>
+[Collection("Carpeta de datos")]
 public class CopiasTests : IDisposable
 {
     private static readonly string Base = TallerDbContext.DefaultDbPath();
