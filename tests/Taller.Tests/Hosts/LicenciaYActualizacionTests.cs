@@ -32,6 +32,13 @@ public class LicenciaYActualizacionTests
     [Fact]
     public async Task J11_comprueba_la_version_mas_nueva_y_la_descarga_comprobando_su_hash()
     {
+        // El almacén raíz del usuario (en su carpeta personal) es el mismo para dos ejecuciones de la suite a la vez:
+        // si la otra añade o quita su certificado mientras tanto, la conexión TLS de esta falla. Se usa por turnos.
+        FileStream? turno = null;
+        while (turno is null)
+            try { turno = new FileStream(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ordenmotor-pruebas-raiz.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) { await Task.Delay(100); }
+        using var _ = turno;
         using var cert = Anfitrion.CertificadoLocal();
         using var raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         raiz.Open(OpenFlags.ReadWrite);
