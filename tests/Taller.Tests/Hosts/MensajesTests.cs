@@ -10,6 +10,7 @@ using Taller.Domain;
 namespace Taller.Tests.Hosts;
 
 /// <summary>Avisos al cliente y al jefe: WhatsApp (sustituto de Twilio), correo (sumidero SMTP), relay de PDF y portal de seguimiento.</summary>
+[Collection("Facturas en PDF")]
 public class MensajesTests
 {
     private const string Sid = "AC0123456789abcdef0123456789abcdef", Token = "secreto-twilio";

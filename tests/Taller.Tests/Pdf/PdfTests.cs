@@ -4,6 +4,9 @@ using UglyToad.PdfPig;
 
 namespace Taller.Tests.Pdf;
 
+// La factura de la prueba y las de MensajesTests son la primera de su base: su PDF tiene el mismo nombre
+// en la carpeta de facturas. No corren a la vez.
+[Collection("Facturas en PDF")]
 public class PdfTests
 {
     private static string TextoDe(PdfDocument pdf, int pagina) =>
