@@ -88,6 +88,9 @@ public sealed class ProgramaDePrueba : IDisposable
         return puerto;
     }
 
+    /// <summary>Espera a que terminen las cargas que las pantallas dejaron en la cola (CargaDatos va por turnos).</summary>
+    public static Task Cola() => CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });
+
     /// <summary>Un contexto aparte para preparar o comprobar datos.</summary>
     public TallerDbContext Db() => _base.Crear();
 

@@ -1,4 +1,3 @@
-using Taller.App.Services;
 using Taller.App.ViewModels;
 using Taller.Data;
 using Taller.Domain;
@@ -8,9 +7,6 @@ namespace Taller.Tests.Agenda;
 /// <summary>Agenda (J73–J76) y coches de sustitución (J77–J78), por sus pantallas como las crea MainWindow.</summary>
 public class AgendaYSustitucionTests
 {
-    /// <summary>Espera a que terminen las cargas que la pantalla dejó en la cola.</summary>
-    internal static Task Turno() => CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });
-
     private static (Cliente Cliente, Vehiculo Vehiculo, Operario Ana, Operario Luis) Sembrar(ProgramaDePrueba p)
     {
         using var db = p.Db();
@@ -40,7 +36,7 @@ public class AgendaYSustitucionTests
         using var p = new ProgramaDePrueba();
         var (_, _, ana, luis) = Sembrar(p);
         var vm = p.Crear<AgendaViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
         var lunes = vm.SemanaActual;
 
         await NuevaCita(vm, lunes, "09:00", ana.Id, "Revisión");
@@ -72,7 +68,7 @@ public class AgendaYSustitucionTests
         using var p = new ProgramaDePrueba();
         var (_, _, ana, luis) = Sembrar(p);
         var vm = p.Crear<AgendaViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
         var martes = vm.SemanaActual.AddDays(1);
         using (var db = p.Db())
         {
@@ -103,7 +99,7 @@ public class AgendaYSustitucionTests
             db.SaveChanges();
         }
         var vm = p.Crear<AgendaViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
         Assert.Equal(2, vm.SolicitudesPendientes.Count);
 
         vm.CitaSeleccionada = vm.SolicitudesPendientes.Single(c => c.SolicitanteNombre == "Pedro Ruiz");
@@ -129,7 +125,7 @@ public class AgendaYSustitucionTests
         using var p = new ProgramaDePrueba();
         var (_, _, ana, _) = Sembrar(p);
         var vm = p.Crear<AgendaViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
         await NuevaCita(vm, vm.SemanaActual, "12:00", ana.Id, "Embrague");
 
         vm.CitaSeleccionada = vm.CitasSemana.Single();
@@ -153,7 +149,7 @@ public class AgendaYSustitucionTests
         using var p = new ProgramaDePrueba();
         var (_, _, ana, luis) = Sembrar(p);
         var vm = p.Crear<AgendaViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
         await NuevaCita(vm, vm.SemanaActual, "09:00", ana.Id, "Aceite");
         await NuevaCita(vm, vm.SemanaActual, "09:00", luis.Id, "Luces");
 
@@ -170,7 +166,7 @@ public class AgendaYSustitucionTests
     {
         using var p = new ProgramaDePrueba();
         var vm = p.Crear<VehiculosSustitutoViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
 
         foreach (var (matricula, marca) in new[] { ("1111 bbb", "Fiat"), ("2222-CCC", "Opel") })
         {
@@ -213,7 +209,7 @@ public class AgendaYSustitucionTests
     /// va por la cola: tras la carga de las OT del cliente elegido, que usa el mismo contexto.</summary>
     private static async Task<ResultadoPrestamo> Prestar(ProgramaDePrueba p, VehiculosSustitutoViewModel vm)
     {
-        await Turno();
+        await ProgramaDePrueba.Cola();
         return await p.Crear<VehiculoSustitutoRepository>().PrestarAsync(new PrestamoVehiculo
         {
             VehiculoSustitutoId = vm.VehiculoPrestar!.Id, ClienteId = vm.ClientePrestar!.Id, FechaSalida = vm.FechaSalidaForm,
@@ -227,11 +223,11 @@ public class AgendaYSustitucionTests
     {
         using var p = new ProgramaDePrueba();
         var vm = ConParque(p);
-        await Turno();
+        await ProgramaDePrueba.Cola();
 
         vm.VehiculoPrestar = vm.VehiculosDisponibles.Single(v => v.Matricula == "1111BBB");
         vm.ClientePrestar = vm.Clientes.Single(c => c.Nombre == "Marta Gil");
-        await Turno();
+        await ProgramaDePrueba.Cola();
         vm.OrdenPrestamoForm = Assert.Single(vm.OrdenesDelCliente);
         (vm.KmSalidaForm, vm.EstadoSalidaForm) = (1000, "Sin golpes");
         Assert.Equal(ResultadoPrestamo.Registrado, await Prestar(p, vm));
@@ -264,7 +260,7 @@ public class AgendaYSustitucionTests
     {
         using var p = new ProgramaDePrueba();
         var vm = ConParque(p);
-        await Turno();
+        await ProgramaDePrueba.Cola();
         vm.VehiculoPrestar = vm.VehiculosDisponibles.Single(v => v.Matricula == "2222CCC");
         vm.ClientePrestar = vm.Clientes.Single(c => c.Nombre == "Marta Gil");
         Assert.Equal(ResultadoPrestamo.Registrado, await Prestar(p, vm));

@@ -1,7 +1,6 @@
 using Taller.App.ViewModels;
 using Taller.Data;
 using Taller.Domain;
-using static Taller.Tests.Agenda.AgendaYSustitucionTests;
 
 namespace Taller.Tests.Agenda;
 
@@ -34,7 +33,7 @@ public class TiemposYCajaTests
         var vm = p.Crear<RegistroTiemposViewModel>();
         await vm.Cargando;
         vm.OrdenSeleccionada = vm.OrdenesDisponibles.Single();
-        await Turno();
+        await ProgramaDePrueba.Cola();
 
         vm.OperarioFormulario = vm.OperariosDisponibles.Single(o => o.Nombre == "Ana");
         (vm.HoraInicioFormulario, vm.HoraFinFormulario) = ("08:00", "10.30");
@@ -62,7 +61,7 @@ public class TiemposYCajaTests
         }
         vm.OrdenSeleccionada = null;
         vm.OrdenSeleccionada = orden;
-        await Turno();
+        await ProgramaDePrueba.Cola();
         Assert.Equal((200m, 150m), (vm.TotalFacturado, vm.Margen));
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => vm.EliminarRegistroCommand.ExecuteAsync(vm.Registros.Single()));
         Assert.StartsWith("Esta OT ya está facturada", ex.Message);
@@ -73,7 +72,7 @@ public class TiemposYCajaTests
         var suya = p.Crear<RegistroTiemposViewModel>();
         await suya.Cargando;
         suya.OrdenSeleccionada = suya.OrdenesDisponibles.Single(o => o.Id != orden.Id);
-        await Turno();
+        await ProgramaDePrueba.Cola();
         for (int i = 0; i < 2; i++) { suya.HorasManualFormulario = 1m; await suya.RegistrarTiempoCommand.ExecuteAsync(null); }
         Assert.Equal("Registro de tiempo guardado correctamente.", suya.Mensaje);
     }
@@ -95,7 +94,7 @@ public class TiemposYCajaTests
             db.SaveChanges();
         }
         var vm = p.Crear<PlanningSemanalViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
 
         Assert.Equal(["Ana", "Luis"], vm.Filas.Select(f => f.NombreConEstado));
         Assert.Equal(["7.5", "—", "—"], vm.Filas[0].Dias[..3].Select(d => d.Texto));
@@ -128,9 +127,9 @@ public class TiemposYCajaTests
     {
         Operarios(p);
         var vm = p.Crear<AusenciasViewModel>();
-        await Turno();
+        await ProgramaDePrueba.Cola();
         vm.OperarioSeleccionado = vm.Operarios.Single(o => o.Nombre == "Ana");
-        await Turno();
+        await ProgramaDePrueba.Cola();
         return vm;
     }
 

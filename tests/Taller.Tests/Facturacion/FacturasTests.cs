@@ -22,7 +22,7 @@ public class FacturasTests
     private static async Task<FacturasViewModel> FacturasAsync(ProgramaDePrueba p, TallerDbContext db)
     {
         var vm = Pantalla.Crear<FacturasViewModel>(p, db);
-        await CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });
+        await ProgramaDePrueba.Cola();
         return vm;
     }
 

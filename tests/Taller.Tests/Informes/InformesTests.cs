@@ -16,11 +16,9 @@ public class InformesTests
     private static async Task<T> Abrir<T>(ProgramaDePrueba p) where T : notnull
     {
         var vm = p.Crear<T>();
-        await Esperar();
+        await ProgramaDePrueba.Cola();
         return vm;
     }
-
-    private static Task Esperar() => CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });
 
     private static async Task<Cliente> NuevoCliente(ProgramaDePrueba p, string nombre, string? nif = null,
         string? iban = null, string? mandato = null)
@@ -147,7 +145,7 @@ public class InformesTests
         Assert.Equal((acabada.Id, "2222CCC", "Ana Pérez", "Finalizado"), (fila.Id, fila.Matricula, fila.Cliente, fila.EstadoDescripcion));
 
         vm.LimpiarFiltrosCommand.Execute(null);
-        await Esperar();
+        await ProgramaDePrueba.Cola();
         Assert.Null(vm.Error);
         Assert.Equal([pendiente.Id, acabada.Id, antigua.Id], vm.Filas.Select(f => f.Id).Order());
     }

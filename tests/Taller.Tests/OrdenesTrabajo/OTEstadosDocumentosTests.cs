@@ -86,7 +86,7 @@ public class OTEstadosDocumentosTests
         Assert.True(await repo.AceptarOrdenAsync(ot.Id, "usuario"));
         await vm.BuscarCommand.ExecuteAsync(null);
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single();
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.False(vm.PuedeAceptar);
         Assert.Equal("usuario", vm.OrdenSeleccionada.AprobadaPor);
         Assert.Equal("usuario (visto bueno del trabajo)", vm.HistorialEstados.Last().Usuario);
@@ -114,7 +114,7 @@ public class OTEstadosDocumentosTests
         foreach (var imagen in vm.Imagenes.ToList())
         {
             await vm.EliminarImagenCommand.ExecuteAsync(imagen);
-            await Semilla.Cola();   // la carga que encola al volver a elegir la OT
+            await ProgramaDePrueba.Cola();   // la carga que encola al volver a elegir la OT
         }
         Assert.Empty(vm.Imagenes);
         Assert.All(rutas, r => Assert.False(File.Exists(r)));

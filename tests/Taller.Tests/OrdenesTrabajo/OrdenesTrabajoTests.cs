@@ -49,12 +49,9 @@ internal sealed record Semilla(Vehiculo Seat, Vehiculo Ford, Operario Luis, Oper
         var vm = p.Crear<OrdenesTrabajoViewModel>();
         await vm.Cargando;
         if (otId is int id) vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single(o => o.Id == id);
-        await Cola();
+        await ProgramaDePrueba.Cola();
         return vm;
     }
-
-    /// <summary>Espera a que terminen las cargas que la pantalla ha puesto en cola.</summary>
-    public static Task Cola() => CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });
 }
 
 public class OrdenesTrabajoTests
@@ -84,17 +81,17 @@ public class OrdenesTrabajoTests
         Assert.Equal(2, vm.OperariosSeleccionables.Count);
 
         vm.FiltroEstadoSeleccionado = "EnCurso";
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Frenos", Assert.Single(vm.OrdenesTrabajo).Descripcion);
         vm.FiltroEstadoSeleccionado = "Todos";
         vm.SoloMisOrdenes = true;
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Frenos", Assert.Single(vm.OrdenesTrabajo).Descripcion);
         vm.SoloMisOrdenes = false;
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         vm.Busqueda = "5678";   // busca sola tras 300 ms, por la cola: se espera antes de pulsar Buscar
         Assert.True(await Hosts.Anfitrion.EsperarAsync(() => Task.FromResult(vm.OrdenesTrabajo.Count == 1)));
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         await vm.BuscarCommand.ExecuteAsync(null);
         Assert.Equal("Aceite", Assert.Single(vm.OrdenesTrabajo).Descripcion);
     }
@@ -122,7 +119,7 @@ public class OrdenesTrabajoTests
             op.Seleccionado = true;
         }
         await vm.GuardarOrdenCommand.ExecuteAsync(null);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Orden de trabajo creada correctamente.", vm.Mensaje);
         using (var db = p.Db())
         {
@@ -137,9 +134,9 @@ public class OrdenesTrabajoTests
         Assert.All(vm.OperariosSeleccionables, o => Assert.True(o.Seleccionado));
         vm.OperariosSeleccionables.Single(o => o.Operario.Id == t.Marta.Id).Seleccionado = false;
         vm.DescripcionFormulario = "Embrague y volante motor";
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         await vm.GuardarOrdenCommand.ExecuteAsync(null);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Orden de trabajo actualizada correctamente.", vm.Mensaje);
         using (var db = p.Db())
         {
@@ -169,7 +166,7 @@ public class OrdenesTrabajoTests
         vm.LineaDescripcion = "Cambio de filtro";
         vm.LineaCantidad = 0.5m;
         await vm.AgregarLineaOTCommand.ExecuteAsync(null);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Línea añadida.", vm.Mensaje);
         Assert.Equal(["Filtro de aceite", "Cambio de filtro"], vm.LineasOT.Select(l => l.Descripcion));
         Assert.Equal(2 * 12m + 0.5m * 45m, vm.TotalLineas);
@@ -180,7 +177,7 @@ public class OrdenesTrabajoTests
         }
 
         await vm.EliminarLineaOTCommand.ExecuteAsync(vm.LineasOT.Single(l => l.Tipo == TipoLineaOT.Material));
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Cambio de filtro", Assert.Single(vm.LineasOT).Descripcion);
         using (var db = p.Db())
         {
@@ -206,9 +203,9 @@ public class OrdenesTrabajoTests
         Assert.Equal(["Aceite 5W30", "Revisión 30.000 km"], plantilla.Lineas.Select(l => l.Descripcion));
 
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single(o => o.Id == destino.Id);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         await vm.CargarDesdeePlantillaOTCommand.ExecuteAsync(plantilla);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Plantilla 'Revisión 30.000' cargada (2 líneas).", vm.Mensaje);
         Assert.Equal([(TipoLineaOT.Material, 36m), (TipoLineaOT.ManoDeObra, 60m)], vm.LineasOT.Select(l => (l.Tipo, l.Subtotal)));
 
@@ -231,7 +228,7 @@ public class OrdenesTrabajoTests
         Assert.Equal("Bomba de agua Seat", vm.OrdenSeleccionada.NotaEsperaPieza);
 
         await vm.ToggleEsperandoPiezaCommand.ExecuteAsync(null);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("OT reanudada: ya no está esperando pieza.", vm.Mensaje);
         Assert.False(vm.OrdenSeleccionada!.EsperandoPieza);
         using var db = p.Db();
@@ -271,7 +268,7 @@ public class OrdenesTrabajoTests
         Assert.Equal("El cliente no tiene email registrado.", vm.Mensaje);
 
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single(o => o.Id == conEmail.Id);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         await vm.NotificarVehiculoListoCommand.ExecuteAsync(null);
         Assert.StartsWith("No se pudo enviar el email:", vm.Mensaje); // el servidor SMTP no contesta
         vm.Mensaje = "";
@@ -292,20 +289,20 @@ public class OrdenesTrabajoTests
         Assert.False(vm.FicharSalidaCommand.CanExecute(null));
 
         await vm.FicharEntradaCommand.ExecuteAsync(null);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.StartsWith("▶ Fichaje iniciado a las", vm.Mensaje);
         Assert.True(vm.FichajeEnCurso);
         Assert.True(vm.FicharSalidaCommand.CanExecute(null));
 
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single(o => o.Id == aceite.Id);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         await vm.FicharEntradaCommand.ExecuteAsync(null);
         Assert.Equal($"⚠ Ya tienes un fichaje abierto en la OT #{frenos.Id}. Ciérralo (⏹ Terminar) antes de empezar otro.", vm.Mensaje);
 
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single(o => o.Id == frenos.Id);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         await vm.FicharSalidaCommand.ExecuteAsync(null);
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("⏹ Fichaje cerrado. Se han registrado tus horas.", vm.Mensaje);
         Assert.False(vm.FichajeEnCurso);
         var registro = Assert.Single(vm.RegistrosTiempoOT);
@@ -335,7 +332,7 @@ public class OrdenesTrabajoTests
         await vm.ConvertirAvisoEnOTCommand.ExecuteAsync(vm.Avisos.Single(a => a.VehiculoId is null));
         Assert.Equal("Este aviso no tiene un vehículo asociado; no se puede convertir en OT.", vm.Mensaje);
         await vm.ConvertirAvisoEnOTCommand.ExecuteAsync(vm.Avisos.Single(a => a.VehiculoId is not null));
-        await Semilla.Cola();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("Aviso convertido en orden de trabajo.", vm.Mensaje);
         Assert.Equal("Pide cita para ITV", Assert.Single(vm.Avisos).Descripcion);
         Assert.Equal(("Ruido en la dirección", t.Seat.Id), (vm.OrdenSeleccionada?.Descripcion, vm.VehiculoFormulario?.Id));

@@ -169,7 +169,7 @@ public class SistemaTests
         using var p = new ProgramaDePrueba(ajustes: new() { ["Aprobaciones:UrlBase"] = $"http://127.0.0.1:{ProgramaDePrueba.PuertoLibre()}" });
         var log = Path.Combine(CarpetaDatos.Raiz(), "task_errors.log");
         var vm = p.Crear<DiagnosticoSistemaViewModel>();
-        await CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });   // la comprobación que lanza al abrirse
+        await ProgramaDePrueba.Cola();   // la comprobación que lanza al abrirse
         try
         {
             File.AppendAllText(log, "fallo-de-prueba-diagnostico\n");

@@ -9,13 +9,10 @@ namespace Taller.Tests.Stock;
 /// <summary>Pestañas de Stock (artículos, historial, recuento y almacenes) como las crea StockView.</summary>
 public class ArticulosTests
 {
-    /// <summary>Espera a que terminen las cargas que la pantalla dejó en la cola al crearse.</summary>
-    internal static Task Cargas() => CargaDatos.EnColaAsync(() => Task.CompletedTask, _ => { });
-
     internal static async Task<T> Pantalla<T>(ProgramaDePrueba p) where T : notnull
     {
         var vm = p.Crear<T>();
-        await Cargas();
+        await ProgramaDePrueba.Cola();
         return vm;
     }
 
@@ -106,10 +103,10 @@ public class ArticulosTests
         Assert.Equal("Piezas compatibles con Seat Ibiza (1234BCD): 2", vm.TituloResultados);
 
         vm.CategoriaFiltro = "Frenos";
-        await Cargas();
+        await ProgramaDePrueba.Cola();
         Assert.Equal(("C-LEON", null), (Assert.Single(vm.Articulos).Referencia, vm.TituloResultados));
         vm.LimpiarFiltrosCommand.Execute(null);
-        await Cargas();
+        await ProgramaDePrueba.Cola();
         Assert.Equal(4, vm.Articulos.Count);
 
         vm.BusquedaSerie = "sn-777";

@@ -206,11 +206,11 @@ public class ComprasTests
 
         await vm.MarcarPagadaCommand.ExecuteAsync(vm.Facturas.Single(f => f.NumeroProveedor == "F-1"));
         vm.SoloPendientes = true;
-        await Cargas();
+        await ProgramaDePrueba.Cola();
         Assert.Equal("F-2", Assert.Single(vm.Facturas).NumeroProveedor);
         Assert.StartsWith("1 factura(s) · pendiente de pago: 55", vm.Mensaje);
         vm.QuitarFiltrosCommand.Execute(null);
-        await Cargas();
+        await ProgramaDePrueba.Cola();
         Assert.Equal(2, vm.Facturas.Count);
 
         var iva = await p.Crear<FacturaProveedorRepository>().IvaSoportadoAsync(DateTime.Today, DateTime.Today.AddDays(1));
