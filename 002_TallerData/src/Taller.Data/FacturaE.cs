@@ -15,7 +15,7 @@ public static class FacturaEGenerator
 
     public static string Generar(Factura factura, DatosTaller taller)
     {
-        XNamespace xe = XNamespace.Get(NS);
+        XNamespace xe = XNamespace.None;
         var desgloses = Impuestos.Desglosar(factura.Lineas, factura.PorcentajeIVA)
             .Select(d => (d.Tipo, d.BaseImponible, d.Cuota)).ToList();
 
@@ -26,8 +26,8 @@ public static class FacturaEGenerator
 
         var doc = new XDocument(
             new XDeclaration("1.0", "UTF-8", null),
-            new XElement(xe + "Facturae",
-                new XAttribute("xmlns", NS),
+            new XElement(XNamespace.Get(NS) + "Facturae",
+                new XAttribute(XNamespace.Xmlns + "fe", NS),
                 new XElement(xe + "FileHeader",
                     new XElement(xe + "SchemaVersion", SCHEMA_VERSION),
                     new XElement(xe + "Modality", "I"),

@@ -265,6 +265,7 @@ public class FacturasTests
         Assert.Contains("facturae", texto, StringComparison.OrdinalIgnoreCase);
         Assert.Contains(factura.Numero[9..], texto);
         Assert.Contains(Nif, texto);
+        Assert.NotNull(System.Xml.Linq.XDocument.Parse(texto).Root!.Element("FileHeader")); // hijos sin espacio de nombres, como pide el esquema
     }
 
     [Fact]
