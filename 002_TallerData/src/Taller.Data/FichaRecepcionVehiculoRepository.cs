@@ -105,7 +105,7 @@ namespace Taller.Data
                     var hayFirmaReal = (ficha.FirmaImagen != null && ficha.FirmaImagen.Length > 0)
                                        || !string.IsNullOrWhiteSpace(ficha.FirmaCliente);
                     existente.FechaFirma = hayFirmaReal
-                        ? (existente.FechaFirma ?? DateTime.Now) : null;
+                        ? (imagenIgual && textoIgual ? (existente.FechaFirma ?? DateTime.Now) : DateTime.Now) : null;
                 }
 
                 ficha = existente;
