@@ -27,7 +27,7 @@ public class InformesRepository
     /// <summary>
     /// Fin (exclusivo) del día <paramref name="hasta"/>.
     /// </summary>
-    private static DateTime FinDelDia(DateTime? hasta) => hasta!.Value.Date.AddDays(1);
+    private static DateTime FinDelDia(DateTime? hasta) => hasta?.Date.AddDays(1) ?? DateTime.MaxValue;
 
     public InformesRepository(TallerDbContext db)
     {
