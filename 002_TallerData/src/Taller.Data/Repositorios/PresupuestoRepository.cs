@@ -286,6 +286,7 @@ public class PresupuestoRepository
             Lineas = original.Lineas.OrderBy(l => l.Orden).Select((l, i) => new LineaPresupuesto
             {
                 Tipo = l.Tipo,
+                ArticuloId = l.ArticuloId,
                 Descripcion = l.Descripcion,
                 Cantidad = l.Cantidad,
                 PrecioUnitario = l.PrecioUnitario,
