@@ -290,6 +290,7 @@ public class InformesTests
         var texto = TextoPdf(ruta);
         Assert.Contains($"{41m:0.00} €", texto);
         Assert.Contains($"{26m:0.00} €", texto);
+        Assert.Contains($"[07/08] Régimen general — tipo 21 % {100m:0.00} €", texto);
     }
 
     [Fact]

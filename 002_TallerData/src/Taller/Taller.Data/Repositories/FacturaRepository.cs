@@ -1037,13 +1037,13 @@ public class FacturaRepository
                             col.Item().PaddingTop(4).Text("IVA DEVENGADO (ventas/servicios)").FontSize(11).Bold();
                             col.Item().PaddingBottom(4).LineHorizontal(0.5f);
                             if (b21 > 0 || c21 > 0)
-                                FilaModelo303(col, "01/02", "Régimen general — tipo 21 %", b21, c21);
+                                FilaModelo303(col, "07/08", "Régimen general — tipo 21 %", b21, c21);
                             if (b10 > 0 || c10 > 0)
                                 FilaModelo303(col, "04/05", "Régimen general — tipo 10 %", b10, c10);
                             if (b4 > 0 || c4 > 0)
-                                FilaModelo303(col, "07/08", "Régimen general — tipo 4 %", b4, c4);
+                                FilaModelo303(col, "01/02", "Régimen general — tipo 4 %", b4, c4);
                             if (b0 > 0)
-                                FilaModelo303(col, "01", "Operaciones exentas / tipo 0 %", b0, null);
+                                FilaModelo303(col, "—", "Operaciones exentas / tipo 0 %", b0, null);
                             col.Item().PaddingTop(8).LineHorizontal(1);
                             col.Item().Table(t =>
                             {
