@@ -35,14 +35,16 @@ public class SellosEnvioRepository
         // El sello todavia no existe (es la primera vez): se crea. Y si en el
         // medio otra maquina ha creado el sello (la clave es la clave
         // primaria), el insert choca y se mira si su fecha pasa el corte.
+        var nuevo = new SelloEnvio { Clave = clave, Fecha = momento };
         try
         {
-            _db.SellosEnvio.Add(new SelloEnvio { Clave = clave, Fecha = momento });
+            _db.SellosEnvio.Add(nuevo);
             await _db.SaveChangesAsync();
             return true;
         }
         catch
         {
+            _db.Entry(nuevo).State = EntityState.Detached;
             return await _db.SellosEnvio
                 .AnyAsync(s => s.Clave == clave && s.Fecha < noAntesDe, default);
         }
