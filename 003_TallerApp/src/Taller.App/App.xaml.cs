@@ -25,6 +25,7 @@ public partial class App : Application
 
     private static AmbitosDePantalla? _ambitos;
     private static InstanciaUnica? _instancia;
+    private static bool _salidaSolicitada;
 
     /// <summary>
     /// Resuelve una pantalla en su propio ÁMBITO (scope) en vez de usar el
@@ -218,6 +219,10 @@ public partial class App : Application
 
             // NO: abrir la configuración y volver a probar con los datos nuevos
             Services.GetRequiredService<ConfiguracionPuestosWindow>().ShowDialog();
+            var nuevosServicios = new ServiceCollection();
+            ConfigureServices(nuevosServicios);
+            Services = nuevosServicios.BuildServiceProvider();
+            conexion = Services.GetRequiredService<ConexionService>();
             cfg = conexion.Cargar();
             if (cfg.Modo != "Red") break;   // ha pasado a local: seguir
         }
@@ -385,7 +390,9 @@ public partial class App : Application
         }
 
         ForzarCambioPasswordSiHaceFalta();
+        if (_salidaSolicitada) return;
         PedirPinDeRecuperacionSiHaceFalta();
+        if (_salidaSolicitada) return;
         MostrarBienvenidaSiPrimerArranque();
 
         var main = CrearParaPantalla<MainWindow>();
@@ -440,7 +447,9 @@ public partial class App : Application
             return;
         }
         ForzarCambioPasswordSiHaceFalta();
+        if (_salidaSolicitada) return;
         PedirPinDeRecuperacionSiHaceFalta();
+        if (_salidaSolicitada) return;
 
         var main = CrearParaPantalla<MainWindow>();
         Current.MainWindow = main;
@@ -471,6 +480,7 @@ public partial class App : Application
         else
         {
             // Prefirió cerrar a cambiarla: no se deja entrar con la contraseña por defecto.
+            _salidaSolicitada = true;
             Current.Shutdown();
         }
     }
@@ -498,6 +508,7 @@ public partial class App : Application
         }
         else
         {
+            _salidaSolicitada = true;
             Current.Shutdown();
         }
     }
