@@ -38,9 +38,10 @@ public class ActividadService
     /// </summary>
     public async Task RegistrarAsync(string accion, string? detalle = null, string? usuario = null)
     {
+        RegistroActividad? registro = null;
         try
         {
-            _db.RegistrosActividad.Add(new RegistroActividad
+            _db.RegistrosActividad.Add(registro = new RegistroActividad
             {
                 Usuario = usuario ?? _session.UsuarioActual?.NombreUsuario ?? Environment.UserName,
                 Accion = accion,
@@ -51,6 +52,7 @@ public class ActividadService
         catch
         {
             // La actividad nunca bloquea ni tumba una operación real.
+            if (registro != null) _db.Entry(registro).State = EntityState.Detached;
         }
     }
 }
