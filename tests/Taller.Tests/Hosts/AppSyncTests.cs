@@ -27,6 +27,9 @@ public class AppSyncTests
             db.Articulos.Add(new Articulo { Referencia = "FIL-01", Descripcion = "Filtro de aceite", PrecioVenta = 12m });
             var vehiculo = new Vehiculo { Matricula = "1234BCD", Marca = "Seat", Modelo = "Ibiza", Cliente = new Cliente { Nombre = "Ana Pérez" } };
             db.Vehiculos.Add(vehiculo);
+            // Para el panel: la pagada ya no se debe; la vencida sin pagar, sí.
+            db.Facturas.AddRange(new Factura { Numero = "F-1", Cliente = vehiculo.Cliente, Estado = EstadoFactura.Pagada, Total = 100m, FechaVencimiento = DateTime.Today.AddDays(-5) },
+                new Factura { Numero = "F-2", Cliente = vehiculo.Cliente, Estado = EstadoFactura.VencidaSinPagar, Total = 50m, FechaVencimiento = DateTime.Today.AddDays(-5) });
             await db.SaveChangesAsync();
             otId = (await new OrdenTrabajoRepository(db, new MovimientoStockRepository(db)).CrearAsync(
                 new OrdenTrabajo { VehiculoId = vehiculo.Id, Descripcion = "Revisión" }, "jefe")).Id;
@@ -40,6 +43,8 @@ public class AppSyncTests
         Assert.Contains("FIL-01", await host.Http.GetStringAsync($"/app-sync/{clave}/catalogo"));
         Assert.Contains("1234BCD", await host.Http.GetStringAsync($"/app-sync/{clave}/clientes"));
         Assert.True((await host.Http.GetAsync($"/app-sync/{clave}/panel")).IsSuccessStatusCode);
+        var panel = JsonNode.Parse(await host.Http.GetStringAsync($"/app-sync/{clave}/panel"))!;
+        Assert.Equal((1, 50m), ((int)panel["pendientesCobro"]!, (decimal)panel["importePendiente"]!));
 
         // Lo que el mecánico hace en el móvil. Fallo sin importancia: una cantidad que no es un número.
         async Task<int> AccionAsync(string tipo, object datos) => (await (await host.Http.PostAsJsonAsync($"/app-sync/{clave}/acciones",

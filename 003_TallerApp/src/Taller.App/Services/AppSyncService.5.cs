@@ -34,11 +34,11 @@ public partial class AppSyncService
         decimal mediaDiaria = mesActualTotal / Math.Max(1, hoy.Day);
 
         var totales = await db.Facturas
-            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Pagada)
+            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .Select(f => f.Total).ToListAsync();
 
         var fAlas = await db.Facturas
-            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Pagada)
+            .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .OrderBy(f => f.FechaVencimiento ?? f.FechaEmision).Take(40)
             .Select(f => new { id = f.Id, numero = f.Numero, cliente = f.Cliente != null ? f.Cliente.Nombre : f.Destinatario ?? "—", telefono = f.Cliente != null ? f.Cliente.Telefono : null, importe = f.Total, vencimiento = f.FechaVencimiento })
             .ToListAsync();
@@ -84,7 +84,7 @@ public partial class AppSyncService
         int ordenesAbiertas = await db.OrdenesTrabajo.CountAsync(o => (o.Estado == EstadoOT.Pendiente || o.Estado == EstadoOT.EnCurso) && o.FechaCreacion < hoy.AddDays(-5));
         if (ordenesAbiertas > 0) alerts.Add(new { tipo = "ot", texto = $"{ordenesAbiertas} OT(s) llevan más de 5 días abiertas." });
         var facturasVencidas = await db.Facturas
-            .Where(f => (f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.Pagada) && f.FechaVencimiento != null && f.FechaVencimiento < hoy)
+            .Where(f => (f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar) && f.FechaVencimiento != null && f.FechaVencimiento < hoy)
             .Select(f => f.Total).ToListAsync();
         if (facturasVencidas.Count > 0) alerts.Add(new { tipo = "factura", texto = $"{facturasVencidas.Count} factura(s) vencida(s) sin cobrar ({facturasVencidas.Sum():0.##} €)." });
         var articulosStock = await db.Articulos.Where(a => a.Activo).Select(a => new { a.StockActual, a.StockMinimo }).ToListAsync();
