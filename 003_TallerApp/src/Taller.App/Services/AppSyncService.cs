@@ -376,6 +376,9 @@ namespace Taller.App.Services
                         await otRepo.AgregarImagenBytesAsync(foto.OrdenTrabajoId, bytes, ExtensionDe(foto.ContentType));
                     procesadas.Add(foto.Id);
                 }
+                catch (Exception ex) when (ex is HttpRequestException or IOException
+                                           or TaskCanceledException or UnauthorizedAccessException)
+                { /* no se confirma: se vuelve a intentar en el siguiente ciclo */ }
                 catch { procesadas.Add(foto.Id); }
             }
 
