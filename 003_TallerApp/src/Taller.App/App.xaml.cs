@@ -105,7 +105,10 @@ public partial class App : Application
         // Si quedó programada una recuperación de copia, se aplica AHORA, antes de abrir la base.
         try
         {
-            if (RestauracionAlArranque.AplicarSiHay(TallerDbContext.DefaultDbPath()))
+            var configuracion = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
+                .AddJsonFile("appsettings.json", optional: true).Build();
+            if (RestauracionAlArranque.AplicarSiHay(BackupService.RutaBase(
+                    new ConexionService(null).ConnectionStringEfectiva(configuracion.GetConnectionString("Default")))))
                 MessageBox.Show("Copia de seguridad restaurada.", "OrdenMotor",
                     MessageBoxButton.OK, MessageBoxImage.Information);
         }

@@ -43,12 +43,15 @@ public class BackupService
 
         var connStr = conexion.ConnectionStringEfectiva(configuration.GetConnectionString("Default"));
         EsModoSqlServer = ConexionService.EsSqlServer(connStr);
-        _rutaBase = EsModoSqlServer
-            ? TallerDbContext.DefaultDbPath()
-            : new SqliteConnectionStringBuilder(connStr).DataSource;
+        _rutaBase = RutaBase(connStr);
         _carpetaCopias = CarpetaDatos.Sub("backups");
         _rutaEstado = Path.Combine(_carpetaCopias, "estado_copias.json");
     }
+
+    /// <summary>Fichero de la base SQLite en uso, donde se copia y se restaura (en modo SQL Server, la ruta por defecto).</summary>
+    public static string RutaBase(string connStr) => ConexionService.EsSqlServer(connStr)
+        ? TallerDbContext.DefaultDbPath()
+        : new SqliteConnectionStringBuilder(connStr).DataSource;
 
     /// <summary>True si el programa trabaja contra SQL Server (la copia la hace el servidor).</summary>
     public bool EsModoSqlServer { get; }
@@ -187,7 +190,7 @@ public class BackupService
             return (false, "Este equipo trabaja contra SQL Server: la restauración se hace desde el propio motor.");
         try
         {
-            await Task.Run(() => RestauracionAlArranque.DejarPendiente(ruta, TallerDbContext.DefaultDbPath()));
+            await Task.Run(() => RestauracionAlArranque.DejarPendiente(ruta, _rutaBase));
             return (true, MensajeRestauracionPreparada);
         }
         catch (Exception ex)
@@ -216,7 +219,7 @@ public class BackupService
             if (!resp.IsSuccessStatusCode)
                 return (false, $"El servidor de copias ha respondido con un error ({(int)resp.StatusCode}).");
             var bytes = await resp.Content.ReadAsByteArrayAsync();
-            await RestauracionAlArranque.DejarPendienteDesdeBytesAsync(bytes, TallerDbContext.DefaultDbPath());
+            await RestauracionAlArranque.DejarPendienteDesdeBytesAsync(bytes, _rutaBase);
             return (true, MensajeRestauracionPreparada);
         }
         catch (Exception ex)
