@@ -170,7 +170,9 @@ public class MensajesTests
         var luis = new Vehiculo { Matricula = "5678FGH", FechaProximaRevision = hoy.AddDays(5), Cliente = new Cliente { Nombre = "Luis", Telefono = "600000002", Email = "luis@example.com" } };
         var lejos = new Vehiculo { Matricula = "9999KLM", FechaITV = hoy.AddDays(60), Cliente = new Cliente { Nombre = "Eva", Telefono = "611111111" } };
         var sinPermiso = new Vehiculo { Matricula = "4321JKL", FechaITV = hoy.AddDays(3), Cliente = new Cliente { Nombre = "Rosa", Telefono = "622222222", AceptaComunicaciones = false } };
-        db.Vehiculos.AddRange(ana, luis, lejos, sinPermiso);
+        // Pepe también se dio de baja y no tiene email: no se le envía nada, pero su baja queda anotada.
+        var pepe = new Vehiculo { Matricula = "1111BBB", FechaITV = hoy.AddDays(7), Cliente = new Cliente { Nombre = "Pepe", Telefono = "600000002" } };
+        db.Vehiculos.AddRange(ana, luis, lejos, sinPermiso, pepe);
         await db.SaveChangesAsync();
         var servicio = new RecordatorioRevisionService(sp);
 
@@ -184,6 +186,7 @@ public class MensajesTests
         Assert.Equal("luis@example.com", correo.To.Mailboxes.Single().Address);
         using var db2 = bd.Crear();
         Assert.False((await db2.Clientes.SingleAsync(c => c.Nombre == "Luis")).AceptaComunicaciones);
+        Assert.False((await db2.Clientes.SingleAsync(c => c.Nombre == "Pepe")).AceptaComunicaciones);
         Assert.Equal(hoy, (await db2.Vehiculos.SingleAsync(v => v.Id == ana.Id)).UltimoRecordatorioITV);
         Assert.Null((await db2.Vehiculos.SingleAsync(v => v.Id == lejos.Id)).UltimoRecordatorioITV);
         Assert.Null((await db2.Vehiculos.SingleAsync(v => v.Id == sinPermiso.Id)).UltimoRecordatorioITV);

@@ -59,7 +59,7 @@ public partial class RecordatorioRevisionService
                     var (enviado, seDioDeBaja) = await EnviarAsync(cfg, waSvc, notif, telefono, email, cliente.Nombre, v.Matricula, itv, "ITV");
                     if (!enviado)
                         await DevolverAsync(db, v.Id, esItv: true);
-                    else if (seDioDeBaja)
+                    if (seDioDeBaja)
                         await MarcarBajaAsync(db, cliente.Id);
                     if (enviado && actividad != null)
                         await actividad.RegistrarAsync("Envió recordatorio de ITV", $"{v.Matricula} · {cliente.Nombre}", "automático");
@@ -71,7 +71,7 @@ public partial class RecordatorioRevisionService
                     var (enviado, seDioDeBaja) = await EnviarAsync(cfg, waSvc, notif, telefono, email, cliente.Nombre, v.Matricula, rev, "revisión");
                     if (!enviado)
                         await DevolverAsync(db, v.Id, esItv: false);
-                    else if (seDioDeBaja)
+                    if (seDioDeBaja)
                         await MarcarBajaAsync(db, cliente.Id);
                     if (enviado && actividad != null)
                         await actividad.RegistrarAsync("Envió recordatorio de revisión", $"{v.Matricula} · {cliente.Nombre}", "automático");
