@@ -238,6 +238,14 @@ public class FacturasTests
         Assert.Equal(abono.HashActual, anulacion.HuellaAnterior);
         Assert.Equal(abono.SecuenciaCadena + 1, anulacion.SecuenciaCadena);
         Assert.Equal(TipoRegistroCadena.Anulacion, comprobar.RegistrosCadena.OrderBy(r => r.Secuencia).Last().Tipo);
+
+        // Aceptada con errores también está registrada en la AEAT: su registro se puede anular.
+        var conErrores = await db.Facturas.SingleAsync(f => f.Id == abono.Id);
+        conErrores.EstadoEnvioAEAT = EstadoEnvioAEAT.AceptadoConErrores;
+        await db.SaveChangesAsync();
+        (ok, detalle) = await verifactu.AnularRegistroAsync(abono.Id, p.Usuario.NombreUsuario);
+        Assert.True(ok, detalle);
+        File.Delete(detalle);
     }
 
     [Fact]

@@ -263,7 +263,8 @@ public class VerifactuService
         var factura = await _db.Facturas.FirstOrDefaultAsync(f => f.Id == facturaId);
         if (factura == null) return (false, "Factura no encontrada.");
 
-        if (factura.EstadoEnvioAEAT != EstadoEnvioAEAT.Enviado)
+        if (factura.EstadoEnvioAEAT != EstadoEnvioAEAT.Enviado
+            && factura.EstadoEnvioAEAT != EstadoEnvioAEAT.AceptadoConErrores)
             return (false, "Solo se puede anular el registro de una factura cuyo registro se ENVIÓ a la AEAT. Para una corrección comercial, emite una factura rectificativa.");
         if (factura.Estado == EstadoFactura.Anulada)
             return (false, "El registro de esta factura ya está anulado.");

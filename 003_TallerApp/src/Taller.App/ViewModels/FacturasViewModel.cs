@@ -164,7 +164,7 @@ public partial class FacturasViewModel : ObservableObject
 
     /// <summary>True cuando la factura seleccionada se envió a la AEAT y aún no está anulada: solo entonces tiene sentido "anular un registro enviado por error".</summary>
     public bool PuedeAnularRegistroVerifactu =>
-        FacturaSeleccionada is { } f && f.EstadoEnvioAEAT == EstadoEnvioAEAT.Enviado && f.Estado != EstadoFactura.Anulada;
+        FacturaSeleccionada is { } f && f.EstadoEnvioAEAT is (EstadoEnvioAEAT.Enviado or EstadoEnvioAEAT.AceptadoConErrores) && f.Estado != EstadoFactura.Anulada;
 
     [RelayCommand]
     private async Task BuscarAsync() => await CargarAsync();
@@ -491,7 +491,7 @@ public partial class FacturasViewModel : ObservableObject
     {
         if (!_session.Puede(Permiso.AnularFacturas)) { Mensaje = "No tienes permiso para anular registros."; return; }
         if (FacturaIdEdicion == 0) { Mensaje = "Selecciona primero una factura."; return; }
-        if (FacturaSeleccionada?.EstadoEnvioAEAT != EstadoEnvioAEAT.Enviado)
+        if (FacturaSeleccionada?.EstadoEnvioAEAT is not (EstadoEnvioAEAT.Enviado or EstadoEnvioAEAT.AceptadoConErrores))
         { Mensaje = "Solo se puede anular el registro de una factura cuyo registro se ENVIÓ a la AEAT."; return; }
 
         if (MessageBox.Show(
