@@ -448,6 +448,7 @@ public partial class AgendaViewModel : ObservableObject
             {
                 Mensaje = "Otro puesto modificó esta cita mientras la editabas. Se recarga: revisa y vuelve a guardar.";
                 await CargarSemanaCoreAsync();
+                if (CitaSeleccionada != null) OnCitaSeleccionadaChanged(CitaSeleccionada);
                 return;
             }
             Mensaje = "Cita actualizada." + avisoSolape;
