@@ -452,6 +452,7 @@ public partial class ArticulosViewModel : ObservableObject
                 Mensaje = "Otro usuario modificó este artículo (o se vendió stock) mientras lo editabas. " +
                           "Se han recargado sus datos; revisa y vuelve a guardar.";
                 await CargarAsync();
+                ArticuloSeleccionado = Articulos.FirstOrDefault(a => a.Id == existente.Id);
                 return;
             }
         }
