@@ -156,9 +156,11 @@ public class TiemposYCajaTests
         vm.AusenciaSeleccionada = vm.Ausencias.Single(a => a.Tipo == TipoAusencia.Permiso);
         vm.ObservacionesFormulario = "Médico";
         vm.FechaFinFormulario = hoy.AddDays(21);
+        vm.AprobadaFormulario = true; // aprobarla al editar también anota quién la aprueba
         await vm.GuardarAusenciaCommand.ExecuteAsync(null);
         Assert.Equal("Ausencia actualizada correctamente.", vm.Mensaje);
-        Assert.Equal("Médico", vm.Ausencias.Single(a => a.Tipo == TipoAusencia.Permiso).Observaciones);
+        var permiso = vm.Ausencias.Single(a => a.Tipo == TipoAusencia.Permiso);
+        Assert.Equal(("Médico", "usuario"), (permiso.Observaciones, permiso.AprobadaPor));
 
         vm.AusenciaSeleccionada = vm.Ausencias.Single(a => a.Tipo == TipoAusencia.Vacaciones);
         await vm.EliminarAusenciaCommand.ExecuteAsync(null);

@@ -152,6 +152,16 @@ public partial class AusenciasViewModel : ObservableObject
             existente.FechaInicio = FechaInicioFormulario;
             existente.FechaFin = FechaFinFormulario;
             existente.Tipo = TipoFormulario;
+            if (!AprobadaFormulario)
+            {
+                existente.AprobadaPor = null;
+                existente.FechaAprobacion = null;
+            }
+            else if (!existente.Aprobada)
+            {
+                existente.AprobadaPor = UsuarioSesion;
+                existente.FechaAprobacion = DateTime.Now;
+            }
             existente.Aprobada = AprobadaFormulario;
             existente.Observaciones = ObservacionesFormulario;
             await _ausenciaRepo.ActualizarAsync(existente);
