@@ -165,7 +165,14 @@ public partial class ControlCajaViewModel : ObservableObject
 
         // Cerrar la caja es rematar el día (ticket 9.29). Cuando ya estaba cerrada, guardar otra vez
         // sobreescribía la foto anterior en silencio: ya pueden revisarlo en la pantalla.
-        var cierreExistente = await _cajaRepo.ObtenerPorFechaAsync(FechaSeleccionada.Date);
+        CierreCaja? cierreExistente = null;
+        var leido = false;
+        await CargaDatos.EnColaAsync(async () =>
+        {
+            cierreExistente = await _cajaRepo.ObtenerPorFechaAsync(FechaSeleccionada.Date);
+            leido = true;
+        }, fallo => Mensaje = fallo);
+        if (!leido) return;
         if (cierreExistente is not null)
         {
             // El arqueo de HOY se repasa y se ajusta sin molestar (paga el propio cajero, 13.6);
