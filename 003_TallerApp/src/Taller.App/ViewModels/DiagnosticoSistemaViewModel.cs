@@ -22,7 +22,7 @@ public partial class DiagnosticoSistemaViewModel : ObservableObject
     public DiagnosticoSistemaViewModel(DiagnosticoSistemaService diagnostico)
     {
         _diagnostico = diagnostico;
-        CargaDatos.EnColaAsync(() => Task.Run(Comprobar), fallo => Mensaje = fallo);
+        CargaDatos.EnColaAsync(() => Comprobar(), fallo => Mensaje = fallo);
     }
 
     [RelayCommand]
