@@ -167,6 +167,14 @@ public class PanelYEntradaRapidaTests
         await vm.CrearEntradaCommand.ExecuteAsync(null);
         Assert.Equal("Ya existe un vehículo con la matrícula 1234BCD. Búscala arriba.", vm.Mensaje);
 
+        // Tras buscar una matrícula registrada, otra nueva no se queda con el titular de la anterior.
+        vm.Matricula = "1234BCD";
+        await vm.BuscarMatriculaCommand.ExecuteAsync(null);
+        vm.Matricula = "9999XYZ";
+        await vm.BuscarMatriculaCommand.ExecuteAsync(null);
+        await vm.CrearEntradaCommand.ExecuteAsync(null);
+        Assert.Equal("Falta el nombre del cliente.", vm.Mensaje);
+
         using var db2 = p.Db();
         Assert.Empty(db2.OrdenesTrabajo);
         Assert.Equal(1, db2.Clientes.Count());

@@ -52,6 +52,10 @@ public partial class EntradaRapidaViewModel : ObservableObject
     /// El titular del vehículo encontrado en la búsqueda.
     /// </summary>
     private int? _clienteExistenteId;
+    /// <summary>
+    /// Los campos del formulario se rellenaron con un vehículo ya registrado.
+    /// </summary>
+    private bool _formularioConDatosExistentes;
 
     public EntradaRapidaViewModel(VehiculoRepository vehiculoRepo,
         DgtMatriculaService dgt, SessionService session,
@@ -96,6 +100,7 @@ public partial class EntradaRapidaViewModel : ObservableObject
             ClienteNombre = existente.Cliente?.Nombre ?? "";
             ClienteTelefono = existente.Cliente?.Telefono;
             ClienteEmail = existente.Cliente?.Email;
+            _formularioConDatosExistentes = true;
             VehiculoExistente = true;
             Mensaje = $"Vehículo ya registrado a nombre de {ClienteNombre}. Solo describe la avería.";
         }
@@ -104,6 +109,17 @@ public partial class EntradaRapidaViewModel : ObservableObject
             VehiculoExistente = false;
             _vehiculoExistenteId = null;
             _clienteExistenteId = null;
+            if (_formularioConDatosExistentes)
+            {
+                Marca = string.Empty;
+                Modelo = string.Empty;
+                Anio = null;
+                Km = 0;
+                ClienteNombre = string.Empty;
+                ClienteTelefono = null;
+                ClienteEmail = null;
+                _formularioConDatosExistentes = false;
+            }
 
             DatosVehiculoDgt? datos = null;
             var consultaFallida = false;
