@@ -95,6 +95,26 @@ public partial class UsuariosViewModel : ObservableObject
         else
         {
             // Editar existente
+            if (RolFormulario != UsuarioSeleccionado.Rol)
+            {
+                if (UsuarioSeleccionado.Id == _session.UsuarioActual?.Id)
+                {
+                    Mensaje = "No puedes cambiar tu propio rol — pide a otro jefe que lo haga.";
+                    return;
+                }
+
+                if (RolFormulario == RolUsuario.Jefe && System.Windows.MessageBox.Show(
+                        $"¿Dar acceso de Jefe a '{UsuarioSeleccionado.NombreCompleto}'?\n\n" +
+                        "El rol Jefe tiene acceso completo a toda la aplicación, incluyendo facturas, " +
+                        "informes, configuración y gestión de usuarios.",
+                        "Confirmar elevación de privilegios",
+                        System.Windows.MessageBoxButton.YesNo,
+                        System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes)
+                {
+                    return;
+                }
+            }
+
             UsuarioSeleccionado.NombreUsuario = NombreUsuarioFormulario.Trim();
             UsuarioSeleccionado.NombreCompleto = NombreCompletoFormulario.Trim();
             UsuarioSeleccionado.Rol = RolFormulario;
