@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     // Datos completos de la actualización disponible (para el instalador en un clic); null si solo se conoce la URL.
     private Taller.App.Services.InfoActualizacion? _infoActualizacion;
 
-    // Comprueba el permiso de acceso a una sección (trabajo #17). Si no tiene permiso, avisa y no
+    // Comprueba el permiso de acceso a una sección. Si no tiene permiso, avisa y no
     // abre nada (la sección ya está oculta en el menú, pero esto lo refuerza ante algún atajo).
     private bool PuedePermiso(Taller.Domain.Permiso permiso)
     {
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         PreviewKeyDown += (_, _) => sesion.RegistrarActividad();
 
         // Al volver al programa, se recargan los permisos del usuario (por si un administrador
-        // ha cambiado su rol o sus permisos individuales desde el último uso, trabajo #39).
+        // ha cambiado su rol o sus permisos individuales desde el último uso).
         Activated += (_, _) => _ = RefrescarPermisosAsync();
 
         _sesionTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         catch { /* sin conexión de red: se queda como está y se vuelve a intentar más tarde */ }
     }
 
-    // Refresco de la banda de fichaje (#40): al entrar/activar el programa y cada 30 s mientras
+    // Refresco de la banda de fichaje: al entrar/activar el programa y cada 30 s mientras
     // está abierto, consulta la BD y, si el usuario tiene un fichaje de jornada abierto en un
     // coche, lo muestra en la ventana.
     private void IniciarSeguimientoFichaje()
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
     }
 
     // El ancho del menú lateral se recuerda entre sesiones (arrastrar la línea de separación
-    // entre el menú y el panel de trabajo y, al salir, el ancho queda guardado — trabajo #41).
+    // entre el menú y el panel de trabajo y, al salir, el ancho queda guardado).
     // Es una preferencia de cada equipo/usuario, no de la base de datos del taller.
     private static string RutaAnchoMenu => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OrdenMotor", "ui-menu.txt");
@@ -177,8 +177,8 @@ public partial class MainWindow : Window
     private void ComprobarActualizacion()
     {
         // La comprobación (red + BD) en segundo plano; el banner se pinta en el hilo de la interfaz.
-        // Una actualización marcada como obligatoria (nivel A del Plan de respaldo v1.1, trabajo
-        // #37) muestra además un aviso de que el programa se cerrará al aplicarla.
+        // Una actualización marcada como obligatoria muestra además un aviso de que el programa
+        // se cerrará al aplicarla.
         var actualizaciones = App.Services.GetRequiredService<Taller.App.Services.ActualizacionService>();
         Task.Run(async () =>
         {
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         });
     }
 
-    // Instalador en un clic (nivel B del Plan de respaldo v1.1): descarga el instalador en
+    // Instalador en un clic: descarga el instalador en
     // segundo plano y ofrece cerrar el programa y ejecutarlo en modo silencioso.
     private async Task DescargarEInstalarAsync(Taller.App.Services.InfoActualizacion info)
     {
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
 
     private void AplicarRol()
     {
-        // Control de acceso por permisos individuales (trabajo #17). El Administrador los tiene todos.
+        // Control de acceso por permisos individuales. El Administrador los tiene todos.
         static Visibility V(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
         var session = App.Services.GetRequiredService<Taller.App.Services.SessionService>();
         bool P(Taller.Domain.Permiso permiso) => session.Puede(permiso);
@@ -601,7 +601,7 @@ public partial class MainWindow : Window
         var win = App.CrearParaPantalla<EntradaRapidaWindow>();
         win.Owner = this;
         if (win.ShowDialog() == true && win.OrdenTrabajoCreadaId is { } otId)
-            MostrarOTConId(otId);  // abrir al momento la OT recién creada (trabajo #37-B)
+            MostrarOTConId(otId);  // abrir al momento la OT recién creada
     }
 
     private void AbrirDiagnostico()

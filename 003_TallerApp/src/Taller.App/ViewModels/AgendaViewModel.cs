@@ -493,7 +493,7 @@ public partial class AgendaViewModel : ObservableObject
         Mensaje = "Cita eliminada.";
     }
 
-    /// <summary>Convierte la cita del editor en una Orden de Trabajo (Etapa 4.7).</summary>
+    /// <summary>Convierte la cita del editor en una Orden de Trabajo.</summary>
     [RelayCommand] private Task ConvertirEnOTAsync()
         => CargaDatos.EnColaAsync(ConvertirEnOTCoreAsync, fallo => Mensaje = fallo);
 
@@ -530,7 +530,7 @@ public partial class AgendaViewModel : ObservableObject
         }
 
         // Pasar datos útiles a la OT: el operario previsto en la cita se guarda como nota interna
-        // (no hay campo "operario asignado" en OrdenTrabajo ahora mismo, Etapa 4.7).
+        // (no hay campo "operario asignado" en OrdenTrabajo ahora mismo).
         var notas = new List<string>();
         if (!string.IsNullOrWhiteSpace(cita.Observaciones)) notas.Add(cita.Observaciones!);
         if (cita.Operario != null) notas.Add($"Operario previsto en la cita: {cita.Operario.Nombre}");

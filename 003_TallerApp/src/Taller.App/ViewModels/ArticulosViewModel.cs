@@ -16,12 +16,12 @@ public partial class ArticulosViewModel : ObservableObject
     private readonly ArticuloRepository _articuloRepo;
     private readonly AlmacenRepository _almacenRepo;
     private readonly SessionService _session;
-    // Incremental 25.2: import de artículos desde CSV.
+    // Import de artículos desde CSV.
     private readonly ImportacionService _importacion;
     private readonly ProveedorRepository _proveedorRepo;
-    // Incremental 33.2: piezas compatibles con una matrícula/vehículo.
+    // Piezas compatibles con una matrícula/vehículo.
     private readonly VehiculoRepository _vehiculoRepo;
-    /// <summary>Incremental 51.1: <c>Version</c> del artículo cargado, para guardar con
+    /// <summary><c>Version</c> del artículo cargado, para guardar con
     /// control de concurrencia optimista (no pisar la edición de otro usuario).</summary>
     private int _articuloVersionCargada;
 
@@ -30,20 +30,20 @@ public partial class ArticulosViewModel : ObservableObject
     public ObservableCollection<Almacen> AlmacenesDisponibles { get; } = new();
     // Catálogo de proveedores que alimenta el ComboBox del formulario.
     public ObservableCollection<Proveedor> ProveedoresDisponibles { get; } = new();
-    // Incremental 26.1: posibles categorías del catálogo (alimenta también el filtro del listado).
+    // Posibles categorías del catálogo (alimenta también el filtro del listado).
     public ObservableCollection<string> CategoriasDisponibles { get; } = new();
-    // Incremental 33.1: aplicaciones (vehículos compatibles) de la pieza del formulario actual.
+    // Aplicaciones (vehículos compatibles) de la pieza del formulario actual.
     public ObservableCollection<AplicacionArticulo> AplicacionesFormulario { get; } = new();
     [ObservableProperty] private Articulo? articuloSeleccionado;
 
     // Filtros del listado. Cambiar cualquiera de ellos refresca sólo el listado (no los catálogos).
     [ObservableProperty] private string busqueda = string.Empty;
-    private CancellationTokenSource? _ctsBusqueda;   // Incremental 67
+    private CancellationTokenSource? _ctsBusqueda;
     [ObservableProperty] private Almacen? almacenFiltro;
     [ObservableProperty] private int articuloIdEdicion;
     [ObservableProperty] private string? categoriaFiltro;
     [ObservableProperty] private string? tituloResultados;
-    // Incremental 33.2: búsqueda de piezas por vehículo del taller.
+    // Búsqueda de piezas por vehículo del taller.
     [ObservableProperty] private string busquedaMatricula = string.Empty;
 
     // Inputs para añadir una aplicación a la pieza del formulario.
@@ -72,7 +72,7 @@ public partial class ArticulosViewModel : ObservableObject
     // Movimientos de stock y números de serie.
     private readonly MovimientoStockRepository _movRepo;
 
-    // Incremental 43.9: búsqueda por número de serie.
+    // Búsqueda por número de serie.
     private readonly ActividadService? _actividad;
     [ObservableProperty] private string? busquedaSerie;
 
@@ -99,7 +99,7 @@ public partial class ArticulosViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Incremental 67: refresca el listado esperando a que el usuario deje de
+    /// Refresca el listado esperando a que el usuario deje de
     /// escribir; si mientras tanto escribe otra letra, la búsqueda anterior se aborta
     /// sin tocar la BD ni la UI.
     /// </summary>
@@ -123,11 +123,11 @@ public partial class ArticulosViewModel : ObservableObject
     /// </summary>
     public bool EsEdicionArticulo => ArticuloIdEdicion != 0;
 
-    // Incremental 29.3: «Eliminar» es sólo para el Jefe (Administración y Ventas no
+    // «Eliminar» es sólo para el Jefe (Administración y Ventas no
     // deberían borrar).
     public bool EsJefe => _session.Puede(Permiso.GestionUsuarios);
 
-    // Incremental 25.2: importa artículos (y stock) desde un CSV.
+    // Importa artículos (y stock) desde un CSV.
     [RelayCommand]
     private async Task ImportarCsvAsync()
     {
@@ -156,7 +156,7 @@ public partial class ArticulosViewModel : ObservableObject
         }
     }
 
-    // Incremental 31.1: guarda la plantilla de importación de artículos (CSV con
+    // Guarda la plantilla de importación de artículos (CSV con
     // cabeceras listas) para que el taller la rellene en Excel y la suba con
     // «Importar». Antes había que conocer las cabeceras de memoria.
     [RelayCommand]
@@ -221,7 +221,7 @@ public partial class ArticulosViewModel : ObservableObject
         TituloResultados = null;
     }
 
-    // Incremental 33.2: busca piezas compatibles con una matrícula (o marca). Si la
+    // Busca piezas compatibles con una matrícula (o marca). Si la
     // matrícula coincide con un vehículo del taller, se usa su marca/modelo.
     [RelayCommand]
     private async Task BuscarPorMatriculaAsync()
@@ -264,7 +264,7 @@ public partial class ArticulosViewModel : ObservableObject
         }
     }
 
-    // Incremental 33.1: añade una aplicación a la lista temporal del formulario. No persiste todavía:
+    // Añade una aplicación a la lista temporal del formulario. No persiste todavía:
     // se guarda junto con el resto del artículo al pulsar Guardar (vía ReemplazarAplicacionesAsync).
     [RelayCommand]
     private void AgregarAplicacion()
@@ -342,7 +342,7 @@ public partial class ArticulosViewModel : ObservableObject
     // toca el formulario: la pieza abierta y los campos a medias se conservan.
     partial void OnBusquedaChanged(string value)
     {
-        _ctsBusqueda?.Cancel();                         // Incremental 67: anula la búsqueda en curso
+        _ctsBusqueda?.Cancel();                         // Anula la búsqueda en curso
         _ctsBusqueda = new CancellationTokenSource();   // (si no tardó, este Cancel no cuesta nada)
         DebounceCargarAsync(_ctsBusqueda.Token);
     }
@@ -352,7 +352,7 @@ public partial class ArticulosViewModel : ObservableObject
     partial void OnCategoriaFiltroChanged(string? value) =>
         CargaDatos.EnColaAsync(CargarAsync, fallo => Mensaje = fallo);
 
-    // Incremental 43.9: la herramienta de escaneo busca un Nº de serie y dice en qué OT se usó.
+    // La herramienta de escaneo busca un Nº de serie y dice en qué OT se usó.
     [RelayCommand]
     private Task BuscarSerieAsync() => CargaDatos.EnColaAsync(async () =>
     {
@@ -391,7 +391,7 @@ public partial class ArticulosViewModel : ObservableObject
             return;
         }
 
-        // Incremental 33.1: pares (marca, modelo) de la lista temporal de aplicaciones. Se persisten
+        // Pares (marca, modelo) de la lista temporal de aplicaciones. Se persisten
         // de golpe (alta o edición) tras guardar el artículo para conocer su Id.
         List<(string Marca, string? Modelo)> aplicaciones = AplicacionesFormulario
             .Select(a => (a.Marca, a.Modelo))
@@ -421,7 +421,7 @@ public partial class ArticulosViewModel : ObservableObject
         }
         else
         {
-            // Incremental 51.1: comprueba que no lo haya eliminado otro puesto mientras se
+            // Comprueba que no lo haya eliminado otro puesto mientras se
             // editaba, y guarda con control de concurrencia optimista.
             Articulo? existente = await _articuloRepo.ObtenerAsync(ArticuloIdEdicion);
             if (existente is null)
@@ -472,7 +472,7 @@ public partial class ArticulosViewModel : ObservableObject
             return;
         }
 
-        // Incremental 43.2: si el artículo aparece en alguna orden de trabajo, NO se borra
+        // Si el artículo aparece en alguna orden de trabajo, NO se borra
         // (su HistorialPrecio se "vaciaría" en silencio forzando el precio the OT a 0).
         // En su lugar se ofrece desactivarlo: deja de aparecer en los listados pero las OTs
         // conservan su artículo y su precio intactos.
@@ -527,7 +527,7 @@ public partial class ArticulosViewModel : ObservableObject
         }
         string ruta = await _articuloRepo.GenerarCodigoQRAsync(ArticuloIdEdicion);
         Mensaje = $"Código QR generado en {ruta}.";
-        // Incremental 26.5: refresca el listado (y por tanto la vista previa) para
+        // Refresca el listado (y por tanto la vista previa) para
         // que el PNG recién generado se vea en la grilla sin tener que pulsar Buscar.
         await CargarAsync();
     }, fallo => Mensaje = fallo);

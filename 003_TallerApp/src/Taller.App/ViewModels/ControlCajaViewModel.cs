@@ -9,7 +9,7 @@ using Taller.Domain;
 namespace Taller.App.ViewModels;
 
 /// <summary>
-/// Cierre de caja del día (ticket 9.25).
+/// Cierre de caja del día.
 ///
 /// Antes esto se llevaba en un cuaderno cuadriculado, un día tras otro, y casi siempre
 /// en el descanso de la comida o justo antes de cerrar — el día en que ya no abrimos a diario.
@@ -33,15 +33,15 @@ public partial class ControlCajaViewModel : ObservableObject
 
     [ObservableProperty] private DateTime fechaSeleccionada = DateTime.Today;
     [ObservableProperty] private decimal efectivoContado;
-    [ObservableProperty] private decimal transferenciasCobradas; // ticket 9.29: ahora se arquea
-    [ObservableProperty] private decimal tarjetasCobradas;       // ticket 9.29: ahora se arquea
+    [ObservableProperty] private decimal transferenciasCobradas; // ahora se arquea
+    [ObservableProperty] private decimal tarjetasCobradas;       // ahora se arquea
     [ObservableProperty] private decimal totalSistema;
     [ObservableProperty] private decimal diferencia;
     [ObservableProperty] private string? observaciones;
     [ObservableProperty] private string? mensaje;
     [ObservableProperty] private string? desgloseSistema;
 
-    // Lo que el sistema dice que se cobró por cada medio, para poder comparar cada uno (ticket 9.35).
+    // Lo que el sistema dice que se cobró por cada medio, para poder comparar cada uno.
     // Antes solo se comparaba el TOTAL: si faltaban 15 € en efectivo y sobraban 15 € con la tarjeta,
     // la diferencia decía 0 y la caja "cuadraba" cuando no cuadraba nada.
     [ObservableProperty] private decimal sistemaEfectivo;
@@ -57,9 +57,9 @@ public partial class ControlCajaViewModel : ObservableObject
     public ControlCajaViewModel(CajaRepository cajaRepo, SessionService session)
     {
         _cajaRepo = cajaRepo; _session = session;
-        // EnColaAsync en vez de `_ = InicializarAsync()` (ticket 9.32): antes, mientras se
+        // EnColaAsync en vez de `_ = InicializarAsync()`: antes, mientras se
         // montaba la ventana, el segundo hilo seguía moviendo la base de datos para ponerse
-        // al día (FechaSolicitud → Fecha, 3.31) y chocaban los dos contra el mismo SQLite.
+        // al día (FechaSolicitud → Fecha) y chocaban los dos contra el mismo SQLite.
         Cargando = CargaDatos.EnColaAsync(InicializarAsync, fallo => Mensaje = fallo);
     }
 
@@ -68,7 +68,7 @@ public partial class ControlCajaViewModel : ObservableObject
         try
         {
             var fecha = FechaSeleccionada;
-            // Ya no hay un único "total sistema": hay un total POR medio de pago (ticket 9.35).
+            // Ya no hay un único "total sistema": hay un total POR medio de pago.
             var desglose = await _cajaRepo.CalcularSistemaDesglosadoAsync(fecha);
             TotalSistema           = desglose.Total;
             SistemaEfectivo        = desglose.Efectivo;
@@ -120,7 +120,7 @@ public partial class ControlCajaViewModel : ObservableObject
 
     partial void OnFechaSeleccionadaChanged(DateTime value)
     {
-        // EnColaAsync (ticket 9.32): cambia la fecha mientras se sigue cargando y antes los
+        // EnColaAsync: cambia la fecha mientras se sigue cargando y antes los
         // dos hilos usaban el mismo DbContext a la vez (AsyncRelayCommand lo NO garantiza).
         Cargando = CargaDatos.EnColaAsync(InicializarAsync, fallo => Mensaje = fallo);
     }
@@ -133,7 +133,7 @@ public partial class ControlCajaViewModel : ObservableObject
     /// <summary>Lo que dice la pantalla: cuánto hay contado en total, para verlo antes de guardar.</summary>
     public decimal TotalContado => EfectivoContado + TransferenciasCobradas + TarjetasCobradas;
 
-    /// <summary>Si cada medio de pago cuadra por separado (ticket 9.35). Lo que importa es ESTO y no
+    /// <summary>Si cada medio de pago cuadra por separado. Lo que importa es ESTO y no
     /// la diferencia global: una falta de 10 € en el cajón y un exceso de 10 € con la tarjeta dan
     /// la misma diferencia total (cero) y, sin embargo, son dos problemas distintos.</summary>
     public bool CuadraPorMedio =>
@@ -152,7 +152,7 @@ public partial class ControlCajaViewModel : ObservableObject
     [RelayCommand]
     private async Task CerrarCajaAsync()
     {
-        // Defensa (9.25): si el cajero se deja el campo de un total sin rellenar y cierra el día,
+        // Defensa: si el cajero se deja el campo de un total sin rellenar y cierra el día,
         // la diferencia que firma no es la real. Recalculamos aquí, en lugar de fiarnos de que
         // el último recálculo del textbox ya se haya aplicado.
         RecalcularDiferencia();
@@ -163,7 +163,7 @@ public partial class ControlCajaViewModel : ObservableObject
             return;
         }
 
-        // Cerrar la caja es rematar el día (ticket 9.29). Cuando ya estaba cerrada, guardar otra vez
+        // Cerrar la caja es rematar el día. Cuando ya estaba cerrada, guardar otra vez
         // sobreescribía la foto anterior en silencio: ya pueden revisarlo en la pantalla.
         CierreCaja? cierreExistente = null;
         var leido = false;
@@ -175,7 +175,7 @@ public partial class ControlCajaViewModel : ObservableObject
         if (!leido) return;
         if (cierreExistente is not null)
         {
-            // El arqueo de HOY se repasa y se ajusta sin molestar (paga el propio cajero, 13.6);
+            // El arqueo de HOY se repasa y se ajusta sin molestar (paga el propio cajero);
             // firmar uno nuevo en una fecha que ya pasó SÍ lo pide el jefe. La diferencia no es el
             // título: antes cualquiera podía sobreescribir un día entero en silencio.
             if (FechaSeleccionada.Date < DateTime.Today)

@@ -11,7 +11,7 @@ using Taller.Domain;
 namespace Taller.App.ViewModels;
 
 /// <summary>
-/// Control de vigilancia (fase 11 · B): diagnóstico, NO una bitácora nueva. Reúne la
+/// Control de vigilancia: diagnóstico, NO una bitácora nueva. Reúne la
 /// información que ya existe —facturas anuladas y su anulador (HistorialEstados), cierres de
 /// caja con descuadre y las acciones sensibles del RegistroActividad— para que el dueño vea,
 /// de un vistazo, en dónde hay riesgo de fuga: una factura anulada "por error" puede esconder

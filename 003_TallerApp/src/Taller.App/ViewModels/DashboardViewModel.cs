@@ -39,7 +39,7 @@ public partial class DashboardViewModel : ObservableObject
     [ObservableProperty] private decimal importePendienteCobro;
     [ObservableProperty] private int entregasHoy;
 
-    // Comparativa de facturación mensual (#13). Se calcula sobre el neto (Subtotal) de las
+    // Comparativa de facturación mensual. Se calcula sobre el neto (Subtotal) de las
     // facturas emitidas en cada mes, para que la cifra no incorpore el IVA y refleje la venta
     // real del taller.
     [ObservableProperty] private decimal facturacionMesActual;
@@ -57,7 +57,7 @@ public partial class DashboardViewModel : ObservableObject
     /// <summary>Nombre del mes anterior, para identificar la cifra de comparación.</summary>
     [ObservableProperty] private string mesAnteriorLabel = "";
 
-    // #24 — primeros pasos para el taller que recién abre la app. Se esconde el día que
+    // Primeros pasos para el taller que recién abre la app. Se esconde el día que
     // todos están hechos.
     [ObservableProperty] private bool mostrarPrimerosPasos;
     [ObservableProperty] private string progresoPrimerosPasos = "";
@@ -82,14 +82,14 @@ public partial class DashboardViewModel : ObservableObject
     public ObservableCollection<PasoOnboarding> PrimerosPasos { get; } = new();
 
     /// <summary>
-    /// Estado de la copia de seguridad automática (#39), pintado en el propio dashboard en vez de
+    /// Estado de la copia de seguridad automática, pintado en el propio dashboard en vez de
     /// obligar a abrir la pantalla de Copias de seguridad para enterarse de que no se está haciendo.
     /// </summary>
     [ObservableProperty] private string estadoCopia = "";
     [ObservableProperty] private bool copiaReciente;
 
-    /// <summary>Mismo aviso #39 pero para la copia automática en la nube, que es la
-    /// que de verdad salva del incendio o el robo — la local vive en este mismo disco (#39 ampliación).</summary>
+    /// <summary>Mismo aviso pero para la copia automática en la nube, que es la
+    /// que de verdad salva del incendio o el robo — la local vive en este mismo disco.</summary>
     [ObservableProperty] private string estadoCopiaNube = "";
     [ObservableProperty] private bool copiaNubeReciente;
 
@@ -123,12 +123,12 @@ public partial class DashboardViewModel : ObservableObject
         _configService = configService;
         _backup = backup;
 
-        // #10: encolado (ver `CargaDatos.EnColaAsync`). El caso más visible era el `async void`
+        // Encolado (ver `CargaDatos.EnColaAsync`). El caso más visible era el `async void`
         // del constructor: si la consulta fallaba, el panel se quedaba en blanco sin explicarlo.
         Cargando = Services.CargaDatos.EnColaAsync(CargarAsync, fallo => ErrorAlCargar = fallo);
     }
 
-    /// <summary>Abre la pantalla de copias de seguridad desde el aviso de copia atrasada (#39).</summary>
+    /// <summary>Abre la pantalla de copias de seguridad desde el aviso de copia atrasada.</summary>
     [RelayCommand]
     private void AbrirCopias() => NavegarAClave?.Invoke("Copias");
 
@@ -156,7 +156,7 @@ public partial class DashboardViewModel : ObservableObject
         }
     }
 
-    /// <summary>Lee la fecha de la última copia automática y el tiempo que lleva hecha (#39).</summary>
+    /// <summary>Lee la fecha de la última copia automática y el tiempo que lleva hecha.</summary>
     private void ActualizarEstadoCopia()
     {
         var ultima = _backup.UltimaCopiaLocal();
@@ -175,7 +175,7 @@ public partial class DashboardViewModel : ObservableObject
                 : $"⚠ Última copia local hace {(int)(horas / 24)} día(s)";
         }
 
-        // #39 ampliación: una copia local vive en este mismo disco — si se quema o lo roban,
+        // Una copia local vive en este mismo disco — si se quema o lo roban,
         // «copia al día» sin más es pintura. Se vigila también la de la nube, que es la que
         // de verdad sale del local.
         var ultimaNube = _backup.UltimaCopiaNube();
@@ -200,7 +200,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Estado de los «primeros pasos» del onboarding del dueño (#24): ¿ya ha rellenado los datos
+    /// Estado de los «primeros pasos» del onboarding del dueño: ¿ya ha rellenado los datos
     /// del taller?, ¿ha importado clientes?, ¿ha importado artículos? y ¿ha hecho su primera
     /// factura? Deriva de lo ya guardado en la base de datos, no de un indicador a mano, para que
     /// no se quede desfasado ni tenga que actualizarse a la vez que la acción.
@@ -525,7 +525,7 @@ public partial class DashboardViewModel : ObservableObject
 
                 // Material al precio de coste del momento (o al del catálogo si no se guardó), no
                 // al de venta. La mano de obra se suma aparte, una vez por OT, con el coste/hora de
-                // los operarios que han imputado tiempo en ella (#26).
+                // los operarios que han imputado tiempo en ella.
                 costeMaterial += o.Lineas
                     .Where(l => l.Tipo == TipoLineaOT.Material)
                     .Sum(l => l.Cantidad * (l.PrecioCosteMomento ?? l.Articulo?.PrecioCoste ?? 0m));
