@@ -1,5 +1,5 @@
 // Sustituto (stand-in) de los servidores externos a los que llama el programa, escrito a partir de sus
-// llamadas (003_TallerApp), en loopback: servidor de licencias (siempre rechaza), actualizaciones,
+// llamadas (Taller.App), en loopback: servidor de licencias (siempre rechaza), actualizaciones,
 // informes de errores, sincronización de la app móvil, relay de PDF, portal de seguimiento, citas
 // online, salud (/health), copias en la nube, consulta DGT, API de mensajes WhatsApp de Twilio y el
 // servicio SOAP Veri*Factu de la AEAT. Lo que guarda vive en memoria y en la carpeta «Datos», donde
