@@ -8,9 +8,9 @@ public static class CarpetaDatos
 {
     private const string CarpetaVieja = "TallerApp";
 
-    private static readonly string[] FicherosBase = new string[3] { "taller.db", "taller.db-wal", "taller.db-shm" };
+    private static readonly string[] FicherosBase = new[] { "taller.db", "taller.db-wal", "taller.db-shm" };
 
-    private static readonly string[] Subcarpetas = new string[5] { "imagenes_ot", "facturas", "stock_qr", "informes", "documentos" };
+    private static readonly string[] Subcarpetas = new[] { "imagenes_ot", "facturas", "stock_qr", "informes", "documentos" };
 
     private static string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
@@ -18,9 +18,9 @@ public static class CarpetaDatos
     {
         try
         {
-            string fullPath = Path.GetFullPath(Raiz());
-            string fullPath2 = Path.GetFullPath(rutaAbsoluta);
-            return fullPath2.StartsWith(fullPath, StringComparison.OrdinalIgnoreCase) ? Path.GetRelativePath(fullPath, fullPath2) : rutaAbsoluta;
+            string raiz = Path.GetFullPath(Raiz());
+            string ruta = Path.GetFullPath(rutaAbsoluta);
+            return ruta.StartsWith(raiz, StringComparison.OrdinalIgnoreCase) ? Path.GetRelativePath(raiz, ruta) : rutaAbsoluta;
         }
         catch
         {
@@ -46,16 +46,16 @@ public static class CarpetaDatos
 
     public static string Raiz()
     {
-        string text = Path.Combine(AppData, "OrdenMotor");
-        Directory.CreateDirectory(text);
-        return text;
+        string carpeta = Path.Combine(AppData, "OrdenMotor");
+        Directory.CreateDirectory(carpeta);
+        return carpeta;
     }
 
     public static string Sub(params string[] partes)
     {
-        string text = Path.Combine(new string[1] { Raiz() }.Concat(partes).ToArray());
-        Directory.CreateDirectory(text);
-        return text;
+        string carpeta = Path.Combine(new[] { Raiz() }.Concat(partes).ToArray());
+        Directory.CreateDirectory(carpeta);
+        return carpeta;
     }
 
     public static bool MigrarCarpetaViejaSiHace()
@@ -65,8 +65,8 @@ public static class CarpetaDatos
 
     internal static bool MigrarEntre(string vieja, string nueva)
     {
-        string text = Path.Combine(nueva, ".migrado-desde-tallerapp");
-        if (File.Exists(text))
+        string marcaMigrado = Path.Combine(nueva, ".migrado-desde-tallerapp");
+        if (File.Exists(marcaMigrado))
         {
             return false;
         }
@@ -75,30 +75,27 @@ public static class CarpetaDatos
             return false;
         }
         Directory.CreateDirectory(nueva);
-        string[] ficherosBase = FicherosBase;
-        foreach (string ruta in ficherosBase)
+        foreach (string fichero in FicherosBase)
         {
-            ApartarSiExiste(Path.Combine(nueva, ruta));
+            ApartarSiExiste(Path.Combine(nueva, fichero));
         }
-        string[] ficherosBase2 = FicherosBase;
-        foreach (string text2 in ficherosBase2)
+        foreach (string fichero in FicherosBase)
         {
-            string text3 = Path.Combine(vieja, text2);
-            if (File.Exists(text3))
+            string origen = Path.Combine(vieja, fichero);
+            if (File.Exists(origen))
             {
-                File.Copy(text3, Path.Combine(nueva, text2), overwrite: true);
+                File.Copy(origen, Path.Combine(nueva, fichero), overwrite: true);
             }
         }
-        string[] subcarpetas = Subcarpetas;
-        foreach (string text4 in subcarpetas)
+        foreach (string subcarpeta in Subcarpetas)
         {
-            string text5 = Path.Combine(vieja, text4);
-            if (Directory.Exists(text5))
+            string origen = Path.Combine(vieja, subcarpeta);
+            if (Directory.Exists(origen))
             {
-                CopiarDirectorio(text5, Path.Combine(nueva, text4));
+                CopiarDirectorio(origen, Path.Combine(nueva, subcarpeta));
             }
         }
-        File.WriteAllText(text, "Datos traídos de TallerApp. La carpeta vieja se deja como respaldo.");
+        File.WriteAllText(marcaMigrado, "Datos traídos de TallerApp. La carpeta vieja se deja como respaldo.");
         return true;
     }
 
@@ -106,13 +103,13 @@ public static class CarpetaDatos
     {
         if (File.Exists(ruta))
         {
-            string text = ruta + ".reemplazado";
-            int num = 1;
-            while (File.Exists(text))
+            string apartado = ruta + ".reemplazado";
+            int n = 1;
+            while (File.Exists(apartado))
             {
-                text = $"{ruta}.reemplazado-{num++}";
+                apartado = $"{ruta}.reemplazado-{n++}";
             }
-            File.Move(ruta, text);
+            File.Move(ruta, apartado);
         }
     }
 
@@ -121,10 +118,10 @@ public static class CarpetaDatos
         Directory.CreateDirectory(destino);
         foreach (string item in Directory.EnumerateFiles(origen, "*", SearchOption.AllDirectories))
         {
-            string relativePath = Path.GetRelativePath(origen, item);
-            string text = Path.Combine(destino, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(text));
-            File.Copy(item, text, overwrite: true);
+            string relativa = Path.GetRelativePath(origen, item);
+            string copia = Path.Combine(destino, relativa);
+            Directory.CreateDirectory(Path.GetDirectoryName(copia));
+            File.Copy(item, copia, overwrite: true);
         }
     }
 }

@@ -21,22 +21,22 @@ public class CitaRepository
 
     private IQueryable<Cita> ConIncludes()
     {
-        return _db.Citas.Include((Cita c) => c.Cliente).Include((Cita c) => c.Vehiculo)
-            .Include((Cita c) => c.Operario);
+        return _db.Citas.Include(c => c.Cliente).Include(c => c.Vehiculo)
+            .Include(c => c.Operario);
     }
 
     private IQueryable<Cita> ConIncludesNoTracking()
     {
-        return _db.Citas.AsNoTracking().Include((Cita c) => c.Cliente)
-            .Include((Cita c) => c.Vehiculo)
-            .Include((Cita c) => c.Operario);
+        return _db.Citas.AsNoTracking().Include(c => c.Cliente)
+            .Include(c => c.Vehiculo)
+            .Include(c => c.Operario);
     }
 
     public async Task<List<Cita>> ListarSemanaAsync(DateTime lunes)
     {
-        DateTime domingo = lunes.AddDays(7.0);
+        DateTime lunesSiguiente = lunes.AddDays(7);
         return await (from c in ConIncludesNoTracking()
-            where c.FechaHoraInicio >= lunes && c.FechaHoraInicio < domingo
+            where c.FechaHoraInicio >= lunes && c.FechaHoraInicio < lunesSiguiente
             orderby c.FechaHoraInicio
             select c).ToListAsync();
     }
@@ -51,7 +51,7 @@ public class CitaRepository
 
     public async Task<Cita?> ObtenerAsync(int id)
     {
-        return await ConIncludes().FirstOrDefaultAsync((Cita c) => c.Id == id);
+        return await ConIncludes().FirstOrDefaultAsync(c => c.Id == id);
     }
 
     public async Task<List<Cita>> ListarSolicitudesOnlinePendientesAsync()
@@ -71,7 +71,7 @@ public class CitaRepository
 
     public async Task<bool> ExisteSolicitudOnlineAsync(int solicitudOnlineId)
     {
-        return await _db.Citas.AnyAsync((Cita c) => c.SolicitudOnlineId == solicitudOnlineId);
+        return await _db.Citas.AnyAsync(c => c.SolicitudOnlineId == solicitudOnlineId);
     }
 
     public async Task ActualizarAsync(Cita cita, int? versionOriginal = null)
@@ -79,7 +79,7 @@ public class CitaRepository
         _db.Citas.Update(cita);
         if (versionOriginal.HasValue)
         {
-            _db.Entry(cita).Property((Cita c) => c.Version).OriginalValue = versionOriginal.Value;
+            _db.Entry(cita).Property(c => c.Version).OriginalValue = versionOriginal.Value;
         }
         await _db.SaveChangesAsync();
     }
@@ -88,13 +88,12 @@ public class CitaRepository
     {
         DateTime fin = inicio.AddMinutes(Math.Max(1, duracionMinutos));
         return (await (from c in ConIncludesNoTracking()
-            where c.FechaHoraInicio >= inicio.Date.AddDays(-1.0) && c.FechaHoraInicio < inicio.Date.AddDays(1.0) && c.Estado != EstadoCita.Cancelada && c.Estado != EstadoCita.NoAcudio && !c.EsSolicitudOnline
+            where c.FechaHoraInicio >= inicio.Date.AddDays(-1) && c.FechaHoraInicio < inicio.Date.AddDays(1) && c.Estado != EstadoCita.Cancelada && c.Estado != EstadoCita.NoAcudio && !c.EsSolicitudOnline
             select c).ToListAsync()).FirstOrDefault(delegate(Cita c)
         {
             if (c.Id != excluirCitaId && c.FechaHoraInicio < fin)
             {
-                int num = c.DuracionMinutos;
-                return inicio < c.FechaHoraInicio.AddMinutes(Math.Max(1, num)) && (!operarioId.HasValue || !c.OperarioId.HasValue || operarioId.Value == c.OperarioId.Value);
+                return inicio < c.FechaHoraInicio.AddMinutes(Math.Max(1, c.DuracionMinutos)) && (!operarioId.HasValue || !c.OperarioId.HasValue || operarioId.Value == c.OperarioId.Value);
             }
             return false;
         });
@@ -115,7 +114,7 @@ public class CitaRepository
         Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await _db.Database.BeginTransactionAsync();
         try
         {
-            Cita cita = await _db.Citas.FirstOrDefaultAsync((Cita c) => c.Id == citaId);
+            Cita cita = await _db.Citas.FirstOrDefaultAsync(c => c.Id == citaId);
             if (cita == null || !cita.EsSolicitudOnline)
             {
                 return null;
@@ -174,7 +173,7 @@ public class CitaRepository
             cita.VehiculoId = vehiculo?.Id;
             cita.Estado = EstadoCita.Confirmada;
             cita.EsSolicitudOnline = false;
-            _db.Entry(cita).Property((Cita c) => c.Version).OriginalValue = versionLeida;
+            _db.Entry(cita).Property(c => c.Version).OriginalValue = versionLeida;
             await _db.SaveChangesAsync();
             await tx.CommitAsync();
             return new ResultadoConfirmacion(clienteCreado, vehiculoCreado, cliente.Nombre, vehiculoDeOtroCliente);
@@ -207,9 +206,7 @@ public class CitaRepository
         {
             return false;
         }
-        string text = a;
-        string text2 = b;
-        return text[^9..] == text2[^9..];
+        return a[^9..] == b[^9..];
     }
 
     private static (string Marca, string Modelo) PartirMarcaModelo(string? marcaModelo)
@@ -218,12 +215,12 @@ public class CitaRepository
         {
             return ("", "");
         }
-        string text = marcaModelo.Trim();
-        int num = text.IndexOf(' ');
-        if (num >= 0)
+        string limpio = marcaModelo.Trim();
+        int espacio = limpio.IndexOf(' ');
+        if (espacio >= 0)
         {
-            return (text.Substring(0, num), text.Substring(num + 1).Trim());
+            return (limpio.Substring(0, espacio), limpio.Substring(espacio + 1).Trim());
         }
-        return (text, "");
+        return (limpio, "");
     }
 }

@@ -267,11 +267,11 @@ public class ControlTiemposRepository
             .Where(fot => fot.OrdenTrabajoId == ordenTrabajoId && fot.Viva)
             .Include(fot => fot.Factura)
             .ToListAsync();
-        var facturasVinculadas = vinculadas
+        var totalFacturado = vinculadas
             .Where(fot => fot.Factura == null || fot.Factura.Estado != EstadoFactura.Anulada)
             .Sum(fot => fot.Factura?.Total ?? 0m);
 
-        return new RentabilidadOT(costeHoras, facturasVinculadas, facturasVinculadas - costeHoras);
+        return new RentabilidadOT(costeHoras, totalFacturado, totalFacturado - costeHoras);
     }
 
     /// <summary>

@@ -63,12 +63,12 @@ namespace Taller.Data
                 bool habiaFirma = (existente.FirmaImagen != null &&
                                      existente.FirmaImagen.Length > 0) ||
                                    !string.IsNullOrWhiteSpace(existente.FirmaCliente);
-                bool ahoraSinFirma = existente.HuellaDeLoFirmado() != ficha.HuellaDeLoFirmado();
+                bool contenidoFirmadoCambiado = existente.HuellaDeLoFirmado() != ficha.HuellaDeLoFirmado();
 
                 // El flag `firmaAnulada` se propaga al llamante.
                 bool imagenIgual = SonLaMismaFirma(existente.FirmaImagen, ficha.FirmaImagen);
                 bool textoIgual = existente.FirmaCliente == ficha.FirmaCliente;
-                firmaAnulada = habiaFirma && ahoraSinFirma && imagenIgual && textoIgual;
+                firmaAnulada = habiaFirma && contenidoFirmadoCambiado && imagenIgual && textoIgual;
 
                 existente.NivelCombustible = ficha.NivelCombustible;
                 existente.KmEntrada = ficha.KmEntrada;

@@ -150,13 +150,13 @@ public class InformesRepository
         var otIds = ots.Select(o => o.Id).ToList();
 
         // Horas × coste/hora del operario por OT, a partir de los registros de tiempo del rango.
-        var costeOperarioPorOt = await _db.RegistrosTiempo
+        var registrosTiempo = await _db.RegistrosTiempo
             .AsNoTracking()
             .Include(r => r.Operario)
             .Where(r => otIds.Contains(r.OrdenTrabajoId))
             .ToListAsync();
 
-        var costeOperario = costeOperarioPorOt
+        var costeOperarioPorOt = registrosTiempo
             .GroupBy(r => r.OrdenTrabajoId)
             .ToDictionary(
                 g => g.Key,
@@ -198,7 +198,7 @@ public class InformesRepository
         var filas = new List<FilaRentabilidad>();
         foreach (var o in ots)
         {
-            var horasCoste = costeOperario.GetValueOrDefault(o.Id, decimal.Zero);
+            var horasCoste = costeOperarioPorOt.GetValueOrDefault(o.Id, decimal.Zero);
             // Materiales: líneas de tipo Material de la OT por su PrecioCosteMomento (coste
             // congelado); a falta de él, el coste actual del artículo.
             var lineasMaterial = o.Lineas.Where(l => l.Tipo == TipoLineaOT.Material).ToList();

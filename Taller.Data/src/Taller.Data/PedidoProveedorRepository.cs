@@ -50,7 +50,7 @@ public class PedidoProveedorRepository {
     /// 2× el mínimo, descontando lo ya pedido y aún en camino (idempotente: si
     /// vuelves a pulsar tras crear un pedido, ya no hay faltante). Excluye los
     /// artículos sin proveedor. Devuelve (pedidos creados, artículos sin proveedor).</summary>
-    public async Task<(int pedidos, int articulos)> GenerarPedidosReposicionAsync() {
+    public async Task<(int pedidos, int articulosSinProveedor)> GenerarPedidosReposicionAsync() {
         var bajoMinimo = await _db.Articulos
             .Where(a => a.Activo && a.StockMinimo > 0 && a.StockActual <= a.StockMinimo)
             .ToListAsync();

@@ -115,7 +115,7 @@ public static class RestauracionAlArranque
                     foreach (var viejo in Directory
                         .GetFiles(Path.GetDirectoryName(dbPath)!, "taller.antes-restaurar-*.db")
                         .OrderByDescending(File.GetLastWriteTime)
-                        .Skip(TENER))
+                        .Skip(CopiasAnterioresAConservar))
                     {
                         Borrar(viejo);
                         Borrar(viejo + "-wal");
@@ -251,5 +251,5 @@ public static class RestauracionAlArranque
     }
 
     // Cuántas copias de la base anterior a cada restauración se conservan.
-    private const int TENER = 3;
+    private const int CopiasAnterioresAConservar = 3;
 }

@@ -217,10 +217,10 @@ public class UsuarioRepository
         catch (DbUpdateException)
         {
             _db.ChangeTracker.Clear();
-            var activo = await _db.Usuarios.FindAsync(id);
-            if (activo is not null)
+            var usuario = await _db.Usuarios.FindAsync(id);
+            if (usuario is not null)
             {
-                activo.Activo = false;
+                usuario.Activo = false;
                 await _db.SaveChangesAsync();
             }
             return false;

@@ -479,8 +479,8 @@ public class OrdenTrabajoRepository
         var orden = await _db.OrdenesTrabajo.Include(o => o.Lineas).FirstOrDefaultAsync(o => o.Id == id);
         if (orden is null) return;
 
-        bool enFacturaActiva = await _db.FacturasOrdenesTrabajo.AnyAsync(fot => fot.OrdenTrabajoId == id);
-        if (enFacturaActiva)
+        bool tieneFacturas = await _db.FacturasOrdenesTrabajo.AnyAsync(fot => fot.OrdenTrabajoId == id);
+        if (tieneFacturas)
             throw new InvalidOperationException(
                 "No se puede borrar la orden porque tiene facturas asociadas (aunque estén anuladas, " +
                 "son el rastro legal del trabajo). Solo desaparecería borrando esas facturas.");

@@ -140,10 +140,10 @@ public class PresupuestoRepository
 
         // Los enlaces de aprobación pendientes quedan reemplazados: mostrarían un
         // presupuesto que ya no es el que se envió al cliente.
-        var tokensMorderados = await _db.AprobacionTokens
+        var tokensPendientes = await _db.AprobacionTokens
             .Where(t => t.PresupuestoId == presupuestoId && t.Estado == EstadoAprobacion.Pendiente)
             .ToListAsync();
-        foreach (var t in tokensMorderados) t.Estado = EstadoAprobacion.Caducado;
+        foreach (var t in tokensPendientes) t.Estado = EstadoAprobacion.Caducado;
 
         if (versionOriginal != null)
             _db.Entry(actual).Property(p => p.Version).OriginalValue = versionOriginal.Value;
