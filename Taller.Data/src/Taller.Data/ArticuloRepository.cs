@@ -26,8 +26,8 @@ public class ArticuloRepository
         {
             var patron = BusquedaLike.Contiene(texto);
             q = q.Where(a =>
-                EF.Functions.Like(a.Referencia, patron, "\\") ||
-                EF.Functions.Like(a.Descripcion, patron, "\\"));
+                EF.Functions.Like(a.Referencia, patron, BusquedaLike.Escape) ||
+                EF.Functions.Like(a.Descripcion, patron, BusquedaLike.Escape));
         }
         
         if (almacenId is not null)
@@ -77,9 +77,9 @@ public class ArticuloRepository
     /// <summary>Obtiene un artículo activo por su referencia (admite el texto leído de un código QR).</summary>
     public async Task<Articulo?> ObtenerPorReferenciaAsync(string referencia)
     {
-        var q = QuitarPrefijoQr(referencia).Trim().ToUpper();
+        var referenciaNormalizada = QuitarPrefijoQr(referencia).Trim().ToUpper();
         return await _db.Articulos.AsNoTracking()
-            .FirstOrDefaultAsync(a => a.Activo && a.Referencia.ToUpper() == q);
+            .FirstOrDefaultAsync(a => a.Activo && a.Referencia.ToUpper() == referenciaNormalizada);
     }
 
     public static string QuitarPrefijoQr(string texto)

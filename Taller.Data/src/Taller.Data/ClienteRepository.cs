@@ -17,9 +17,9 @@ public class ClienteRepository
         {
             var patron = BusquedaLike.Contiene(texto);
             query = query.Where(c =>
-                EF.Functions.Like(c.Nombre, patron, "\\") ||
-                (c.Telefono != null && EF.Functions.Like(c.Telefono, patron, "\\")) ||
-                c.Vehiculos.Any(v => EF.Functions.Like(v.Matricula, patron, "\\")));
+                EF.Functions.Like(c.Nombre, patron, BusquedaLike.Escape) ||
+                (c.Telefono != null && EF.Functions.Like(c.Telefono, patron, BusquedaLike.Escape)) ||
+                c.Vehiculos.Any(v => EF.Functions.Like(v.Matricula, patron, BusquedaLike.Escape)));
         }
 
         query = query.OrderBy(c => c.Nombre);

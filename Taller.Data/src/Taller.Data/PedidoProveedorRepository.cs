@@ -15,8 +15,8 @@ public class PedidoProveedorRepository {
         IQueryable<PedidoProveedor> q = ConIncludes();
         if (!string.IsNullOrWhiteSpace(texto)) {
             string patron = BusquedaLike.Contiene(texto);
-            q = q.Where(p => EF.Functions.Like(p.Numero, patron, "\\")
-                          || (p.Proveedor != null && EF.Functions.Like(p.Proveedor.Nombre, patron, "\\")));
+            q = q.Where(p => EF.Functions.Like(p.Numero, patron, BusquedaLike.Escape)
+                          || (p.Proveedor != null && EF.Functions.Like(p.Proveedor.Nombre, patron, BusquedaLike.Escape)));
         }
         if (estado.HasValue) q = q.Where(p => p.Estado == estado.Value);
         return await q.OrderByDescending(p => p.FechaPedido).ToListAsync();

@@ -58,7 +58,7 @@ public class RecepcionMercanciaRepository {
             if(aRecibir==0) continue;
             linea.CantidadRecibida+=aRecibir;
 
-            // Entrada de stock: genera movimiento con cantidad POSITIVA y actualiza art_stock_actual
+            // Entrada de stock: genera movimiento con cantidad POSITIVA y actualiza Articulo.StockActual
             var stockAnterior=linea.Articulo.StockActual;
             linea.Articulo.StockActual+=aRecibir;
             _db.MovimientosStock.Add(_movRepo.Crear(

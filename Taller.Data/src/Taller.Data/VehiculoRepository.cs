@@ -38,11 +38,11 @@ public class VehiculoRepository
             .AsNoTracking()
             .Include(v => v.Cliente)
             .Where(v =>
-                EF.Functions.Like(v.Matricula, patron, "\\") ||
-                EF.Functions.Like(v.Marca, patron, "\\") ||
-                EF.Functions.Like(v.Modelo, patron, "\\") ||
-                (v.Bastidor != null && EF.Functions.Like(v.Bastidor, patron, "\\")) ||
-                (v.Cliente != null && EF.Functions.Like(v.Cliente.Nombre, patron, "\\")))
+                EF.Functions.Like(v.Matricula, patron, BusquedaLike.Escape) ||
+                EF.Functions.Like(v.Marca, patron, BusquedaLike.Escape) ||
+                EF.Functions.Like(v.Modelo, patron, BusquedaLike.Escape) ||
+                (v.Bastidor != null && EF.Functions.Like(v.Bastidor, patron, BusquedaLike.Escape)) ||
+                (v.Cliente != null && EF.Functions.Like(v.Cliente.Nombre, patron, BusquedaLike.Escape)))
             .OrderBy(v => v.Matricula)
             .Take(20)
             .ToListAsync();

@@ -61,7 +61,7 @@ public class CajaRepository
 
         // Facturas cuyo cambio de estado a Anulada se registró en el día.
         var cambiosAnuladasHoy = await _db.CambiosEstadoFactura
-            .Where(ce => (int)ce.Estado == (int)EstadoFactura.Anulada)
+            .Where(ce => ce.Estado == EstadoFactura.Anulada)
             .Where(ce => ce.Fecha >= inicio && ce.Fecha < fin)
             .Select(ce => ce.FacturaId)
             .ToListAsync();
@@ -125,7 +125,7 @@ public class CajaRepository
             .ToListAsync();
 
         var cambiosAnuladasHoy = await _db.CambiosEstadoFactura
-            .Where(ce => (int)ce.Estado == (int)EstadoFactura.Anulada)
+            .Where(ce => ce.Estado == EstadoFactura.Anulada)
             .Where(ce => ce.Fecha >= inicio && ce.Fecha < fin)
             .Select(ce => ce.FacturaId)
             .ToListAsync();

@@ -36,8 +36,8 @@ public class FacturaRepository
         if (!string.IsNullOrWhiteSpace(texto))
         {
             var patron = BusquedaLike.Contiene(texto);
-            q = q.Where(f => EF.Functions.Like(f.Numero, patron, "\\")
-                          || (f.Cliente != null && EF.Functions.Like(f.Cliente.Nombre, patron, "\\")));
+            q = q.Where(f => EF.Functions.Like(f.Numero, patron, BusquedaLike.Escape)
+                          || (f.Cliente != null && EF.Functions.Like(f.Cliente.Nombre, patron, BusquedaLike.Escape)));
         }
         if (estado.HasValue) { var v = estado.Value; q = q.Where(f => f.Estado == v); }
         // El listado muestra las más recientes: el tope recorta siempre las más antiguas.
@@ -202,7 +202,7 @@ public class FacturaRepository
                 : null;
 
         var descuentoCliente = orden.Vehiculo?.Cliente?.DescuentoPorcentaje ?? 0m;
-        var orden_n = 0; // contador interno de orden
+        var siguienteOrden = 0; // contador interno de orden
 
         LineaFactura LineaDesdeOT(LineaOT l)
         {
@@ -214,7 +214,7 @@ public class FacturaRepository
                 DescuentoPorcentaje = l.DescuentoPorcentaje ?? descuentoCliente,
                 TipoIVALinea = l.TipoIVALinea,  // propagar 0% de la OT a la línea de factura
                 ArticuloId = null,              // sin ArticuloId: no descuenta stock de nuevo
-                Orden = orden_n++               // orden secuencial propio
+                Orden = siguienteOrden++               // orden secuencial propio
             };
         }
 
@@ -237,13 +237,11 @@ public class FacturaRepository
             .Distinct()
             .ToList();
 
-        decimal? porcentajeIVAOT = ivasOT.Count == 1 ? (decimal?)ivasOT[0] : null;
+        decimal? porcentajeIVAOT = ivasOT.Count == 1 ? ivasOT[0] : null;
 
-        var result = await EmitirDesdeOrdenesAsync(
+        return await EmitirDesdeOrdenesAsync(
             [orden.Id], clienteId, destinatario: null, lineas, fp, vencimiento,
             cliente.PorcentajeIRPF, usuario, nifEmisor, porcentajeIVA: porcentajeIVAOT);
-
-        return result;
     }
 
     /// <summary>
@@ -826,10 +824,10 @@ public class FacturaRepository
 
     /// <summary>Libro de facturas (ventas) como CSV para la gestoría: una línea por factura emitida en el
     /// periodo, con bases y cuotas por tipo de IVA, total y forma de pago.</summary>
-    public async Task<string> ExportarLibroContabilidadAsync(int ano, int? trimestre)
+    public async Task<string> ExportarLibroContabilidadAsync(int anio, int? trimestre)
     {
-        var desde = trimestre is { } q ? new DateTime(ano, (q - 1) * 3 + 1, 1) : new DateTime(ano, 1, 1);
-        var hasta = trimestre is { } q2 ? desde.AddMonths(3) : new DateTime(ano + 1, 1, 1);
+        var desde = trimestre is { } q ? new DateTime(anio, (q - 1) * 3 + 1, 1) : new DateTime(anio, 1, 1);
+        var hasta = trimestre.HasValue ? desde.AddMonths(3) : new DateTime(anio + 1, 1, 1);
         var facturas = await ConIncludes()
             .Where(f => f.FechaEmision >= desde && f.FechaEmision < hasta && f.Estado != EstadoFactura.Anulada)
             .OrderBy(f => f.FechaEmision).ThenBy(f => f.Numero)
@@ -859,7 +857,7 @@ public class FacturaRepository
                 f.TotalIVA.ToString("0.00"), f.Total.ToString("0.00"),
                 f.FormaPago.ToString(), f.TipoFactura.ToString()));
         }
-        var sufijo = trimestre is { } tq ? $"T{tq}-{ano}" : $"{ano}";
+        var sufijo = trimestre is { } tq ? $"T{tq}-{anio}" : $"{anio}";
         var ruta = Path.Combine(TallerDbContext.DocumentosFolder(), $"LibroFacturas_{sufijo}.csv");
         await EscrituraAtomica.GenerarAsync(ruta, temporal => File.WriteAllTextAsync(temporal, sb.ToString(), System.Text.Encoding.UTF8));
         return ruta;
@@ -867,17 +865,17 @@ public class FacturaRepository
 
     private static string Esc(string v) => v.Contains(';') || v.Contains('"') ? $"\"{v.Replace("\"", "\"\"")}\"" : v;
 
-    public async Task<string> ExportarLibroFacturasExcelAsync(int ano, int? trimestre, ExcelExportService excel)
+    public async Task<string> ExportarLibroFacturasExcelAsync(int anio, int? trimestre, ExcelExportService excel)
     {
-        var desde = trimestre is { } q ? new DateTime(ano, (q - 1) * 3 + 1, 1) : new DateTime(ano, 1, 1);
-        var hasta = trimestre is { } q2 ? desde.AddMonths(3) : new DateTime(ano + 1, 1, 1);
+        var desde = trimestre is { } q ? new DateTime(anio, (q - 1) * 3 + 1, 1) : new DateTime(anio, 1, 1);
+        var hasta = trimestre.HasValue ? desde.AddMonths(3) : new DateTime(anio + 1, 1, 1);
         var facturas = await ConIncludes()
             .Where(f => f.FechaEmision >= desde && f.FechaEmision < hasta && f.Estado != EstadoFactura.Anulada)
             .OrderBy(f => f.FechaEmision).ThenBy(f => f.Numero)
             .ToListAsync();
 
         var columnas = new[] { "Clave", "Número", "Fecha", "NIF/CIF", "Cliente", "Base 21%", "Cuota 21%", "Base 10%", "Cuota 10%", "Base 4%", "Cuota 4%", "Base 0%", "Total IVA", "IRPF %", "Cuota IRPF", "Total", "Forma pago", "Tipo" };
-        var sufijo = trimestre is { } tq ? $"T{tq}-{ano}" : $"{ano}";
+        var sufijo = trimestre is { } tq ? $"T{tq}-{anio}" : $"{anio}";
         return excel.Exportar<Factura>(facturas, columnas, f =>
         {
             // Bases y cuotas por tipo de IVA, desde el desglose de las líneas.
@@ -900,10 +898,10 @@ public class FacturaRepository
 
     /// <summary>Asientos de VENTAS para la gestoría: por cada factura emitida del periodo, un asiento con
     /// Debe/Haber en las cuentas indicadas para clientes, retenciones, ventas e IVA repercutido.</summary>
-    public async Task<string> ExportarAsientosContablesAsync(int ano, int? trimestre, CuentasContables cuentas)
+    public async Task<string> ExportarAsientosContablesAsync(int anio, int? trimestre, CuentasContables cuentas)
     {
-        var desde = trimestre is { } q ? new DateTime(ano, (q - 1) * 3 + 1, 1) : new DateTime(ano, 1, 1);
-        var hasta = trimestre is { } q2 ? desde.AddMonths(3) : new DateTime(ano + 1, 1, 1);
+        var desde = trimestre is { } q ? new DateTime(anio, (q - 1) * 3 + 1, 1) : new DateTime(anio, 1, 1);
+        var hasta = trimestre.HasValue ? desde.AddMonths(3) : new DateTime(anio + 1, 1, 1);
         var facturas = await ConIncludes()
             .Where(f => f.FechaEmision >= desde && f.FechaEmision < hasta && f.Estado != EstadoFactura.Anulada)
             .OrderBy(f => f.FechaEmision).ThenBy(f => f.Numero)
@@ -939,17 +937,17 @@ public class FacturaRepository
             void PorVenta(string cuenta, decimal importe)
             { if (importe == 0m) return; if (esAbono) Linea(cuenta, Imp(importe), 0m); else Linea(cuenta, 0m, Imp(importe)); }
         }
-        var sufijo = trimestre is { } tq ? $"T{tq}-{ano}" : $"{ano}";
+        var sufijo = trimestre is { } tq ? $"T{tq}-{anio}" : $"{anio}";
         var ruta = Path.Combine(TallerDbContext.DocumentosFolder(), $"Asientos_{sufijo}.csv");
         await EscrituraAtomica.GenerarAsync(ruta, temporal => File.WriteAllTextAsync(temporal, sb.ToString(), System.Text.Encoding.UTF8));
         return ruta;
     }
 
     /// <summary>Resumen en PDF del IVA repercutido y soportado del trimestre, como ayuda para el modelo 303.</summary>
-    public async Task<string> GenerarPdfModelo303Async(int ano, int trimestre, DatosTaller? taller = null)
+    public async Task<string> GenerarPdfModelo303Async(int anio, int trimestre, DatosTaller? taller = null)
     {
         // Trimestre como rango semiabierto [desde, hasta).
-        var desde = new DateTime(ano, (trimestre - 1) * 3 + 1, 1);
+        var desde = new DateTime(anio, (trimestre - 1) * 3 + 1, 1);
         var hasta = desde.AddMonths(3);
 
         var lineas = await _db.LineasFactura.AsNoTracking().Include(l => l.Factura)
@@ -1003,7 +1001,7 @@ public class FacturaRepository
             c.Item().LineHorizontal(0.5f).LineColor(Colors.Grey.Lighten2);
         }
 
-        var rutaPdf = Path.Combine(TallerDbContext.InformesFolder(), $"ResumenIVA_T{trimestre}-{ano}.pdf");
+        var rutaPdf = Path.Combine(TallerDbContext.InformesFolder(), $"ResumenIVA_T{trimestre}-{anio}.pdf");
         await Task.Run(() =>
         {
             // Escritura atómica, como en GenerarPdfAsync.
@@ -1018,7 +1016,7 @@ public class FacturaRepository
                                 h.Item().Text(taller.Nombre).FontSize(11).Bold();
                             if (!string.IsNullOrWhiteSpace(taller?.NifCif))
                                 h.Item().Text($"NIF/CIF: {taller.NifCif}  ·  {taller.Direccion}").FontSize(10);
-                            h.Item().PaddingTop(4).Text($"RESUMEN IVA REPERCUTIDO — T{trimestre}/{ano}  ({desde:dd/MM/yyyy} – {hasta.AddDays(-1):dd/MM/yyyy})").FontSize(14).Bold();
+                            h.Item().PaddingTop(4).Text($"RESUMEN IVA REPERCUTIDO — T{trimestre}/{anio}  ({desde:dd/MM/yyyy} – {hasta.AddDays(-1):dd/MM/yyyy})").FontSize(14).Bold();
                             h.Item().Text("(Datos para cumplimentar el Modelo 303 — casillas IVA devengado)").FontSize(10).Italic();
                             h.Item().PaddingTop(6).LineHorizontal(1);
                         });

@@ -53,10 +53,10 @@ public class OrdenTrabajoRepository
         {
             // Búsqueda por subcadena con los comodines del texto escapados ('\' como carácter de escape).
             var patron = BusquedaLike.Contiene(texto);
-            q = q.Where(o => EF.Functions.Like(o.Descripcion, patron, "\\")
-                          || (o.Vehiculo != null && EF.Functions.Like(o.Vehiculo.Matricula, patron, "\\"))
+            q = q.Where(o => EF.Functions.Like(o.Descripcion, patron, BusquedaLike.Escape)
+                          || (o.Vehiculo != null && EF.Functions.Like(o.Vehiculo.Matricula, patron, BusquedaLike.Escape))
                           || (o.Vehiculo != null && o.Vehiculo.Cliente != null
-                              && EF.Functions.Like(o.Vehiculo.Cliente.Nombre, patron, "\\")));
+                              && EF.Functions.Like(o.Vehiculo.Cliente.Nombre, patron, BusquedaLike.Escape)));
         }
         if (filtroEstado.HasValue)
             q = q.Where(o => o.Estado == filtroEstado);
@@ -331,7 +331,7 @@ public class OrdenTrabajoRepository
     /// Añade una línea a la OT. Si la línea de material está ligada a un artículo,
     /// descuenta automáticamente la cantidad usada del inventario —
     /// así al "ejecutar" una orden el stock se descuenta solo, sin pasos manuales.
-    /// Las líneas de tipo Manoobra nunca tocan el stock.
+    /// Las líneas de tipo ManoDeObra nunca tocan el stock.
     /// </summary>
     public async Task<bool> AgregarLineaAsync(int ordenTrabajoId, LineaOT linea, int? usuarioId = null)
     {

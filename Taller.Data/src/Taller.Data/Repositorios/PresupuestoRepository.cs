@@ -114,7 +114,7 @@ public class PresupuestoRepository
     /// <param name="versionOriginal">Versión que cargó quien guarda (control optimista).</param>
     /// <returns>
     /// <c>true</c> guardado; <c>false</c> presupuesto no encontrado o no editable;
-    /// <see cref="ModificacionConcurrenteException"/> si otro lo cambió antes.
+    /// <see cref="DbUpdateConcurrencyException"/> si otro lo cambió antes.
     /// </returns>
     public async Task<bool> ActualizarAsync(int presupuestoId, Presupuesto cambios, int? versionOriginal = null)
     {
