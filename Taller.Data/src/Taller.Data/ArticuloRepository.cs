@@ -89,11 +89,11 @@ public class ArticuloRepository
         return t; // Sin prefijo, se deja como está.
     }
 
-    /// <summary>Regla HU-10: stock mínimo &gt; 0 y stock actual lo alcanza. Artículo inactivo no cuenta.</summary>
+    /// <summary>Regla: stock mínimo &gt; 0 y stock actual lo alcanza. Artículo inactivo no cuenta.</summary>
     public static bool BajoMinimos(decimal stockActual, decimal stockMinimo, bool activo) =>
         activo && stockMinimo > 0 && stockActual <= stockMinimo;
 
-    /// <summary>Artículos activos bajo mínimos, ordenados por referencia (RF-026).</summary>
+    /// <summary>Artículos activos bajo mínimos, ordenados por referencia.</summary>
     public async Task<List<Articulo>> ObtenerAlertasReposicionAsync()
     {
         return await _db.Articulos.AsNoTracking().Include(a => a.Proveedor)
@@ -103,7 +103,7 @@ public class ArticuloRepository
     }
 
     /// <summary>
-    /// Crea el artículo. Si se indica un stock inicial &gt; 0, registra un movimiento de "Entrada" (RN-037).
+    /// Crea el artículo. Si se indica un stock inicial &gt; 0, registra un movimiento de "Entrada".
     /// </summary>
     public async Task<Articulo> CrearAsync(Taller.Domain.Articulo articulo, int? usuarioId = null)
     {
@@ -119,7 +119,7 @@ public class ArticuloRepository
         return articulo;
     }
 
-    /// <summary>Edita los datos del artículo (no el stock). El stock se toca sólo con <see cref="AjustarStockAsync"/> (RN-035). Control de concurrencia optimista (RN-015).</summary>
+    /// <summary>Edita los datos del artículo (no el stock). El stock se toca sólo con <see cref="AjustarStockAsync"/>. Control de concurrencia optimista.</summary>
     public async Task ActualizarAsync(Taller.Domain.Articulo articulo, int? versionOriginal = null)
     {
         _db.Articulos.Update(articulo);
@@ -153,7 +153,7 @@ public class ArticuloRepository
             return false;
         }
 
-        // RN-016: tolerar el caso en que otro proceso haya movido stock del artículo
+        // Tolerar el caso en que otro proceso haya movido stock del artículo
         // entre la comprobación y el borrado (TOCTOU).
         try
         {
@@ -202,7 +202,7 @@ public class ArticuloRepository
     }
 
     /// <summary>
-    /// Ajuste manual de stock (RN-035-037). Devuelve null si el artículo no existe.
+    /// Ajuste manual de stock. Devuelve null si el artículo no existe.
     /// </summary>
     public async Task<decimal?> AjustarStockAsync(int articuloId, decimal cantidad, string motivo, int? usuarioId = null)
     {

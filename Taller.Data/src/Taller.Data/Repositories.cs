@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Taller.Data;
 
-/// <summary>G11 Extra: registros de mantenimiento de un vehículo.</summary>
+/// <summary>Registros de mantenimiento de un vehículo.</summary>
 public class MantenimientoRepository
 {
     private readonly TallerDbContext _db;
@@ -40,7 +40,7 @@ public class MovimientoStockRepository
     }
 
     /// <summary>
-    /// G143 — Aplica un cambio de existencias CON CONCURRENCIA OPTIMISTA y LO APUNTA.
+    /// Aplica un cambio de existencias CON CONCURRENCIA OPTIMISTA y LO APUNTA.
     /// Releo, sumo el delta sobre el valor actual y reintento ante `DbUpdateConcurrencyException`.
     ///
     /// Además graba el MovimientoStock en el mismo guardado. Devuelve el cambio efectivo aplicado
@@ -82,7 +82,7 @@ public class MovimientoStockRepository
     }
 
     /// <summary>
-    /// G147 — Guarda los cambios pendientes y, ante un conflicto de concurrencia sobre artículos,
+    /// Guarda los cambios pendientes y, ante un conflicto de concurrencia sobre artículos,
     /// re-lee las existencias, vuelve a aplicar el delta pendiente (con tope en 0), corrige los
     /// movimientos añadidos de esos artículos y reintenta el guardado.
     /// </summary>
@@ -124,7 +124,7 @@ public class MovimientoStockRepository
     }
 
     /// <summary>
-    /// G147 — Marca como consumidas hasta `cantidad` unidades en serie disponibles de un artículo,
+    /// Marca como consumidas hasta `cantidad` unidades en serie disponibles de un artículo,
     /// por orden de entrada (FIFO).
     /// </summary>
     public async Task MarcarSeriesConsumidasAsync(int articuloId, decimal cantidad, int? ordenTrabajoId = null, string? referencia = null)
@@ -146,7 +146,7 @@ public class MovimientoStockRepository
         await _db.SaveChangesAsync();
     }
 
-    /// <summary>G147 — Revierte el consumo: marca como disponibles las N series consumidas con `referencia` (último en marcar, primero en revertir = LIFO).</summary>
+    /// <summary>Revierte el consumo: marca como disponibles las N series consumidas con `referencia` (último en marcar, primero en revertir = LIFO).</summary>
     public async Task RevertirSeriesConsumidasAsync(int articuloId, decimal cantidad, string referencia)
     {
         int aRevertir = (int)Math.Floor(cantidad);
@@ -163,7 +163,7 @@ public class MovimientoStockRepository
         }
     }
 
-    /// <summary>G147 — Como RevertirSeriesConsumidasAsync pero para series consumidas por una OT (cancelación).</summary>
+    /// <summary>Como RevertirSeriesConsumidasAsync pero para series consumidas por una OT (cancelación).</summary>
     public async Task RevertirSeriesConsumidasOtAsync(int articuloId, decimal cantidad, int ordenTrabajoId)
     {
         int aRevertir = (int)Math.Floor(cantidad);
@@ -229,7 +229,7 @@ public class MovimientoStockRepository
     public async Task<List<MovimientoStock>> ObtenerRecientesAsync(int top = 100)
         => await ObtenerRecientesAsync(null, null, top);
 
-    /// <summary>G48 — Últimos movimientos de TODO el almacén (con artículo y almacén cargados).</summary>
+    /// <summary>Últimos movimientos de TODO el almacén (con artículo y almacén cargados).</summary>
     public async Task<List<MovimientoStock>> ObtenerRecientesAsync(DateTime? desde, DateTime? hasta, int top = 100)
     {
         var q = _db.MovimientosStock
@@ -243,7 +243,7 @@ public class MovimientoStockRepository
     }
 }
 
-/// <summary>G127 — CRUD de operarios (mano de obra) con enlace opcional a login.</summary>
+/// <summary>CRUD de operarios (mano de obra) con enlace opcional a login.</summary>
 public class OperarioRepository
 {
     private readonly TallerDbContext _db;

@@ -38,7 +38,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
     [ObservableProperty] private string? smtpUsuario;
     [ObservableProperty] private string? smtpPassword;
     [ObservableProperty] private bool smtpUsarSsl = true;
-    // Tarifa de mano de obra: precio por hora que se aplica a los trabajos (B36-5).
+    // Tarifa de mano de obra: precio por hora que se aplica a los trabajos.
     [ObservableProperty] private decimal tarifaManoObra = 45m;
     [ObservableProperty] private string? ibanTaller;
     [ObservableProperty] private string? bicTaller;
@@ -76,7 +76,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
     [ObservableProperty] private string resumenJefeCanal = "Email";
     [ObservableProperty] private string? resumenJefeEmail;
     [ObservableProperty] private string? resumenJefeTelefono;
-    // B11-3: reserva de citas desde otra web.
+    // Reserva de citas desde otra web.
     [ObservableProperty] private bool citasOnlineActivas;
     [ObservableProperty] private string citasHoraApertura = "09:00";
     [ObservableProperty] private string citasHoraCierre = "19:00";
@@ -165,7 +165,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
         catch (Exception ex) { Mensaje = $"No se pudo abrir el enlace ({ex.Message}). Cópialo y ábrelo en tu navegador."; }
     }
 
-    /// <summary>Convierte los seis CheckBox en CSV "0,1,...,6" (0=domingo, coincidiendo con DayOfWeek). B11-3.</summary>
+    /// <summary>Convierte los seis CheckBox en CSV "0,1,...,6" (0=domingo, coincidiendo con DayOfWeek).</summary>
     private string ComponerDiasLaborables()
     {
         var dias = new List<int>();
@@ -281,7 +281,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
             return;
         }
 
-        // Validar el horario de citas antes de persistir nada, si la función está activa (B11-3).
+        // Validar el horario de citas antes de persistir nada, si la función está activa.
         if (CitasOnlineActivas)
         {
             string? errorCitas = ValidarHorarioCitas();
@@ -292,10 +292,10 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
             }
         }
 
-        // Si las citas online estaban activas antes y ahora se desactivan, hay que despublicar del widget (B11-3).
+        // Si las citas online estaban activas antes y ahora se desactivan, hay que despublicar del widget.
         bool citasTeniaActivas = _service.Obtener().CitasOnlineActivas;
 
-        // NIF/CIF validado con el algoritmo oficial (CB-1, hallazgo B12): es el NIF del taller en TODAS las facturas y,
+        // NIF/CIF validado con el algoritmo oficial: es el NIF del taller en TODAS las facturas y,
         // en Veri*Factu, en cada registro (el identificador del emisor) y en el QR. Un NIF mal escrito no se puede
         // corregir de verdad, porque las facturas ya emitidas firmaron el que tenían (B33).
         if (!string.IsNullOrWhiteSpace(NifCif) && !Taller.Domain.ValidadorNif.EsValido(NifCif))
@@ -389,7 +389,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
         config.WhatsAppRecordatoriosRevision = WhatsAppRecordatoriosRevision;
         config.EmailRecordatoriosRevision = EmailRecordatoriosRevision;
         config.TwilioContentSidFactura = TwilioContentSidFactura;
-        // B11-3: horario de citas online. Los datos se guardan aunque luego falle la publicación
+        // Horario de citas online. Los datos se guardan aunque luego falle la publicación
         // (se vuelve a intentar al guardar de nuevo o con el botón de publicar).
         config.CitasOnlineActivas = CitasOnlineActivas;
         config.CitasHoraApertura = CitasHoraApertura;
@@ -411,11 +411,11 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
         config.ResumenJefeTelefono = ResumenJefeTelefono;
         _service.Guardar(config);
         Mensaje = "Configuración guardada correctamente.";
-        // Aplicar en caliente el entorno y el modo Veri*Factu recién guardados (hallazgo F2).
+        // Aplicar en caliente el entorno y el modo Veri*Factu recién guardados.
         var guardada = _service.Obtener();
         Taller.Domain.Verifactu.UsarCotejoPruebas = guardada.VerifactuEntorno != "Produccion";
         Taller.Domain.Verifactu.RemiteAAeat = guardada.VerifactuModo == "AEAT" && !string.IsNullOrWhiteSpace(guardada.VerifactuCertificadoPath);
-        // Publicar (o retirar) el horario de citas online (B11-3).
+        // Publicar (o retirar) el horario de citas online.
         if (!string.IsNullOrWhiteSpace(_licencia.Info.Clave))
         {
             if (CitasOnlineActivas)
@@ -434,7 +434,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
                     : "Configuración guardada, pero no se pudo despublicar el widget de citas (sin conexión): los clientes aún podrían pedir cita. Vuelve a guardar cuando haya red.";
             }
         }
-        // B36-2/B36-3: al activar la app móvil, el secreto de sincronización (que firma los webhooks,
+        // Al activar la app móvil, el secreto de sincronización (que firma los webhooks,
         // B5) vive en la licencia, no en la configuración: hay que obtenerlo del servidor enseguida,
         // sin esperar a la próxima revalidación periódica, o los avisos al móvil no llegarían.
         if (AppMovilActiva && string.IsNullOrEmpty(_licencia.Info.SyncSecret)
@@ -536,7 +536,7 @@ public partial class ConfiguracionTallerViewModel : ObservableObject
         }
     }
 
-    /// <summary>Publica el horario de citas online y copia el enlace público al portapapeles (B11-3).</summary>
+    /// <summary>Publica el horario de citas online y copia el enlace público al portapapeles.</summary>
     [RelayCommand]
     private async Task PublicarCitasOnlineAsync()
     {

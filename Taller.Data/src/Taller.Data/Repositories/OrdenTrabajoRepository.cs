@@ -33,7 +33,7 @@ public class OrdenTrabajoRepository
            .Include(o => o.Imagenes)
            .Include(o => o.Lineas).ThenInclude(l => l.Articulo);
 
-    /// <summary>M6: variante <c>AsNoTracking</c> de <see cref="ConIncludes"/> para las vistas de LISTA
+    /// <summary>Variante <c>AsNoTracking</c> de <see cref="ConIncludes"/> para las vistas de LISTA
     /// (sin edición de entidades): evita el track de miles de entidades en listas grandes. No usar
     /// donde se modifican las órdenes devueltas.</summary>
     private IQueryable<OrdenTrabajo> ConIncludesNoTracking()
@@ -68,7 +68,7 @@ public class OrdenTrabajoRepository
             q = q.Where(o => o.Operarios.Any(op => op.OperarioId == opId));
         }
 
-        // M6: la lista se carga ACOTADA a los más recientes y SIN tracking (solo es lectura).
+        // La lista se carga ACOTADA a los más recientes y SIN tracking (solo es lectura).
         // `ObtenerAsync` sigue rastreando la orden concreta al entrar al detalle.
         return q.OrderByDescending(o => o.FechaCreacion).Take(limite).ToListAsync();
     }
