@@ -28,10 +28,10 @@ public class ImporteConverter : IValueConverter
             _ultimoTecleado = null;
             return Binding.DoNothing;
         }
-        return d.ToString(CultFormat, culture);
+        return d.ToString(FormatoImporte, culture);
     }
 
-    private const string CultFormat = "0.##";
+    private const string FormatoImporte = "0.##";
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {

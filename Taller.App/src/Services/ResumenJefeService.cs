@@ -93,7 +93,7 @@ public class ResumenJefeService
 
             if (enviado)
                 await (scope.ServiceProvider.GetService<ActividadService>()
-                    is { } act ? act.RegistrarAsync(semanal ? "Envió el resumen semanal al jefe" : "Envió el resumen diario al jefe", $"canal: {canal}", "automático") : Task.CompletedTask);
+                    is { } act ? act.RegistrarAsync(semanal ? "Envió el resumen semanal al jefe" : "Envió el resumen diario al jefe", $"canal: {canal}", ActividadService.UsuarioAutomatico) : Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -113,9 +113,9 @@ public class ResumenJefeService
             // Al menos seis días desde el último envío, y que haya pasado la hora configurada
             // contando desde el lunes de esta semana.
             if (ultimo.HasValue && (ahora.Date - ultimo.Value.Date).TotalDays < 6) return false;
-            var domingo = (int)ahora.DayOfWeek + 6;               // domingo → 6, lunes → 0, …
-            var diaOfrecido = ahora.Date.AddDays(-(domingo % 7)); // lunes de esta semana, 00:00
-            return ahora >= diaOfrecido.AddHours(horaConfigurada);
+            var diasDesdeLunes = ((int)ahora.DayOfWeek + 6) % 7;  // domingo → 6, lunes → 0, …
+            var lunes = ahora.Date.AddDays(-diasDesdeLunes);       // lunes de esta semana, 00:00
+            return ahora >= lunes.AddHours(horaConfigurada);
         }
         else
         {
@@ -148,7 +148,6 @@ public class ResumenJefeService
         int numFacturas   = await db.Facturas.CountAsync(f => f.FechaEmision >= desde && f.Estado != EstadoFactura.Anulada);
 
         // Pendiente de cobro: saldo de las facturas emitidas o vencidas, calculado en cliente.
-        var hoyResumen = DateTime.Today;
         var pendientesCobro = await db.Facturas
             .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .Select(f => new { f.Total, f.ImportePagado, f.Estado, f.FechaVencimiento })
@@ -158,7 +157,7 @@ public class ResumenJefeService
             {
                 Pendiente = f.Total - (f.ImportePagado ?? 0m),
                 Vencida   = f.Estado == EstadoFactura.VencidaSinPagar ||
-                            (f.FechaVencimiento != null && f.FechaVencimiento.Value.Date < hoyResumen)
+                            (f.FechaVencimiento != null && f.FechaVencimiento.Value.Date < hoy)
             })
             .Where(p => p.Pendiente > 0)
             .ToList();
@@ -177,20 +176,20 @@ public class ResumenJefeService
         int presupuestosSinOt = await db.Presupuestos.CountAsync(p =>
             p.Estado == EstadoPresupuesto.Aceptado && p.OrdenTrabajoId == null);
 
-        string eti = semanal ? "la última semana" : "hoy";
+        string periodo = semanal ? "la última semana" : "hoy";
         string negocio = string.IsNullOrWhiteSpace(cfg.NombreTaller) ? "tu taller" : cfg.NombreTaller;
         string asunto = semanal ? $"Resumen semanal de {negocio}" : $"Resumen de {negocio} — {hoy:dd/MM/yyyy}";
 
         string texto = $"📊 {asunto}\n\n"
-            + $"• Facturado {eti}: {Aqui(facturado)} ({numFacturas} fact.)\n"
-            + $"• Pendiente de cobro: {Aqui(pendiente)} (vencido: {Aqui(vencido)})\n"
+            + $"• Facturado {periodo}: {EnEuros(facturado)} ({numFacturas} fact.)\n"
+            + $"• Pendiente de cobro: {EnEuros(pendiente)} (vencido: {EnEuros(vencido)})\n"
             + $"• OTs terminadas sin facturar: {otsSinFacturar}\n"
             + $"• Presupuestos aceptados sin OT: {presupuestosSinOt}\n"
             + $"• Artículos bajo mínimo: {bajoMinimo}";
         string html = $"<h2 style='margin:0 0 12px'>📊 {asunto}</h2><table style='font-size:15px;line-height:1.8'>"
-            + $"<tr><td>Facturado {eti}:</td><td style='text-align:right;font-weight:600'>&nbsp;{Aqui(facturado)} <span style='color:#888'>({numFacturas} fact.)</span></td></tr>"
-            + $"<tr><td>Pendiente de cobro:</td><td style='text-align:right;font-weight:600'>&nbsp;{Aqui(pendiente)}</td></tr>"
-            + $"<tr><td>&nbsp;&nbsp;de ello vencido:</td><td style='text-align:right;color:#C0392B'>&nbsp;{Aqui(vencido)}</td></tr>"
+            + $"<tr><td>Facturado {periodo}:</td><td style='text-align:right;font-weight:600'>&nbsp;{EnEuros(facturado)} <span style='color:#888'>({numFacturas} fact.)</span></td></tr>"
+            + $"<tr><td>Pendiente de cobro:</td><td style='text-align:right;font-weight:600'>&nbsp;{EnEuros(pendiente)}</td></tr>"
+            + $"<tr><td>&nbsp;&nbsp;de ello vencido:</td><td style='text-align:right;color:#C0392B'>&nbsp;{EnEuros(vencido)}</td></tr>"
             + $"<tr><td>OTs terminadas sin facturar:</td><td style='text-align:right;font-weight:600'>&nbsp;{otsSinFacturar}</td></tr>"
             + $"<tr><td>Presupuestos aceptados sin OT:</td><td style='text-align:right;font-weight:600'>&nbsp;{presupuestosSinOt}</td></tr>"
             + $"<tr><td>Artículos bajo mínimo:</td><td style='text-align:right;font-weight:600'>&nbsp;{bajoMinimo}</td></tr>"
@@ -201,5 +200,5 @@ public class ResumenJefeService
     }
 
     // Importe con 2 decimales y el símbolo del euro.
-    internal static string Aqui(decimal v) => v.ToString("N2") + " €";
+    internal static string EnEuros(decimal v) => v.ToString("N2") + " €";
 }

@@ -110,7 +110,7 @@ public class WhatsAppService
         }
         catch
         {
-            UltimoMotivoDeFallo = "No se pudo enviar el WhatsApp. Comprueba el teléfono del cliente y la conexión a internet.";
+            UltimoMotivoDeFallo = MotivoEnvioWhatsApp.Generico;
             return false;
         }
     }
@@ -208,7 +208,7 @@ public class WhatsAppService
         }
         catch
         {
-            UltimoMotivoDeFallo = "No se pudo enviar el WhatsApp. Comprueba el teléfono del cliente y la conexión a internet.";
+            UltimoMotivoDeFallo = MotivoEnvioWhatsApp.Generico;
             return false;
         }
     }

@@ -58,13 +58,13 @@ public partial class App : Application
 
         // Hace que WPF use cultura española (fechas, decimales) también en los
         // diálogos "Abrir/Guardar archivo", formularios con DatePicker, etc.
-        var esES = XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag);
+        var idiomaDelSistema = XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag);
         FrameworkElement.LanguageProperty.OverrideMetadata(
             typeof(FrameworkElement),
-            new FrameworkPropertyMetadata(esES));
+            new FrameworkPropertyMetadata(idiomaDelSistema));
         FrameworkContentElement.LanguageProperty.OverrideMetadata(
             typeof(System.Windows.Documents.TextElement),
-            new FrameworkPropertyMetadata(esES));
+            new FrameworkPropertyMetadata(idiomaDelSistema));
 
         ScrollSpeed.Registrar();
 
@@ -498,12 +498,12 @@ public partial class App : Application
         var s = Services.GetRequiredService<SessionService>();
         var u = s.UsuarioActual;
         if (u is null || !Permisos.EsCuentaConMando(u)) return;
-        var vm = Services.GetRequiredService<UsuarioRepository>();
+        var usuarioRepo = Services.GetRequiredService<UsuarioRepository>();
         // Ya tiene un PIN operativo → no molestar.
         if (!string.IsNullOrEmpty(u.PinRecuperacionHash)) return;
 
         var w = new PinRecuperacionWindow(
-            new PinRecuperacionViewModel(vm, u.Id, u.NombreUsuario));
+            new PinRecuperacionViewModel(usuarioRepo, u.Id, u.NombreUsuario));
         if (w.ShowDialog() == true)
         {
             // Reflejar en la sesión que ya lo tiene (la BD ya se actualizó).
@@ -546,18 +546,18 @@ public partial class App : Application
 
             var ruta = cs["Data Source=".Length..].Trim();
             // Rutas UNC directas (\\servidor\carpeta)…
-            bool esNet = ruta.StartsWith(@"\\");
+            bool enRed = ruta.StartsWith(@"\\");
             // …y la MISMA ruta a través de un «Unidad X:» (la carpeta de red de la empresa
             // suele estar mapeada con letra y la base queda en Data Source=X:\…).
-            if (!esNet)
+            if (!enRed)
                 try
                 {
                     var raiz = Path.GetPathRoot(Path.GetFullPath(ruta));
                     if (!string.IsNullOrEmpty(raiz))
-                        esNet = new DriveInfo(raiz).DriveType == DriveType.Network;
+                        enRed = new DriveInfo(raiz).DriveType == DriveType.Network;
                 }
                 catch { /* ante la duda, no se avisa */ }
-            if (esNet)
+            if (enRed)
                 MessageBox.Show(
                     "La base de datos está en una carpeta de red y usa el formato SQLite.\n\n" +
                     "SQLite sobre red puede corromper los datos si lo usan varios equipos a la vez. " +

@@ -464,10 +464,10 @@ public partial class MainWindow : Window
         PopupResultados.IsOpen = false;
         TxtBusqueda.Clear();
 
-        NavegerASeccionConId(resultado.Seccion, resultado.Tipo, resultado.Id);
+        NavegarASeccionConId(resultado.Seccion, resultado.Tipo, resultado.Id);
     }
 
-    private async void NavegerASeccionConId(string seccion, string tipo, int id)
+    private async void NavegarASeccionConId(string seccion, string tipo, int id)
     {
         switch (seccion)
         {

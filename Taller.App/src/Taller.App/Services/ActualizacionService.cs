@@ -56,8 +56,8 @@ public class ActualizacionService
             if (!Version.TryParse(version, out var remota)) return null;
             if (remota <= VersionActual) return null; // ya estás al día
 
-            var url_descarga = raiz.TryGetProperty("urlDescarga", out var u) ? u.GetString() : null;
-            if (string.IsNullOrWhiteSpace(url_descarga)) return null;
+            var urlDescarga = raiz.TryGetProperty("urlDescarga", out var u) ? u.GetString() : null;
+            if (string.IsNullOrWhiteSpace(urlDescarga)) return null;
 
             var notas = raiz.TryGetProperty("notas", out var n) ? n.GetString() : null;
             var obligatoria = raiz.TryGetProperty("obligatoria", out var o) && o.GetBoolean();
@@ -70,7 +70,7 @@ public class ActualizacionService
 
             var sha256 = raiz.TryGetProperty("sha256", out var s) ? s.GetString() : null;
 
-            return new InfoActualizacion(version, url_descarga, notas, obligatoria, sha256);
+            return new InfoActualizacion(version, urlDescarga, notas, obligatoria, sha256);
         }
         catch
         {
@@ -83,7 +83,7 @@ public class ActualizacionService
     /// Descarga el instalador a la carpeta temporal. Devuelve si tuvo éxito y la ruta
     /// del archivo, o el mensaje de error si falla.
     /// </summary>
-    public async Task<(bool ok, string ruta_o_error)> DescargarInstaladorAsync(InfoActualizacion info)
+    public async Task<(bool Ok, string RutaOError)> DescargarInstaladorAsync(InfoActualizacion info)
     {
         try
         {

@@ -67,19 +67,19 @@ public partial class AppSyncService
             .ToListAsync();
 
         // 2) Pedir a la nube los que ya tiene
-        var ident = await SyncHttpAsync(HttpMethod.Get, $"{_urlBase}/app-sync/{clave}/ordenes-fotos", null);
+        var respuesta = await SyncHttpAsync(HttpMethod.Get, $"{_urlBase}/app-sync/{clave}/ordenes-fotos", null);
         HashSet<int> enNube;
         try
         {
-            if (!ident.IsSuccessStatusCode) return;
-            var txt = await ident.Content.ReadAsStringAsync();
+            if (!respuesta.IsSuccessStatusCode) return;
+            var txt = await respuesta.Content.ReadAsStringAsync();
             var idsNube = JsonSerializer.Deserialize<List<int>>(txt) ?? new List<int>();
             enNube = new HashSet<int>(idsNube);
         }
-        finally { ident.Dispose(); }
+        finally { respuesta.Dispose(); }
 
         // 3) Calcular qué falta y preparar el lote (tope 15)
-        var idsSuben = locales.Select(i => i.Id).ToList();
+        var idsVigentes = locales.Select(i => i.Id).ToList();
         var lote = new List<object>();
         foreach (var loc in locales)
         {
@@ -90,7 +90,7 @@ public partial class AppSyncService
                 lote.Add(new { ordenTrabajoId = loc.OrdenTrabajoId, imagenId = loc.Id, fotoBase64 = Convert.ToBase64String(bytes) });
         }
 
-        var payload = new { idsVigentes = idsSuben, fotos = lote };
+        var payload = new { idsVigentes, fotos = lote };
         var json = JsonSerializer.Serialize(payload);
         var content = new StringContent(json, Encoding.UTF8, "application/json");
         await SyncHttpAsync(HttpMethod.Post, $"{_urlBase}/app-sync/{clave}/ordenes-fotos", content);

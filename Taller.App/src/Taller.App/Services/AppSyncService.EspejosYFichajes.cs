@@ -73,7 +73,7 @@ public partial class AppSyncService
             .GroupBy(x => x.OrdenTrabajoId).ToDictionary(g => g.Key, g => g.Select(x => x.OperarioId).ToArray());
         var fichajesDesdePorOt = fichajesRaw.Where(f => f.Hasta == null)
             .GroupBy(x => x.OrdenTrabajoId)
-            .ToDictionary(g => g.Key, g => g.Select(x => new OtFichajeInicioMinDto(x.OperarioId, x.Desde)).ToArray());
+            .ToDictionary(g => g.Key, g => g.Select(x => new FichajeEnCurso(x.OperarioId, x.Desde)).ToArray());
 
         // Nombres de operarios para mostrar en la app
         var operariosIds = lista.SelectMany(o => o.Operarios.Select(x => x.OperarioId)).Distinct().ToList();
@@ -83,13 +83,13 @@ public partial class AppSyncService
             .Select(x => new { x.Id, x.Nombre })
             .ToDictionaryAsync(x => x.Id, x => x.Nombre);
 
-        return lista.Select(o => armarDtoCompleto(o, nombres, historialPorVehiculo, fichajesPorOt, fichajesDesdePorOt)).ToList();
+        return lista.Select(o => ArmarOtParaApp(o, nombres, historialPorVehiculo, fichajesPorOt, fichajesDesdePorOt)).ToList();
     }
 
     /// <summary>La OT tal como la lee la app del móvil.</summary>
-    private static object armarDtoCompleto(OrdenTrabajo o, Dictionary<int, string> nombres,
+    private static object ArmarOtParaApp(OrdenTrabajo o, Dictionary<int, string> nombres,
         Dictionary<int, TrabajoAnteriorResumen[]> historialPorVehiculo, Dictionary<int, int[]> fichajesPorOt,
-        Dictionary<int, OtFichajeInicioMinDto[]> fichajesDesdePorOt)
+        Dictionary<int, FichajeEnCurso[]> fichajesDesdePorOt)
     {
         return new
         {
@@ -114,7 +114,7 @@ public partial class AppSyncService
             ClienteTelefono    = o.Vehiculo?.Cliente?.Telefono,
             o.FechaCreacion,
             o.FechaEntregaEstimada,
-            Total       = o.Lineas.Sum(l => (decimal?)l.Subtotal) ?? 0m,
+            Total       = o.Lineas.Sum(l => l.Subtotal),
             OperarioIds = o.Operarios.Select(x => x.OperarioId).ToArray(),
             FichadoPorIds = fichajesPorOt.TryGetValue(o.Id, out var fp) ? fp : Array.Empty<int>(),
             FichadoDesde  = fichajesDesdePorOt.TryGetValue(o.Id, out var fd) ? fd : null,
@@ -192,10 +192,8 @@ public partial class AppSyncService
         var ahora = DateTime.Now;
         foreach (var f in abiertos) CerrarFichaje(f, ahora);
 
-        var sinConsolidar = abiertos;
-
         var fuente = $"Fichado móvil {ahora:dd/MM/yyyy}";
-        foreach (var f in sinConsolidar)
+        foreach (var f in abiertos)
         {
             var desde = f.Fecha.Date + f.HoraInicio!.Value;
             var hasta = ahora;
@@ -209,8 +207,7 @@ public partial class AppSyncService
 
         await db.SaveChangesAsync();
 
-        var totalConsolidados = sinConsolidar.Count;
-        return new { consolidados = totalConsolidados };
+        return new { consolidados = abiertos.Count };
     }
 
     /// <summary>Cierra un fichaje abierto a la hora dada y deja sus horas calculadas.</summary>

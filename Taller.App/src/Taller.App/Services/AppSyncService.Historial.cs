@@ -14,7 +14,7 @@ public partial class AppSyncService
     /// Trabajos anteriores de los vehículos indicados, agrupados por vehículo
     /// (el total de cada OT es la suma de sus líneas).
     /// </summary>
-    internal static async Task<Dictionary<int, TrabajoAnterior[]>> SincronizarHistorialTodosAsync(TallerDbContext db, List<int> vehiculoIds)
+    internal static async Task<Dictionary<int, TrabajoAnterior[]>> TrabajosAnterioresPorVehiculoAsync(TallerDbContext db, List<int> vehiculoIds)
     {
         var ordenes = await db.OrdenesTrabajo.AsNoTracking()
             .Where(h => vehiculoIds.Contains(h.VehiculoId))
@@ -29,13 +29,13 @@ public partial class AppSyncService
                 importes = h.Lineas.Select(l => l.Subtotal).ToList()
             })
             .ToListAsync();
-        List<TrabajoAnterior> lineas = ordenes.Select(h => new TrabajoAnterior(
+        List<TrabajoAnterior> trabajos = ordenes.Select(h => new TrabajoAnterior(
             h.Id,
             h.VehiculoId,
             h.FechaCreacion,
             h.Descripcion,
             h.Estado.ToString(),
             h.importes.Sum())).ToList();
-        return lineas.GroupBy(h => h.VehiculoId).ToDictionary(g => g.Key, g => g.ToArray());
+        return trabajos.GroupBy(h => h.VehiculoId).ToDictionary(g => g.Key, g => g.ToArray());
     }
 }

@@ -57,17 +57,17 @@ public partial class AppSyncService
         var fichajesDesdePorOt = registros
             .GroupBy(x => x.OrdenTrabajoId)
             .ToDictionary(g => g.Key, g =>
-                g.Select(x => new OtFichajeInicioMinDto(
+                g.Select(x => new FichajeEnCurso(
                     x.OperarioId,
                     x.Fecha.Date + (x.HoraInicio ?? TimeSpan.Zero))).ToArray());
 
-        var ordenesLegacy = ordenesTrabajo.OrderBy(o => o.FechaEntregaEstimada ?? o.FechaCreacion);
+        var ordenesPorEntrega = ordenesTrabajo.OrderBy(o => o.FechaEntregaEstimada ?? o.FechaCreacion);
 
-        return ordenesLegacy
-            .Select(o => armarDtoCompleto(o, nombres, historialPorVehiculo, fichajesPorOt, fichajesDesdePorOt))
+        return ordenesPorEntrega
+            .Select(o => ArmarOtParaApp(o, nombres, historialPorVehiculo, fichajesPorOt, fichajesDesdePorOt))
             .ToList();
     }
 
     /// <summary>Un fichaje en curso: quién y desde cuándo.</summary>
-    private sealed record OtFichajeInicioMinDto(int OperarioId, DateTime Desde);
+    private sealed record FichajeEnCurso(int OperarioId, DateTime Desde);
 }

@@ -17,7 +17,7 @@ public partial class AppSyncService
         var mesActual = new DateTime(hoy.Year, hoy.Month, 1);
         var mesAnterior = mesActual.AddMonths(-1);
 
-        async System.Threading.Tasks.Task<decimal> SumBase(DateTime desde, DateTime hasta)
+        async System.Threading.Tasks.Task<decimal> BaseImponibleEntre(DateTime desde, DateTime hasta)
         {
             var importes = await db.Facturas
                 .Where(f => f.FechaEmision >= desde && f.FechaEmision < hasta && f.Estado != EstadoFactura.Anulada)
@@ -27,22 +27,22 @@ public partial class AppSyncService
             return Math.Round(suma, 2);
         }
 
-        decimal facturadoHoy = await SumBase(hoy, hoy.AddDays(1));
-        decimal facturadoAyer = await SumBase(ayer, hoy);
-        decimal mesActualTotal = await SumBase(mesActual, mesActual.AddMonths(1));
-        decimal mesAnteriorTotal = await SumBase(mesAnterior, mesActual);
+        decimal facturadoHoy = await BaseImponibleEntre(hoy, hoy.AddDays(1));
+        decimal facturadoAyer = await BaseImponibleEntre(ayer, hoy);
+        decimal mesActualTotal = await BaseImponibleEntre(mesActual, mesActual.AddMonths(1));
+        decimal mesAnteriorTotal = await BaseImponibleEntre(mesAnterior, mesActual);
         decimal mediaDiaria = mesActualTotal / Math.Max(1, hoy.Day);
 
         var totales = await db.Facturas
             .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .Select(f => f.Total).ToListAsync();
 
-        var fAlas = await db.Facturas
+        var pendientesDeCobro = await db.Facturas
             .Where(f => f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar)
             .OrderBy(f => f.FechaVencimiento ?? f.FechaEmision).Take(40)
             .Select(f => new { id = f.Id, numero = f.Numero, cliente = f.Cliente != null ? f.Cliente.Nombre : f.Destinatario ?? "—", telefono = f.Cliente != null ? f.Cliente.Telefono : null, importe = f.Total, vencimiento = f.FechaVencimiento })
             .ToListAsync();
-        var facturasAlas = fAlas.Select(f => new
+        var facturasPorCobrar = pendientesDeCobro.Select(f => new
         {
             f.id,
             f.numero,
@@ -80,20 +80,20 @@ public partial class AppSyncService
             .Where(x => x.horas > 0).OrderByDescending(x => x.horas).ToList();
 
         // "LLAMA YA"
-        var alerts = new List<object>();
+        var alertas = new List<object>();
         int ordenesAbiertas = await db.OrdenesTrabajo.CountAsync(o => (o.Estado == EstadoOT.Pendiente || o.Estado == EstadoOT.EnCurso) && o.FechaCreacion < hoy.AddDays(-5));
-        if (ordenesAbiertas > 0) alerts.Add(new { tipo = "ot", texto = $"{ordenesAbiertas} OT(s) llevan más de 5 días abiertas." });
+        if (ordenesAbiertas > 0) alertas.Add(new { tipo = "ot", texto = $"{ordenesAbiertas} OT(s) llevan más de 5 días abiertas." });
         var facturasVencidas = await db.Facturas
             .Where(f => (f.Estado == EstadoFactura.Emitida || f.Estado == EstadoFactura.VencidaSinPagar) && f.FechaVencimiento != null && f.FechaVencimiento < hoy)
             .Select(f => f.Total).ToListAsync();
-        if (facturasVencidas.Count > 0) alerts.Add(new { tipo = "factura", texto = $"{facturasVencidas.Count} factura(s) vencida(s) sin cobrar ({facturasVencidas.Sum():0.##} €)." });
+        if (facturasVencidas.Count > 0) alertas.Add(new { tipo = "factura", texto = $"{facturasVencidas.Count} factura(s) vencida(s) sin cobrar ({facturasVencidas.Sum():0.##} €)." });
         var articulosStock = await db.Articulos.Where(a => a.Activo).Select(a => new { a.StockActual, a.StockMinimo }).ToListAsync();
         int articulosBajoMinimo = articulosStock.Count(a => ArticuloRepository.BajoMinimos(a.StockActual, a.StockMinimo, true));
-        if (articulosBajoMinimo > 0) alerts.Add(new { tipo = "stock", texto = $"{articulosBajoMinimo} artículo(s) por debajo del mínimo." });
+        if (articulosBajoMinimo > 0) alertas.Add(new { tipo = "stock", texto = $"{articulosBajoMinimo} artículo(s) por debajo del mínimo." });
         int pendientesPieza = await db.OrdenesTrabajo.CountAsync(o => o.EsperandoPieza);
-        if (pendientesPieza > 0) alerts.Add(new { tipo = "pieza", texto = $"{pendientesPieza} orden(es) esperando piezas." });
+        if (pendientesPieza > 0) alertas.Add(new { tipo = "pieza", texto = $"{pendientesPieza} orden(es) esperando piezas." });
         int pendientesAprob = await db.OrdenesTrabajo.CountAsync(o => o.PendienteAprobacion);
-        if (pendientesAprob > 0) alerts.Add(new { tipo = "aprobacion", texto = $"{pendientesAprob} OT(s) pendientes de aceptar." });
+        if (pendientesAprob > 0) alertas.Add(new { tipo = "aprobacion", texto = $"{pendientesAprob} OT(s) pendientes de aceptar." });
 
         // Fichajes abiertos (cada técnico, con su matrícula) + histórico 14 días
         var fichajesAbiertos = await db.RegistrosTiempo.AsNoTracking()
@@ -113,10 +113,10 @@ public partial class AppSyncService
         var factsRecientes = await db.Facturas
             .Where(f => f.FechaEmision >= hace14 && f.Estado != EstadoFactura.Anulada)
             .Select(f => new { f.FechaEmision, f.Total }).ToListAsync();
-        var elementosRecientes = Enumerable.Range(0, 14).Select(d => { var f = hoy.AddDays(d - 13); decimal s = factsRecientes.Where(x => x.FechaEmision.Date == f.Date).Sum(x => x.Total); return new { dia = $"{(int)f.DayOfWeek}-{f.Day}", total = s }; }).ToList();
+        var ventasUltimos14Dias = Enumerable.Range(0, 14).Select(d => { var f = hoy.AddDays(d - 13); decimal s = factsRecientes.Where(x => x.FechaEmision.Date == f.Date).Sum(x => x.Total); return new { dia = $"{(int)f.DayOfWeek}-{f.Day}", total = s }; }).ToList();
 
         // Horas de HOY por técnico
-        var horasTop = registros.GroupBy(h => h.OperarioId).ToDictionary(g => g.Key.ToString(), g => Math.Round(g.Sum(x => x.HorasCalculadas), 1));
+        var horasHoyPorOperario = registros.GroupBy(h => h.OperarioId).ToDictionary(g => g.Key.ToString(), g => Math.Round(g.Sum(x => x.HorasCalculadas), 1));
 
         int otAbiertas = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.Pendiente);
         int otProgreso = await db.OrdenesTrabajo.CountAsync(o => o.Estado == EstadoOT.EnCurso);
@@ -128,8 +128,8 @@ public partial class AppSyncService
             cajaTotal, cajaEfectivo,
             otAbiertas, otProgreso, otPendientes, otTerminadasHoy,
             pendientesCobro = totales.Count, importePendiente = totales.Sum(),
-            operarios, alertas = alerts, fichajes = fichadosAbiertos, ventas14 = elementosRecientes, horasHoy = horasTop,
-            listas = new { facturas = facturasAlas, presupuestos }
+            operarios, alertas = alertas, fichajes = fichadosAbiertos, ventas14 = ventasUltimos14Dias, horasHoy = horasHoyPorOperario,
+            listas = new { facturas = facturasPorCobrar, presupuestos }
         };
     }
 }

@@ -113,7 +113,7 @@ namespace Taller.App.Services
                     _ultimoAviso[clave] = DateTime.UtcNow;
                 }
 
-                var ruta2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                var rutaLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "AlneNix", "app_sync_error.log");
                 var pista = codigo switch
                 {
@@ -122,7 +122,7 @@ namespace Taller.App.Services
                     >= 500 => "  -> error del servidor.",
                     _ => ""
                 };
-                File.AppendAllText(ruta2, $"[{DateTime.Now}] Sync rechazado: {metodo} {ruta} -> HTTP {codigo}{pista}\n");
+                File.AppendAllText(rutaLog, $"[{DateTime.Now}] Sync rechazado: {metodo} {ruta} -> HTTP {codigo}{pista}\n");
             }
             catch { /* el diagnóstico no debe romper la sync */ }
         }

@@ -31,8 +31,6 @@ public class ConexionService
         _rutaConfig = rutaConfig ?? RutaPorDefecto;
     }
 
-    private string RutaConfig => _rutaConfig;
-
     private const string PrefijoDpapi = "dpapi:";
 
     /// <summary>
@@ -47,14 +45,14 @@ public class ConexionService
     {
         AvisoConfigIlegible = null;
 
-        if (!File.Exists(RutaConfig))
+        if (!File.Exists(_rutaConfig))
         {
             return new ConexionConfig();
         }
 
         try
         {
-            ConexionConfig? config = JsonSerializer.Deserialize<ConexionConfig>(File.ReadAllText(RutaConfig));
+            ConexionConfig? config = JsonSerializer.Deserialize<ConexionConfig>(File.ReadAllText(_rutaConfig));
             config ??= new ConexionConfig();
             // Password del modo red protegido con DPAPI: se desencripta.
             config.Password = Desproteger(config.Password);
@@ -69,7 +67,7 @@ public class ConexionService
 
     public void Guardar(ConexionConfig config)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(RutaConfig)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(_rutaConfig)!);
         // Password de SQL Server protegido con DPAPI (solo para este usuario en este equipo).
         var aGuardar = new ConexionConfig
         {
@@ -80,7 +78,7 @@ public class ConexionService
             Usuario = config.Usuario,
             Password = Proteger(config.Password),
         };
-        Taller.Data.EscrituraAtomica.EscribirTexto(RutaConfig,
+        Taller.Data.EscrituraAtomica.EscribirTexto(_rutaConfig,
             JsonSerializer.Serialize(aGuardar, new JsonSerializerOptions { WriteIndented = true }));
     }
 

@@ -159,8 +159,8 @@ namespace Taller.App.Services
                                   + (string.IsNullOrWhiteSpace(config.VerifactuCertificadoPath) ? ", SIN certificado" : ", con certificado"));
                     sb.AppendLine($"App móvil: {(config.AppMovilActiva ? "activada" : "desactivada")}");
                 }
-                var eaynError = _db.Facturas.Count(f => f.EstadoEnvioAEAT == Taller.Domain.EstadoEnvioAEAT.Error);
-                sb.AppendLine($"Facturas con envío a la AEAT en error: {eaynError}");
+                var facturasConErrorAeat = _db.Facturas.Count(f => f.EstadoEnvioAEAT == Taller.Domain.EstadoEnvioAEAT.Error);
+                sb.AppendLine($"Facturas con envío a la AEAT en error: {facturasConErrorAeat}");
             }
             catch { sb.AppendLine("Veri*Factu: no se pudo leer la configuración."); }
             sb.AppendLine();

@@ -16,8 +16,8 @@ public static class MensajeDeError
     private const int ErrorDiskFull = unchecked((int)0x80070070);
     private const int ErrorHandleDiskFull = unchecked((int)0x80070027);
 
-    /// <returns>Texto en castellano y si el documento anterior sigue intacto.</returns>
-    public static (string Texto, bool DocAnteriorIntacto) Para(Exception ex)
+    /// <returns>Texto en castellano y si es un error que se comunica al taller.</returns>
+    public static (string Texto, bool EsError) Para(Exception ex)
     {
         switch (ex)
         {
@@ -25,26 +25,26 @@ public static class MensajeDeError
                 return (
                     "No se ha podido guardar el fichero porque está abierto en otro programa (Excel, el visor de PDF…).\n\n" +
                     "Ciérralo y vuelve a intentarlo. No se ha perdido nada: el documento anterior sigue como estaba.",
-                    DocAnteriorIntacto: false);
+                    EsError: false);
 
             case IOException io when io.HResult is ErrorHandleDiskFull or ErrorDiskFull:
                 return (
                     "No queda espacio en el disco, así que no se ha podido guardar el fichero.\n\n" +
                     "Libera espacio y vuelve a intentarlo. El documento anterior sigue como estaba.",
-                    DocAnteriorIntacto: true);
+                    EsError: true);
 
             case UnauthorizedAccessException:
                 return (
                     "Windows no deja escribir en esa carpeta.\n\n" +
                     "Comprueba los permisos o elige otra ubicación. No se ha perdido nada.",
-                    DocAnteriorIntacto: true);
+                    EsError: true);
 
             default:
                 return (
                     "Ha ocurrido un error inesperado y la operación no se completó:\n\n" +
                     ex.Message +
                     "\n\nLa aplicación seguirá abierta.",
-                    DocAnteriorIntacto: true);
+                    EsError: true);
         }
     }
 }

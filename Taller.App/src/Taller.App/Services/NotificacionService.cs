@@ -29,15 +29,14 @@ public class NotificacionService
         if (!EstaConfigurado()) return false;
         try
         {
-            var smtp = new SmtpClient(c.SmtpHost, c.SmtpPort)
+            using var smtp = new SmtpClient(c.SmtpHost, c.SmtpPort)
             {
                 Credentials = new NetworkCredential(c.SmtpUsuario, c.SmtpPassword),
                 EnableSsl = c.SmtpUsarSsl,
                 Timeout = 20000
             };
-            using var cliente = smtp;
             var msg = new MailMessage(c.Email, destinatario, asunto, cuerpoHtml) { IsBodyHtml = true };
-            await cliente.SendMailAsync(msg);
+            await smtp.SendMailAsync(msg);
             UltimoMotivoDeFallo = null;
             return true;
         }

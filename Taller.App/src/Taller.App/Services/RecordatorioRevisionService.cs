@@ -62,7 +62,7 @@ public partial class RecordatorioRevisionService
                     if (seDioDeBaja)
                         await MarcarBajaAsync(db, cliente.Id);
                     if (enviado && actividad != null)
-                        await actividad.RegistrarAsync("Envió recordatorio de ITV", $"{v.Matricula} · {cliente.Nombre}", "automático");
+                        await actividad.RegistrarAsync("Envió recordatorio de ITV", $"{v.Matricula} · {cliente.Nombre}", ActividadService.UsuarioAutomatico);
                 }
 
                 if (v.FechaProximaRevision is { } rev && rev.Date >= hoy && rev.Date <= umbral
@@ -74,7 +74,7 @@ public partial class RecordatorioRevisionService
                     if (seDioDeBaja)
                         await MarcarBajaAsync(db, cliente.Id);
                     if (enviado && actividad != null)
-                        await actividad.RegistrarAsync("Envió recordatorio de revisión", $"{v.Matricula} · {cliente.Nombre}", "automático");
+                        await actividad.RegistrarAsync("Envió recordatorio de revisión", $"{v.Matricula} · {cliente.Nombre}", ActividadService.UsuarioAutomatico);
                 }
             }
         }

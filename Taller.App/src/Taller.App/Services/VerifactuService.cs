@@ -198,13 +198,13 @@ public class VerifactuService
                 .ContinueWith(t2 => t2.Result.Select(x => (x.Id, x.SecuenciaCadena, esAnulacion: true))))
             .OrderBy(p => p.SecuenciaCadena)
             .ToList();
-        var ok = 0;
+        var regularizadas = 0;
         foreach (var p in ordenados)
         {
-            var (o, _) = p.esAnulacion ? await ReintentarAnulacionAsync(p.Id) : await ReintentarAsync(p.Id);
-            if (o) ok++;
+            var (regularizada, _) = p.esAnulacion ? await ReintentarAnulacionAsync(p.Id) : await ReintentarAsync(p.Id);
+            if (regularizada) regularizadas++;
         }
-        return ok;
+        return regularizadas;
     }
 
     /// <summary>
@@ -305,14 +305,14 @@ public class VerifactuService
         const int maxIntentosCadena = 8;
         for (var intento = 1; ; intento++)
         {
-            var tipAnul = await CadenaVerifactu.ObtenerTipAsync(_db);
-            reg.HuellaAnterior = tipAnul?.Huella;
-            reg.NumeroAnterior = tipAnul?.Numero;
-            reg.FechaAnterior = tipAnul?.Fecha;
-            reg.SecuenciaCadena = (tipAnul?.Secuencia ?? 0) + 1;
+            var ultimoEslabon = await CadenaVerifactu.ObtenerTipAsync(_db);
+            reg.HuellaAnterior = ultimoEslabon?.Huella;
+            reg.NumeroAnterior = ultimoEslabon?.Numero;
+            reg.FechaAnterior = ultimoEslabon?.Fecha;
+            reg.SecuenciaCadena = (ultimoEslabon?.Secuencia ?? 0) + 1;
             reg.Huella = Verifactu.CalcularHuellaAnulacion(
                 nif, factura.Numero, factura.FechaEmision,
-                tipAnul?.Huella, fechaGen);
+                ultimoEslabon?.Huella, fechaGen);
             eslabon.Secuencia = reg.SecuenciaCadena;
             try
             {
@@ -345,14 +345,14 @@ public class VerifactuService
             nif = "";
         }
         var fechaGen = reg.FechaGeneracionRegistro.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
-        var fechaExpis = reg.FechaExpedicionFacturaAnulada.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        var fechaExpedicionStr = reg.FechaExpedicionFacturaAnulada.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
         var registroAnulacion = new XElement(NsSF + "RegistroAnulacion",
             new XElement(NsSF + "IDVersion", Version),
             new XElement(NsSF + "IDFactura",
                 new XElement(NsSF + "IDEmisorFacturaAnulada", reg.IDEmisorFacturaAnulada),
                 new XElement(NsSF + "NumSerieFacturaAnulada", reg.NumSerieFacturaAnulada),
-                new XElement(NsSF + "FechaExpedicionFacturaAnulada", fechaExpis)),
+                new XElement(NsSF + "FechaExpedicionFacturaAnulada", fechaExpedicionStr)),
             GenerarEncadenamiento(reg.HuellaAnterior, reg.NumeroAnterior, reg.FechaAnterior ?? reg.FechaExpedicionFacturaAnulada, nif),
             GenerarSistemaInformatico(cfg),
             new XElement(NsSF + "FechaHoraHusoGenRegistro", fechaGen),
