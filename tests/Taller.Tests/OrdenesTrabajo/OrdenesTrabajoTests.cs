@@ -204,7 +204,7 @@ public class OrdenesTrabajoTests
 
         vm.OrdenSeleccionada = vm.OrdenesTrabajo.Single(o => o.Id == destino.Id);
         await ProgramaDePrueba.Cola();
-        await vm.CargarDesdeePlantillaOTCommand.ExecuteAsync(plantilla);
+        await vm.CargarDesdePlantillaOTCommand.ExecuteAsync(plantilla);
         await ProgramaDePrueba.Cola();
         Assert.Equal("Plantilla 'Revisión 30.000' cargada (2 líneas).", vm.Mensaje);
         Assert.Equal([(TipoLineaOT.Material, 36m), (TipoLineaOT.ManoDeObra, 60m)], vm.LineasOT.Select(l => (l.Tipo, l.Subtotal)));

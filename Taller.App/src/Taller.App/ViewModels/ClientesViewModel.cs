@@ -276,13 +276,13 @@ public partial class ClientesViewModel : ObservableObject
                 && ClaveNif(c.NifCif!) == nifNorm);
             if (mismoNif is not null)
             {
-                var otro = System.Windows.MessageBox.Show(
+                var respuesta = System.Windows.MessageBox.Show(
                     $"El NIF {ClienteNif} ya está en la ficha de «{mismoNif.Nombre}».\n\n" +
                     "¿Seguro que quieres crear OTRA ficha con el mismo NIF? " +
                     "(Los informes fiscales agregan por cliente: dos fichas reparten los importes.)",
                     "NIF repetido", System.Windows.MessageBoxButton.YesNo,
                     System.Windows.MessageBoxImage.Warning);
-                if (otro != System.Windows.MessageBoxResult.Yes) return;
+                if (respuesta != System.Windows.MessageBoxResult.Yes) return;
             }
         }
 
@@ -643,8 +643,7 @@ public partial class ClientesViewModel : ObservableObject
     public async Task SeleccionarClienteIdAsync(int id)
     {
         await CargarClientesAsync();
-        var encontrado = Clientes.FirstOrDefault(c => c.Id == id);
-        ClienteSeleccionado = encontrado;
+        ClienteSeleccionado = Clientes.FirstOrDefault(c => c.Id == id);
     }
 
     public async Task SeleccionarVehiculoIdAsync(int vehiculoId)
@@ -653,8 +652,7 @@ public partial class ClientesViewModel : ObservableObject
         if (v is null) return;
 
         await CargarClientesAsync();
-        var cliente = Clientes.FirstOrDefault(c => c.Id == v.ClienteId);
-        ClienteSeleccionado = cliente;
+        ClienteSeleccionado = Clientes.FirstOrDefault(c => c.Id == v.ClienteId);
         VehiculoSeleccionado = Vehiculos.FirstOrDefault(x => x.Id == vehiculoId);
     }
 

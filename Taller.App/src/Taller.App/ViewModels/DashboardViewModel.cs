@@ -144,10 +144,10 @@ public partial class DashboardViewModel : ObservableObject
     {
         try
         {
-            var (apuntes, rompEn) = await CadenaVerifactu.VerificarAsync(_db);
-            AvisoCadenaVerifactu = rompEn.Count == 0
+            var (apuntes, problemas) = await CadenaVerifactu.VerificarAsync(_db);
+            AvisoCadenaVerifactu = problemas.Count == 0
                 ? null
-                : $"⚠ El registro Veri*Factu tiene {rompEn.Count} rotura(s) sobre {apuntes} apunte(s). " +
+                : $"⚠ El registro Veri*Factu tiene {problemas.Count} rotura(s) sobre {apuntes} apunte(s). " +
                   "Míralo en Veri*Factu › Autodiagnóstico antes de seguir facturando.";
         }
         catch

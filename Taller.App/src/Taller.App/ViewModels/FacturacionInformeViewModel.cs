@@ -102,10 +102,10 @@ public partial class FacturacionInformeViewModel : ObservableObject
         => SeleccionColumnas.Resolver<FilaFacturacion>(ColumnasBase, Columnas, Rotulos, (f, c) => c switch
         {
             "Numero" => f.Numero,
-            "Fecha" => (object?)f.Fecha,
+            "Fecha" => f.Fecha,
             "Cliente" => f.Cliente,
             "Operarios" => f.Operarios,
-            "Total" => (object?)f.Total,
+            "Total" => f.Total,
             "EsHistorica" => f.EsHistorica ? "Sí" : "",
             _ => null
         });

@@ -155,11 +155,11 @@ public partial class FacturasViewModel : ObservableObject
     private async Task CargarAsync()
     {
         EstadoFactura? estado = FiltroEstadoSeleccionado == "Todos"
-            ? null : Enum.GetValues<EstadoFactura>().Cast<EstadoFactura>().FirstOrDefault(e => EnumDesc(e) == FiltroEstadoSeleccionado);
-        var lista = await _facturaRepo.BuscarAsync(Busqueda, estado, 300);
+            ? null : Enum.GetValues<EstadoFactura>().FirstOrDefault(e => EnumDesc(e) == FiltroEstadoSeleccionado);
+        var lista = await _facturaRepo.BuscarAsync(Busqueda, estado);
         Facturas.Clear();
         foreach (var f in lista) Facturas.Add(f);
-        ListaTruncada = lista.Count >= 300;
+        ListaTruncada = lista.Count >= FacturaRepository.LimiteLista;
     }
 
     /// <summary>True cuando la factura seleccionada se envió a la AEAT y aún no está anulada: solo entonces tiene sentido "anular un registro enviado por error".</summary>
@@ -594,7 +594,7 @@ public partial class FacturasViewModel : ObservableObject
         var ok = await _whatsApp.EnviarFacturaAsync(telefonoCliente, factura.Cliente!.Nombre,
             factura.Numero, factura.Total, urlPdf);
         if (ok && _actividad != null) await _actividad.RegistrarAsync("Envió factura por WhatsApp", "Factura " + FacturaSeleccionada?.Numero + " → " + telefonoCliente);
-        Mensaje = ok ? "Factura enviada por WhatsApp a " + telefonoCliente + "." : (_whatsApp.UltimoMotivoDeFallo ?? "No se pudo enviar el WhatsApp. Comprueba el teléfono del cliente y la conexión a internet.");
+        Mensaje = ok ? "Factura enviada por WhatsApp a " + telefonoCliente + "." : (_whatsApp.UltimoMotivoDeFallo ?? MotivoEnvioWhatsApp.Generico);
     }
 
     [RelayCommand]
@@ -662,7 +662,7 @@ public partial class FacturasViewModel : ObservableObject
         // Vencimiento por defecto: el plazo del cliente (p. ej. 30 días) o ninguno si es al contado
         FechaVencimientoFormulario = value.PlazoPagoDias > 0
             ? DateTime.Today.AddDays(value.PlazoPagoDias)
-            : (DateTime?)null;
+            : null;
         PorcentajeIRPFFormulario = value.PorcentajeIRPF;
         RecalcularTotales();
     }

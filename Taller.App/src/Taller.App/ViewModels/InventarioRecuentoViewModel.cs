@@ -117,14 +117,14 @@ public partial class InventarioRecuentoViewModel : ObservableObject
         { return; }
 
         var usuarioId = _session?.UsuarioActual?.Id;
-        // AjustarStockAsync devuelve el stock nuevo, o null si el artículo ya no existe en la BD; esos se
+        // AjustarStockAsync devuelve el cambio aplicado, o null si el artículo ya no existe en la BD; esos se
         // cuentan aparte como no ajustados.
         int aplicados = 0;
         var fallidos = new List<string>();
         foreach (var f in filas)
         {
-            var nuevo = await _articuloRepo.AjustarStockAsync(f.ArticuloId, f.Diferencia, "Recuento de inventario", usuarioId);
-            if (nuevo.HasValue) aplicados++; else fallidos.Add(f.Referencia);
+            var aplicado = await _articuloRepo.AjustarStockAsync(f.ArticuloId, f.Diferencia, "Recuento de inventario", usuarioId);
+            if (aplicado.HasValue) aplicados++; else fallidos.Add(f.Referencia);
         }
 
         var resumen = $"Recuento aplicado: {aplicados} artículo(s) ajustado(s) con su movimiento " +

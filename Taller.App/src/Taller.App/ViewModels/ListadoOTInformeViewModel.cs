@@ -93,7 +93,7 @@ public partial class ListadoOTInformeViewModel : ObservableObject
     private (string[] Encabezados, Func<FilaListadoOT, object?[]> Selector) ColumnasVisibles()
         => SeleccionColumnas.Resolver<FilaListadoOT>(ColumnasBase, Columnas, Rotulos, (f, c) => c switch
         {
-            "Id" => (object?)f.Id,
+            "Id" => f.Id,
             "FechaCreacion" => f.FechaCreacion,
             "Matricula" => f.Matricula,
             "Cliente" => f.Cliente,
@@ -116,7 +116,7 @@ public partial class ListadoOTInformeViewModel : ObservableObject
         if (Filas.Count == 0) { Mensaje = "No hay órdenes que exportar."; return; }
         var filas = Filas.ToList();
         var (encabezados, selector) = ColumnasVisibles();
-        var ruta = await Task.Run(() => _excelService.Exportar(filas, encabezados, selector, "ListadoOT"));
+        var ruta = await Task.Run(() => _excelService.Exportar(filas, encabezados, selector, NombreInforme));
         Mensaje = $"Excel generado en {ruta}.";
     }
 
@@ -126,7 +126,7 @@ public partial class ListadoOTInformeViewModel : ObservableObject
         if (Filas.Count == 0) { Mensaje = "No hay órdenes que exportar."; return; }
         var (encabezados, selector) = ColumnasVisibles();
         var filas = Filas.ToList().Select(f => SeleccionColumnas.ATexto(selector(f))).ToList();
-        var ruta = await _informesRepo.GenerarPdfTablaAsync("Listado de órdenes de trabajo", encabezados, filas, "ListadoOT");
+        var ruta = await _informesRepo.GenerarPdfTablaAsync("Listado de órdenes de trabajo", encabezados, filas, NombreInforme);
         Mensaje = $"PDF generado en {ruta}.";
     }
 }

@@ -397,7 +397,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task CargarDesdeePlantillaOTAsync(object? param)
+    private async Task CargarDesdePlantillaOTAsync(object? param)
     {
         if (param is not PlantillaOT plantilla || OrdenIdEdicion == 0) return;
 
@@ -557,13 +557,13 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
 
     private async Task CargarOperariosSeleccionablesAsync(OrdenTrabajo? orden)
     {
-        var operariosActivos = await _operarioRepo.ListarAsync(soloActivos: false);
+        var operarios = await _operarioRepo.ListarAsync(soloActivos: false);
         var horasPorOperario = orden?.Operarios
             .ToDictionary(o => o.OperarioId, o => o.HorasEstimadas)
             ?? new Dictionary<int, decimal>();
 
         OperariosSeleccionables.Clear();
-        foreach (var op in operariosActivos)
+        foreach (var op in operarios)
         {
             var seleccionado = horasPorOperario.TryGetValue(op.Id, out var horas);
             OperariosSeleccionables.Add(new OperarioCheckItem(op, seleccionado, horas)
@@ -897,13 +897,12 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         if (ot is null || !ot.PendienteAprobacion) return;
         if (!_session.Puede(Permiso.AceptarFacturas)) return;   // red de seguridad: aceptar es exclusivo del jefe
 
-        var user = UsuarioSesion;
         var r = System.Windows.MessageBox.Show(
             "¿Facturar ahora esta OT?\n\nSí: aceptar y crear la factura.\nNo: aceptar y facturar luego.",
             "Aceptar OT", System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question);
         if (r == System.Windows.MessageBoxResult.Cancel) return;
 
-        await _otRepo.AceptarOrdenAsync(ot.Id, user);
+        await _otRepo.AceptarOrdenAsync(ot.Id, UsuarioSesion);
 
         if (r == System.Windows.MessageBoxResult.Yes)
         {
@@ -918,7 +917,7 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
             {
                 try
                 {
-                    var emision = await _facturaRepo.EmitirOrdenAsync(ot.Id, user, nif);
+                    var emision = await _facturaRepo.EmitirOrdenAsync(ot.Id, UsuarioSesion, nif);
                     if (emision.EsNueva)
                     {
                         // RD 1007/2023 art. 13: registrar el alta en Veri*Factu.
@@ -1439,11 +1438,11 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         var existente = await _facturaRepo.FacturaDeOrdenAsync(OrdenIdEdicion);
         if (existente is not null)
         {
-            var volver = System.Windows.MessageBox.Show(
+            var respuesta = System.Windows.MessageBox.Show(
                 $"Esta OT ya tiene la factura {existente.Numero}.\n\n" +
                 "¿Crear OTRA factura de todas formas? (Normalmente no; para corregir una factura, usa una rectificativa.)",
                 "La OT ya está facturada", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning);
-            if (volver != System.Windows.MessageBoxResult.Yes)
+            if (respuesta != System.Windows.MessageBoxResult.Yes)
             {
                 Mensaje = $"OT ya facturada ({existente.Numero}).";
                 NavegarAFacturaId?.Invoke(existente.Id);
@@ -1473,9 +1472,9 @@ public partial class OrdenesTrabajoViewModel : ObservableObject
         }).ToList();
 
         // Si todas las líneas con IVA propio comparten el mismo tipo, se pasa como resumen; si no, ninguno.
-        var hayTipos = lineas.Select(l => l.TipoIVALinea).Where(t => t.HasValue)
+        var tiposIva = lineas.Select(l => l.TipoIVALinea).Where(t => t.HasValue)
             .Select(t => t!.Value).Distinct().ToList();
-        decimal? ivaResumen = hayTipos.Count == 1 ? hayTipos[0] : null;
+        decimal? ivaResumen = tiposIva.Count == 1 ? tiposIva[0] : null;
 
         var emision = await _facturaRepo.EmitirDesdeOrdenesAsync(
             new[] { OrdenIdEdicion }, clienteId.Value, null, lineas,

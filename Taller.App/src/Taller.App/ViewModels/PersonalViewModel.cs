@@ -189,10 +189,10 @@ public partial class PersonalViewModel : ObservableObject
         // sistema se quedan como las tienes: ni te las quitas ni te las das.
         if (_usuarioId is not null && _usuarioId == _session.UsuarioActual?.Id && DarAcceso)
         {
-            var keepActual = Permisos.Efectivos(_session.UsuarioActual);
+            var permisosPropios = Permisos.Efectivos(_session.UsuarioActual);
             foreach (var p in PermisosEditables)
                 if (p.Permiso is Permiso.GestionUsuarios or Permiso.HerramientasSistema)
-                    p.Marcado = keepActual.Contains(p.Permiso);
+                    p.Marcado = permisosPropios.Contains(p.Permiso);
         }
 
         if (DarAcceso && Rol == RolUsuario.Jefe && Seleccionada?.Rol != RolUsuario.Jefe)

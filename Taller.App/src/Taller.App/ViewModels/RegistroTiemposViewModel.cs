@@ -54,7 +54,7 @@ public partial class RegistroTiemposViewModel : ObservableObject
 
     private async Task InicializarAsync()
     {
-        var ordenes = await _otRepo.BuscarAsync(null, null, null, 2147483647);
+        var ordenes = await _otRepo.BuscarAsync(null, null, null, int.MaxValue);
         OrdenesDisponibles.Clear();
         foreach (var o in ordenes)
         {

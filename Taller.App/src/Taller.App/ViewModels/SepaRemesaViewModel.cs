@@ -142,11 +142,11 @@ public partial class SepaRemesaViewModel : ObservableObject
         // Nº de remesa anual secuencial.
         int anio = DateTime.Today.Year;
         string prefijo = $"REM-{anio}-";
-        var ultimo = await _db.RemesasSepa
+        var numerosDelAnio = await _db.RemesasSepa
             .Where(r => r.Numero.StartsWith(prefijo))
             .Select(r => r.Numero)
             .ToListAsync();
-        int siguiente = ultimo
+        int siguiente = numerosDelAnio
             .Select(n =>
             {
                 var partes = n.Split('-');

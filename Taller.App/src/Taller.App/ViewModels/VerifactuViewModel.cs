@@ -109,10 +109,10 @@ public partial class VerifactuViewModel : ObservableObject
     private async Task CargarAsync()
     {
         Cargando = true;
-        // Facturas con estado SIF. Anuladas (3) quedan fuera.
+        // Facturas con estado SIF. Anuladas quedan fuera.
         var facturas = await _db.Facturas.AsNoTracking()
             .Include(f => f.Cliente)
-            .Where(f => (int)f.Estado != 3)
+            .Where(f => f.Estado != EstadoFactura.Anulada)
             .OrderByDescending(f => f.FechaEmision)
             .Take(300)
             .ToListAsync();

@@ -28,8 +28,8 @@ public partial class InformesView : UserControl
         _perezosos[Informe347Content] = () => new Informe347View { DataContext = App.Services.GetRequiredService<Informe347ViewModel>() };
 
         Loaded += (_, _) => Crear(FacturacionContent);
-        foreach (ContentControl vm in _perezosos.Keys)
-            vm.IsVisibleChanged += (remitente, _) => Crear((ContentControl)remitente);
+        foreach (var contenedor in _perezosos.Keys)
+            contenedor.IsVisibleChanged += (remitente, _) => Crear((ContentControl)remitente);
     }
 
     private void Crear(ContentControl contenedor)

@@ -5,7 +5,7 @@ using Taller.Domain;
 namespace Taller.App.Views;
 
 /// <summary>
-/// Remesa de pago a proveedores (SEPA pain.001): el taller comunica a su banco las órdenes de pago.
+/// Remesa de adeudos a clientes (SEPA pain.008): el taller pasa al banco los cobros domiciliados.
 /// </summary>
 public partial class SepaRemesaView : UserControl
 {
