@@ -128,7 +128,7 @@ public partial class AppSyncService
             cajaTotal, cajaEfectivo,
             otAbiertas, otProgreso, otPendientes, otTerminadasHoy,
             pendientesCobro = totales.Count, importePendiente = totales.Sum(),
-            operarios, alertas = alertas, fichajes = fichadosAbiertos, ventas14 = ventasUltimos14Dias, horasHoy = horasHoyPorOperario,
+            operarios, alertas, fichajes = fichadosAbiertos, ventas14 = ventasUltimos14Dias, horasHoy = horasHoyPorOperario,
             listas = new { facturas = facturasPorCobrar, presupuestos }
         };
     }
