@@ -50,6 +50,7 @@ public class PresupuestosTests
         Assert.Equal("1234BCD", vm.VehiculoFormulario?.Matricula);
 
         vm.Lineas[0].Cantidad = 3;
+        vm.FormaPagoFormulario = FormaPago.Transferencia;
         await vm.GuardarPresupuestoCommand.ExecuteAsync(null);
         Assert.Equal("Presupuesto guardado.", vm.Mensaje);
         Assert.Equal(205.70m, vm.PresupuestoSeleccionado!.Total);
@@ -65,6 +66,9 @@ public class PresupuestosTests
         // El filtro presupuestado sale del stock con la OT.
         using var otro = p.Db();
         Assert.Equal((4m, TipoMovimiento.SalidaOT), (otro.Articulos.Single().StockActual, otro.MovimientosStock.Single().Tipo));
+        // La factura de la OT se cobra como se presupuestó, no con la forma de pago del cliente.
+        var factura = await Pantalla.Crear<FacturaRepository>(p, otro).FacturarOrdenAsync(ot.Id, p.Usuario.NombreUsuario, "B12345674");
+        Assert.Equal(FormaPago.Transferencia, factura.FormaPago);
     }
 
     [Fact]

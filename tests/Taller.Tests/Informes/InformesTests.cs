@@ -356,7 +356,9 @@ public class InformesTests
         using (var db = p.Db())
         {
             db.CierresCaja.AddRange(new CierreCaja { Fecha = DateTime.Today, Diferencia = -5m, CerradoPor = "luis" },
-                new CierreCaja { Fecha = DateTime.Today.AddDays(-1), Diferencia = 0m });
+                new CierreCaja { Fecha = DateTime.Today.AddDays(-1), Diferencia = 0m },
+                // Falta efectivo y sobra tarjeta: el total cuadra, cada medio no.
+                new CierreCaja { Fecha = DateTime.Today.AddDays(-2), DiferenciaEfectivo = -5m, DiferenciaTarjeta = 5m });
             db.RegistrosActividad.AddRange(new RegistroActividad { Usuario = "luis", Accion = "Eliminar cliente" },
                 new RegistroActividad { Usuario = "luis", Accion = "Inicio de sesión" });
             await db.SaveChangesAsync();
@@ -366,7 +368,7 @@ public class InformesTests
         await vm.CargarCommand.ExecuteAsync(null);
         var fila = Assert.Single(vm.FacturasAnuladas);
         Assert.Equal((anulada.Numero, "jefa", 121m), (fila.Numero, fila.Usuario, vm.TotalAnulado));
-        Assert.Equal(-5m, Assert.Single(vm.DescuadresCaja).Diferencia);
+        Assert.Equal([(DateTime.Today, -5m), (DateTime.Today.AddDays(-2), 0m)], vm.DescuadresCaja.Select(d => (d.Fecha, d.Diferencia)));
         Assert.Equal("Eliminar cliente", Assert.Single(vm.AccionesSensibles).Accion);
 
         using var mecanico = new ProgramaDePrueba(RolUsuario.Mecanico);

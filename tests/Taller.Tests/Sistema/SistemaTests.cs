@@ -107,6 +107,23 @@ public class SistemaTests
     }
 
     [Fact]
+    public async Task Usuarios_una_cuenta_desactivada_sigue_en_la_lista_y_se_vuelve_a_activar()
+    {
+        using var p = new ProgramaDePrueba();
+        await p.Crear<UsuarioRepository>().CrearAsync(new Usuario { NombreUsuario = "luis", NombreCompleto = "Luis Gómez" }, "clave1");
+        var vm = p.Crear<UsuariosViewModel>();
+        await vm.InicializarAsync();
+        vm.UsuarioSeleccionado = vm.Usuarios.Single(u => u.NombreUsuario == "luis");
+        await vm.ToggleActivoCommand.ExecuteAsync(null);
+
+        vm.UsuarioSeleccionado = vm.Usuarios.Single(u => u.NombreUsuario == "luis");
+        await vm.ToggleActivoCommand.ExecuteAsync(null);
+        Assert.Equal("Usuario activado.", vm.Mensaje);
+        using var db = p.Db();
+        Assert.True(db.Usuarios.Single(u => u.NombreUsuario == "luis").Activo);
+    }
+
+    [Fact]
     public async Task Migracion_importa_proveedores_y_facturas_historicas_con_sus_plantillas()
     {
         using var p = new ProgramaDePrueba();

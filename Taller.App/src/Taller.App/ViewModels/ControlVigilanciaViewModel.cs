@@ -91,9 +91,11 @@ public partial class ControlVigilanciaViewModel : ObservableObject
         foreach (var a in anuladas.OrderByDescending(a => a.Fecha)) FacturasAnuladas.Add(a);
         TotalAnulado = FacturasAnuladas.Sum(a => a.Total);
 
-        // Cierres de caja con descuadre (diferencia distinta de 0, positiva o negativa).
+        // Cierres de caja con descuadre (diferencia distinta de 0, positiva o negativa), en el total
+        // o en algún medio de pago aunque el total cuadre.
         var cierres = await _db.CierresCaja.AsNoTracking()
-            .Where(c => c.Fecha >= desde && c.Diferencia != 0)
+            .Where(c => c.Fecha >= desde && (c.Diferencia != 0 || c.DiferenciaEfectivo != 0
+                || c.DiferenciaTarjeta != 0 || c.DiferenciaTransferencia != 0))
             .OrderByDescending(c => c.Fecha).ToListAsync();
         DescuadresCaja.Clear();
         foreach (var c in cierres)

@@ -42,7 +42,8 @@ public partial class UsuariosViewModel : ObservableObject
 
     private async Task CargarAsync()
     {
-        var lista = await _repo.ListarAsync(incluirInactivos: false);
+        // También las inactivas, para poder volver a activarlas.
+        var lista = await _repo.ListarAsync(incluirInactivos: true);
         Usuarios.Clear();
         foreach (var u in lista) Usuarios.Add(u);
 

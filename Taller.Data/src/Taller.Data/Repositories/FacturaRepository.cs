@@ -196,7 +196,9 @@ public class FacturaRepository
 
         var clienteId = cliente.Id;
 
-        var fp = formaPago ?? cliente.FormaPago;
+        // La OT que sale de un presupuesto se cobra con la forma de pago de ese presupuesto.
+        var fp = formaPago ?? await _db.Presupuestos.Where(p => p.OrdenTrabajoId == ordenTrabajoId)
+            .Select(p => (FormaPago?)p.FormaPago).FirstOrDefaultAsync() ?? cliente.FormaPago;
                     DateTime? vencimiento = cliente.PlazoPagoDias > 0
                 ? DateTime.Today.AddDays(cliente.PlazoPagoDias)
                 : null;

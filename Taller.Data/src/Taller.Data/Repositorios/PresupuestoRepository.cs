@@ -167,7 +167,8 @@ public class PresupuestoRepository
 
     /// <summary>
     /// Convierte un presupuesto (normalmente Aceptado) en una Orden de Trabajo, copiando su
-    /// cliente, vehículo, forma de pago y líneas, y lo marca como Aceptado vinculado a esa OT.
+    /// vehículo (y con él su cliente) y líneas, y lo marca como Aceptado vinculado a esa OT;
+    /// por ese vínculo, la factura de la OT toma la forma de pago del presupuesto.
     /// La OT se guarda dentro de una transacción explícita junto con la vinculación del
     /// presupuesto, de modo que un fallo no deje la OT creada sin vínculo. Devuelve la OT.
     /// </summary>
