@@ -93,10 +93,10 @@ public partial class ControlVigilanciaViewModel : ObservableObject
 
         // Cierres de caja con descuadre (diferencia distinta de 0, positiva o negativa), en el total
         // o en algún medio de pago aunque el total cuadre.
-        var cierres = await _db.CierresCaja.AsNoTracking()
-            .Where(c => c.Fecha >= desde && (c.Diferencia != 0 || c.DiferenciaEfectivo != 0
-                || c.DiferenciaTarjeta != 0 || c.DiferenciaTransferencia != 0))
-            .OrderByDescending(c => c.Fecha).ToListAsync();
+        var cierres = (await _db.CierresCaja.AsNoTracking()
+            .Where(c => c.Fecha >= desde)
+            .OrderByDescending(c => c.Fecha).ToListAsync())
+            .Where(c => c.Diferencia != 0 || !c.CuadraPorMedio);
         DescuadresCaja.Clear();
         foreach (var c in cierres)
             DescuadresCaja.Add(new FilaDescuadre
